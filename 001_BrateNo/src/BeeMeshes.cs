@@ -81,7 +81,7 @@ namespace BrateNo
                 var look = (BeeVoxels.Look)k;
                 var p = new VoxelPalette();
                 VoxelGrid g = BeeVoxels.Bee(p, look);
-                bodyMats[k] = Paint(p, look + " bee", ambient: 0.3f, glowStrength: look == BeeVoxels.Look.Yellow ? 1.4f : 1.8f);
+                bodyMats[k] = Paint(p, look + " bee", ambient: 0.3f, glowStrength: look == BeeVoxels.Look.Worker ? 1.4f : 1.8f);
                 bodies[k] = Bake(look + " bee", g, 0.0105f, Matrix4x4.identity, false);
 
                 var wp = new VoxelPalette();

@@ -372,7 +372,7 @@ namespace BrateNo
 			if (AbilityMastered) Health.GrantInvulnerability(0.15f);
 			// No mines drop while still lifting. Later drops are spaced at most 0.4 s apart, or
 			// closer so all MineDrops fit in the aloft time.
-			if (flight.Phase != BalloonFlight.Stage.Lifting)
+			if (flight.Phase != BalloonFlight.Stage.Filling)
 			{
 				dropTimer -= dt;
 				if (dropTimer <= 0f && drops < MineDrops)
@@ -391,7 +391,7 @@ namespace BrateNo
 			if (Anim != null)
 			{
 				Anim.hangRight = false;
-				Anim.hang = flight.Phase == BalloonFlight.Stage.Lifting ? ProcAnim.SmoothRange(0f, 0.45f, flight.Fill) : 1f;
+				Anim.hang = flight.Phase == BalloonFlight.Stage.Filling ? ProcAnim.SmoothRange(0f, 0.45f, flight.Fill) : 1f;
 				// hang along the jumbo's string
 				if (jumbo != null) Anim.HangPull = jumbo.StringDir;
 			}

@@ -99,7 +99,7 @@ namespace BrateNo
             bool decided = SecondWind.Instance != null && SecondWind.Instance.Prompting;
             // Any phase change, cinematic, co-op or second-wind prompt stops the slow without
             // restoring time scale; whatever took over owns it.
-            if ((g == null || g.State != GameManager.Phase.Playing || BuildMoments.Cinematic || Coop.Active) || decided)
+            if ((g == null || g.State != GameState.Playing || BuildMoments.Cinematic || Coop.Active) || decided)
             {
                 slowing = false;
                 return;

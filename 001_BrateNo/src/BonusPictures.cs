@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using UnityEngine;
-using static EmblemPainter;
+using static BrateNo.EmblemPainter;
 using v2 = UnityEngine.Vector2;
 
 namespace BrateNo

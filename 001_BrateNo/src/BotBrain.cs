@@ -242,7 +242,7 @@ namespace BrateNo
             var econ = RunEconomy.Instance;
             if (station == null || econ == null || station.Exhausted
                 || !econ.Stations.Contains(station) || hp < G.stationHp) return false;
-            if (station.Kind == StationKind.Open) return station.Free || econ.Wallet.Cash >= econ.ChestPrice;
+            if (station.Kind == StationKind.Chest) return station.Free || econ.Wallet.Cash >= econ.ChestPrice;
             // A negative price marks a vendor with nothing useful to buy.
             int price = AceDraft.CheapestUsefulPrice(station, econ);
             return price >= 0 && econ.Wallet.Cash >= price;
@@ -272,7 +272,7 @@ namespace BrateNo
                     if (director != null && !director.IsAccessible(at)) continue;
                     float off = Flat(at - pos).magnitude;
                     float cost;
-                    if (station.Kind == StationKind.Open)
+                    if (station.Kind == StationKind.Chest)
                     {
                         if (!station.Free && econ.Wallet.Cash < econ.ChestPrice) continue;
                         if (off > G.chestRange) continue;
@@ -1054,7 +1054,7 @@ namespace BrateNo
                         float dist = to.magnitude;
                         if (dist < 0.01f || dist > 90f) continue;
                         float pull;
-                        if (p.Kind == PickupKind.Heart)
+                        if (p.Kind == PickupKind.Health)
                             pull = hp >= 1f ? 0f : hp < 0.6f ? (ace ? G.heartPull : 14f) : (ace ? G.heartPullHigh : 2f);
                         else
                             pull = ace ? G.pickupPull : 4f;
@@ -1367,7 +1367,7 @@ namespace BrateNo
             {
                 if (p == null || ignoredPickups.Contains(p)) continue;
                 // A heart isn't counted at full health, since the bot doesn't pull toward it then.
-                if (full && p.Kind == PickupKind.Heart) continue;
+                if (full && p.Kind == PickupKind.Health) continue;
                 if ((p.transform.position - pos).sqrMagnitude > 144f) continue;
                 pickupTries.TryGetValue(p, out float tries);
                 // Time near a pickup (within 12 m, 144 being 12 squared) is added up. After 12 s

@@ -442,7 +442,7 @@ namespace BrateNo
                 Layers = () => new CelebrationLayer[]
                 {
                     new Hoops { Count = 2, Radius = 3f, Low = 0.3f, High = 1.4f, Speed = 0.4f, Tints = C(Amber, Ink) },
-                    new Fountain { Kind = FxKind.Puff, At = Anchor.Feet, Ring = 2.2f, From = 0.4f, Rate = 35f, Velocity = new Vector3(0, 1.5f, 0), Spread = 0.5f, Size = 0.7f, Life = 1.2f, Tints = C(new(0.85f, 0.95f, 0.85f, 0.6f)) },
+                    new Fountain { Kind = FxKind.Puff, At = Anchor.Feet, Ring = 2.2f, From = 0.4f, Rate = 35f, Velocity = new Vector3(0, 1.5f, 0), Spread = 0.5f, Size = 0.7f, Life = 1.2f, Tints = C(new Color(0.85f, 0.95f, 0.85f, 0.6f)) },
                     new Column { From = 0.6f, Width = 1.2f, Tint = Holy },
                     new Blast { Tints = C(Holy, Amber) },
                 },

@@ -178,7 +178,7 @@ namespace BrateNo
                 var tint = s.Pick(Tint);
                 while (crackDebt >= 1f)
                 {
-                    var from = s.At(Anchor.Scatter, crackN++);
+                    var from = s.At(Anchor.Hands, crackN++);
                     float a = Random.value * Mathf.PI * 2f;
                     float d = Random.Range(1.2f, 3.2f);
                     var to = s.At(Anchor.Feet) + new Vector3(Mathf.Cos(a), 0f, Mathf.Sin(a)) * d;

@@ -532,7 +532,7 @@ namespace BrateNo
             public float Base;                 // height the funnel stands on
             public float Embers   = 30f;
             public FxKind EmberKind = FxKind.Spark;
-            public VortexEnd End  = VortexEnd.Burst;
+            public VortexEnd End  = VortexEnd.Explode;
             public Color Tint, Tint2;
 
             Transform outer, inner;
@@ -616,7 +616,7 @@ namespace BrateNo
 
             public override void Climax(CelebrationStage s)
             {
-                if (End != VortexEnd.Burst) return;   // the others read best without a ring of sparks
+                if (End != VortexEnd.Explode) return;   // the others read best without a ring of sparks
                 CelebrationParticles.Ring(EmberKind,
                     s.At(Anchor.Feet) + Vector3.up * 0.6f, s.Pick(Tint),
                     Radius * ClimaxAt, 40, 0.35f, 0.6f);

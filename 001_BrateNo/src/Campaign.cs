@@ -67,7 +67,7 @@ namespace BrateNo
                 // with prison and expanse shifted by 3. The quota is (45+15i)*4, which is 180,
                 // 240, 300 and so on.
                 region.encounters[i] = new EncounterDefinition { id = id + "-" + i, name = sectors[i],
-                    objective = i == sectors.Length - 1 ? EncounterObjective.Escape : (EncounterObjective)((i + (id == "prison" || id == "expanse" ? 3 : 0)) % 4),
+                    objective = i == sectors.Length - 1 ? EncounterObjective.Boss : (EncounterObjective)((i + (id == "prison" || id == "expanse" ? 3 : 0)) % 4),
                     quota = (45 + i * 15) * 4, leader = region.roster[1] };
             }
             return region;

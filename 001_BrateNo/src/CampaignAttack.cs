@@ -288,7 +288,7 @@ namespace BrateNo
                     if (World.InBounds(spot, 2f) && World.TryGround(spot, from.y, out float floor))
                     {
                         spot.y = floor;
-                        Enemy guard = spawner.Spawn(CampaignDefinition.Enemy(owner.Definition.model == EnemyModel.RatKing ? EnemyModel.GraveRat : EnemyModel.EmberHusk, false), spot, false, false);
+                        Enemy guard = spawner.Spawn(CampaignDefinition.Enemy(owner.Definition.model == EnemyModel.RatKing ? EnemyModel.GraveRat : EnemyModel.AshDeacon, false), spot, false, false);
                         guard.EquipmentNoReward = true;
                     }
                 }

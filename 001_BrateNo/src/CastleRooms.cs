@@ -197,7 +197,7 @@ namespace BrateNo
         {
             // The key is checked first, so once the Iron Ring is given the warden scan stops.
             if (keys[(int)CastleKey.IronRing]) return;
-            int n = Director.wardens.Length;
+            int n = Director.wardens.Count;
             for (int i = 0; i < n; i++)
             {
                 OpenStageDirector.Warden w = Director.wardens[i];

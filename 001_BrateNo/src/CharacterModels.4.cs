@@ -1,4 +1,3 @@
-using BrateNo.Items;
 using UnityEngine;
 
 namespace BrateNo {

@@ -464,7 +464,7 @@ namespace BrateNo
             // An item with ItemId ≤ 0 is drawn as a glyph: less padding and no ink outline.
             bool glyph = c.Category == CardCategory.Item && c.ItemId <= 0;
             Rect ir;
-            if (c.Category == CardCategory.Saboteur || c.Category == CardCategory.Boss)
+            if (c.Category == CardCategory.Hero || c.Category == CardCategory.Boss)
             {
                 // Foot on the band: their masses catch the line they stand on.
                 float ar = (float)art.width / Mathf.Max(1, art.height);

@@ -278,7 +278,7 @@ namespace BrateNo
                                       || s.Element == Element.Holy || s.Element == Element.Steel);
             var look = new CardLook
             {
-                Kind = strong ? CardKind.Weapon : CardKind.Perk,
+                Kind = strong ? CardKind.Signature : CardKind.Perk,
                 Title = s.Name ?? "",
                 Tint = tint,
                 Hero = s.Hero,

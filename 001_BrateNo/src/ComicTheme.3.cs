@@ -157,6 +157,9 @@ namespace BrateNo
                 case ComicIcon.Spark:
                     Starburst(CollectorCards.Inset(r, 2f), Yellow, 2.5f);
                     break;
+                case ComicIcon.Dot:
+                    Disc(c, s * 0.3f, Ink);
+                    break;
             }
         }
 

@@ -322,7 +322,7 @@ namespace BrateNo
 		/// changes.</summary>
 		static void OnSignal(CrossingGuardKit.Signal signal)
 		{
-			if (!Coop.Active || bound == null || signal == CrossingGuardKit.Signal.None ||
+			if (!Coop.Active || bound == null || signal == CrossingGuardKit.Signal.Walk ||
 				boundInventory == null)
 			{
 				return;

@@ -193,7 +193,7 @@ namespace BrateNo
         private static EnemyModel PickModel(int stage, System.Random random, HashSet<EnemyModel> used)
         {
             // One roll in four draws from the visitor roster instead of the stage's own roster.
-            CampaignDefinition.StageInfo stageInfo = random.NextDouble() < 0.25 ? CampaignDefinition.Visitors : CampaignDefinition.ForStage(stage);
+            RegionDefinition stageInfo = random.NextDouble() < 0.25 ? CampaignDefinition.Visitors : CampaignDefinition.ForStage(stage);
             EnemyModel[] roster = stageInfo.roster;
             // Weighted roll over the roster: rarer models count three times as much as the
             // common ones, and models already used this round count for a quarter.

@@ -1557,7 +1557,7 @@ namespace BrateNo
             }
             else if (!puppet && !IsNetProxy
                 && StageDirector.Current != null
-                && ((def.model >= EnemyModel.GoblinBerserker && def.model != EnemyModel.Bat
+                && ((def.model >= EnemyModel.GraveRat && def.model != EnemyModel.Bat
                      && def.model != EnemyModel.Housefly) || boss))
             {
                 if (campaignAttack == null) campaignAttack = gameObject.AddComponent<CampaignAttack>();

@@ -461,7 +461,7 @@ namespace BrateNo
             void OnReaction(Enemy e, ReactionId id, float power)
             {
                 // Stage 2 and up: a shock near a soaking lure runs down his line
-                if (Stage < 2 || id != ReactionId.Shock) return;
+                if (Stage < 2 || id != ReactionId.Electrocute) return;
                 var rod = RodOf(Host);
                 var lure = rod != null ? rod.SoakingLureNear(e.Position, Near) : null;
                 // one line per lure per LineCooldown

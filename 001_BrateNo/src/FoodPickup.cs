@@ -146,7 +146,7 @@ namespace BrateNo
             for (int i = 0; i < zones.Count; i++)
             {
                 StatusZone zone = zones[i];
-                if (zone.ZoneKind != StatusZone.Kind.Brine && zone.ZoneKind != StatusZone.Kind.Fire) continue;
+                if (zone.ZoneKind != StatusZone.Kind.Steam && zone.ZoneKind != StatusZone.Kind.Fire) continue;
                 // Only the first zone that holds the food heats it on each check.
                 if (zone.Contains(spot)) { Heat(zone.ZoneKind == StatusZone.Kind.Fire); return; }
             }

@@ -209,6 +209,7 @@ namespace BrateNo
         Xp,
         Jump,
         Spark,
+        Dot,
     }
 
     public enum ContractKind
@@ -323,7 +324,7 @@ namespace BrateNo
 
     public enum EncounterObjective { Seal, Hunt, Anchors, Ritual, Boss }
 
-    public enum EquipmentDamage { Other, Signature, Summon, Ground, Collision, Equipment }
+    public enum EquipmentDamage { Other, Signature, Summon, Ground, Collision, Equipment, Enemy }
 
     public enum FormStat : byte { None, SigDamage, SigCooldown, SigArea, AbilityCooldown }
 
@@ -369,7 +370,7 @@ namespace BrateNo
 
     public enum PairId : byte { ArcFlare, ConsecratedFlame, Forge, Judgement, StormCutters, SanctifiedSteel }
 
-    public enum PickupKind { Health, Magnet, Gold, Nuke }
+    public enum PickupKind { Health, Magnet, Gold, Nuke, Xp }
 
     public enum Rarity { Common, Rare, Epic, Legendary }
 

@@ -267,7 +267,7 @@ namespace BrateNo
 			var c = fuseElement == Element.Fire ? StatusTuning.BurnColor : StatusTuning.ShockColor;
 			Fx.Burst(FxKind.Spark, where, c, 16, 6f, 0.2f, 0.4f, radius * 0.4f);
 			Fx.Ring(where + Vector3.down * 0.5f, c, radius, 22, 0.4f);
-			Sfx.Play(fuseElement == Element.Fire ? SfxId.Burn : SfxId.Shock, 0.35f, 0.7f, 0.06f);
+			Sfx.Play(fuseElement == Element.Fire ? SfxId.StingFire : SfxId.StingShock, 0.35f, 0.7f, 0.06f);
 
 			// Backdraft: a fire cloud lights the other clouds within
 			// reach, each after a short delay

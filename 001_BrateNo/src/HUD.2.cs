@@ -124,9 +124,9 @@ namespace BrateNo {
                 }
                 // Each panel's right edge stops bandGap short of the divider and the next panel
                 // starts bandGap after it. The outer page edges get no gap.
-                Lean to = new Lean(next.C - (i == widths.Length - 1 ? 0 : bandGap), next.D);
+                Lean to = new Lean(next.Angle - (i == widths.Length - 1 ? 0 : bandGap), next.Shift);
                 comicQuads.Add(new[] { Meet(prev, top), Meet(to, top), Meet(to, bottom), Meet(prev, bottom) });
-                prev = new Lean(next.C + bandGap, next.D);
+                prev = new Lean(next.Angle + bandGap, next.Shift);
             }
         }
 
@@ -134,8 +134,8 @@ namespace BrateNo {
         private static Vector2 Meet(Lean v, RowEdge h) {
             // Solves x = C + D·y together with y = A + B·x. This assumes D·B is not 1, meaning the
             // two lines are not parallel.
-            float x = (v.C + v.D * h.A) / (1 - v.D * h.B);
-            return new Vector2(x, h.A + h.B * x);
+            float x = (v.Angle + v.Shift * h.Start) / (1 - v.Shift * h.End);
+            return new Vector2(x, h.Start + h.End * x);
         }
 
         private static Vector2[] Grow(Vector2[] q, float b) {

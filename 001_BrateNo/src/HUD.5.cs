@@ -1,4 +1,3 @@
-using BonkNet;
 using UnityEngine;
 
 namespace BrateNo

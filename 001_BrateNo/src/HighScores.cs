@@ -140,7 +140,7 @@ namespace BrateNo
             var econ = RunEconomy.Instance;
             var stage = StageDirector.Current;
             RunEnding ending = gm.State == GameState.GameOver ? RunEnding.Died
-                : gm.State == GameState.Victory ? RunEnding.Won : RunEnding.Unfinished;
+                : gm.State == GameState.Victory ? RunEnding.Won : RunEnding.Quit;
 
             var record = new RunRecord
             {

@@ -111,7 +111,7 @@ namespace BrateNo
             // Later checks win, so the precedence runs Ember (own flag) over Thunder over Ember
             // (fire tier 3+) over Holy over the base look. A charged bee in a tier 3 fire hive
             // shows Thunder unless it also carries Ember.
-            var look = Temporary ? BeeVoxels.Look.Swarm : BeeVoxels.Look.Worker;
+            var look = Temporary ? BeeVoxels.Look.Royal : BeeVoxels.Look.Worker;
             if (sanctuaried) look = BeeVoxels.Look.Holy;
             if (ember) look = BeeVoxels.Look.Ember;
             if (charged) look = BeeVoxels.Look.Thunder;

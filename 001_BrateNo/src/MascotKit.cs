@@ -716,7 +716,7 @@ namespace BrateNo
             Color c = SpiritLooks.Screen(zapTier);
             float life = 0.025f + 0.008f * zapTier;
             float roll = UnityEngine.Random.value;
-            var a = Tip(true), b = Tip(false);
+            var a = Tip(true); var b = Tip(false);
             // The same roll picks the hand and the arc kind: below 0.3 hand to hand, up to 0.5 to
             // the eyes from tier 3, up to 0.65 to the ground from tier 4, else a short spark.
             var at = roll < 0.5f ? a : b;

@@ -1,5 +1,6 @@
 namespace BrateNo;
 
+using System;
 using UnityEngine;
 
 // The Mother's Hand. A palm with a single open eye that walks on its five

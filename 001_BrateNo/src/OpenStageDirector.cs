@@ -310,7 +310,7 @@ namespace BrateNo
         private void UpdateSeal(Seal seal, int inZone)
         {
             EncounterObjective objective = Kind(seal);
-            if (objective == EncounterObjective.Clear)
+            if (objective == EncounterObjective.Seal)
             {
                 // A slaying seal has no area rule: kills are counted by encounter id in CountKill
                 // wherever they happen.

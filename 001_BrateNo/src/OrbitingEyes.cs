@@ -1,5 +1,6 @@
 namespace BrateNo;
 
+using System;
 using UnityEngine;
 
 // The Orbiting Eyes. One big eye set in a fleshy globe, with four smaller eyes,

@@ -1,6 +1,6 @@
 using System;
 using UnityEngine;
-using static ProcAnim;
+using static BrateNo.ProcAnim;
 
 namespace BrateNo
 {

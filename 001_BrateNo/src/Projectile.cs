@@ -144,7 +144,7 @@ namespace BrateNo
                 var finalDamage = stats.RollDamage(damage, out var isCrit);
                 using (ElementContext.Set(element, carrier))
                     enemy.TakeDamage(finalDamage, isCrit, velocity.normalized * knockback,
-                        equipmentAttack.Multiplier > 0f ? EquipmentDamage.Signature : EquipmentDamage.None,
+                        equipmentAttack.Multiplier > 0f ? EquipmentDamage.Signature : EquipmentDamage.Other,
                         equipmentAttack, transform.position);
                 // The first hit of a stapled shot drops later hits to 75%.
                 if (equipmentPierce && alreadyHit.Count == 1) damage *= 0.75f;

@@ -439,7 +439,7 @@ namespace BrateNo
             }
             var col = MedalColors[c.Earned - 1];
             DamagePopups.Spawn(player.Position + Vector3.up * 3.8f, MedalNames[c.Earned - 1] + ": " + c.Title + "  \u00b7  " + what, col, 1.5f);
-            Sfx.Play(c.Earned == 3 ? SfxId.Chest : (c.Earned == 2 ? SfxId.Wave : SfxId.Pierce), 0.55f, 1f, 0f);
+            Sfx.Play(c.Earned == 3 ? SfxId.ChestCreak : (c.Earned == 2 ? SfxId.Whoosh : SfxId.Ding), 0.55f, 1f, 0f);
             Debug.Log($"[Contracts] {MedalNames[c.Earned - 1]} {c.Kind} at {c.Value} ({what})");
 
             // Lifetime tallies are kept only while Progression is tracking.

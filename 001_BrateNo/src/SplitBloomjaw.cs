@@ -235,7 +235,7 @@ namespace BrateNo
             // 1.7.
             float cadence = Mathf.Clamp(.8f + .2f * spd, .9f, 1.7f);
             AdvanceGait(b, cadence, dt);
-            float phase = b.Phase * ProcAnim.TAU;
+            float phase = b.Phase * ProcAnim.Tau;
             // Three overlapping 0.35-long bumps: a wind-up from 0, the first mouth from 0.15, the
             // second from 0.6, so the two heads strike in turn.
             float atkC = i.Attack >= 0f ? ProcAnim.Bump(Mathf.Clamp01(i.Attack / .35f)) : 0f;

@@ -1,4 +1,3 @@
-using BonkModding;
 using UnityEngine;
 using UnityEngine.Rendering;
 

@@ -480,7 +480,7 @@ namespace BrateNo
 
             // Some of the pile glows as embers, more so on a burning pyre.
             W.Recolor(c.x - half, 0f, c.z - half, c.x + half, top, c.z + half,
-                Block.Ember, burning ? 0.3f : 0.12f, Block.Charred, RI(0, 9999));
+                Block.Embers, burning ? 0.3f : 0.12f, Block.Charred, RI(0, 9999));
 
             // The stake, and the body chained to it.
             W.Box(c.x - 0.25f, top, c.z + 0.3f, c.x + 0.25f, top + (big ? 5.5f : 4f), c.z + 0.8f,

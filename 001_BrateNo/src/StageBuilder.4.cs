@@ -81,14 +81,14 @@ namespace BrateNo
                         // One cell is chosen uniformly from both rows; the guard above skips the
                         // lock when no cells fit.
                         var dd = doors[RI(0, doors.Count)];
-                        // A single roll splits prizes: below .4 gold (40%), .4 to .75 Fast (35%),
-                        // the rest Key (25%).
+                        // A single roll splits prizes: below .4 a gold cache (40%), .4 to .75 a free chest (35%),
+                        // the rest a wizard (25%).
                         float roll = R(0f, 1f);
                         Room(new RoomLock
                         {
                             name = "A LOCKED CELL", key = CastleKey.IronRing, door = dd.body, what = "cell",
                             point = dd.body.position,
-                            prize = roll < .4f ? RoomLock.Prize.Gold : roll < .75f ? RoomLock.Prize.Fast : RoomLock.Prize.Key,
+                            prize = roll < .4f ? RoomLock.Prize.Cache : roll < .75f ? RoomLock.Prize.FreeChest : RoomLock.Prize.Wizard,
                             prizePoint = dd.prize,
                         });
                     }

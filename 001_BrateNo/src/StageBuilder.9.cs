@@ -45,7 +45,7 @@ namespace BrateNo
             for (int i = VoxelWorld.Vx(-130f); i <= VoxelWorld.Vx(-62f); i++)
                 for (int k = VoxelWorld.Vx(-52f); k <= VoxelWorld.Vx(16f); k++)
                 {
-                    float x = (i + 0.5f) * VoxelWorld.S, z = (k + 0.5f) * VoxelWorld.S;
+                    float x = (i + 0.5f) * VoxelWorld.V, z = (k + 0.5f) * VoxelWorld.V;
                     float h = Ground(x, z);
                     // Exact float comparisons are sound here because GroundRaw rounds every height
                     // to half metres. Only the two lowest dry steps, -1 and -0.5, can stain, with
@@ -59,8 +59,8 @@ namespace BrateNo
         static bool NearPool(float x, float z, Block b, int cells)
         {
             if (pools == null) return false;
-            int px = Mathf.FloorToInt(x / VoxelWorld.S) - hX0,
-                pz = Mathf.FloorToInt(z / VoxelWorld.S) - hZ0;
+            int px = Mathf.FloorToInt(x / VoxelWorld.V) - hX0,
+                pz = Mathf.FloorToInt(z / VoxelWorld.V) - hZ0;
             for (int k = pz - cells; k <= pz + cells; k++)
                 for (int i = px - cells; i <= px + cells; i++)
                     if (i >= 0 && k >= 0 && i < hW && k < hD && pools[k * hW + i] == (byte)b) return true;
@@ -73,7 +73,7 @@ namespace BrateNo
             for (int i = VoxelWorld.Vx(c.x - radius); i <= VoxelWorld.Vx(c.x + radius); i++)
                 for (int k = VoxelWorld.Vx(c.y - radius); k <= VoxelWorld.Vx(c.y + radius); k++)
                 {
-                    float x = (i + 0.5f) * VoxelWorld.S, z = (k + 0.5f) * VoxelWorld.S;
+                    float x = (i + 0.5f) * VoxelWorld.V, z = (k + 0.5f) * VoxelWorld.V;
                     float e = (new Vector2(x, z) - c).magnitude / radius;
                     // The threshold falls from 1.3 × chance at the centre to 0.3 × chance at the
                     // rim, so the stain thins out toward the edge without stopping sharply.
@@ -103,7 +103,7 @@ namespace BrateNo
                 byte b = W.Get(i, y, k);
                 if (b == (byte)Block.Air || VoxelMaterials.IsLiquid(b)) continue;
                 if (b == (byte)Block.Soil || b == (byte)Block.MossStone || b == (byte)Block.Flagstone
-                    || b == (byte)Block.Gravestone || b == (byte)Block.CastleStone)
+                    || b == (byte)Block.DarkStone || b == (byte)Block.CastleStone)
                     W.Set(i, y, k, (byte)Block.Blood);
                 // The scan stops at the first solid cell whether or not it was stained, so blood
                 // never lands on a cell buried under a non-stainable block.
@@ -214,8 +214,8 @@ namespace BrateNo
         static bool IsLand(float x, float z)
         {
             if (landMask == null) return ForestLand(x, z);
-            int i = Mathf.FloorToInt(x / VoxelWorld.S) - lX0;
-            int k = Mathf.FloorToInt(z / VoxelWorld.S) - lZ0;
+            int i = Mathf.FloorToInt(x / VoxelWorld.V) - lX0;
+            int k = Mathf.FloorToInt(z / VoxelWorld.V) - lZ0;
             return i >= 0 && k >= 0 && i < lW && k < lD && landMask[k * lW + i];
         }
 
@@ -225,7 +225,7 @@ namespace BrateNo
         {
             if (heights is var h2 && h2 != null)
             {
-                int i = Mathf.FloorToInt(x / VoxelWorld.S) - hX0, k = Mathf.FloorToInt(z / VoxelWorld.S) - hZ0;
+                int i = Mathf.FloorToInt(x / VoxelWorld.V) - hX0, k = Mathf.FloorToInt(z / VoxelWorld.V) - hZ0;
                 // A cell off the baked grid reads as 0, the same open height that ShapeForest's At
                 // assumes for its neighbours.
                 return i >= 0 && k >= 0 && i < hW && k < hD ? h2[k * hW + i] : 0;
@@ -329,7 +329,7 @@ namespace BrateNo
             // Rows: each run of equal height is filled or carved in one box.
             for (int k = 0; k < hD; k++)
             {
-                float z = (hZ0 + k) * VoxelWorld.S;
+                float z = (hZ0 + k) * VoxelWorld.V;
                 int i = 0;
                 while (i < hW)
                 {
@@ -340,11 +340,11 @@ namespace BrateNo
                     for (; j < hW && h[k * hW + j] == v; j++) { }
                     if (v != 0f)
                     {
-                        float xa = (hX0 + i) * VoxelWorld.S, xb = (hX0 + j) * VoxelWorld.S;
+                        float xa = (hX0 + i) * VoxelWorld.V, xb = (hX0 + j) * VoxelWorld.V;
                         // Positive heights are filled with mud up from 0, and negative heights are
                         // carved to air down to v. This assumes the world surface was at 0 before.
-                        if (v > 0f) W.Box(xa, 0, z, xb, v, z + VoxelWorld.S, Block.Mud);
-                        else W.Box(xa, v, z, xb, 0, z + VoxelWorld.S, Block.Air);
+                        if (v > 0f) W.Box(xa, 0, z, xb, v, z + VoxelWorld.V, Block.Mud);
+                        else W.Box(xa, v, z, xb, 0, z + VoxelWorld.V, Block.Air);
                     }
                     i = j;
                 }
@@ -356,15 +356,15 @@ namespace BrateNo
                     float h0 = h[k * hW + i];
                     if (h0 == 0f) continue;
                     int vi = hX0 + i, vk = hZ0 + k;
-                    float x = vi * VoxelWorld.S + VoxelWorld.S * 0.5f,
-                          z = vk * VoxelWorld.S + VoxelWorld.S * 0.5f;
+                    float x = vi * VoxelWorld.V + VoxelWorld.V * 0.5f,
+                          z = vk * VoxelWorld.V + VoxelWorld.V * 0.5f;
                     // The top solid cell lies one below the voxel index of the surface height.
                     // Negative heights give cells below 0.
                     int top = VoxelWorld.Vx(h0) - 1;
                     // The worst neighbour step, per metre.
                     float slope = Mathf.Max(
                         Mathf.Max(Mathf.Abs(At(i + 1, k) - h0), Mathf.Abs(At(i - 1, k) - h0)),
-                        Mathf.Max(Mathf.Abs(At(i, k + 1) - h0), Mathf.Abs(At(i, k - 1) - h0))) / VoxelWorld.S;
+                        Mathf.Max(Mathf.Abs(At(i, k + 1) - h0), Mathf.Abs(At(i, k - 1) - h0))) / VoxelWorld.V;
                     float grain = VNoise(x * 0.25f, z * 0.25f, 9), roll = VoxelWorld.Hash(vi, 5, vk, 77);
                     Block b;
                     if (h0 <= -1.5f && NearDryPad(x, z))
@@ -374,9 +374,9 @@ namespace BrateNo
                         b = roll < 0.55f ? Block.Mud : Block.Moss;
                     else if (h0 <= -0.5f)
                         b = roll < 0.5f ? Block.Moss : Block.Mud;
-                    else if (slope >= VoxelWorld.S * 3f)
+                    else if (slope >= VoxelWorld.V * 3f)
                         b = Block.Rock;
-                    else if (slope >= VoxelWorld.S * 2f)
+                    else if (slope >= VoxelWorld.V * 2f)
                         b = roll < 0.6f ? Block.Rock : Block.Soil;
                     else if (h0 >= 5f)
                         b = grain < 0.35f ? Block.Rock : grain < 0.75f ? Block.Needles : Block.DeadGrass;
@@ -388,7 +388,7 @@ namespace BrateNo
                     W.Set(vi, top, vk, (byte)b);
                     // Steep dry columns get sludge in the two cells under the top, stopping at y =
                     // 0.
-                    if (slope >= VoxelWorld.S * 2f && h0 > 0f)
+                    if (slope >= VoxelWorld.V * 2f && h0 > 0f)
                         for (int d = 1; d <= 2 && top - d >= 0; d++)
                             W.Set(vi, top - d, vk, (byte)Block.Sludge);
                 }
@@ -427,7 +427,7 @@ namespace BrateNo
                     // Only cells at -1.5 or lower that are away from dry pads can hold water to
                     // begin with.
                     wet[n2] = h[n2] <= -1.5f
-                        && !NearDryPad((hX0 + i) * VoxelWorld.S + VoxelWorld.S * 0.5f, (hZ0 + k) * VoxelWorld.S + VoxelWorld.S * 0.5f);
+                        && !NearDryPad((hX0 + i) * VoxelWorld.V + VoxelWorld.V * 0.5f, (hZ0 + k) * VoxelWorld.V + VoxelWorld.V * 0.5f);
                 }
             var q = new Queue<int>();
             // The first pass seeds the queue. The BFS then rechecks the neighbours of each drained
@@ -452,7 +452,7 @@ namespace BrateNo
         // Refills the pool cells within reach of at with b, starting from the pool cell under at.
         static void PoolFrom(Vector2 at, Block b, float reach)
         {
-            int ai = Mathf.FloorToInt(at.x / VoxelWorld.S) - hX0, ak = Mathf.FloorToInt(at.y / VoxelWorld.S) - hZ0;
+            int ai = Mathf.FloorToInt(at.x / VoxelWorld.V) - hX0, ak = Mathf.FloorToInt(at.y / VoxelWorld.V) - hZ0;
             // This does nothing unless the cell under at already holds a pool, so it only retypes
             // water and never creates it.
             if (ai < 0 || ak < 0 || ai >= hW || ak >= hD || pools[ak * hW + ai] == 0) return;
@@ -468,7 +468,7 @@ namespace BrateNo
                     // The cells already of type b are skipped, which both ends the fill and avoids
                     // revisiting.
                     if (a < 0 || b2 < 0 || a >= hW || b2 >= hD || pools[b2 * hW + a] == 0 || pools[b2 * hW + a] == (byte)b) continue;
-                    var p = new Vector2((hX0 + a) * VoxelWorld.S - at.x, (hZ0 + b2) * VoxelWorld.S - at.y);
+                    var p = new Vector2((hX0 + a) * VoxelWorld.V - at.x, (hZ0 + b2) * VoxelWorld.V - at.y);
                     if (p.sqrMagnitude > reach * reach) continue;
                     pools[b2 * hW + a] = (byte)b;
                     q.Enqueue(b2 * hW + a);
@@ -500,7 +500,7 @@ namespace BrateNo
             // Points higher than -1.25 are left unchanged, because the water surface lies at -1
             // and they already stand clear.
             if (pools == null || p.y > -1.25f) return p;
-            int i = Mathf.FloorToInt(p.x / VoxelWorld.S) - hX0, k = Mathf.FloorToInt(p.z / VoxelWorld.S) - hZ0;
+            int i = Mathf.FloorToInt(p.x / VoxelWorld.V) - hX0, k = Mathf.FloorToInt(p.z / VoxelWorld.V) - hZ0;
             if (i < 0 || k < 0 || i >= hW || k >= hD || pools[k * hW + i] == 0) return p;
             W.Box(p.x - WellShaft, p.y - 0.5f, p.z - WellShaft, p.x + WellShaft, -1.5f, p.z + WellShaft,
                 Block.Mud);

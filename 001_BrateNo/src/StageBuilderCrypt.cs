@@ -111,16 +111,16 @@ public static partial class StageBuilder
             var c = cells[i];
             // The chosen cell is removed so no cell is picked twice.
             cells.RemoveAt(i);
-            // One roll is split into bands: under 0.2 gives a cage, 0.2 to 0.45 a locked chest,
-            // 0.45 to 0.8 a free chest, and the rest a free crate. For example, a roll of 0.5
+            // One roll is split into bands: under 0.2 gives a caged wizard, 0.2 to 0.45 a cache,
+            // 0.45 to 0.8 a free chest, and the rest an empty cell. For example, a roll of 0.5
             // gives a free chest.
             float roll = R(0f, 1f);
             Room(new RoomLock
             {
                 name = "A LOCKED CELL", key = CastleKey.IronRing, door = c.door, what = "cell",
                 point = c.door.position, prizePoint = c.mid,
-                prize = roll < 0.2f ? RoomLock.Prize.Cage : roll < 0.45f ? RoomLock.Prize.LockedChest
-                    : roll < 0.8f ? RoomLock.Prize.FreeChest : RoomLock.Prize.FreeCrate,
+                prize = roll < 0.2f ? RoomLock.Prize.Wizard : roll < 0.45f ? RoomLock.Prize.Cache
+                    : roll < 0.8f ? RoomLock.Prize.FreeChest : RoomLock.Prize.Empty,
             });
         }
 

@@ -46,7 +46,7 @@ namespace BrateNo
             for (int i = Pickup.Active.Count - 1; i >= 0; i--)
             {
                 Pickup p = Pickup.Active[i];
-                if (p == null || p.Kind != Pickup.PickupKind.Xp) continue;
+                if (p == null || p.Kind != PickupKind.Xp) continue;
                 Vector3 d = p.transform.position - at;
                 // Horizontal distance only; height is ignored.
                 if (d.x * d.x + d.z * d.z < r2) p.Burn();

@@ -269,7 +269,7 @@ namespace BrateNo
             if (Rooms.Trial == this) Rooms.Trial = null;
             DropBars(false);
             // The ring is gone for good once won, so Tick's ring?.Show calls see null.
-            if (ring != null) Destroy(ring.gameObject);
+            if (ring != null) Object.Destroy(ring.gameObject);
             RunEconomy.Instance?.DropChest(Floor(reward), free: true);
             Director?.ShowBanner($"{name} IS WON", "A free chest waits");
             Stingers.Play(StingerId.Boom, 0.7f, 1.1f, AudioBus.Effects);

@@ -5,7 +5,6 @@ namespace BrateNo
 {
 	public static partial class UpgradeArt
 	{
-		const float PictureInk = 0.7f;
 		// A translucent orange ghost car with a glowing headlight.
 		static void GhostCar(Pen p)
 		{

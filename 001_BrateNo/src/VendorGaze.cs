@@ -1,4 +1,3 @@
-using Bonk;
 using UnityEngine;
 
 namespace BrateNo

@@ -764,7 +764,7 @@ namespace BrateNo
                     {
                         if (used[U(x, y, z)]) continue;
                         var cls = Cls(x, y, z);
-                        if (cls == VoxelSolidity.Air) continue;
+                        if (cls == VoxelSolidity.None) continue;
                         // Grows along x, then z, then y. Each extension requires every voxel in
                         // the new layer to be unclaimed and of the same class.
                         int ex = x + 1; while (ex < R && !used[U(ex, y, z)] && Cls(ex, y, z) == cls) ex++;

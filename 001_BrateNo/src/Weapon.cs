@@ -188,7 +188,7 @@ namespace BrateNo
             if (enemy == null || !enemy.IsAlive) return;
             var damage = Stats.RollDamage(baseDamage, out var crit);
             using (ElementScope())
-                EquipmentCombat.Deal(enemy, damage, crit, knockback, Signature ? EquipmentDamage.Signature : EquipmentDamage.None, this);
+                EquipmentCombat.Deal(enemy, damage, crit, knockback, Signature ? EquipmentDamage.Signature : EquipmentDamage.Other, this);
             // Raised after the damage resolves, with the rolled value and crit.
             Hit?.Invoke(this, enemy, damage, crit);
         }

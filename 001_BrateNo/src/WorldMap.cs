@@ -315,7 +315,7 @@ namespace BrateNo
                     // closed door is merely barred.
                     bool locked = !door.IsOpen && open.wardens.Exists(w => w.door == door);
                     Add(door.transform.position,
-                        door.IsOpen ? MapIcon.Door : locked ? MapIcon.GateShut : MapIcon.GateBanner,
+                        door.IsOpen ? MapIcon.Door : locked ? MapIcon.GateShut : MapIcon.GateShut,
                         Color.white,
                         locked ? 22f : 19f, Group.Ways,
                         door.IsOpen ? "Shortcut" : locked ? "Locked Gate" : "Barred Door",
@@ -328,7 +328,7 @@ namespace BrateNo
                 foreach (OpenStageDirector.Warden warden in open.wardens)
                 {
                     if (!warden.seen || warden.slain || warden.Awake) continue;
-                    Add(warden.post, MapIcon.Crown, Gold, 26f, Group.Bosses, warden.name,
+                    Add(warden.post, MapIcon.Horned, Gold, 26f, Group.Bosses, warden.name,
                         open.WardensSleep ? "asleep at its post" : warden.title, pinned: true);
                 }
                 // An optional lair whose boss is not here yet; once it arrives, the boss

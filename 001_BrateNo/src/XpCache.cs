@@ -261,7 +261,7 @@ namespace BrateNo
                      kind == Kind.Hoard ? 7f : 4.5f, 0.14f, 0.9f, 0.5f);
 
             Sfx.Play(SfxId.Shatter, 0.35f, 1.5f, 0.06f);
-            Sfx.Play(kind == Kind.Hoard ? SfxId.XpHunt : SfxId.ChestOpen,
+            Sfx.Play(kind == Kind.Hoard ? SfxId.XpTick : SfxId.ChestCreak,
                      kind == Kind.Hoard ? 0.6f : 0.35f, kind == Kind.Hoard ? 1f : 1.6f, 0.06f);
 
             if (kind == Kind.Hoard)

@@ -107,7 +107,7 @@ namespace VelraLia.Net.Ugs
                 NetworkConnection conn;
                 // Each accepted connection gets the next id and a ClientConnected event before its
                 // data is drained.
-                while ((conn = driver.Accept()) != default) { var id = nextId++; peers[id] = conn; pending.Add(new NetEvent { Kind = NetEventKind.ClientConnected, Peer = id }); }
+                while ((conn = driver.Accept()) != default) { var id = nextId++; peers[id] = conn; pending.Add(new NetEvent { Kind = NetEventKind.Connected, Peer = id }); }
                 ids.Clear(); ids.AddRange(peers.Keys);
                 foreach (var id in ids) Drain(id, peers[id]);
             }
@@ -126,21 +126,21 @@ namespace VelraLia.Net.Ugs
                 {
                     case NetworkEvent.Type.Connect:
                         // A guest reports the connection only once, with peer 0.
-                        if (!host && !connected) { connected = true; pending.Add(new NetEvent { Kind = NetEventKind.ClientConnected, Peer = 0 }); }
+                        if (!host && !connected) { connected = true; pending.Add(new NetEvent { Kind = NetEventKind.Connected, Peer = 0 }); }
                         break;
                     case NetworkEvent.Type.Data:
                         // Copies the bytes because the reader's buffer belongs to the driver and
                         // is reused on the next update.
                         var bytes = new byte[reader.Length];
                         reader.ReadBytes(bytes);
-                        pending.Add(new NetEvent { Kind = NetEventKind.Received, Peer = id, Data = bytes });
+                        pending.Add(new NetEvent { Kind = NetEventKind.Data, Peer = id, Data = bytes });
                         break;
                     case NetworkEvent.Type.Disconnect:
                         // An empty disconnect payload is read as reason 0.
                         int rawReason = reader.Length > 0 ? reader.ReadByte() : 0;
                         var reason = Reason((DisconnectReason)rawReason);
-                        if (host) { peers.Remove(id); backlog.Remove(id); pending.Add(new NetEvent { Kind = NetEventKind.ClientDisconnected, Peer = id, Reason = reason }); }
-                        else { server = default; running = false; failure = connected ? reason : "Couldn't connect to the host"; pending.Add(new NetEvent { Kind = NetEventKind.ClientDisconnected, Peer = 0, Reason = failure }); }
+                        if (host) { peers.Remove(id); backlog.Remove(id); pending.Add(new NetEvent { Kind = NetEventKind.Disconnected, Peer = id, Reason = reason }); }
+                        else { server = default; running = false; failure = connected ? reason : "Couldn't connect to the host"; pending.Add(new NetEvent { Kind = NetEventKind.Disconnected, Peer = 0, Reason = failure }); }
                         // Nothing more is read from a connection after its disconnect.
                         return;
                 }
