@@ -1,0 +1,287 @@
+// Stand-in for Unity's Mesh (and UnityEngine.Rendering.IndexFormat), written from the game's callers: a real data
+// store. Getters return copies, and empty arrays rather than null; RecalculateBounds and RecalculateNormals compute.
+using System;
+using System.Collections.Generic;
+
+namespace UnityEngine.Rendering
+{
+    public enum IndexFormat
+    {
+        UInt16 = 0,
+        UInt32 = 1,
+    }
+}
+
+namespace UnityEngine
+{
+    public sealed class Mesh : Object
+    {
+        // Raised on every change of the mesh's data, so other areas (MeshCollider) can cache per mesh.
+        internal int version;
+
+        private Vector3[] m_Vertices = Array.Empty<Vector3>();
+        private Vector3[] m_Normals = Array.Empty<Vector3>();
+        private Vector4[] m_Tangents = Array.Empty<Vector4>();
+        private Color[] m_Colors = Array.Empty<Color>();
+        private readonly Vector2[][] m_UVs = new Vector2[8][];
+        private readonly List<int[]> m_SubMeshes = new List<int[]> { Array.Empty<int>() };
+        private Bounds m_Bounds;
+        private Rendering.IndexFormat m_IndexFormat = Rendering.IndexFormat.UInt16;
+
+        public Mesh()
+        {
+            for (int i = 0; i < m_UVs.Length; i++) m_UVs[i] = Array.Empty<Vector2>();
+        }
+
+        private void Changed() { version++; }
+
+        private static T[] Copy<T>(T[] a) => a.Length == 0 ? Array.Empty<T>() : (T[])a.Clone();
+        private static T[] Copy<T>(List<T> l) => l == null || l.Count == 0 ? Array.Empty<T>() : l.ToArray();
+
+        // No-copy views for the stand-in's own readers (colliders, renderers' bounds).
+        internal Vector3[] VerticesNoCopy => m_Vertices;
+        internal int[] SubMeshNoCopy(int submesh) => m_SubMeshes[submesh];
+
+        public int vertexCount => m_Vertices.Length;
+
+        public Rendering.IndexFormat indexFormat
+        {
+            get => m_IndexFormat;
+            set { m_IndexFormat = value; Changed(); }
+        }
+
+        public Vector3[] vertices
+        {
+            get => Copy(m_Vertices);
+            set { m_Vertices = value == null ? Array.Empty<Vector3>() : Copy(value); Changed(); }
+        }
+
+        public Vector3[] normals
+        {
+            get => Copy(m_Normals);
+            set { m_Normals = value == null ? Array.Empty<Vector3>() : Copy(value); Changed(); }
+        }
+
+        public Vector4[] tangents
+        {
+            get => Copy(m_Tangents);
+            set { m_Tangents = value == null ? Array.Empty<Vector4>() : Copy(value); Changed(); }
+        }
+
+        public Color[] colors
+        {
+            get => Copy(m_Colors);
+            set { m_Colors = value == null ? Array.Empty<Color>() : Copy(value); Changed(); }
+        }
+
+        public Color32[] colors32
+        {
+            get
+            {
+                var result = new Color32[m_Colors.Length];
+                for (int i = 0; i < result.Length; i++) result[i] = m_Colors[i];
+                return result;
+            }
+            set
+            {
+                if (value == null) { m_Colors = Array.Empty<Color>(); Changed(); return; }
+                var c = new Color[value.Length];
+                for (int i = 0; i < c.Length; i++) c[i] = value[i];
+                m_Colors = c;
+                Changed();
+            }
+        }
+
+        public Vector2[] uv { get => Copy(m_UVs[0]); set { SetUVArray(0, value); } }
+        public Vector2[] uv2 { get => Copy(m_UVs[1]); set { SetUVArray(1, value); } }
+
+        private void SetUVArray(int channel, Vector2[] value)
+        {
+            m_UVs[channel] = value == null ? Array.Empty<Vector2>() : Copy(value);
+            Changed();
+        }
+
+        public int[] triangles
+        {
+            get
+            {
+                if (m_SubMeshes.Count == 1) return Copy(m_SubMeshes[0]);
+                int n = 0;
+                foreach (var s in m_SubMeshes) n += s.Length;
+                var all = new int[n];
+                int at = 0;
+                foreach (var s in m_SubMeshes) { Array.Copy(s, 0, all, at, s.Length); at += s.Length; }
+                return all;
+            }
+            set
+            {
+                m_SubMeshes.Clear();
+                m_SubMeshes.Add(value == null ? Array.Empty<int>() : Copy(value));
+                RecalculateBoundsCore();
+                Changed();
+            }
+        }
+
+        public int subMeshCount
+        {
+            get => m_SubMeshes.Count;
+            set
+            {
+                if (value < 0) throw new ArgumentException("subMeshCount can't be negative");
+                while (m_SubMeshes.Count > value) m_SubMeshes.RemoveAt(m_SubMeshes.Count - 1);
+                while (m_SubMeshes.Count < value) m_SubMeshes.Add(Array.Empty<int>());
+                Changed();
+            }
+        }
+
+        public Bounds bounds
+        {
+            get => m_Bounds;
+            set { m_Bounds = value; Changed(); }
+        }
+
+        public void SetVertices(List<Vector3> inVertices) { m_Vertices = Copy(inVertices); Changed(); }
+        public void SetVertices(Vector3[] inVertices) { m_Vertices = inVertices == null ? Array.Empty<Vector3>() : Copy(inVertices); Changed(); }
+        public void GetVertices(List<Vector3> vertices) { vertices.Clear(); vertices.AddRange(m_Vertices); }
+
+        public void SetNormals(List<Vector3> inNormals) { m_Normals = Copy(inNormals); Changed(); }
+        public void SetNormals(Vector3[] inNormals) { m_Normals = inNormals == null ? Array.Empty<Vector3>() : Copy(inNormals); Changed(); }
+        public void GetNormals(List<Vector3> normals) { normals.Clear(); normals.AddRange(m_Normals); }
+
+        public void SetColors(List<Color> inColors) { m_Colors = Copy(inColors); Changed(); }
+        public void SetColors(Color[] inColors) { m_Colors = inColors == null ? Array.Empty<Color>() : Copy(inColors); Changed(); }
+        public void SetColors(List<Color32> inColors)
+        {
+            var c = new Color[inColors == null ? 0 : inColors.Count];
+            for (int i = 0; i < c.Length; i++) c[i] = inColors[i];
+            m_Colors = c;
+            Changed();
+        }
+        public void GetColors(List<Color> colors) { colors.Clear(); colors.AddRange(m_Colors); }
+
+        public void SetUVs(int channel, List<Vector2> uvs)
+        {
+            CheckChannel(channel);
+            m_UVs[channel] = Copy(uvs);
+            Changed();
+        }
+        public void SetUVs(int channel, Vector2[] uvs)
+        {
+            CheckChannel(channel);
+            SetUVArray(channel, uvs);
+        }
+        public void GetUVs(int channel, List<Vector2> uvs)
+        {
+            CheckChannel(channel);
+            uvs.Clear();
+            uvs.AddRange(m_UVs[channel]);
+        }
+
+        private static void CheckChannel(int channel)
+        {
+            if (channel < 0 || channel > 7) throw new ArgumentException("The uv index is invalid. Must be in the range 0 to 7.");
+        }
+
+        public void SetTriangles(List<int> triangles, int submesh) => SetTriangles(triangles, submesh, true, 0);
+        public void SetTriangles(List<int> triangles, int submesh, bool calculateBounds, int baseVertex = 0)
+            => SetTrianglesCore(Copy(triangles), submesh, calculateBounds, baseVertex);
+        public void SetTriangles(int[] triangles, int submesh) => SetTriangles(triangles, submesh, true, 0);
+        public void SetTriangles(int[] triangles, int submesh, bool calculateBounds, int baseVertex = 0)
+            => SetTrianglesCore(triangles == null ? Array.Empty<int>() : Copy(triangles), submesh, calculateBounds, baseVertex);
+
+        private void SetTrianglesCore(int[] tris, int submesh, bool calculateBounds, int baseVertex)
+        {
+            if (submesh < 0 || submesh >= m_SubMeshes.Count)
+            {
+                Debug.LogError("Failed setting triangles. Submesh index is out of bounds.");
+                return;
+            }
+            if (baseVertex != 0) for (int i = 0; i < tris.Length; i++) tris[i] += baseVertex;
+            m_SubMeshes[submesh] = tris;
+            if (calculateBounds) RecalculateBoundsCore();
+            Changed();
+        }
+
+        public int[] GetTriangles(int submesh)
+        {
+            if (submesh < 0 || submesh >= m_SubMeshes.Count) throw new IndexOutOfRangeException("Specified sub mesh is out of range. Must be greater or equal to 0 and less than subMeshCount.");
+            return Copy(m_SubMeshes[submesh]);
+        }
+
+        public void Clear() => Clear(true);
+        public void Clear(bool keepVertexLayout)
+        {
+            m_Vertices = Array.Empty<Vector3>();
+            m_Normals = Array.Empty<Vector3>();
+            m_Tangents = Array.Empty<Vector4>();
+            m_Colors = Array.Empty<Color>();
+            for (int i = 0; i < m_UVs.Length; i++) m_UVs[i] = Array.Empty<Vector2>();
+            for (int i = 0; i < m_SubMeshes.Count; i++) m_SubMeshes[i] = Array.Empty<int>();
+            m_Bounds = default;
+            Changed();
+        }
+
+        public void RecalculateBounds()
+        {
+            RecalculateBoundsCore();
+            Changed();
+        }
+
+        private void RecalculateBoundsCore()
+        {
+            if (m_Vertices.Length == 0) { m_Bounds = default; return; }
+            Vector3 min = m_Vertices[0], max = m_Vertices[0];
+            for (int i = 1; i < m_Vertices.Length; i++)
+            {
+                var v = m_Vertices[i];
+                if (v.x < min.x) min.x = v.x; if (v.x > max.x) max.x = v.x;
+                if (v.y < min.y) min.y = v.y; if (v.y > max.y) max.y = v.y;
+                if (v.z < min.z) min.z = v.z; if (v.z > max.z) max.z = v.z;
+            }
+            var b = new Bounds();
+            b.SetMinMax(min, max);
+            m_Bounds = b;
+        }
+
+        // Area-weighted face normals summed on each vertex index, then normalised.
+        public void RecalculateNormals()
+        {
+            var n = new Vector3[m_Vertices.Length];
+            foreach (var tris in m_SubMeshes)
+            {
+                for (int i = 0; i + 2 < tris.Length; i += 3)
+                {
+                    int a = tris[i], b = tris[i + 1], c = tris[i + 2];
+                    if ((uint)a >= (uint)n.Length || (uint)b >= (uint)n.Length || (uint)c >= (uint)n.Length) continue;
+                    Vector3 face = Vector3.Cross(m_Vertices[b] - m_Vertices[a], m_Vertices[c] - m_Vertices[a]);
+                    n[a] += face; n[b] += face; n[c] += face;
+                }
+            }
+            for (int i = 0; i < n.Length; i++)
+            {
+                float len = n[i].magnitude;
+                n[i] = len > 1e-20f ? n[i] / len : Vector3.zero;
+            }
+            m_Normals = n;
+            Changed();
+        }
+
+        public void MarkDynamic() { }
+        public void UploadMeshData(bool markNoLongerReadable) { }
+
+        // The stand-in's copy (SkinnedMeshRenderer.BakeMesh): every channel, the sub-meshes and bounds.
+        internal void CopyFrom(Mesh source)
+        {
+            m_Vertices = Copy(source.m_Vertices);
+            m_Normals = Copy(source.m_Normals);
+            m_Tangents = Copy(source.m_Tangents);
+            m_Colors = Copy(source.m_Colors);
+            for (int i = 0; i < m_UVs.Length; i++) m_UVs[i] = Copy(source.m_UVs[i]);
+            m_SubMeshes.Clear();
+            foreach (var s in source.m_SubMeshes) m_SubMeshes.Add(Copy(s));
+            m_IndexFormat = source.m_IndexFormat;
+            m_Bounds = source.m_Bounds;
+            Changed();
+        }
+    }
+}
