@@ -460,6 +460,74 @@ namespace BrateNo
             return ((uint)(h ^ (int)((uint)h >> 16)) & 0xffffff) / 16777216f;
         }
 
+        // ---- bake ----------------------------------------------------------------
+
+        /// <summary>Meshes the world under a new child of <paramref name="parent"/> and returns it: per R³
+        /// region a solid mesh and a liquid mesh, and with <paramref name="collider"/> the region's solid
+        /// boxes as box colliders, grouped by solidity class. Regions are meshed in parallel from their
+        /// padded copies, then turned into objects here on the calling thread. Liquid and burning ground go
+        /// to a <see cref="SurfaceMap"/> on the returned object, live while it is active.</summary>
+        public Transform Bake(Transform parent, string name, bool collider)
+        {
+            var root = new GameObject(name).transform;
+            root.SetParent(parent, false);
+            var liquid = new bool[256]; var hot = new bool[256]; var solidity = new VoxelSolidity[256];
+            for (int b = 1; b < 256; b++)
+            {
+                liquid[b] = VoxelMaterials.IsLiquid((byte)b);
+                hot[b] = VoxelMaterials.IsHot((byte)b);
+                solidity[b] = VoxelMaterials.Solidity((byte)b);
+            }
+            var seen = new HashSet<long>();
+            var regions = new List<RegionResult>();
+            ForEachChunk((x, y, z, c) =>
+            {
+                int rx = FloorDiv(x, R), ry = FloorDiv(y, R), rz = FloorDiv(z, R);
+                if (seen.Add(Key(rx, ry, rz))) regions.Add(new RegionResult { rx = rx, ry = ry, rz = rz });
+            });
+            // Only the chunk dictionary is read while the regions bake, and nothing writes to it.
+            System.Threading.Tasks.Parallel.For(0, regions.Count, () => new Scratch(), (i, state, s) =>
+            {
+                var res = regions[i];
+                int ox = res.rx * R, oy = res.ry * R, oz = res.rz * R;
+                CopyBox(ox - 1, oy - 1, oz - 1, P, s.pad);
+                MeshRegion(s, liquid, ox, oy, oz, res);
+                LiquidRegion(s, liquid, hot, ox, oy, oz, res);
+                if (collider) BoxRegion(s, solidity, ox, oy, oz, res);
+                return s;
+            }, s => { });
+
+            var wet = new List<SurfaceMap.Cell>(); var burning = new List<SurfaceMap.Cell>();
+            foreach (var res in regions)
+            {
+                string at = res.rx + "," + res.ry + "," + res.rz;
+                MakeMesh(res.solid, root, "Voxels " + at, false);
+                MakeMesh(res.liquid, root, "Liquid " + at, true);
+                wet.AddRange(res.wet); burning.AddRange(res.hot);
+                GameObject ground = null, wall = null;
+                foreach (var (cls, centre, size) in res.boxes)
+                {
+                    bool isGround = cls == VoxelSolidity.Ground;
+                    GameObject holder = isGround ? ground : wall;
+                    if (holder == null)
+                    {
+                        holder = new GameObject((isGround ? "Ground " : "Walls ") + at);
+                        holder.transform.SetParent(root, false);
+                        if (isGround) ground = holder; else wall = holder;
+                    }
+                    var box = holder.AddComponent<BoxCollider>();
+                    box.center = centre; box.size = size;
+                }
+            }
+            if (wet.Count > 0 || burning.Count > 0)
+            {
+                var map = root.gameObject.AddComponent<SurfaceMap>();
+                map.Add(wet, burning);
+                map.Finish();
+            }
+            return root;
+        }
+
         // ---- clipboard -----------------------------------------------------------
 
         void CopyBox(int x0, int y0, int z0, int n, byte[] dst)

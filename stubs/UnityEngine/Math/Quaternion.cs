@@ -164,7 +164,7 @@ namespace UnityEngine
         {
             double d = radians * (180.0 / Math.PI);
             d %= 360.0;
-            if (d < 0) d += 360.0;
+            if (d <= 0.0) d += 360.0;
             float f = (float)d;
             return f >= 360f ? 0f : f;
         }

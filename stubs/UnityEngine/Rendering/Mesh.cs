@@ -21,12 +21,13 @@ namespace UnityEngine
 
         private Vector3[] m_Vertices = Array.Empty<Vector3>();
         private Vector3[] m_Normals = Array.Empty<Vector3>();
-        private Vector4[] m_Tangents = Array.Empty<Vector4>();
         private Color[] m_Colors = Array.Empty<Color>();
         private readonly Vector2[][] m_UVs = new Vector2[8][];
         private readonly List<int[]> m_SubMeshes = new List<int[]> { Array.Empty<int>() };
         private Bounds m_Bounds;
         private Rendering.IndexFormat m_IndexFormat = Rendering.IndexFormat.UInt16;
+        private Matrix4x4[] m_BindPoses = Array.Empty<Matrix4x4>();
+        private BoneWeight[] m_BoneWeights = Array.Empty<BoneWeight>();
 
         public Mesh()
         {
@@ -62,38 +63,29 @@ namespace UnityEngine
             set { m_Normals = value == null ? Array.Empty<Vector3>() : Copy(value); Changed(); }
         }
 
-        public Vector4[] tangents
-        {
-            get => Copy(m_Tangents);
-            set { m_Tangents = value == null ? Array.Empty<Vector4>() : Copy(value); Changed(); }
-        }
-
         public Color[] colors
         {
             get => Copy(m_Colors);
             set { m_Colors = value == null ? Array.Empty<Color>() : Copy(value); Changed(); }
         }
 
-        public Color32[] colors32
+        public Matrix4x4[] bindposes
         {
-            get
-            {
-                var result = new Color32[m_Colors.Length];
-                for (int i = 0; i < result.Length; i++) result[i] = m_Colors[i];
-                return result;
-            }
-            set
-            {
-                if (value == null) { m_Colors = Array.Empty<Color>(); Changed(); return; }
-                var c = new Color[value.Length];
-                for (int i = 0; i < c.Length; i++) c[i] = value[i];
-                m_Colors = c;
-                Changed();
-            }
+            get => Copy(m_BindPoses);
+            set { m_BindPoses = value == null ? Array.Empty<Matrix4x4>() : Copy(value); Changed(); }
         }
 
+        public BoneWeight[] boneWeights
+        {
+            get => Copy(m_BoneWeights);
+            set { m_BoneWeights = value == null ? Array.Empty<BoneWeight>() : Copy(value); Changed(); }
+        }
+
+        internal Matrix4x4[] BindPosesNoCopy => m_BindPoses;
+        internal BoneWeight[] BoneWeightsNoCopy => m_BoneWeights;
+        internal Vector3[] NormalsNoCopy => m_Normals;
+
         public Vector2[] uv { get => Copy(m_UVs[0]); set { SetUVArray(0, value); } }
-        public Vector2[] uv2 { get => Copy(m_UVs[1]); set { SetUVArray(1, value); } }
 
         private void SetUVArray(int channel, Vector2[] value)
         {
@@ -142,14 +134,10 @@ namespace UnityEngine
 
         public void SetVertices(List<Vector3> inVertices) { m_Vertices = Copy(inVertices); Changed(); }
         public void SetVertices(Vector3[] inVertices) { m_Vertices = inVertices == null ? Array.Empty<Vector3>() : Copy(inVertices); Changed(); }
-        public void GetVertices(List<Vector3> vertices) { vertices.Clear(); vertices.AddRange(m_Vertices); }
 
         public void SetNormals(List<Vector3> inNormals) { m_Normals = Copy(inNormals); Changed(); }
-        public void SetNormals(Vector3[] inNormals) { m_Normals = inNormals == null ? Array.Empty<Vector3>() : Copy(inNormals); Changed(); }
-        public void GetNormals(List<Vector3> normals) { normals.Clear(); normals.AddRange(m_Normals); }
 
         public void SetColors(List<Color> inColors) { m_Colors = Copy(inColors); Changed(); }
-        public void SetColors(Color[] inColors) { m_Colors = inColors == null ? Array.Empty<Color>() : Copy(inColors); Changed(); }
         public void SetColors(List<Color32> inColors)
         {
             var c = new Color[inColors == null ? 0 : inColors.Count];
@@ -157,24 +145,12 @@ namespace UnityEngine
             m_Colors = c;
             Changed();
         }
-        public void GetColors(List<Color> colors) { colors.Clear(); colors.AddRange(m_Colors); }
 
         public void SetUVs(int channel, List<Vector2> uvs)
         {
             CheckChannel(channel);
             m_UVs[channel] = Copy(uvs);
             Changed();
-        }
-        public void SetUVs(int channel, Vector2[] uvs)
-        {
-            CheckChannel(channel);
-            SetUVArray(channel, uvs);
-        }
-        public void GetUVs(int channel, List<Vector2> uvs)
-        {
-            CheckChannel(channel);
-            uvs.Clear();
-            uvs.AddRange(m_UVs[channel]);
         }
 
         private static void CheckChannel(int channel)
@@ -185,9 +161,6 @@ namespace UnityEngine
         public void SetTriangles(List<int> triangles, int submesh) => SetTriangles(triangles, submesh, true, 0);
         public void SetTriangles(List<int> triangles, int submesh, bool calculateBounds, int baseVertex = 0)
             => SetTrianglesCore(Copy(triangles), submesh, calculateBounds, baseVertex);
-        public void SetTriangles(int[] triangles, int submesh) => SetTriangles(triangles, submesh, true, 0);
-        public void SetTriangles(int[] triangles, int submesh, bool calculateBounds, int baseVertex = 0)
-            => SetTrianglesCore(triangles == null ? Array.Empty<int>() : Copy(triangles), submesh, calculateBounds, baseVertex);
 
         private void SetTrianglesCore(int[] tris, int submesh, bool calculateBounds, int baseVertex)
         {
@@ -202,21 +175,15 @@ namespace UnityEngine
             Changed();
         }
 
-        public int[] GetTriangles(int submesh)
-        {
-            if (submesh < 0 || submesh >= m_SubMeshes.Count) throw new IndexOutOfRangeException("Specified sub mesh is out of range. Must be greater or equal to 0 and less than subMeshCount.");
-            return Copy(m_SubMeshes[submesh]);
-        }
-
         public void Clear() => Clear(true);
         public void Clear(bool keepVertexLayout)
         {
             m_Vertices = Array.Empty<Vector3>();
             m_Normals = Array.Empty<Vector3>();
-            m_Tangents = Array.Empty<Vector4>();
             m_Colors = Array.Empty<Color>();
             for (int i = 0; i < m_UVs.Length; i++) m_UVs[i] = Array.Empty<Vector2>();
             for (int i = 0; i < m_SubMeshes.Count; i++) m_SubMeshes[i] = Array.Empty<int>();
+            m_BoneWeights = Array.Empty<BoneWeight>();
             m_Bounds = default;
             Changed();
         }
@@ -274,13 +241,23 @@ namespace UnityEngine
         {
             m_Vertices = Copy(source.m_Vertices);
             m_Normals = Copy(source.m_Normals);
-            m_Tangents = Copy(source.m_Tangents);
             m_Colors = Copy(source.m_Colors);
             for (int i = 0; i < m_UVs.Length; i++) m_UVs[i] = Copy(source.m_UVs[i]);
             m_SubMeshes.Clear();
             foreach (var s in source.m_SubMeshes) m_SubMeshes.Add(Copy(s));
             m_IndexFormat = source.m_IndexFormat;
             m_Bounds = source.m_Bounds;
+            Changed();
+        }
+
+        // The stand-in's posed copy (SkinnedMeshRenderer.BakeMesh): new positions and normals, the rest as is.
+        internal void SetPosed(Vector3[] positions, Vector3[] normals)
+        {
+            m_Vertices = positions;
+            m_Normals = normals;
+            m_BindPoses = Array.Empty<Matrix4x4>();
+            m_BoneWeights = Array.Empty<BoneWeight>();
+            RecalculateBoundsCore();
             Changed();
         }
     }

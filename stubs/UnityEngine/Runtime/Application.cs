@@ -21,7 +21,13 @@ namespace UnityEngine
         public static string version => "1.0";
         public static string companyName => "DefaultCompany";
         public static string productName => "BrateNo";
-        public static int targetFrameRate { get; set; } = -1;
+        public static int targetFrameRate
+        {
+            get => frameRate;
+            set { frameRate = value; targetFrameRateSet = true; }
+        }
+        static int frameRate = -1;
+        internal static bool targetFrameRateSet;
         public static bool runInBackground { get; set; }
 
         // The -logFile path, or "" when the log goes to standard output.

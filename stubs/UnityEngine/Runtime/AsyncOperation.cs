@@ -10,9 +10,6 @@ namespace UnityEngine
         volatile bool finished;
 
         public bool isDone => finished;
-        public float progress => finished ? 1f : 0f;
-        public bool allowSceneActivation { get; set; } = true;
-        public int priority { get; set; }
 
         // Handlers added after the operation is done are called at once, as Unity does.
         public event Action<AsyncOperation> completed

@@ -9,6 +9,8 @@ namespace UnityEngine
         internal MonoBehaviour owner;
         // The running routine on top, the routines that yielded it below.
         internal readonly Stack<IEnumerator> stack = new Stack<IEnumerator>();
+        internal IEnumerator first;     // the routine StartCoroutine was given
+        internal readonly List<Coroutine> waiters = new List<Coroutine>();
         internal bool done;
         internal long order;
 

@@ -92,20 +92,13 @@ namespace UnityEngine
             finally { raising = false; }
         }
 
-        // Unity's player log: the message, and for exceptions the trace lines under it.
+        // Unity's player log: the message as it is, and for exceptions the trace lines under it.
         static void WriteLine(LogType type, string condition, string trace)
         {
-            string text = type switch
-            {
-                LogType.Warning => "Warning: " + condition,
-                LogType.Error => "Error: " + condition,
-                LogType.Assert => "Assert: " + condition,
-                _ => condition,
-            };
             lock (gate)
             {
                 var w = output ?? Console.Out;
-                w.WriteLine(text);
+                w.WriteLine(condition);
                 if (!string.IsNullOrEmpty(trace))
                     foreach (var line in trace.Split('\n'))
                         if (line.Length > 0) w.WriteLine("  " + line);
@@ -147,16 +140,39 @@ namespace UnityEngine
             return sb.ToString();
         }
 
+        // The frames below the game's code (the loop that called it, and the reflection call in between) are left
+        // out, as in Unity's traces.
         static void AppendFrames(StringBuilder sb, StackTrace trace)
         {
             var frames = trace.GetFrames();
             if (frames == null) return;
-            foreach (var f in frames)
+            int end = frames.Length;
+            for (int i = 0; i < frames.Length; i++)
             {
-                MethodBase m = f.GetMethod();
+                if (IsLoopFrame(frames[i].GetMethod())) { end = i; break; }
+            }
+            while (end > 0 && IsInvokeFrame(frames[end - 1].GetMethod())) end--;
+            for (int i = 0; i < end; i++)
+            {
+                MethodBase m = frames[i].GetMethod();
                 if (m == null) continue;
                 sb.Append(FrameText(m)).Append('\n');
             }
+        }
+
+        static bool IsLoopFrame(MethodBase m)
+        {
+            for (var t = m?.DeclaringType; t != null; t = t.DeclaringType)
+                if (t == typeof(PlayerLoop) || t == typeof(Messages)) return true;
+            return false;
+        }
+
+        static bool IsInvokeFrame(MethodBase m)
+        {
+            if (m == null) return true;
+            var t = m.DeclaringType;
+            if (t == null) return m.Name.StartsWith("InvokeStub_", StringComparison.Ordinal);
+            return t.Namespace == "System.Reflection";
         }
 
         internal static string FrameText(MethodBase m)

@@ -6,9 +6,10 @@ namespace UnityEngine
 {
     public static class PlayerLoopHost
     {
+        // Runs the game's start hooks, then frames until Application.Quit; returns the exit code.
         public static int Run(Assembly[] gameAssemblies, string[] args)
         {
-            return 0;
+            return PlayerLoop.Run(gameAssemblies, args);
         }
     }
 }

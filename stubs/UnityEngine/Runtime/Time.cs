@@ -10,25 +10,26 @@ namespace UnityEngine
         static float capture;
 
         // Game time (scaled) and unscaled time, both as of the start of the current frame.
-        public static float time { get; internal set; }
-        public static float deltaTime { get; internal set; }
-        public static float unscaledTime { get; internal set; }
-        public static float unscaledDeltaTime { get; internal set; }
-        public static float smoothDeltaTime { get; internal set; }
-        public static int frameCount { get; internal set; }
-        public static float fixedDeltaTime { get; set; } = 0.02f;
-        public static float maximumDeltaTime { get; set; } = 1f / 3f;
+        public static float time { get; private set; }
+        public static float deltaTime { get; private set; }
+        public static float unscaledTime { get; private set; }
+        public static float unscaledDeltaTime { get; private set; }
+        public static float smoothDeltaTime { get; private set; }
+        public static int frameCount { get; private set; }
+        // Unity's default cap on one frame's game-time step.
+        const float maximumDeltaTime = 1f / 3f;
 
         public static float realtimeSinceStartup => (float)clock.Elapsed.TotalSeconds;
         public static double realtimeSinceStartupAsDouble => clock.Elapsed.TotalSeconds;
 
+        // 0 stops game time (deltaTime 0); unscaled and real time go on.
         public static float timeScale
         {
             get => scale;
             set => scale = value < 0f ? 0f : value;
         }
 
-        // A fixed step of game time per frame (no sleeping); 0 turns it off.
+        // A fixed step of game time per frame, whatever the wall clock does; 0 turns it off.
         public static float captureDeltaTime
         {
             get => capture;
@@ -41,16 +42,17 @@ namespace UnityEngine
             set => capture = value > 0 ? 1f / value : 0f;
         }
 
-        // Called by the loop at the start of each frame with the unscaled step it measured (or the capture step).
+        // The loop, at the start of each frame, with the unscaled step (the capture step, or the measured one).
         internal static void Advance(float unscaledStep)
         {
-            if (unscaledStep > maximumDeltaTime && capture <= 0f) unscaledStep = maximumDeltaTime;
             frameCount++;
             unscaledDeltaTime = unscaledStep;
             unscaledTime += unscaledStep;
-            deltaTime = unscaledStep * scale;
-            time += deltaTime;
-            smoothDeltaTime = frameCount <= 1 ? deltaTime : smoothDeltaTime + (deltaTime - smoothDeltaTime) * 0.2f;
+            float step = unscaledStep * scale;
+            if (step > maximumDeltaTime) step = maximumDeltaTime;
+            deltaTime = step;
+            time += step;
+            smoothDeltaTime = frameCount <= 1 ? step : smoothDeltaTime + (step - smoothDeltaTime) * 0.2f;
         }
     }
 }

@@ -3,9 +3,8 @@ namespace UnityEngine
 {
     public class WaitForSecondsRealtime : CustomYieldInstruction
     {
+        readonly float waitTime;
         double until = -1;
-
-        public float waitTime { get; set; }
 
         public WaitForSecondsRealtime(float time)
         {

@@ -1,0 +1,10 @@
+// Stand-in for Unity's UnityEngine.TextAnchor (GUIStyle.alignment), written from the game's callers.
+namespace UnityEngine
+{
+    public enum TextAnchor
+    {
+        UpperLeft = 0, UpperCenter = 1, UpperRight = 2,
+        MiddleLeft = 3, MiddleCenter = 4, MiddleRight = 5,
+        LowerLeft = 6, LowerCenter = 7, LowerRight = 8,
+    }
+}

@@ -1,0 +1,33 @@
+// Stand-in for Unity's UnityEngine.Keyframe, written from the game's callers: one key of an AnimationCurve
+// (time, value and the slopes either side; the two-argument form has flat slopes).
+namespace UnityEngine
+{
+    public struct Keyframe
+    {
+        float m_Time;
+        float m_Value;
+        float m_InTangent;
+        float m_OutTangent;
+
+        public Keyframe(float time, float value)
+        {
+            m_Time = time;
+            m_Value = value;
+            m_InTangent = 0f;
+            m_OutTangent = 0f;
+        }
+
+        public Keyframe(float time, float value, float inTangent, float outTangent)
+        {
+            m_Time = time;
+            m_Value = value;
+            m_InTangent = inTangent;
+            m_OutTangent = outTangent;
+        }
+
+        public float time { get => m_Time; set => m_Time = value; }
+        public float value { get => m_Value; set => m_Value = value; }
+        public float inTangent { get => m_InTangent; set => m_InTangent = value; }
+        public float outTangent { get => m_OutTangent; set => m_OutTangent = value; }
+    }
+}
