@@ -85,10 +85,10 @@ namespace BrateNo
         }
 
         // for effects that are not damage but still need the enemies caught around a point
-        public static int ForEach(Vector3 center, float radius, Action<Enemy> action, bool skipFlying = false)
+        public static int ForEach(Vector3 center, float radius, Action<Enemy> action, bool skipFlying = false, bool includeBosses = true)
         {
             var buf = lists.Count > 0 ? lists.Pop() : new List<Enemy>();
-            EnemyRegistry.Query(center, radius, buf, true);
+            EnemyRegistry.Query(center, radius, buf, true, includeBosses: includeBosses);
             int n = 0;
             foreach (var e in buf)
             {

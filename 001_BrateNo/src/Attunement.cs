@@ -177,7 +177,7 @@ public static class Attunement
                     ZapArc.Play(target.Position + Vector3.up * 0.3f, arc.Position + Vector3.up * 0.3f, StatusTuning.ShockColor, Discount, 0.06f);
                 // Arc damage is unattributed so it cannot chain further arcs through AfterHit.
                 using (ElementContext.Quiet())
-                    arc.TakeDamage(amount * ShockArcShare, nonLethal: false, Vector3.zero, EquipmentDamage.Other);
+                    arc.TakeDamage(amount * ShockArcShare, false, Vector3.zero, EquipmentDamage.Other);
                 break;
             }
         }

@@ -68,7 +68,7 @@ namespace BrateNo
             if (kit != null && kit.ModelAnimator != null && Time.time >= strikeReady)
             {
                 strikeReady = Time.time + 0.4f;
-                kit.ModelAnimator.Play(heavy ? ArmMoves.RodHeave : ArmMoves.RodStrike, loop: true, target: l.Position - Owner.position);
+                kit.ModelAnimator.Play(heavy ? ArmMoves.RodHeave : ArmMoves.RodStrike, true, l.Position - Owner.position);
             }
         }
         private float strikeReady;
@@ -183,7 +183,7 @@ namespace BrateNo
             if (World.TryGround(point, point.y + 1f, out float ground)) point.y = ground;
             CharacterRig rig = kit != null ? kit.ModelRig : null;
             Transform rodTip = (rig != null && rig.Point("RodTip") != null) ? rig.Point("RodTip") : Owner;
-            float wind = (kit != null && kit.ModelAnimator != null) ? kit.ModelAnimator.Play(CastMove, loop: true, target: point - Owner.position) : 0f;
+            float wind = (kit != null && kit.ModelAnimator != null) ? kit.ModelAnimator.Play(CastMove, true, point - Owner.position) : 0f;
             lure.Cast(rodTip, point, wind);
             Dress(lure);
             Sfx.Play(SfxId.Whoosh, 0.35f, 1.2f, 0.06f);

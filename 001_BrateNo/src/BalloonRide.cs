@@ -195,7 +195,7 @@ namespace BrateNo
             }
             // The jumbo is parented outside the rider when possible, so it does not follow the
             // rider's rotation.
-            ride.jumbo = LiftBalloon.Inflate(who.parent != null ? who.parent : who, bunch, tint, start);
+            ride.jumbo = LiftBalloon.Inflate(who.parent != null ? who.parent : who, bunch, tint, start, BalloonFlight.FillTime);
             ride.jumbo.Muted = muted;
             // A downward bounce crouches the body before the lift.
             if (anim != null) anim.Bounce(-0.8f);

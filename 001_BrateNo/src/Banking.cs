@@ -78,8 +78,8 @@ public static class Banking
             if (FineBonus > 0f && e.IsExposed && e.IsBurning) amt *= 1f + FineBonus;
             e.BankedDamage = 0f; // before TakeDamage so lethal paths don't also see the bank
             if (amt <= 0f) continue;
-            DamagePopups.SpawnDamage(e.Position + Vector3.up * (e.HalfHeight + 0.4f), amt, isPet: true);
-            e.TakeDamage(amt, nonLethal: false, default, EquipmentDamage.Other);
+            DamagePopups.SpawnDamage(e.Position + Vector3.up * (e.HalfHeight + 0.4f), amt, crit: true);
+            e.TakeDamage(amt, false, default, EquipmentDamage.Other);
             Released?.Invoke(e, amt);
         }
         // List is cleared only after the loop, so entries are walked once each and the next cycle

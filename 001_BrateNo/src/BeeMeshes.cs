@@ -125,7 +125,7 @@ namespace BrateNo
                 for (int k = 0; k < 4; k++)
                 {
                     var wp = new VoxelPalette();
-                    VoxelGrid wg = BeeVoxels.WaspWing(wp, w, back: k >= 2);
+                    VoxelGrid wg = BeeVoxels.WaspWing(wp, w, hind: k >= 2);
                     // Wings are stored as four per wasp at index wasp*4+k: k 0 and 1 are front, 2
                     // and 3 back, and odd k are mirrored on X.
                     Matrix4x4 m = fix * ((k & 1) == 1 ? Matrix4x4.Scale(new Vector3(-1, 1, 1)) : Matrix4x4.identity);

@@ -169,8 +169,8 @@ public sealed class Bloomjaw : MonsterSpecies
     protected override void AfterBake()
     {
         // Two legs half a cycle apart; the arms reuse the limb setup.
-        legs = new LegSpec[] { Leg(Rig.Find("HipL"), new Vector3(-3.4f,0,0), 0.0f, 1.0f, 0.0f, buttress: true),
-                               Leg(Rig.Find("HipR"), new Vector3( 3.4f,0,0), 0.5f, 1.0f, 0.0f, buttress: true) };
+        legs = new LegSpec[] { Leg(Rig.Find("HipL"), new Vector3(-3.4f,0,0), 0.0f, 1.0f, 0.0f, flatFoot: true),
+                               Leg(Rig.Find("HipR"), new Vector3( 3.4f,0,0), 0.5f, 1.0f, 0.0f, flatFoot: true) };
         armL = Leg(shoulderL, Vector3.zero, 0f, -1f, 0f, true);
         armR = Leg(shoulderR, Vector3.zero, 0f, -1f, 0f, true);
     }

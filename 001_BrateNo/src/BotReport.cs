@@ -59,11 +59,11 @@ namespace BrateNo
         /// Records a finding, or counts a repeat. Only the first occurrence keeps its run, sim time
         /// and place; later ones raise Count alone.
         /// </summary>
-        public BotFinding Add(string severity, string category, string message, string key = null, BotRun run = null, float simTime = 0f, string where = null)
+        public BotFinding Add(string severity, string category, string message, string fingerprint = null, BotRun run = null, float runTime = 0f, string flowContext = null)
         {
             // Category is part of the key, so the same key or message under two categories stays
             // two findings. The stored Key carries this "category|" prefix.
-            key = category + "|" + (key ?? message);
+            string key = category + "|" + (fingerprint ?? message);
             if (byKey.TryGetValue(key, out var existing))
             {
                 existing.Count++;
@@ -72,12 +72,12 @@ namespace BrateNo
             var finding = new BotFinding
             {
                 Severity = severity, Category = category, Message = message, Key = key,
-                Run = run != null ? run.Id : -1, SimTime = simTime, Where = where,
+                Run = run != null ? run.Id : -1, SimTime = runTime, Where = flowContext,
             };
             byKey[key] = finding;
             Findings.Add(finding);
             // Only the first occurrence is logged, so a repeated problem never floods the console.
-            Debug.Log($"[Bot] {severity.ToUpperInvariant()} [{category}] {message}" + (run != null ? $" (run {run.Id}, t={simTime:0.0}s)" : ""));
+            Debug.Log($"[Bot] {severity.ToUpperInvariant()} [{category}] {message}" + (run != null ? $" (run {run.Id}, t={runTime:0.0}s)" : ""));
             return finding;
         }
 

@@ -59,7 +59,7 @@ namespace BrateNo
             var root = new GameObject("Brood Nest").transform;
             root.SetParent(Rooms.transform, false);
             root.position = point;
-            Transform P(Transform kind, Vector3 at, float scale = 1f) => VoxelProps.Place(root, kind, at, Random.Range(0f, 360f), scale, name: null);
+            Transform P(PropModel kind, Vector3 at, float scale = 1f) => VoxelProps.Place(root, kind, at, Random.Range(0f, 360f), scale, name: null);
             P(VoxelProps.BonePile(0), point, 1.3f);
             P(VoxelProps.BonePile(2), point + new Vector3(1.2f, 0f, -0.8f));
             for (int i = 0; i < 3; i++)
@@ -165,7 +165,7 @@ namespace BrateNo
                 if (CampaignNavigation.Current != null && !CampaignNavigation.Current.Reachable(q + Vector3.up)) continue;
                 // Spots that can't be reached or have no ground are skipped.
                 if (!World.TryGround(q, point.y, out float gy)) continue;
-                rats.Add(spawner.Spawn(rat, new Vector3(q.x, gy, q.z), onGround: false, counts: false));
+                rats.Add(spawner.Spawn(rat, new Vector3(q.x, gy, q.z), false));
             }
             Fx.Burst(FxKind.Debris, point + Vector3.up * 0.6f, Filth, 10, 4f, 0.15f, 0.7f, 1f);
             Stingers.PlayAt(StingerId.Screech, point, 0.4f, 30f, Random.Range(1.6f, 1.9f), AudioBus.Effects);

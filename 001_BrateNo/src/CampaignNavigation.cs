@@ -382,7 +382,7 @@ namespace BrateNo
         // under `target`, following the links between layers. Unreachable
         // nodes stay negative. With `respectBounds` nodes near the world's far
         // edge are left out; `avoid` marks nodes to route around.
-        public bool Fill(Vector3 target, int[] field, bool respectBounds, bool[] avoid = null)
+        public bool Fill(Vector3 target, int[] field, bool respectBounds = false, bool[] avoid = null)
         {
             if (walkable == null || field == null || field.Length < walkable.Length) return false;
             // Every node starts unreached (-1); a node is only ever set once, so the first value

@@ -348,7 +348,7 @@ public sealed class CardArt : MonoBehaviour
             }
             else if (c.ArtId == "watcher")
             {
-                VoxelProps.Place(at, VoxelProps.Watcher(), at.position);
+                VoxelProps.Place(at, VoxelProps.Watcher(), at.position, 0f);
                 focus = 0.9f;
                 return true;
             }

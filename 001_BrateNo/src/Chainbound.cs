@@ -335,7 +335,7 @@ namespace BrateNo
             Rot(b, spool, b.State[4]);
 
             // Legs grind forward.
-            StepLegs(b, legs, speed: 0.6f, pace: pace, stride: 0.13f, scale: run, dist: 0.4f);
+            StepLegs(b, legs, 0.6f, pace, 0.13f, run, 0.4f);
 
             // Arms: the left swings with the walk; the right winds up, swings and stops short.
             float wing = Mathf.Sin(ph) * 20f * run;

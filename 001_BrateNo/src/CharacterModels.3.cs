@@ -32,9 +32,9 @@ namespace BrateNo
             Color cores  = VoxelDraw.Hex(0xD87A8A); // 14187146
             Color curlC  = VoxelDraw.Hex(0x8A8A86); // 9079430
 
-            r.BuildSkeleton(m, shoulderY: -0.20f, shoulderX: 0.13f, side: -0.28f,
-                torsoH: 0.32f, neckH: 0.30f, headL: -0.04f,
-                armLen: 0.40f, legLen: 0.30f, thigh: 0.30f, shin: 0.28f);
+            r.BuildSkeleton(m, -0.20f, 0.13f, -0.28f,
+                0.32f, 0.30f, -0.04f,
+                0.40f, 0.30f, 0.30f, 0.28f);
             r.Toe = 0.27f;
             r.Heel = 0.12f;
 
@@ -277,9 +277,9 @@ namespace BrateNo
             Color rimG   = VoxelDraw.Hex(0xE07070); // 14708848
             Color blind  = VoxelDraw.Hex(0x4A1A22); // 4856354
 
-            r.BuildSkeleton(m, shoulderY: -0.24f, shoulderX: 0.13f, side: -0.32f,
-                torsoH: 0.29f, neckH: 0.28f, headL: -0.08f,
-                armLen: 0.44f, legLen: 0.27f, thigh: 0.32f, shin: 0.25f);
+            r.BuildSkeleton(m, -0.24f, 0.13f, -0.32f,
+                0.29f, 0.28f, -0.08f,
+                0.44f, 0.27f, 0.32f, 0.25f);
             r.Toe = 0.25f;
             r.Heel = 0.12f;
 

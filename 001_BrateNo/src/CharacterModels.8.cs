@@ -44,10 +44,9 @@ namespace BrateNo
             Color hair = VoxelDraw.Hex(0x3A2E26);
 
             // Skeleton proportions, then the foot contact points.
-            r.BuildSkeleton(m, hip: -0.26f, knee: 0.17f, foot: -0.34f, toe: 0.29f, heel: 0.27f, pelvisY: -0.1f,
-                shoulder: 0.52f, elbow: 0.4f, wrist: 0.38f, hand: 0.27f);
-            // Overrides the Toe and Heel that BuildSkeleton set from its toe and heel arguments
-            // (0.29 and 0.27), so the foot contact points end up at 0.28 and 0.13.
+            r.BuildSkeleton(m, -0.26f, 0.17f, -0.34f, 0.29f, 0.27f, -0.1f,
+                0.52f, 0.4f, 0.38f, 0.27f);
+            // BuildSkeleton leaves Toe and Heel alone, so the foot contact points are set here.
             r.Toe = 0.28f; r.Heel = 0.13f;
 
             // sd takes only -1 and 1; every X coordinate in the loop is multiplied by it, so one

@@ -135,7 +135,7 @@ namespace BrateNo
                 float a = i * Mathf.PI * 2f / RingFlames;
                 var p = c + new Vector3(Mathf.Cos(a), 0f, Mathf.Sin(a)) * Radius;
                 if (World.TryGround(p, c.y + 2.5f, out var ground) && Mathf.Abs(ground - c.y) < 3f) p.y = ground;
-                var f = VoxelProps.Place(ringRoot, VoxelProps.TorchFire((int)Rarity, ring: true), p, Random.Range(0f, 360f), 1f, false, default, "Flame");
+                var f = VoxelProps.Place(ringRoot, VoxelProps.TorchFire((int)Rarity, tuft: true), p, Random.Range(0f, 360f), 1f, false, default, "Flame");
                 f.gameObject.SetActive(false);
                 ring[i] = f;
             }
@@ -531,7 +531,7 @@ namespace BrateNo
             if (p == null) return;
             if (percent) p.Stats.AddPercent(stat, amount); else p.Stats.AddFlat(stat, amount);
             // None of these boons touches MaxHealth, so the heal only runs if one is added later.
-            if (stat == StatType.MaxHealth) p.Health.Heal(amount, showPopup: false, applySurge: true);
+            if (stat == StatType.MaxHealth) p.Health.Heal(amount, showPopup: false, equipment: true);
             DamagePopups.Spawn(p.Position + Vector3.up * 2.4f, $"{name.ToUpperInvariant()} {shown}", color, 1.3f);
             Fx.Burst(FxKind.Spark, p.Position + Vector3.up, color, 24, 5f, 0.15f, 0.8f, 0.1f);
         }

@@ -347,9 +347,9 @@ namespace BrateNo
         {
             var wing = ModelKit.Pivot(parent, side < 0 ? "Wing L" : "Wing R", new Vector3(side * 0.13f, 0f, 0f), Vector3.zero);
             ModelKit.Part(wing, PrimitiveType.Sphere, PartyLooks.Feather, new Vector3(side * 0.13f, 0.05f, 0f),
-                new Vector3(0.24f, 0.10f, 0.05f), new Vector3(0f, 0f, side * 22f), smooth: true, name: "Plume");
+                new Vector3(0.24f, 0.10f, 0.05f), new Vector3(0f, 0f, side * 22f), flat: true, name: "Plume");
             ModelKit.Part(wing, PrimitiveType.Sphere, PartyLooks.Feather, new Vector3(side * 0.09f, -0.03f, 0f),
-                new Vector3(0.16f, 0.08f, 0.04f), new Vector3(0f, 0f, side * -8f), smooth: true, name: "Plume");
+                new Vector3(0.16f, 0.08f, 0.04f), new Vector3(0f, 0f, side * -8f), flat: true, name: "Plume");
             return wing;
         }
 
@@ -492,7 +492,7 @@ namespace BrateNo
             head = ModelKit.Part(pin, PrimitiveType.Sphere, pearl, new Vector3(0f, 0f, 0.38f),
                 Vector3.one * 0.085f, name: "Pearl").GetComponent<Renderer>();
             ModelKit.Part(pin, PrimitiveType.Sphere, Color.white, new Vector3(0.015f, 0.025f, 0.395f),
-                Vector3.one * 0.025f, smooth: true, name: "Shine");
+                Vector3.one * 0.025f, flat: true, name: "Shine");
             return pin;
         }
 
@@ -595,7 +595,7 @@ namespace BrateNo
                 new Vector3(0.32f, 0.4f, 0.32f), name: "Balloon");
             body = shell.GetComponent<Renderer>();
             ModelKit.Part(pivot, PrimitiveType.Sphere, Color.white, new Vector3(-0.07f, 0.29f, 0.12f),
-                new Vector3(0.06f, 0.09f, 0.03f), smooth: true, name: "Shine");
+                new Vector3(0.06f, 0.09f, 0.03f), flat: true, name: "Shine");
             ModelKit.Part(pivot, PrimitiveType.Cube, ModelKit.Dim(color, 0.8f), new Vector3(0f, -0.01f, 0f),
                 new Vector3(0.05f, 0.05f, 0.05f), new Vector3(0f, 45f, 45f), name: "Knot");
             return pivot;

@@ -579,7 +579,7 @@ public static class CoopMenu
         float w = panel.width - 80f;
         Rect list = new(x, y, w, panel.height - 136f - 120f);
 
-        HudKit.Panel(list, HudKit.Well, body: 2.5f);
+        HudKit.Panel(list, HudKit.Well, border: 2.5f);
 
         // The empty-list message explains the emptiness: still searching, games hidden for
         // version, or an online problem.
@@ -638,7 +638,7 @@ public static class CoopMenu
         // Show where the press will land.
         bool aimed = r.Contains(Event.current.mousePosition);
 
-        Rect plate = HudKit.Panel(r, HudKit.Slab, body: 2.5f);
+        Rect plate = HudKit.Panel(r, HudKit.Slab, border: 2.5f);
         if (aimed && joinable) UIKit.Fade(plate, UIKit.Side.Left, A(Gold, 0.22f));
 
         UIKit.Fill(new Rect(plate.x, plate.y, 5f, plate.height), joinable ? Gold : new Color(0.5f, 0.5f, 0.5f));
@@ -947,7 +947,7 @@ public static class CoopMenu
             // START RUN stays disabled until AllReady, while still obeying a covering dialog.
             GUI.enabled = pageEnabled && ready;
 
-            if (UIKit.Button(action, "START RUN", Gold, detail: ready))
+            if (UIKit.Button(action, "START RUN", Gold, highlighted: ready))
             {
                 Sfx.Play(SfxId.Confirm, 0.8f, 0.8f);
                 s.StartRun();
@@ -968,7 +968,7 @@ public static class CoopMenu
         }
         else if (me is not null)
         {
-            if (UIKit.Button(action, me.Ready ? "NOT READY" : "READY", me.Ready ? Muted : Gold, detail: !me.Ready))
+            if (UIKit.Button(action, me.Ready ? "NOT READY" : "READY", me.Ready ? Muted : Gold, highlighted: !me.Ready))
             {
                 // Readying resends the current hero together with the flipped ready flag.
                 s.SetLocalChoice(me.Character, !me.Ready);
@@ -1110,7 +1110,7 @@ public static class CoopMenu
 
             Rect card = new((w - 600f) * 0.5f, h - 170f, 600f, 54f);
             // Alpha falls from 1 to 0 across the two seconds, e.g. 0.5 at one second.
-            HudKit.Panel(card, HudKit.Slab, body: 3f, alpha: 1f - age / 2f);
+            HudKit.Panel(card, HudKit.Slab, border: 3f, a: 1f - age / 2f);
             UIKit.Shadow(card, notice, UIKit.Center, A(Ok, 1f - age / 2f));
             return;
         }

@@ -48,7 +48,7 @@ namespace BrateNo
             var w = s.Begin();
             w.U8((byte)kind);
             args?.Invoke(w);
-            s.Broadcast(CoopMsg.World, w);
+            s.Broadcast(CoopMsg.World, w, true);
         }
 
         static void Request(CoopRequest kind, System.Action<NetWriter> args = null)
@@ -58,7 +58,7 @@ namespace BrateNo
             var w = s.Begin();
             w.U8((byte)kind);
             args?.Invoke(w);
-            s.SendHost(CoopMsg.Request, w);
+            s.SendHost(CoopMsg.Request, w, true);
         }
 
         // Enter runs a real seal / wind-up on the clients: host-only so it cannot be spoofed or doubled.
@@ -416,7 +416,7 @@ namespace BrateNo
             if (same) return;
             lastProgress.Clear();
             lastProgress.Bytes(w.Buffer, 0, w.Length);
-            s.Broadcast(CoopMsg.Progress, w);
+            s.Broadcast(CoopMsg.Progress, w, true);
         }
 
         public static void OnProgress(NetReader r)
@@ -588,7 +588,7 @@ namespace BrateNo
                 // The owner's Life is snapshotted. If it later differs, the enemy has died or been
                 // reused, and the warning is dropped.
                 z.Life = owner != null ? owner.Life : 0;
-                z.Zone.Show(target, radius, seconds);
+                z.Zone.Show(target, radius, seconds, false);
                 return;
             }
 

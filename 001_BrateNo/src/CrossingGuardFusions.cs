@@ -847,7 +847,7 @@ namespace BrateNo
                     ZapArc.Play(e.Position, n.Position, StatusTuning.ShockColor, 0.2f, 0.06f);
                     using (Banking.SignalScope _ = Banking.Signal())
                     using (ElementContext.Saved __ = ElementContext.Set(Element.Shock, CarrierType.Summon))
-                        EquipmentCombat.Deal(n, damage * Share, damageClass: EquipmentDamage.Summon);
+                        EquipmentCombat.Deal(n, damage * Share, kind: EquipmentDamage.Summon);
                     break;
                 }
 

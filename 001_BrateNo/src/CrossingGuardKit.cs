@@ -237,8 +237,8 @@ namespace BrateNo
           // Aim the wind-up at the nearest enemy in the stop radius, else
           // straight ahead.
           var at = AreaHits.Nearest(transform.position, w.StopRadius);
-          Anim.Play(ArmMoves.SignCock, reversed: true,
-            toward: at != null ? at.Position - transform.position : transform.forward);
+          Anim.Play(ArmMoves.SignCock, true,
+            at != null ? at.Position - transform.position : transform.forward);
           using var _q = AttackFx.Begin();
           WindUp();
         }

@@ -130,7 +130,7 @@ namespace BrateNo
                 0.3f + 0.06f * tier, 0.22f, 0.04f);
             if (tier >= 3) Fx.Ring(aproOn, halo, 0.35f + 0.1f * tier, 12 + 2 * tier, 0.12f);
             if (kit != null) kit.FlareHalo(0.6f + 0.1f * tier);
-            Sfx.Play(SfxId.Ding, 0.07f + 0.01f * tier, pitch: 1.75f, pitchSpread: 0.08f);
+            Sfx.Play(SfxId.Ding, 0.07f + 0.01f * tier, pitch: 1.75f, pitchJitter: 0.08f);
         }
 
         /// <summary>
@@ -184,7 +184,7 @@ namespace BrateNo
             KitchenLooks.Slash(sweepOn + Vector3.up * 0.35f, Vector3.down,
                 0.35f, steel, 0.07f + 0.008f * tier);
             Fx.Burst(FxKind.Spark, sweepOn, steel, 3 + tier, 3f, 0.07f, 0.2f, 0.05f);
-            Sfx.Play(SfxId.Whoosh, 0.16f, pitch: 1.7f, pitchSpread: 0.06f);
+            Sfx.Play(SfxId.Whoosh, 0.16f, pitch: 1.7f, pitchJitter: 0.06f);
             OrbitWeapon spit = KitchenLooks.Blades;
             if (spit != null) spit.Pulse(0.2f + 0.08f * tier);
         }
@@ -277,8 +277,8 @@ namespace BrateNo
                 // A burst of rope fire at the pot.
                 RopeFire.Burst(pot, tier, 1.5f);
                 Fx.Burst(FxKind.Spark, pot, StatusTuning.BurnColor, 14, 4f, 0.12f, 0.35f, 0.15f);
-                Sfx.Play(SfxId.FireballLaunch, 0.3f, pitch: 1.35f, pitchSpread: 0.06f);
-                Sfx.Play(SfxId.FireballBoom, 0.2f, pitch: 1.6f, pitchSpread: 0.06f);
+                Sfx.Play(SfxId.FireballLaunch, 0.3f, pitch: 1.35f, pitchJitter: 0.06f);
+                Sfx.Play(SfxId.FireballBoom, 0.2f, pitch: 1.6f, pitchJitter: 0.06f);
             }
             if (flareZap)
             {
@@ -298,7 +298,7 @@ namespace BrateNo
                 CharacterRig rig = kit != null ? kit.ModelRig : null;
                 if (rig != null) ZapArc.Play(pot, rig.PointPosition("Tray"), hum, 0.16f, 0.05f);
                 Fx.Burst(FxKind.Spark, pot, StatusTuning.ShockColor, 12, 4f, 0.08f, 0.3f, 0.12f);
-                Sfx.Play(SfxId.Zap, 0.35f, pitch: 1.3f, pitchSpread: 0.06f);
+                Sfx.Play(SfxId.Zap, 0.35f, pitch: 1.3f, pitchJitter: 0.06f);
             }
         }
 
@@ -345,7 +345,7 @@ namespace BrateNo
                 4, 1f, 0.6f, 1f, 0.4f);
             RopeFire.Ring(p + Vector3.up * 0.1f, tier, r * 1.5f);
             Fx.Ring(p + Vector3.up * 0.1f, rope.Core, r * 1.1f, 18, 0.35f);
-            Sfx.Play(SfxId.FireballBoom, 0.35f, pitch: 1.1f, pitchSpread: 0.06f);
+            Sfx.Play(SfxId.FireballBoom, 0.35f, pitch: 1.1f, pitchJitter: 0.06f);
             ThirdPersonCamera.Shake(0.08f + 0.02f * band);
         }
 
@@ -505,7 +505,7 @@ namespace BrateNo
             // when it plays.
             if (fusable || chargeable) Flourish(fusable, chargeable, release);
             Serve(move, release);
-            Sfx.Play(SfxId.Whoosh, 0.25f, pitch: 0.8f, pitchSpread: 0.06f);
+            Sfx.Play(SfxId.Whoosh, 0.25f, pitch: 0.8f, pitchJitter: 0.06f);
             // A volley that spends a full set of banked servings gets called out.
             if (kit != null && servings >= kit.ServingCap)
                 DamagePopups.Spawn(Owner.position + Vector3.up * 2f, "FAMILY STYLE!",

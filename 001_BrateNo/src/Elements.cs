@@ -270,14 +270,14 @@ public sealed class ElementalGround : MonoBehaviour
     {
         var color = kind == LiquidKind.Toxic ? ToxicSpray : WaterSpray;
         Fx.Burst(FxKind.Debris, at + Vector3.up * 0.05f, color, Mathf.RoundToInt(6 + 14 * size), 3f + 4f * size,
-            rise: 0.07f, drift: 0.6f, life: 0.4f);
+            size: 0.07f, spread: 0.6f, lifetime: 0.4f);
         Sfx.Play(SfxId.Splash, 0.15f + 0.3f * size, kind == LiquidKind.Toxic ? 0.75f : 1.1f, 0.06f);
     }
 
     static void Wade(Vector3 at, LiquidKind kind, bool sound)
     {
         var color = kind == LiquidKind.Toxic ? ToxicSpray : WaterSpray;
-        Fx.Burst(FxKind.Debris, at + Vector3.up * 0.05f, color, 3, 2.2f, rise: 0.06f, drift: 0.45f, life: 0.3f);
+        Fx.Burst(FxKind.Debris, at + Vector3.up * 0.05f, color, 3, 2.2f, size: 0.06f, spread: 0.45f, lifetime: 0.3f);
         if (sound) Sfx.Play(SfxId.Splash, 0.08f, kind == LiquidKind.Toxic ? 0.8f : 1.35f, 0.15f);
     }
 
@@ -473,7 +473,7 @@ public sealed class ElementalGround : MonoBehaviour
 
         // The gas is never weaker than the level-based power, even from a small hit.
         float power = Mathf.Max(amount, LevelPower());
-        StatusZone.Spawn(StatusZone.Kind.Fire, p + Vector3.up * 0.2f, GasRadius, GasSeconds, StatusKind.Burning, power, heavy: true);
+        StatusZone.Spawn(StatusZone.Kind.Fire, p + Vector3.up * 0.2f, GasRadius, GasSeconds, StatusKind.Burning, power, hurtsPlayer: true);
         var hits = AreaHits.Rent();
         EnemyRegistry.Query(p, GasRadius, hits, true);
         using (ElementContext.Quiet())

@@ -300,7 +300,7 @@ public static class EmblemPainter
         return best;
     }
 
-    public static float Poly(Vector2 p, Vector2[] v)
+    public static float Poly(Vector2 p, params Vector2[] v)
     {
         var best = (p - v[0]).sqrMagnitude;
         var sign = 1f;
@@ -341,7 +341,7 @@ public static class EmblemPainter
         return Mathf.Lerp(b, a, t) - k * t * (1f - t);
     }
 
-    public static Vector2[] Cubic(Vector2 a, Vector2 b, Vector2 c, Vector2 d, int n)
+    public static Vector2[] Cubic(Vector2 a, Vector2 b, Vector2 c, Vector2 d, int n = 12)
     {
         var pts = new Vector2[n];
         for (var i = 0; i < n; i++)

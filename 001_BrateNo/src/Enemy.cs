@@ -2094,7 +2094,7 @@ namespace BrateNo
 
         /// <param name="amount">Damage after crit.</param>
         /// <param name="knock">Knockback direction and strength.</param>
-        public void TakeDamage(float amount, bool crit, Vector3 knock,
+        public void TakeDamage(float amount, bool crit = false, Vector3 knock = default,
                                EquipmentDamage kind = EquipmentDamage.Other,
                                EquipmentAttack stamp = default, Vector3 origin = default)
         {

@@ -72,8 +72,11 @@ namespace BrateNo
             }
         }
 
-        // margin by the largest radius so a big enemy just outside the searched cells never gets missed
-        public static void Query ( Vector3 center, float radius, List<Enemy> results, bool flat = false )
+        // margin by the largest radius so a big enemy just outside the searched cells never gets missed.
+        // soft forgives height as flat does; exactCircle keeps only enemies whose centre lies in the circle on the
+        // ground plane, at any height, instead of any body overlapping the sphere
+        public static void Query ( Vector3 center, float radius, List<Enemy> results, bool flat = false, bool includePuppets = true,
+                                   bool exactCircle = false, bool soft = false, bool skipSleeping = false, bool includeBosses = true )
         {
             EnsureGrid();
             results.Clear();
@@ -92,15 +95,17 @@ namespace BrateNo
                     // Cells may still hold enemies that died since the grid was built this frame,
                     // so liveness is rechecked.
                     if ( !e.IsAlive ) continue;
+                    if ( ( !includePuppets && e.IsPuppet ) || ( skipSleeping && e.Asleep ) || ( !includeBosses && e.IsBoss ) ) continue;
                     Vector3 d = e.Position - center;
-                    if ( flat )
+                    if ( flat || soft )
                     {
                         // Flat mode ignores height, but drops enemies more than their half height
                         // plus 2 units above or below the centre.
                         if ( Mathf.Abs ( d.y ) > e.HalfHeight + 2f ) continue;
                         d.y = 0;
                     }
-                    float r = radius + e.Radius;
+                    if ( exactCircle ) d.y = 0;
+                    float r = exactCircle ? radius : radius + e.Radius;
                     // Counts a hit when the bodies overlap: the distance is at most the query
                     // radius plus the enemy's radius.
                     if ( d.sqrMagnitude <= r * r ) results.Add ( e );

@@ -910,7 +910,7 @@ namespace BrateNo
             return Spawn(boss, groundPoint, false, isBoss: true);
         }
 
-        public Enemy Spawn(EnemyDefinition def, Vector3 groundPoint, bool elite, bool isBoss = false)
+        public Enemy Spawn(EnemyDefinition def, Vector3 groundPoint, bool elite = false, bool isBoss = false)
         {
             if (!pools.TryGetValue(def, out ComponentPool<Enemy> pool))
             {

@@ -56,7 +56,7 @@ namespace BrateNo
         /// Skips missing or dead enemies, so a second hit on an enemy killed this frame is dropped.
         /// With no source, the hit origin passed on is the world origin.
         /// </summary>
-        public static void Deal(Enemy enemy, float damage, bool crit, Vector3 knock, EquipmentDamage kind, Component source = null)
+        public static void Deal(Enemy enemy, float damage, bool crit = false, Vector3 knock = default, EquipmentDamage kind = EquipmentDamage.Other, Component source = null)
         {
             if (enemy == null || !enemy.IsAlive) return;
             var a = Stamp(source);

@@ -69,7 +69,7 @@ namespace BrateNo
             }
 
             ModelKit.Part(T, PrimitiveType.Sphere, LunchLadyKit.Pink,
-                Vector3.down * 0.18f, new Vector3(0.5f, 0.04f, 0.5f), unlit: true, name: "Glow");
+                Vector3.down * 0.18f, new Vector3(0.5f, 0.04f, 0.5f), flat: true, name: "Glow");
             go.SetActive(false);
             return pickup;
         }

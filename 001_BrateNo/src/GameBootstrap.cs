@@ -349,7 +349,7 @@ namespace BrateNo
             var player = Player.Instance;
             if (player != null)
             {
-                player.Controller.Teleport(stageDirector.playerStart + Coop.StartOffset(Coop.Active ? Coop.Session.LocalId : 0));
+                player.Controller.Teleport(stageDirector.playerStart + Coop.StartOffset(Coop.Active ? Coop.Session.LocalId : 0), 0f);
                 // The checkpoint is the bare stage start, not the co-op offset used for the
                 // teleport.
                 player.Controller.SetCheckpoint(stageDirector.playerStart);

@@ -228,10 +228,10 @@ namespace BrateNo
             // hind at 0.5), giving a trot.
             legs = new[]
             {
-                Leg(armL, new Vector3(-12, 0, 13), 0.0f, -1, 0, fingers: true),
-                Leg(armR, new Vector3( 12, 0, 13), 0.5f, -1, 0, fingers: true),
-                Leg(hipL, new Vector3(-9, 0, -17), 0.5f, -1, 0, fingers: true),
-                Leg(hipR, new Vector3( 9, 0, -17), 0.0f, -1, 0, fingers: true),
+                Leg(armL, new Vector3(-12, 0, 13), 0.0f, -1, 0, flatFoot: true),
+                Leg(armR, new Vector3( 12, 0, 13), 0.5f, -1, 0, flatFoot: true),
+                Leg(hipL, new Vector3(-9, 0, -17), 0.5f, -1, 0, flatFoot: true),
+                Leg(hipR, new Vector3( 9, 0, -17), 0.0f, -1, 0, flatFoot: true),
             };
         }
 

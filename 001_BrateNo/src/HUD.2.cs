@@ -479,7 +479,7 @@ namespace BrateNo {
                 return;
             }
             ShowHero(a);
-            DrawPortrait(frame, accent);
+            DrawPortrait(frame, accent, null, 0f);
             Landed(frame, a1, calm);
             GUI.matrix = baseMatrix;
             float nameIn = EndIn(t, 0.55f, 0.3f);

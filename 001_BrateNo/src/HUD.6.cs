@@ -242,7 +242,7 @@ namespace BrateNo
             }
             else
             {
-                UpgradeCards.Draw(r, c, i, titleH, descH, now, heldFrac: 0f, big: false);
+                UpgradeCards.Draw(r, c, i, titleH, descH, now, 0f, false);
                 float shown = now - pack.ShownAt(i);
                 if (ComicCards.On)
                 {

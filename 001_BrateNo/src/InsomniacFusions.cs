@@ -280,7 +280,7 @@ namespace BrateNo
                         continue;
                     }
                     Vector3 f = fol.transform.position;
-                    Vector3 m = fol.Claw(left: true);
+                    Vector3 m = fol.Claw(false);
                     // thrown from his claw.
                     Bolt.FireFrom(m - Vector3.up * 0.3f, EchoPower);
                     DreamLooks.FireBurst(m, Bolt.Level, 0.7f);
@@ -322,7 +322,7 @@ namespace BrateNo
                 DreamLooks.BurningFeathers(from + Vector3.up * 1.2f, level, 14, 5f);
                 if (Kit != null && Kit.ModelAnimator != null)
                 {
-                    Kit.ModelAnimator.Play(ArmMoves.Startle, overlay: true, to - from, 1f);
+                    Kit.ModelAnimator.Play(ArmMoves.Startle, true, to - from, 1f);
                 }
             }
         }
@@ -574,8 +574,8 @@ namespace BrateNo
                 NightmareFollower fol = Caller;
                 if (fol != null)
                 {
-                    Fx.Burst(FxKind.Spark, fol.Claw(left: false), c, 6, 3f, 0.08f, 0.3f, 0.1f);
-                    Fx.Burst(FxKind.Spark, fol.Claw(left: true), c, 6, 3f, 0.08f, 0.3f, 0.1f);
+                    Fx.Burst(FxKind.Spark, fol.Claw(true), c, 6, 3f, 0.08f, 0.3f, 0.1f);
+                    Fx.Burst(FxKind.Spark, fol.Claw(false), c, 6, 3f, 0.08f, 0.3f, 0.1f);
                     fol.Flash();
                 }
                 else
@@ -677,7 +677,7 @@ namespace BrateNo
                     Echo(e);
                     if (Tier >= 3)
                     {
-                        DreamMotes.Spawn(s.At + Vector3.up * 0.6f, Vector3.up * 1.2f, DreamLooks.Static(Tier), burstAt: 0.35f, life: 0.5f, emit: false);
+                        DreamMotes.Spawn(s.At + Vector3.up * 0.6f, Vector3.up * 1.2f, DreamLooks.Static(Tier), 0.35f, 0.5f, false);
                     }
                     // tier2 a blessed enemy takes judgement on the echo.
                     if (Stage >= 2 && mark && e.IsAlive)

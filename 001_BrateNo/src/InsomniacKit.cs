@@ -224,9 +224,9 @@ namespace BrateNo
             DreamLooks.Motes(Feet, 1.6f, holyTier, 1);
         }
 
-        public void ClearDream(bool fire = false, bool holy = false, bool zap = false, bool ghost = false)
+        public void ClearDream(bool pillow = false, bool holy = false, bool zap = false, bool ghost = false)
         {
-            if (fire) { DreamFireLevel = 0; PillowCharges = 0; }
+            if (pillow) { DreamFireLevel = 0; PillowCharges = 0; }
             if (holy) DreamHolyLevel = 0;
             if (zap) DreamZapLevel = 0;
             if (ghost) GhostLevel = 0;

@@ -311,7 +311,7 @@ namespace BrateNo {
 
 		private void StenchBonk(Vector3 at) {
 			if (stinkLevel <= 0) return;
-			JunkLooks.StinkPuff(at, JunkLooks.Tier(stinkLevel));
+			JunkLooks.StinkPuff(at, JunkLooks.Tier(stinkLevel), 1f);
 		}
 
 		public static event Action<JunkBolt, Enemy> FusedBonked;

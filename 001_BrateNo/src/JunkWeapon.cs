@@ -158,7 +158,7 @@ namespace BrateNo
             /* a lit or hexed cast gets the staff flourish, its junk held at the tip */
             ArmMove move = CastMove(fire || hex);
             float hold = kit != null && kit.ModelAnimator != null
-                ? kit.ModelAnimator.PlayAttack(move, heavy: true, targets[0].Position - Owner.position, VolleyInterval)
+                ? kit.ModelAnimator.PlayAttack(move, true, targets[0].Position - Owner.position, VolleyInterval)
                 : 0f;
             // The junk is held at the tip only when a flourish actually plays with a usable hold.
             bool flourish = move == ArmMoves.StaffFlourish && tip != null && hold > 0.01f;
@@ -172,7 +172,7 @@ namespace BrateNo
                 junk.Launch(from, target, speed * Stats.Get(StatType.ProjectileSpeed), Damage, Bounces, Stats, pool.Release);
                 /* with BurningJunk every piece is on fire; otherwise only the
                  * first piece lights up, when the fuse pops */
-                if (BurningJunk || (fire && i == 0)) junk.Ignite(igniteNow: fire && i == 0);
+                if (BurningJunk || (fire && i == 0)) junk.Ignite(fire && i == 0);
                 if (hex && i == 0) junk.Hex();
                 Dress(junk, fire && i == 0, hex && i == 0);
                 if (flourish) junk.HoldOn(tip, hold, i);

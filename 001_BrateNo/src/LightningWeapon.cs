@@ -196,7 +196,7 @@ namespace BrateNo
         }
 
         /// <summary>One bolt laid from a given point onto a target.</summary>
-        public void ArcStrike(Vector3 from, Enemy target, float scale)
+        public void ArcStrike(Vector3 from, Enemy target, float scale = 1f)
         {
             // Sets an arc source and lays one bolt, restoring the caller's source afterwards; the
             // bolt is not added to RecentTargets.
@@ -214,7 +214,7 @@ namespace BrateNo
 
         /// <summary>A full storm around a center, its bolts laid from a
         /// given point.</summary>
-        public bool ArcStorm(Vector3 from, Vector3 center, float scale)
+        public bool ArcStorm(Vector3 from, Vector3 center, float scale = 1f)
         {
             return Storm(center, scale, new Source { Arc = true, At = from });
         }
@@ -222,7 +222,7 @@ namespace BrateNo
         /// <summary>A storm whose bolts begin wherever the sword is at the
         /// moment each is laid.</summary>
         public bool ArcStorm(System.Func<Vector3, Vector3> originFor,
-            Vector3 center, float scale)
+            Vector3 center, float scale = 1f)
         {
             return Storm(center, scale,
                 new Source { Arc = true, For = originFor });
@@ -306,7 +306,7 @@ namespace BrateNo
         }
 
         /// <summary>A bolt onto a target of the host's own choosing.</summary>
-        public void StrikeAt(Enemy target, float scale)
+        public void StrikeAt(Enemy target, float scale = 1f)
         {
             // Like ArcStrike it clears strikePoints and skips RecentTargets, so calling it
             // mid-storm drops the points laid so far from the bridges.

@@ -363,7 +363,7 @@ namespace BrateNo
                     // Halved because a pass comes every 0.5 seconds, so the heal works out to 0.5%
                     // of max health per second. With 200 max, that is 0.5 per pass and 1 per
                     // second.
-                    Player.Health.Heal(Player.Health.Max * HealPerSecond * 0.5f, healing: true);
+                    Player.Health.Heal(Player.Health.Max * HealPerSecond * 0.5f, equipment: true);
                     Fx.Burst(FxKind.Spark, feet + Vector3.up * 0.3f, CafeteriaGold, 3, 1f, 0.1f, 0.5f, 0.3f);
                 }
             }
@@ -769,7 +769,7 @@ namespace BrateNo
                 {
                     // Applied per frame with dt: 1% of max health per second per stage. A 3-second
                     // regen at stage 2 restores 6%.
-                    Player.Health.Heal(Player.Health.Max * RegenPerSecond * Stage * dt, healing: true);
+                    Player.Health.Heal(Player.Health.Max * RegenPerSecond * Stage * dt, equipment: true);
                 }
 
                 timer -= dt;

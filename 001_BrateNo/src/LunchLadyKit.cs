@@ -325,7 +325,7 @@ namespace BrateNo
             // Food can be null. It then counts as raw: it heals 2 and gives 1 serving, and Ate is
             // still raised with null.
             bool cooked = food != null && food.Cooked;
-            Health.Heal(cooked ? 4f : 2f, showPopup: false, sound: true);
+            Health.Heal(cooked ? 4f : 2f, showPopup: false, equipment: true);
             Sfx.Play(SfxId.Ding, 0.25f, 1.1f + 0.08f * Servings, 0.06f);
             Ate?.Invoke(food);
             // Healing, the sound and the Ate event happen even when servings are full; only the

@@ -157,7 +157,7 @@ namespace BrateNo
 
         public override bool FireFrom(Vector3 origin, float scale) => Volley(origin + Vector3.up * .3f, scale);
 
-        public bool FireToward(Vector3 origin, Vector3 aimAt, float scale)
+        public bool FireToward(Vector3 origin, Vector3 aimAt, float scale = 1f)
             => Volley(origin + Vector3.up * .3f, aimAt, scale);
 
         bool Volley(Vector3 origin, float scale) => Volley(origin, origin, scale);

@@ -276,7 +276,7 @@ namespace BrateNo
             Vector3 c = transform.position;
             Color spark = MajorLooks.Arc(L);
             float r = (.2f + .06f * L) * Size;
-            ZapArc.Play(c, c + UnityEngine.Random.onUnitSphere * r, spark, width: .06f, seconds: .018f + .006f * L);
+            ZapArc.Play(c, c + UnityEngine.Random.onUnitSphere * r, spark, width: .06f, duration: .018f + .006f * L);
             if (L >= 3 || Last) Fx.Burst(FxKind.Spark, c, spark, 1, 1.5f, .05f, .12f, .03f); // higher tiers add a bright flash at the source
         }
     }

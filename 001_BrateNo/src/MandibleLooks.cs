@@ -15,8 +15,18 @@ namespace BrateNo
         [RuntimeInitializeOnLoadMethod(RuntimeInitializeLoadType.SubsystemRegistration)]
         static void ResetStatics() { busyMesh = null; idleMesh = null; }
 
-        /// <summary>The carapace colour of a tier, the same as the beetles' own.</summary>
-        public static Color Shell(int tier) => MandibleSkin.Shell(tier);
+        /// <summary>
+        /// The sheen of each tier's carapace, light enough to read as text or sparks: bronze,
+        /// stag red, rhino chestnut, jewel green, gold. Index 0 repeats the first tier.
+        /// </summary>
+        static readonly Color[] Sheens =
+        {
+            new Color(0.72f, 0.56f, 0.38f), new Color(0.72f, 0.56f, 0.38f), new Color(0.86f, 0.4f, 0.24f),
+            new Color(0.8f, 0.56f, 0.32f), new Color(0.3f, 0.92f, 0.62f), new Color(1f, 0.84f, 0.32f),
+        };
+
+        /// <summary>The carapace of a tier as it shines, clamped to 0..5.</summary>
+        public static Color Shell(int tier) => Sheens[Mathf.Clamp(tier, 0, Sheens.Length - 1)];
 
         /// <summary>One bite: a jaw snapping shut over the spot, sized to the bite, and a spatter of ichor.</summary>
         public static void Bite(Vector3 at, float r, int tier)

@@ -216,8 +216,8 @@ namespace BrateNo
             bag.localPosition = new Vector3(wizX + 3.8f, 0, -7.2f); bag.localScale = Vector3.one * 0.8f;
 
             // Houses at both ends and a tower far behind the graveyard.
-            Props.House(transform, new Vector3(-half - 10, 0, -21), 195, new Vector3(9, 5, 7), lit: true);
-            Props.House(transform, new Vector3(half + 11, 0, -19), 160, new Vector3(8, 4.5f, 7), lit: false, ruined: true);
+            Props.House(transform, new Vector3(-half - 10, 0, -21), 195, new Vector3(9, 5, 7), burning: true, ruined: false);
+            Props.House(transform, new Vector3(half + 11, 0, -19), 160, new Vector3(8, 4.5f, 7), burning: false, ruined: true);
             Props.GothicTower(transform, new Vector3(-half * 0.2f, 0, -62), 3.5f, 26, false);
 
             // Set dressing needs no collision.
@@ -275,7 +275,7 @@ namespace BrateNo
             for (int i = 0; i < 7; i++)
                 Props.DeadTree(transform, new Vector3(Mathf.Lerp(-half - 6, half + 6, (i + UnityEngine.Random.Range(0.1f, 0.9f)) / 7f), 0, UnityEngine.Random.Range(-15f, -32f)),
                     UnityEngine.Random.Range(5f, 9f));
-            Props.Gallows(transform, new Vector3(-half * 0.55f, 0, -18), 180, bodies: 2);
+            Props.Gallows(transform, new Vector3(-half * 0.55f, 0, -18), 180, hanged: 2);
             for (int i = 0; i < 4; i++)
                 Props.Candles(transform, new Vector3(UnityEngine.Random.Range(-half, half), 0, UnityEngine.Random.Range(-12.4f, -14f)),
                     UnityEngine.Random.Range(3, 7));
@@ -581,7 +581,7 @@ namespace BrateNo
             for (int i = 0; i < bosses.Count; i++)
                 if (bosses[(start + i) % bosses.Count].Strike())
                 {
-                    Sfx.Play(SfxId.Roar, 0.35f, UnityEngine.Random.Range(0.4f, 0.55f), pitchSpread: 0.02f);
+                    Sfx.Play(SfxId.Roar, 0.35f, UnityEngine.Random.Range(0.4f, 0.55f), pitchJitter: 0.02f);
                     shake = 0.8f;
                     return;
                 }

@@ -378,7 +378,7 @@ namespace BrateNo
                 // at different spots when there are enough, each jittered up to 1.5 units.
                 Vector3 at = Ground(brood[(i + Random.Range(0, brood.Length)) % brood.Length]
                                     + new Vector3(Random.Range(-1.5f, 1.5f), 0f, Random.Range(-1.5f, 1.5f)));
-                Enemy hand = spawner.Spawn(HandDefinition, at, personable: false, elite: false);
+                Enemy hand = spawner.Spawn(HandDefinition, at, false);
                 hand.EquipmentNoReward = true;
                 hands.Add((hand, hand.Life));
                 Fx.Burst(FxKind.Puff, at + Vector3.up * 0.6f, Mire, 10, 2f, 1.1f, 1.2f, 0.6f);
@@ -392,7 +392,7 @@ namespace BrateNo
             if (spawner == null) return;
             float a = Random.Range(0f, Mathf.PI * 2f);
             Vector3 at = Ground(choirCenter + new Vector3(Mathf.Cos(a), 0f, Mathf.Sin(a)) * choirRadius);
-            Enemy wailer = spawner.Spawn(ChoirDefinition, at, personable: false, elite: false);
+            Enemy wailer = spawner.Spawn(ChoirDefinition, at, false);
             wailer.EquipmentNoReward = true;
             choir.Add((wailer, wailer.Life));
             Stingers.PlayAt(StingerId.Choir, at, 0.7f, 45f, 0.9f);

@@ -18,8 +18,8 @@ namespace BrateNo
             /// <summary>Intervals up from the root: tones[0] is the root itself, tones[1] the third (or the fifth of a power chord).</summary>
             public int[] tones;
             /// <summary>The seven steps of the mode under this chord, semitones from the tonic; a step
-            /// a semitone away from a chord tone is bent onto it, so a melody on the scale fits the
-            /// chord (the raised seventh under V in a minor key).</summary>
+            /// a semitone away from a missing chord tone is bent onto it, so a melody on the scale fits
+            /// the chord (the raised seventh under V in a minor key).</summary>
             public int[] scale;
 
             /// <summary>Whether a pitch, counted in semitones from the tonic in any octave, is one of the chord's tones.</summary>
@@ -108,16 +108,19 @@ namespace BrateNo
             else tones = new[] { 0, 3, 7 };
 
             var chord = new Chord { root = Mod(steps[degree], 12), tones = tones };
-            // Start from the mode and bend every step that sits a semitone off a chord tone onto it.
+            // Start from the mode and bend a step that sits a semitone off a missing chord tone onto
+            // it: a step below is raised first (the leading tone under V), else one above lowered.
+            // The tonic and steps that are chord tones themselves stay put.
             var scale = (int[])steps.Clone();
             foreach (int t in tones)
             {
                 int pc = Mod(chord.root + t, 12);
                 if (Array.IndexOf(scale, pc) >= 0) continue;
-                for (int d = 0; d < 7; d++)
+                for (int pass = 0; pass < 2; pass++)
                 {
-                    int off = Mod(pc - scale[d], 12);
-                    if (off == 1 || off == 11) { scale[d] = pc; break; }
+                    int d = 1;
+                    while (d < 7 && (Mod(pc - scale[d], 12) != (pass == 0 ? 1 : 11) || chord.Contains(scale[d]))) d++;
+                    if (d < 7) { scale[d] = pc; break; }
                 }
             }
             chord.scale = scale;

@@ -112,7 +112,7 @@ namespace BrateNo
             // first is never skipped.
             if (flopping) return false;
             // The fish flops out of the water - a cannonball you steer.
-            Controller.Dash(dir * 14f * AbilityReach + Vector3.up * 8.5f, 0.55f, 2f, passThroughEnemies: false);
+            Controller.Dash(dir * 14f * AbilityReach + Vector3.up * 8.5f, 0.55f, 2f);
             Health.GrantInvulnerability(0.6f);
             if (Anim != null) { Anim.Lean(65f, 0.6f); Anim.Throw(true, -170f, 0.5f); Anim.Throw(false, -170f, 0.5f); }
             flopping = true;

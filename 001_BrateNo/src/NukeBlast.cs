@@ -82,7 +82,7 @@ namespace BrateNo
 
             ThirdPersonCamera.Shake(0.85f);
             Sfx.PlayAt(SfxId.FireballBoom, ground, 1f, 650f, 0.58f, 40f);
-            Sfx.PlayAt(SfxId.DragonRumble, ground, 0.5f, 900f, 0.8f, cameraShare: 80f);
+            Sfx.PlayAt(SfxId.DragonRumble, ground, 0.5f, 900f, 0.8f, minDistance: 80f);
             var player = Player.Instance;
             // The readout appears over the player when there is one, since the blast point may be
             // off to the side or behind the camera.

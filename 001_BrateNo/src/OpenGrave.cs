@@ -430,7 +430,7 @@ namespace BrateNo
 					using var rodfx = AttackFx.Begin();
 					Fx.Burst(FxKind.Spark, RodTip, GraveLooks.Arc(t), 6 + t, 3f, 0.07f, 0.3f, 0.10f);
 					// Only a freshly opened grave crackles.
-					if (Fresh) GraveLooks.ChopZap(Position, transform.right, t);
+					if (Fresh) GraveLooks.ChopZap(Position, transform.right, t, false);
 				}
 			}
 			if (t == 0) { if (elmo != null) elmo.gameObject.SetActive(false); return; }
@@ -742,7 +742,7 @@ namespace BrateNo
 			float r = 3.5f * kit.PlayerStats.Get(StatType.Area);
 			using (Attunement.Begin(CarrierType.Summon))
 			AreaHits.Damage(kit.PlayerStats, transform.position, r, kit.EruptDamage, 0f,
-				e => e.Stun(2f), redirect: false, source: EquipmentDamage.Other, sourceAnchor: this);
+				e => e.Stun(2f), false, EquipmentDamage.Other, this);
 			Fx.Burst(FxKind.Debris, transform.position + Vector3.up * 0.3f, GraveDiggerKit.Dirt, 30,
 				6f, 0.12f, 0.8f, 1.5f);
 			Fx.Ring(transform.position + Vector3.up * 0.1f, GraveDiggerKit.Wisp, r, 30, 0.5f);

@@ -52,7 +52,7 @@ namespace BrateNo
             {
                 // Stored in a field because the cached OnSmack callback reads it for each hit.
                 smackDamage = full * (i == 0 ? 1f : 0.5f);
-                AreaHits.Damage(Stats, at, r, smackDamage, knockback: 5f, onHit: onSmack, equipmentKind: EquipmentDamage.Signature, carrier: this);
+                AreaHits.Damage(Stats, at, r, smackDamage, knockback: 5f, onHit: onSmack, equipmentKind: EquipmentDamage.Signature, equipmentSource: this);
             }
             if (kit != null)
             {
@@ -68,11 +68,11 @@ namespace BrateNo
                     overhead = !overhead;
                     kit.ModelAnimator.PlayAttack(
                         overhead ? ArmMoves.PillowOverhead : ArmMoves.PillowSide,
-                        loop: true, aim: near != null ? near.Position - at : Owner.forward, dwell: VolleyInterval);
+                        true, near != null ? near.Position - at : Owner.forward, VolleyInterval);
                 }
             }
             // Drawn at 0.85 below the owner origin and 80% of the reach.
-            Fx.Ring(at + Vector3.down * 0.85f, new Color(0.9f, 0.9f, 1f, 0.7f), r * 0.8f, duration: 0.3f);
+            Fx.Ring(at + Vector3.down * 0.85f, new Color(0.9f, 0.9f, 1f, 0.7f), r * 0.8f);
             Sfx.Play(SfxId.Whoosh, 0.35f, .65f);
             Sfx.Play(SfxId.Thwack, 0.3f, .6f);
             return true;

@@ -69,7 +69,7 @@ namespace BrateNo
         /// <summary>Builds a glowing, non-physical projectile object (not yet flying).</summary>
         public static Projectile Create(string name, PrimitiveType shape, Color color, Vector3 scale)
         {
-            var go = Prims.Make(shape, color, World.Root, name, collider: false, glow: true);
+            var go = Prims.Make(shape, color, World.Root, name, keepCollider: false, glow: true);
             go.transform.localScale = scale;
             go.SetActive(false);
             return go.AddComponent<Projectile>();

@@ -580,7 +580,7 @@ namespace BrateNo
                 if (Blades == null) return;
                 // Fling the hooked foe with the blades; failing that, cut a
                 // line from the player to it.
-                if (Blades.Fling(e.Position, 0.5f, 0.5f, chained: true, 0.6f)) return;
+                if (Blades.Fling(e.Position, 0.5f, 0.5f, true, 0.6f)) return;
                 FusionUtil.LineHit(Stats, Player.Position, e.Position, LineWidth, Blades.CurrentDamage, Element.Steel);
                 ZapArc.Play(Player.Position, e.Position, RepoManKit.Spectral, 0.2f, 0.05f);
             }

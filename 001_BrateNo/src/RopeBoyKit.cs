@@ -83,8 +83,8 @@ namespace BrateNo
             shock = RopeShock.On(this).Cord(grappleLine).Cord(tetherLine);
             holy = RopeHalo.On(this).Cord(grappleLine).Cord(tetherLine);
             if (Rig == null || Rig.Weight == null) return;
-            shock.Ball(Rig.Weight);
-            holy.Ball(Rig.Weight);
+            shock.Ball(Rig.Weight, 0.18f);
+            holy.Ball(Rig.Weight, 0.18f);
         }
 
         void ChargeAndBless()
@@ -139,7 +139,7 @@ namespace BrateNo
             if (Rig != null) Gear = Rig.gameObject.AddComponent<RopeBoyGear>();
 
             fire = RopeFire.On(this).Cord(grappleLine).Cord(tetherLine);
-            if (Rig != null && Rig.Weight != null) fire.Ball(Rig.Weight); // the glove BURNS
+            if (Rig != null && Rig.Weight != null) fire.Ball(Rig.Weight, 0.18f); // the glove BURNS
             DressLiveHoly();
             // Every Yanked raise, from ApplySnare or Fling, also counts toward the combo; a boss
             // hit calls CountYank directly instead.

@@ -213,14 +213,14 @@ namespace BrateNo
             // his weight is spread, not placed — a long stride lift each step, but they plant (flat feet)
             legs = new[]
             {
-                Leg(hipL, new Vector3(-2.2f, 0, 0), 0.00f, 1, 0, plants: true),
-                Leg(hipR, new Vector3( 2.2f, 0, 0), 0.50f, 1, 0, plants: true),
+                Leg(hipL, new Vector3(-2.2f, 0, 0), 0.00f, 1, 0, flatFoot: true),
+                Leg(hipR, new Vector3( 2.2f, 0, 0), 0.50f, 1, 0, flatFoot: true),
             };
             // Only the left leg is scaled, so the two strides are uneven.
             legs[0].LiftScale = 0.45f;                              // the far leg barely leaves the ground
             legs[0].StrideScale = 0.8f;
-            armL = Leg(shoulderL, Vector3.zero, 0, -1, 0, plants: true);
-            armR = Leg(shoulderR, Vector3.zero, 0, -1, 0, plants: true);
+            armL = Leg(shoulderL, Vector3.zero, 0, -1, 0, flatFoot: true);
+            armR = Leg(shoulderR, Vector3.zero, 0, -1, 0, flatFoot: true);
         }
 
         public override void OnDeath(Enemy e)

@@ -389,7 +389,7 @@ namespace BrateNo
             return s;
         }
 
-        static Transform Prop(PropModel m, Vector3 pos, float yaw,
+        static Transform Prop(PropModel m, Vector3 pos, float yaw = 0f,
             bool collider = false, float scale = 1f, Vector3 tilt = default)
         {
             return VoxelProps.Place(PropRoot, m, Up(pos), yaw, scale, collider, tilt);
@@ -426,12 +426,12 @@ namespace BrateNo
                 9f + size * 5f, 2.6f, 0.3f);
         }
 
-        static void CandleLight(Vector3 pos, int variant = -1, bool light = true)
+        static void CandleLight(Vector3 pos, int variant = -1, bool lit = true)
         {
             // A negative variant picks one of six at random; zero or more is used as given.
             Transform mount = VoxelProps.Place(LightRoot, VoxelProps.Candles(variant < 0 ? RI(0, 6) : variant),
                 Up(pos), R(0f, 360f), 1f, false, default, "Candles");
-            if (light) VoxelProps.AddLight(mount, new Vector3(0f, 0.6f, 0f),
+            if (lit) VoxelProps.AddLight(mount, new Vector3(0f, 0.6f, 0f),
                 new Color(1f, 0.72f, 0.4f), 5f, 1.6f, 0.25f);
         }
 

@@ -81,7 +81,7 @@ namespace BrateNo {
             new[] { new Vector2(-96f, 74f), new Vector2(-108f, 78f), new Vector2(-114f, 84f), new Vector2(-114f, 96f), new Vector2(-128f, 98f), new Vector2(-140f, 99f),
                     new Vector2(-140f, 108f), new Vector2(-124f, 110f), new Vector2(-121f, 132f) },
         };
-        private static readonly (float, float, float, float, int)[] GravePlots = {
+        private static readonly (float x0, float x1, float z0, float z1, int face)[] GravePlots = {
             (-72f, -56f, 78f, 128f, -1), (-72f, -56f, 150f, 176f, -1), (-110f, -99f, 128f, 158f, 1), (-92f, -81f, 154f, 172f, -1),
             (-142f, -126f, 112f, 140f, 1), (-142f, -126f, 148f, 178f, 1), (-144f, -128f, 198f, 246f, 1), (-70f, -56f, 214f, 250f, -1),
         };
@@ -163,6 +163,23 @@ namespace BrateNo {
         /// The map spans 360 m in x (-150 to 210) and 642 m in z (-261 to 381).
         /// </summary>
         private static readonly Rect MapRect = Rect.MinMaxRect(-150f, -261f, 210f, 381f);
+
+        // A flattened ground patch: its centre, flat radius, blend shoulder, surface height,
+        // whether it stays dry, and its outline (a default outline is a plain circle).
+        private struct Pad { public Vector2 c; public float flat, blend, y; public bool dry; public Outline o; }
+        // A pad's or keep-out's shape: turned, stretched along the turn, wobbled by a seeded noise,
+        // and given a face that steps up past faceAt along faceDir.
+        private struct Outline { public float turn, stretch, wobble, faceDir, faceAt; public int seed; }
+        // An area where nothing may be placed.
+        private struct KeepOut { public Vector2 c; public float r; public Outline o; }
+        // The castle's buildings, dealt to its plots by BuildCastle.
+        private enum Building { Stables, Smithy, Barracks, Chapel, Storehouse, Ruin }
+        // The rooms off the crypt's galleries.
+        private enum CryptRoom { Prison, Torture, Ossuary, Chapel, Niches, Flooded, CaveIn }
+        // An archer tower's place: on the front wall or the side wall, and how far along it.
+        private struct TowerFrame { public bool front; public float along; }
+        // A vault's run: along z or x, from a0 to a1, at cross position c.
+        private struct VaultRun { public bool alongZ; public float a0, a1, c; }
 
         private sealed class Scenery { public readonly VoxelWorld W = new VoxelWorld(); public readonly float Size; private readonly float k;
             public Scenery(float size) { Size = size; k = 0.5f / size; }

@@ -83,7 +83,7 @@ public static partial class StageBuilder {
 		CandleLight(new Vector3(p.x + 1.3f, 1f, p.z), 2, true);
 		Prop(VoxelProps.Skull(), new Vector3(p.x + 1f, 1f, p.z + .6f), -90f);
 		Prop(VoxelProps.StatueHead(1, true), new Vector3(p.x + 0.8f, 1f, p.z - 0.4f), -90f);
-		Skulls(p + new Vector3(3f, 0f, 0f), 5);
+		Skulls(p + new Vector3(3f, 0f, 0f), 5, 1.5f);
 		W.Splat(p.x + 3f, p.z, 2.5f, 0f, Block.Blood, 0.5f, 22);
 		ScareRoot("Whispers", p + Vector3.up).gameObject
 			.AddComponent<WhisperZone>().maxDistance = 8f;

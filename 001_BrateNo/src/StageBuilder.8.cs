@@ -224,7 +224,7 @@ namespace BrateNo
 		// Some watch a little and then turn your way.
 		static void Gargoyle(Vector3 p, float yaw)
 		{
-			Transform t = Prop(VoxelProps.Gargoyle(), p, yaw);
+			Transform t = Prop(VoxelProps.Gargoyle(false), p, yaw);
 			// Only about 40% of gargoyles get the turning head. The rest stay as static props.
 			if (!Chance(0.4f)) { return; }
 			WatchingHead eyes = t.gameObject.AddComponent<WatchingHead>();

@@ -575,7 +575,7 @@ namespace BrateNo
                     Block.Air, 0);
             }
             W.Splat(bx, bz, 3.5f, y, Block.Blood, 0.5f, 303);
-            Prop(VoxelProps.BonePile(2), new Vector3(bx, 0, bz), R(0, 360f), after: true);
+            Prop(VoxelProps.BonePile(2), new Vector3(bx, 0, bz), R(0, 360f), collider: true);
             CandleLight(new Vector3(bx + 2.2f, 0, bz - 1), 3, true);
             CandleLight(new Vector3(bx - 2f, 0, bz + 1.5f), -1, false);
             Chest(new Vector3(bx + 1.5f, 0, bz + 2.2f));
@@ -606,7 +606,7 @@ namespace BrateNo
             for (int i = 0; i < 6; i++)
                 Corpse(new Vector3(bx + R(-6f, 6f), 0, bz + R(-6, 6f)));
             for (int i = 0; i < 4; i++) Skeleton(new Vector3(bx + R(-7, 7f), 0, bz + R(-7, 7f)));
-            Prop(VoxelProps.Cart(), new Vector3(bx + 3, 0, bz - 2), R(0, 360f), after: true,
+            Prop(VoxelProps.Cart(), new Vector3(bx + 3, 0, bz - 2), R(0, 360f), collider: true,
                 tilt: new Vector3(0f, 0f, R(14f, TownR)));
             Chest(new Vector3(bx - 3.5f, 0, bz + 1));
             Sign(new Vector3(bx + 8, 0, bz + 8), R(-20f, 20f) - 135f, "IT IS DEEPER\nTHAN IT LOOKS");

@@ -136,7 +136,7 @@ public static partial class StageBuilder
         W.ArchX(171f, GaolCellLen, y, 5f, 6f, 8.5f);
         CryptFloor(8f, DropZ0, 21f, 178f, Block.Planks, 1f, Block.Flagstone);
         Prop(VoxelProps.FeastTable(0), new Vector3(14f, y, OublietteZ0), 90f);
-        Prop(VoxelProps.Chair(warped: false), new Vector3(14f, y, HoleZ0), HoleZ1, false);
+        Prop(VoxelProps.Chair(toppled: false), new Vector3(14f, y, HoleZ0), HoleZ1, false);
         for (int i = 0; i < 4; i++)
         {
             int links = RI(20, 40);
@@ -447,7 +447,7 @@ public static partial class StageBuilder
         Message(new Vector3(v.x0 + 0.05f, low + 3.8f, 157f), -90f, "WE WERE\nLORDS", FarScale);
     }
 
-    // --- the Lord's Guard: coffins, exploding statues, a barred trial ---
+    // --- the Lord's Guard: coffins, statues, a barred trial ---
     private static void LordsGuard((float x0, float z0, float x1, float z1) v)
     {
         float low = CryptY;
@@ -465,8 +465,8 @@ public static partial class StageBuilder
         }
 
         Prop(VoxelProps.Altar(), new Vector3(-80f, low, v.z1 - 10f), HoleZ1);
-        Statue(new Vector3(v.x0 + 1.5f, low, v.z1 - 2f), 135f, exploding: true);
-        Statue(new Vector3(v.x1 - 1.5f, low, v.z1 - 2f), -135f, exploding: true);
+        Statue(new Vector3(v.x0 + 1.5f, low, v.z1 - 2f), 135f, false);
+        Statue(new Vector3(v.x1 - 1.5f, low, v.z1 - 2f), -135f, false);
         // the retainers rise from the coffins; bars seal both arches until
         // the chamber is cleared
         Room(new TrialRoom

@@ -110,7 +110,7 @@ namespace BrateNo
             for (int i = 0; i < bars.Length; i++)
             {
                 var b = bars[i];
-                var gate = VoxelProps.Place(Rooms.transform, VoxelProps.Portcullis(b.width, b.height), b.at, b.yaw, 1f, blocks: true, name: "Trial Bars");
+                var gate = VoxelProps.Place(Rooms.transform, VoxelProps.Portcullis(b.width, b.height), b.at, b.yaw, 1f, collider: true, name: "Trial Bars");
                 // The bars stay hidden until the trial wakes; MoveBars shows them as they fall.
                 gate.gameObject.SetActive(false);
                 barProps.Add(gate);
@@ -193,9 +193,9 @@ namespace BrateNo
         {
             if (slain[i] || RoomObjective.Spawner == null) return;
             Vector3 p = Floor(guards[i]);
-            // counts: false keeps elites out of the wave tally, and the mark never expires so they
-            // stay marked on the HUD.
-            var e = RoomObjective.Spawner.Spawn(GuardDefinition(), p, onGround: true, counts: false);
+            // Raised elite, outside the wave tally, and the mark never expires so they stay marked
+            // on the HUD.
+            var e = RoomObjective.Spawner.Spawn(GuardDefinition(), p, true);
             e.MarkedUntil = float.MaxValue;
             alive[i] = e;
             // The prop the guard rises from is hidden while it lives.
@@ -355,7 +355,7 @@ namespace BrateNo
             // awards the chest.
             for (int i = 0; i < alive.Length; i++)
                 if (alive[i] != null && alive[i].IsAlive)
-                    alive[i].TakeDamage(1e9f, isCrit: false, direction: Vector3.zero);
+                    alive[i].TakeDamage(1e9f, false, Vector3.zero);
         }
     }
 }

@@ -96,7 +96,7 @@ namespace BrateNo
             DrawVault(new Rect(left + panelW + gap, top + rise, vaultW, bottom - top), onPage, panelA);
 
             // Returns true on the frame BACK is pressed; the page draws nothing else that returns.
-            return UIKit.Button(new Rect(left, h - 94f, 340f, 64f), "BACK", Gold, keyHint: "Esc");
+            return UIKit.Button(new Rect(left, h - 94f, 340f, 64f), "BACK", Gold, key: "Esc");
         }
 
         // ---- panels ------------------------------------------

@@ -100,15 +100,15 @@ namespace BrateNo
             /// This returns a new pen on the same Art. The current pen is left as it was, so
             /// sibling parts can branch from one posture.
             /// </summary>
-            public Pen At(float x, float y, float s = 1f, float deg = 0f, bool flip = false)
+            public Pen At(float x, float y, float s = 1f, float deg = 0f, bool mirror = false)
             {
-                return new Pen(A, X.Then(EmblemPainter.V(x, y), s, deg, flip));
+                return new Pen(A, X.Then(EmblemPainter.V(x, y), s, deg, mirror));
             }
             // Same seat, so a layer written in one pen's numbers lands where it
             // would have as its own picture.
-            public Pen At(Vector2 p, float s = 1f, float deg = 0f, bool flip = false)
+            public Pen At(Vector2 p, float s = 1f, float deg = 0f, bool mirror = false)
             {
-                return new Pen(A, X.Then(p, s, deg, flip));
+                return new Pen(A, X.Then(p, s, deg, mirror));
             }
             public Vector2 P(Vector2 local) { return X.P(local); }
             // Composed onto the view, so a posture scales and turns the shape it

@@ -86,9 +86,13 @@ namespace BrateNo
             }
         }
 
-        // A facing rat. Dazed crosses out its eye. Every hue is a parameter; the short
-        // form draws it in the default rat colours.
-        static void Rat(Pen p, bool dazed = false) => Rat(p, dazed, RatFur, RatBelly, RatPink, RatEye);
+        // A facing rat. Dazed crosses out its eye; transparent draws it half see-through. Every hue is a
+        // parameter; the short form draws it in the default rat colours.
+        static void Rat(Pen p, bool dazed = false, bool transparent = false)
+        {
+            if (transparent) p.A.Alpha *= 0.5f;
+            Rat(p, dazed, RatFur, RatBelly, RatPink, RatEye);
+        }
         static void Rat(Pen p, bool dazed, Color fur, Color belly, Color pink, Color eye)
         {
             // Tail up and back so it doesn't read as steam.

@@ -246,19 +246,21 @@ namespace BrateNo
         static int Width(string text) => text.Length * 4 - 1;
 
         /// <summary>
-        /// Raised 3x5 lettering in the plane z, centred on x, its top row at y. With
-        /// <paramref name="back"/> the text runs the other way, so it reads from behind.
+        /// Raised 3x5 lettering in the plane z, centred on x, its top row at y. It reads from the
+        /// front, where the viewer's right is -x; with <paramref name="back"/> it reads from
+        /// behind and runs toward +x.
         /// </summary>
         public static void Text(VoxelGrid g, string text, int x, int y, int z, Color c, bool back = false)
         {
             int start = x - (Width(text) - 1) / 2, end = start + Width(text) - 1;
             foreach (var (across, down) in Pixels(text))
-                g.Set(back ? end - across : start + across, y - down, z, c);
+                g.Set(back ? start + across : end - across, y - down, z, c);
         }
 
         /// <summary>
-        /// Raised lettering on a side, in the plane x, running along z and centred on z; with
-        /// <paramref name="mirror"/> it runs toward -z.
+        /// Raised lettering on a side, in the plane x, centred on z, its top row at y. It runs
+        /// toward +z, reading from the +x side; with <paramref name="mirror"/> it runs toward -z,
+        /// reading from the -x side.
         /// </summary>
         public static void TextSide(VoxelGrid g, string text, int z, int y, int x, Color c, bool mirror = false)
         {
@@ -276,7 +278,7 @@ namespace BrateNo
             int start = x - (Width(text) - 1) / 2, end = start + Width(text) - 1;
             foreach (var (across, down) in Pixels(text))
             {
-                int px = back ? end - across : start + across;
+                int px = back ? start + across : end - across;
                 int z = Surface(g, px, y - down, back, -64, 64);
                 if (z != int.MinValue) g.Set(px, y - down, z, c);
             }

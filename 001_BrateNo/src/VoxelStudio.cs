@@ -195,12 +195,12 @@ namespace BrateNo
         {
             legs = new LegSpec[]
             {
-                Leg(Rig.Find("HipL"), new Vector3(-2.5f, 0f, 0f), 0f, invert: true),
-                Leg(Rig.Find("HipR"), new Vector3(2.5f, 0f, 0f), 0.5f, invert: true),
+                Leg(Rig.Find("HipL"), new Vector3(-2.5f, 0f, 0f), 0f, flatFoot: true),
+                Leg(Rig.Find("HipR"), new Vector3(2.5f, 0f, 0f), 0.5f, flatFoot: true),
             };
-            // dir -1 with no inversion points the arm chain downward from the shoulder.
-            armL = Leg(shoulderL, new Vector3(-6f, 0f, -4f), 0f, dir: -1f, invert: false);
-            armR = Leg(shoulderR, new Vector3(6f, 0f, -4f), 0f, dir: -1f, invert: false);
+            // bend -1 with no flat foot points the arm chain downward from the shoulder.
+            armL = Leg(shoulderL, new Vector3(-6f, 0f, -4f), 0f, bend: -1f, flatFoot: false);
+            armR = Leg(shoulderR, new Vector3(6f, 0f, -4f), 0f, bend: -1f, flatFoot: false);
         }
 
         public override void Vocalize(Enemy e, float volume) { }

@@ -156,7 +156,7 @@ namespace BrateNo
 
         public void ReportFired() => RaiseFired();
 
-        public bool FireVolleyFrom(UnityEngine.Vector3 origin, float scale)
+        public bool FireVolleyFrom(UnityEngine.Vector3 origin, float scale = 1f)
         {
             if (!FireFrom(origin, scale)) return false;
             RaiseFired();

@@ -409,7 +409,7 @@ namespace BrateNo
 
         protected float BoneLen(int bone) => Rig.LocalPositions[bone].magnitude;
 
-        protected LegSpec Leg(int upper, Vector3 neutralVoxels, float phaseOffset,
+        protected LegSpec Leg(int upper, Vector3 neutralVoxels, float phaseOffset = 0f,
                               float bend = 1f, float yaw = 0f, bool flatFoot = true)
         {
             // Leg assumes the upper, lower and end bones are consecutive indices, with each length
@@ -485,7 +485,7 @@ namespace BrateNo
             return new Vector2(z, x);
         }
 
-        protected static float Bank(MonsterBody b, float amount, float max)
+        protected static float Bank(MonsterBody b, float amount = 0.01f, float max = 10f)
         {
             // Banking grows with both turn rate and forward speed, so turning on the spot gives
             // none.

@@ -376,12 +376,6 @@ namespace UnityEngine
 
         internal static List<GameObject> LiveList => s_All;
 
-        // A copy, so callers may create and destroy objects while they walk it.
-        internal static GameObject[] LiveSnapshot()
-        {
-            return s_All.ToArray();
-        }
-
         internal static List<GameObject> LiveRoots()
         {
             var roots = new List<GameObject>();

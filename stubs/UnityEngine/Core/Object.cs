@@ -134,21 +134,6 @@ namespace UnityEngine
                 DestroyNow(root);
         }
 
-        // Every live GameObject and component, in creation order.
-        internal static IEnumerable<Object> AllLive
-        {
-            get
-            {
-                foreach (GameObject go in GameObject.LiveSnapshot())
-                {
-                    if (go.m_Destroyed) continue;
-                    yield return go;
-                    foreach (Component c in go.m_Components.ToArray())
-                        if (!c.m_Destroyed) yield return c;
-                }
-            }
-        }
-
         // For stand-in types: called once when this object is destroyed (after OnDestroy for a behaviour), e.g. to
         // drop it from a registry.
         internal virtual void OnDestroyedInternal() { }

@@ -27,7 +27,7 @@ namespace UnityEngine
         public Quaternion localRotation
         {
             get { return m_LocalRotation; }
-            set { m_LocalRotation = value; }
+            set { m_LocalRotation = Quaternion.Normalize(value); }
         }
 
         public Vector3 localScale
@@ -39,7 +39,7 @@ namespace UnityEngine
         public Vector3 localEulerAngles
         {
             get { return m_LocalRotation.eulerAngles; }
-            set { m_LocalRotation = Quaternion.Euler(value); }
+            set { m_LocalRotation = Quaternion.Normalize(Quaternion.Euler(value)); }
         }
 
         // ---- world ------------------------------------------------------------------------------------------
@@ -58,7 +58,7 @@ namespace UnityEngine
                 for (Transform t = m_Parent; t != null; t = t.m_Parent) r = t.m_LocalRotation * r;
                 return r;
             }
-            set { m_LocalRotation = m_Parent == null ? value : Quaternion.Inverse(m_Parent.rotation) * value; }
+            set { m_LocalRotation = Quaternion.Normalize(m_Parent == null ? value : Quaternion.Inverse(m_Parent.rotation) * value); }
         }
 
         public Vector3 eulerAngles
@@ -170,7 +170,7 @@ namespace UnityEngine
         public void Rotate(Vector3 eulers, Space relativeTo)
         {
             Quaternion q = Quaternion.Euler(eulers.x, eulers.y, eulers.z);
-            if (relativeTo == Space.Self) m_LocalRotation = m_LocalRotation * q;
+            if (relativeTo == Space.Self) m_LocalRotation = Quaternion.Normalize(m_LocalRotation * q);
             else rotation = q * rotation;
         }
 
@@ -191,7 +191,7 @@ namespace UnityEngine
 
         public void Rotate(Vector3 axis, float angle, Space relativeTo)
         {
-            if (relativeTo == Space.Self) m_LocalRotation = m_LocalRotation * Quaternion.AngleAxis(angle, axis);
+            if (relativeTo == Space.Self) m_LocalRotation = Quaternion.Normalize(m_LocalRotation * Quaternion.AngleAxis(angle, axis));
             else rotation = Quaternion.AngleAxis(angle, axis) * rotation;
         }
 

@@ -6,6 +6,9 @@ namespace UnityEngine
 {
     public static class GeometryUtility
     {
+        public static void CalculateFrustumPlanes(Camera camera, Plane[] planes) =>
+            CalculateFrustumPlanes(camera.projectionMatrix * camera.worldToCameraMatrix, planes);
+
         public static Plane[] CalculateFrustumPlanes(Matrix4x4 worldToProjectionMatrix)
         {
             Plane[] planes = new Plane[6];

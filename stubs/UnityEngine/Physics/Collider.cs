@@ -6,15 +6,24 @@ namespace UnityEngine
 {
     public class Collider : Component
     {
-        internal int m_RegistryIndex = -1;
+        [System.NonSerialized] internal int m_RegistryIndex = -1;
+        // Broadphase bookkeeping (PhysicsWorld): which list holds it, how long it has kept still, the cells it is in.
+        [System.NonSerialized] internal int m_Sleep;
+        [System.NonSerialized] internal int m_ListIndex = -1;
+        [System.NonSerialized] internal int m_SleeperIndex = -1;
+        [System.NonSerialized] internal int m_StillFrames;
+        [System.NonSerialized] internal int m_ChangeCount;
+        [System.NonSerialized] internal int m_SeenChangeCount;
+        [System.NonSerialized] internal int m_Stamp;
+        [System.NonSerialized] internal int m_CellX0, m_CellZ0, m_CellX1, m_CellZ1;
         bool m_Enabled = true;
 
         // World shape cache.
-        internal Affine m_World;
-        internal Aabb m_WorldBounds;
-        internal bool m_ShapeValid;
+        [System.NonSerialized] internal Affine m_World;
+        [System.NonSerialized] internal Aabb m_WorldBounds;
+        [System.NonSerialized] internal bool m_ShapeValid;
         internal int m_ShapeVersion;      // raised by the shape's setters
-        int m_BuiltShapeVersion = -1;
+        [System.NonSerialized] int m_BuiltShapeVersion = -1;
 
         struct Link
         {
@@ -22,8 +31,8 @@ namespace UnityEngine
             public float px, py, pz, qx, qy, qz, qw, sx, sy, sz;
         }
 
-        Link[] m_Chain = new Link[4];
-        int m_ChainLength = -1;
+        [System.NonSerialized] Link[] m_Chain = new Link[4];
+        [System.NonSerialized] int m_ChainLength = -1;
 
         public Collider()
         {
@@ -74,6 +83,7 @@ namespace UnityEngine
             bool changed = m_BuiltShapeVersion != m_ShapeVersion || ChainChanged(tr) || SourceChanged();
             if (!changed) return m_ShapeValid;
             SnapshotChain(tr);
+            m_ChangeCount++;
             m_BuiltShapeVersion = m_ShapeVersion;
             m_ShapeValid = RebuildShape();
             if (m_ShapeValid && !(m_WorldBounds.min.IsFinite && m_WorldBounds.max.IsFinite)) m_ShapeValid = false;
@@ -193,6 +203,19 @@ namespace UnityEngine
             double l = v.Length;
             if (l <= cr) return p;
             return c + v * (cr / l);
+        }
+
+        // The world segment and radius of a capsule of the given local height and radius along a world axis
+        // vector (whose length is the scale along it) with the scale across it.
+        internal static bool BuildCapsule(D3 c, D3 axis, float height, float radius, double across, out D3 a, out D3 b, out double r)
+        {
+            double along = axis.Length;
+            r = System.Math.Abs(radius) * across;
+            double half = System.Math.Max(0, System.Math.Abs(height) * along * 0.5 - r);
+            D3 unit = along > 1e-300 ? axis / along : D3.Up;
+            a = c - unit * half;
+            b = c + unit * half;
+            return r > 0 || half > 0;
         }
 
         internal static Aabb RoundBounds(D3 ca, D3 cb, double cr)

@@ -143,13 +143,38 @@ namespace UnityEngine
                 D3 c = centroid[order[i]];
                 keys[i] = axis == 0 ? c.x : axis == 1 ? c.y : c.z;
             }
-            Array.Sort(keys, order, start, count);
             int half = count / 2;
+            Select(keys, order, start, start + count - 1, start + half);
             nodes[index] = new Node { box = box, first = 0, count = 0 };
             BuildNode(order, start, half, centroid, triBox, keys);
             int second = BuildNode(order, start + half, count - half, centroid, triBox, keys);
             nodes[index].first = second;
             return index;
+        }
+
+        // Partially orders keys[lo..hi] (and order alongside) so that the k-th is in place, smaller ones before it
+        // and larger ones after.
+        static void Select(double[] keys, int[] order, int lo, int hi, int k)
+        {
+            while (hi > lo)
+            {
+                double pivot = keys[(lo + hi) >> 1];
+                int i = lo, j = hi;
+                while (i <= j)
+                {
+                    while (keys[i] < pivot) i++;
+                    while (keys[j] > pivot) j--;
+                    if (i <= j)
+                    {
+                        double kt = keys[i]; keys[i] = keys[j]; keys[j] = kt;
+                        int ot = order[i]; order[i] = order[j]; order[j] = ot;
+                        i++; j--;
+                    }
+                }
+                if (k <= j) hi = j;
+                else if (k >= i) lo = i;
+                else return;
+            }
         }
 
         public Aabb Bounds => nodeCount > 0 ? nodes[0].box : Aabb.Empty;
@@ -207,6 +232,7 @@ namespace UnityEngine
                 if (node.count > 0)
                 {
                     for (int i = node.first; i < node.first + node.count; i++) visitor.Visit(i, ref tmax);
+                    if (tmax < 0) return;   // the visitor has what it wanted
                     continue;
                 }
                 if (sp + 2 > stack.Length) Array.Resize(ref s_Stack, stack.Length * 2);

@@ -49,7 +49,8 @@ namespace UnityEngine
                             s_Cameras.RemoveAt(i--);
                             continue;
                         }
-                        if (c.enabled && c.gameObject.activeInHierarchy && c.CompareTag("MainCamera")) return c;
+                        var go = c.gameObject;
+                        if ((object)go != null && c.enabled && go.activeInHierarchy && go.CompareTag("MainCamera")) return c;
                     }
                 }
                 return null;

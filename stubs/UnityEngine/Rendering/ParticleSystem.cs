@@ -58,26 +58,27 @@ namespace UnityEngine
     [RequireComponent(typeof(ParticleSystemRenderer))]
     public sealed class ParticleSystem : Component
     {
-        private readonly MainData m_Main = new MainData();
-        private readonly EmissionData m_Emission = new EmissionData();
-        private readonly ShapeData m_Shape = new ShapeData();
-        private readonly ColorData m_Color = new ColorData();
-        private readonly SizeData m_Size = new SizeData();
-        private readonly NoiseData m_Noise = new NoiseData();
-        private readonly VelocityData m_Velocity = new VelocityData();
-        private readonly LimitData m_Limit = new LimitData();
-        private readonly RotationData m_Rotation = new RotationData();
+        // Module settings are value fields of the system, so an instantiated copy gets its own.
+        private MainData m_Main = new MainData();
+        private EmissionData m_Emission = new EmissionData();
+        private ShapeData m_Shape = new ShapeData();
+        private ColorData m_Color = new ColorData();
+        private SizeData m_Size = new SizeData();
+        private NoiseData m_Noise = new NoiseData();
+        private VelocityData m_Velocity = new VelocityData();
+        private LimitData m_Limit = new LimitData();
+        private RotationData m_Rotation = new RotationData();
         private bool m_Playing;
 
-        public MainModule main => new MainModule(m_Main);
-        public EmissionModule emission => new EmissionModule(m_Emission);
-        public ShapeModule shape => new ShapeModule(m_Shape);
-        public ColorOverLifetimeModule colorOverLifetime => new ColorOverLifetimeModule(m_Color);
-        public SizeOverLifetimeModule sizeOverLifetime => new SizeOverLifetimeModule(m_Size);
-        public NoiseModule noise => new NoiseModule(m_Noise);
-        public VelocityOverLifetimeModule velocityOverLifetime => new VelocityOverLifetimeModule(m_Velocity);
-        public LimitVelocityOverLifetimeModule limitVelocityOverLifetime => new LimitVelocityOverLifetimeModule(m_Limit);
-        public RotationOverLifetimeModule rotationOverLifetime => new RotationOverLifetimeModule(m_Rotation);
+        public MainModule main => new MainModule(this);
+        public EmissionModule emission => new EmissionModule(this);
+        public ShapeModule shape => new ShapeModule(this);
+        public ColorOverLifetimeModule colorOverLifetime => new ColorOverLifetimeModule(this);
+        public SizeOverLifetimeModule sizeOverLifetime => new SizeOverLifetimeModule(this);
+        public NoiseModule noise => new NoiseModule(this);
+        public VelocityOverLifetimeModule velocityOverLifetime => new VelocityOverLifetimeModule(this);
+        public LimitVelocityOverLifetimeModule limitVelocityOverLifetime => new LimitVelocityOverLifetimeModule(this);
+        public RotationOverLifetimeModule rotationOverLifetime => new RotationOverLifetimeModule(this);
 
         public bool isPlaying => m_Playing;
         public int particleCount => 0;
@@ -185,8 +186,9 @@ namespace UnityEngine
         }
 
         // Module state lives in the system; the module structs are views on it, as Unity's are.
-        private sealed class MainData
+        private struct MainData
         {
+            public MainData() { }
             public float duration = 5f;
             public bool loop = true, prewarm, playOnAwake = true, startRotation3D, useUnscaledTime;
             public MinMaxCurve startLifetime = 5f, startSpeed = 5f, startSize = 1f, startRotation = 0f, gravityModifier = 0f;
@@ -195,116 +197,118 @@ namespace UnityEngine
             public ParticleSystemSimulationSpace simulationSpace = ParticleSystemSimulationSpace.Local;
         }
 
-        private sealed class EmissionData { public bool enabled = true; public MinMaxCurve rateOverTime = 10f; }
-        private sealed class ShapeData
+        private struct EmissionData { public EmissionData() { } public bool enabled = true; public MinMaxCurve rateOverTime = 10f; }
+        private struct ShapeData
         {
+            public ShapeData() { }
             public bool enabled = true;
             public ParticleSystemShapeType shapeType = ParticleSystemShapeType.Cone;
             public float angle = 25f, radius = 1f;
             public Vector3 scale = Vector3.one;
         }
-        private sealed class ColorData { public bool enabled; public MinMaxGradient color = Color.white; }
-        private sealed class SizeData { public bool enabled; public MinMaxCurve size = 1f; }
-        private sealed class NoiseData { public bool enabled; public float frequency = 0.5f; public MinMaxCurve strength = 1f; }
-        private sealed class VelocityData
+        private struct ColorData { public ColorData() { } public bool enabled; public MinMaxGradient color = Color.white; }
+        private struct SizeData { public SizeData() { } public bool enabled; public MinMaxCurve size = 1f; }
+        private struct NoiseData { public NoiseData() { } public bool enabled; public float frequency = 0.5f; public MinMaxCurve strength = 1f; }
+        private struct VelocityData
         {
+            public VelocityData() { }
             public bool enabled;
             public ParticleSystemSimulationSpace space = ParticleSystemSimulationSpace.Local;
             public MinMaxCurve x = 0f, y = 0f, z = 0f;
         }
-        private sealed class LimitData { public bool enabled; public MinMaxCurve limit = 1f, drag = 0f; }
-        private sealed class RotationData { public bool enabled; public MinMaxCurve z = 0.7853982f; }
+        private struct LimitData { public LimitData() { } public bool enabled; public MinMaxCurve limit = 1f, drag = 0f; }
+        private struct RotationData { public RotationData() { } public bool enabled; public MinMaxCurve z = 0.7853982f; }
 
         public struct MainModule
         {
-            private readonly MainData d;
-            internal MainModule(object data) { d = (MainData)data; }
-            public float duration { get => d.duration; set => d.duration = value; }
-            public bool loop { get => d.loop; set => d.loop = value; }
-            public bool prewarm { get => d.prewarm; set => d.prewarm = value; }
-            public bool playOnAwake { get => d.playOnAwake; set => d.playOnAwake = value; }
-            public MinMaxCurve startLifetime { get => d.startLifetime; set => d.startLifetime = value; }
-            public MinMaxCurve startSpeed { get => d.startSpeed; set => d.startSpeed = value; }
-            public MinMaxCurve startSize { get => d.startSize; set => d.startSize = value; }
-            public MinMaxCurve startRotation { get => d.startRotation; set => d.startRotation = value; }
-            public bool startRotation3D { get => d.startRotation3D; set => d.startRotation3D = value; }
-            public MinMaxGradient startColor { get => d.startColor; set => d.startColor = value; }
-            public MinMaxCurve gravityModifier { get => d.gravityModifier; set => d.gravityModifier = value; }
-            public int maxParticles { get => d.maxParticles; set => d.maxParticles = value; }
-            public ParticleSystemSimulationSpace simulationSpace { get => d.simulationSpace; set => d.simulationSpace = value; }
-            public bool useUnscaledTime { get => d.useUnscaledTime; set => d.useUnscaledTime = value; }
+            private readonly ParticleSystem s;
+            internal MainModule(ParticleSystem system) { s = system; }
+            public float duration { get => s.m_Main.duration; set => s.m_Main.duration = value; }
+            public bool loop { get => s.m_Main.loop; set => s.m_Main.loop = value; }
+            public bool prewarm { get => s.m_Main.prewarm; set => s.m_Main.prewarm = value; }
+            public bool playOnAwake { get => s.m_Main.playOnAwake; set => s.m_Main.playOnAwake = value; }
+            public MinMaxCurve startLifetime { get => s.m_Main.startLifetime; set => s.m_Main.startLifetime = value; }
+            public MinMaxCurve startSpeed { get => s.m_Main.startSpeed; set => s.m_Main.startSpeed = value; }
+            public MinMaxCurve startSize { get => s.m_Main.startSize; set => s.m_Main.startSize = value; }
+            public MinMaxCurve startRotation { get => s.m_Main.startRotation; set => s.m_Main.startRotation = value; }
+            public bool startRotation3D { get => s.m_Main.startRotation3D; set => s.m_Main.startRotation3D = value; }
+            public MinMaxGradient startColor { get => s.m_Main.startColor; set => s.m_Main.startColor = value; }
+            public MinMaxCurve gravityModifier { get => s.m_Main.gravityModifier; set => s.m_Main.gravityModifier = value; }
+            public int maxParticles { get => s.m_Main.maxParticles; set => s.m_Main.maxParticles = value; }
+            public ParticleSystemSimulationSpace simulationSpace { get => s.m_Main.simulationSpace; set => s.m_Main.simulationSpace = value; }
+            public bool useUnscaledTime { get => s.m_Main.useUnscaledTime; set => s.m_Main.useUnscaledTime = value; }
         }
 
         public struct EmissionModule
         {
-            private readonly EmissionData d;
-            internal EmissionModule(object data) { d = (EmissionData)data; }
-            public bool enabled { get => d.enabled; set => d.enabled = value; }
-            public MinMaxCurve rateOverTime { get => d.rateOverTime; set => d.rateOverTime = value; }
+            private readonly ParticleSystem s;
+            internal EmissionModule(ParticleSystem system) { s = system; }
+            public bool enabled { get => s.m_Emission.enabled; set => s.m_Emission.enabled = value; }
+            public MinMaxCurve rateOverTime { get => s.m_Emission.rateOverTime; set => s.m_Emission.rateOverTime = value; }
         }
 
         public struct ShapeModule
         {
-            private readonly ShapeData d;
-            internal ShapeModule(object data) { d = (ShapeData)data; }
-            public bool enabled { get => d.enabled; set => d.enabled = value; }
-            public ParticleSystemShapeType shapeType { get => d.shapeType; set => d.shapeType = value; }
-            public float angle { get => d.angle; set => d.angle = value; }
-            public float radius { get => d.radius; set => d.radius = value; }
-            public Vector3 scale { get => d.scale; set => d.scale = value; }
+            private readonly ParticleSystem s;
+            internal ShapeModule(ParticleSystem system) { s = system; }
+            public bool enabled { get => s.m_Shape.enabled; set => s.m_Shape.enabled = value; }
+            public ParticleSystemShapeType shapeType { get => s.m_Shape.shapeType; set => s.m_Shape.shapeType = value; }
+            public float angle { get => s.m_Shape.angle; set => s.m_Shape.angle = value; }
+            public float radius { get => s.m_Shape.radius; set => s.m_Shape.radius = value; }
+            public Vector3 scale { get => s.m_Shape.scale; set => s.m_Shape.scale = value; }
         }
 
         public struct ColorOverLifetimeModule
         {
-            private readonly ColorData d;
-            internal ColorOverLifetimeModule(object data) { d = (ColorData)data; }
-            public bool enabled { get => d.enabled; set => d.enabled = value; }
-            public MinMaxGradient color { get => d.color; set => d.color = value; }
+            private readonly ParticleSystem s;
+            internal ColorOverLifetimeModule(ParticleSystem system) { s = system; }
+            public bool enabled { get => s.m_Color.enabled; set => s.m_Color.enabled = value; }
+            public MinMaxGradient color { get => s.m_Color.color; set => s.m_Color.color = value; }
         }
 
         public struct SizeOverLifetimeModule
         {
-            private readonly SizeData d;
-            internal SizeOverLifetimeModule(object data) { d = (SizeData)data; }
-            public bool enabled { get => d.enabled; set => d.enabled = value; }
-            public MinMaxCurve size { get => d.size; set => d.size = value; }
+            private readonly ParticleSystem s;
+            internal SizeOverLifetimeModule(ParticleSystem system) { s = system; }
+            public bool enabled { get => s.m_Size.enabled; set => s.m_Size.enabled = value; }
+            public MinMaxCurve size { get => s.m_Size.size; set => s.m_Size.size = value; }
         }
 
         public struct NoiseModule
         {
-            private readonly NoiseData d;
-            internal NoiseModule(object data) { d = (NoiseData)data; }
-            public bool enabled { get => d.enabled; set => d.enabled = value; }
-            public float frequency { get => d.frequency; set => d.frequency = value; }
-            public MinMaxCurve strength { get => d.strength; set => d.strength = value; }
+            private readonly ParticleSystem s;
+            internal NoiseModule(ParticleSystem system) { s = system; }
+            public bool enabled { get => s.m_Noise.enabled; set => s.m_Noise.enabled = value; }
+            public float frequency { get => s.m_Noise.frequency; set => s.m_Noise.frequency = value; }
+            public MinMaxCurve strength { get => s.m_Noise.strength; set => s.m_Noise.strength = value; }
         }
 
         public struct VelocityOverLifetimeModule
         {
-            private readonly VelocityData d;
-            internal VelocityOverLifetimeModule(object data) { d = (VelocityData)data; }
-            public bool enabled { get => d.enabled; set => d.enabled = value; }
-            public ParticleSystemSimulationSpace space { get => d.space; set => d.space = value; }
-            public MinMaxCurve x { get => d.x; set => d.x = value; }
-            public MinMaxCurve y { get => d.y; set => d.y = value; }
-            public MinMaxCurve z { get => d.z; set => d.z = value; }
+            private readonly ParticleSystem s;
+            internal VelocityOverLifetimeModule(ParticleSystem system) { s = system; }
+            public bool enabled { get => s.m_Velocity.enabled; set => s.m_Velocity.enabled = value; }
+            public ParticleSystemSimulationSpace space { get => s.m_Velocity.space; set => s.m_Velocity.space = value; }
+            public MinMaxCurve x { get => s.m_Velocity.x; set => s.m_Velocity.x = value; }
+            public MinMaxCurve y { get => s.m_Velocity.y; set => s.m_Velocity.y = value; }
+            public MinMaxCurve z { get => s.m_Velocity.z; set => s.m_Velocity.z = value; }
         }
 
         public struct LimitVelocityOverLifetimeModule
         {
-            private readonly LimitData d;
-            internal LimitVelocityOverLifetimeModule(object data) { d = (LimitData)data; }
-            public bool enabled { get => d.enabled; set => d.enabled = value; }
-            public MinMaxCurve limit { get => d.limit; set => d.limit = value; }
-            public MinMaxCurve drag { get => d.drag; set => d.drag = value; }
+            private readonly ParticleSystem s;
+            internal LimitVelocityOverLifetimeModule(ParticleSystem system) { s = system; }
+            public bool enabled { get => s.m_Limit.enabled; set => s.m_Limit.enabled = value; }
+            public MinMaxCurve limit { get => s.m_Limit.limit; set => s.m_Limit.limit = value; }
+            public MinMaxCurve drag { get => s.m_Limit.drag; set => s.m_Limit.drag = value; }
         }
 
         public struct RotationOverLifetimeModule
         {
-            private readonly RotationData d;
-            internal RotationOverLifetimeModule(object data) { d = (RotationData)data; }
-            public bool enabled { get => d.enabled; set => d.enabled = value; }
-            public MinMaxCurve z { get => d.z; set => d.z = value; }
+            private readonly ParticleSystem s;
+            internal RotationOverLifetimeModule(ParticleSystem system) { s = system; }
+            public bool enabled { get => s.m_Rotation.enabled; set => s.m_Rotation.enabled = value; }
+            public MinMaxCurve z { get => s.m_Rotation.z; set => s.m_Rotation.z = value; }
         }
     }
 

@@ -55,7 +55,7 @@ namespace UnityEngine
                 if (m_HasBoundsOverride) return m_BoundsOverride;
                 if (!GetLocalBounds(out Bounds local, out bool worldSpace))
                     return new Bounds(transform.position, Vector3.zero);
-                return worldSpace ? local : ToWorld(local);
+                return worldSpace ? local : ToWorld(transform, local);
             }
             set
             {
@@ -75,14 +75,14 @@ namespace UnityEngine
         }
 
         // The axis-aligned world box around the eight transformed corners of a local box.
-        internal Bounds ToWorld(Bounds local)
+        internal static Bounds ToWorld(Transform t, Bounds local)
         {
             Vector3 c = local.center, e = local.extents;
             Vector3 min = default, max = default;
             for (int i = 0; i < 8; i++)
             {
                 var corner = new Vector3(c.x + ((i & 1) != 0 ? e.x : -e.x), c.y + ((i & 2) != 0 ? e.y : -e.y), c.z + ((i & 4) != 0 ? e.z : -e.z));
-                var w = transform.TransformPoint(corner);
+                var w = t.TransformPoint(corner);
                 if (i == 0) { min = w; max = w; continue; }
                 min = Vector3.Min(min, w);
                 max = Vector3.Max(max, w);
@@ -94,17 +94,20 @@ namespace UnityEngine
 
         public void SetPropertyBlock(MaterialPropertyBlock properties)
         {
+            // A fresh copy each time: an instantiated clone may share the previous one.
             if (properties == null) { m_Block = null; return; }
-            m_Block ??= new MaterialPropertyBlock();
-            m_Block.CopyFrom(properties);
+            var copy = new MaterialPropertyBlock();
+            copy.CopyFrom(properties);
+            m_Block = copy;
         }
 
         public void SetPropertyBlock(MaterialPropertyBlock properties, int materialIndex)
         {
             if (materialIndex >= m_SubBlocks.Length) Array.Resize(ref m_SubBlocks, materialIndex + 1);
             if (properties == null) { m_SubBlocks[materialIndex] = null; return; }
-            m_SubBlocks[materialIndex] ??= new MaterialPropertyBlock();
-            m_SubBlocks[materialIndex].CopyFrom(properties);
+            var copy = new MaterialPropertyBlock();
+            copy.CopyFrom(properties);
+            m_SubBlocks[materialIndex] = copy;
         }
 
         public void GetPropertyBlock(MaterialPropertyBlock dest)

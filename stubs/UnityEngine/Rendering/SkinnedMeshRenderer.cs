@@ -38,29 +38,10 @@ namespace UnityEngine
             if (rootBone != null && rootBone != transform)
             {
                 // Local bounds are relative to the root bone.
-                var saved = local;
-                local = default;
-                var world = ToWorldFrom(rootBone, saved);
+                local = ToWorld(rootBone, local);
                 worldSpace = true;
-                local = world;
             }
             return true;
-        }
-
-        private static Bounds ToWorldFrom(Transform t, Bounds b)
-        {
-            Vector3 c = b.center, e = b.extents, min = default, max = default;
-            for (int i = 0; i < 8; i++)
-            {
-                var corner = new Vector3(c.x + ((i & 1) != 0 ? e.x : -e.x), c.y + ((i & 2) != 0 ? e.y : -e.y), c.z + ((i & 4) != 0 ? e.z : -e.z));
-                var w = t.TransformPoint(corner);
-                if (i == 0) { min = w; max = w; continue; }
-                min = Vector3.Min(min, w);
-                max = Vector3.Max(max, w);
-            }
-            var r = new Bounds();
-            r.SetMinMax(min, max);
-            return r;
         }
 
         public void BakeMesh(Mesh mesh) => BakeMesh(mesh, false);

@@ -67,7 +67,7 @@ namespace UnityEngine
                 {
                     foreach (var f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
                     {
-                        if (f.IsInitOnly || f.IsNotSerialized) continue;
+                        if (f.IsInitOnly || f.IsDefined(typeof(NonSerializedAttribute), false)) continue;
                         if (!f.IsPublic && f.GetCustomAttribute<SerializeField>() == null && !IsEngineValue(t)) continue;
                         if (f.Name.Contains('<')) continue; // auto-property backing fields
                         if (!Supported(f.FieldType)) continue;
@@ -118,7 +118,7 @@ namespace UnityEngine
             if (typeof(Delegate).IsAssignableFrom(t)) return false;
             // .NET's own serializable types (Dictionary, HashSet, ...) are not Unity-serializable.
             if (t.Namespace != null && (t.Namespace == "System" || t.Namespace.StartsWith("System.", StringComparison.Ordinal))) return false;
-            return IsEngineValue(t) || (t.Attributes & TypeAttributes.Serializable) != 0;
+            return IsEngineValue(t) || t.IsDefined(typeof(SerializableAttribute), false);
         }
 
         static Type ElementType(Type t)

@@ -51,7 +51,7 @@ namespace UnityEngine
             if (routine == null) throw new NullReferenceException("routine is null");
             if (!owner.gameObject.activeInHierarchy)
             {
-                Debug.LogError("Coroutine couldn't be started because the the game object '" + owner.name + "' is inactive!");
+                Debug.LogError("Coroutine couldn't be started because the game object '" + owner.name + "' is inactive!");
                 return null;
             }
             var co = new Coroutine { owner = owner, order = nextSeq++ };
@@ -174,6 +174,7 @@ namespace UnityEngine
         internal static int Run(Assembly[] gameAssemblies, string[] args)
         {
             mainThreadId = Thread.CurrentThread.ManagedThreadId;
+            _ = Time.realtimeSinceStartupAsDouble; // real time counts from here
             args = args ?? new string[0];
             string logFile = null;
             bool batch = false;
@@ -250,7 +251,6 @@ namespace UnityEngine
                 if (h.when != when) continue;
                 try { h.method.Invoke(null, BindingFlags.DoNotWrapExceptions, null, null, null); }
                 catch (Exception e) { Debug.LogException(e); }
-                RunPosted();
             }
         }
 

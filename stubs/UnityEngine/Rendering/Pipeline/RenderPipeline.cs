@@ -39,10 +39,8 @@ namespace UnityEngine.Rendering
 
     public static class RenderPipelineManager
     {
+        // Never raised: there is no render loop.
         public static event Action<ScriptableRenderContext, Camera> beginCameraRendering;
-
-        // Never raised: there is no render loop. Kept so the field is used.
-        internal static bool HasBeginCameraRendering => beginCameraRendering != null;
     }
 
     public class ProfilingSampler
