@@ -597,13 +597,13 @@ namespace BrateNo
             gaster.GetComponent<MeshRenderer>().sharedMaterial = BeeMeshes.WaspMat(b);
             for (int w = 0; w < 2; w++)
             {
-                Transform wing = skin.GetChild(2 + w);
+                Transform pair = skin.GetChild(2 + w);
                 // Wing 0 is the left wing, which Build gave halves 1 and 3; the right wing got 0
                 // and 2, so this matches the original layout.
-                wing.GetChild(0).GetComponent<MeshFilter>().sharedMesh = BeeMeshes.WaspWing(b, w == 0 ? 1 : 0);
+                pair.GetChild(0).GetComponent<MeshFilter>().sharedMesh = BeeMeshes.WaspWing(b, w == 0 ? 1 : 0);
                 // The hind mesh sits one level deeper because it hangs under its own "Hind" pivot
                 // inside the wing.
-                wing.GetChild(1).GetChild(0).GetComponent<MeshFilter>().sharedMesh =
+                pair.GetChild(1).GetChild(0).GetComponent<MeshFilter>().sharedMesh =
                     BeeMeshes.WaspWing(b, w == 0 ? 3 : 2);
             }
         }

@@ -297,7 +297,7 @@ namespace BrateNo
             float run = ProcAnim.SmoothRange(0.05f, 0.8f, spd);
             float pace = Mathf.Clamp(0.7f + 0.2f * spd, 0.8f, 1.4f);
             AdvanceGait(b, pace, dt);
-            float ph = b.Phase * Tau;
+            float ph = b.Phase * ProcAnim.Tau;
 
             // i.Attack is a normalized swing time that is negative when the monster is not
             // attacking. The phases overlap: punch peaks around 0.25, stop around 0.6, and heave

@@ -9,6 +9,10 @@ namespace BrateNo
     /// </summary>
     public static partial class CharacterModels
     {
+        // The kit's shared ink and paper, the same voxel black and white the gear files use.
+        static readonly Color Black = DrunkUncGear.Black;
+        static readonly Color White = DrunkUncGear.White;
+
         public static CharacterRig BuildBeekeeper(Transform m)
         {
             CharacterRig r = m.gameObject.AddComponent<CharacterRig>();

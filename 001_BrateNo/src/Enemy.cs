@@ -1805,7 +1805,7 @@ namespace BrateNo
 
                 float speed = Speed * (1f - 0.08f * SnareStacks) * species.SpeedScale(body, ref skinIn)
                             * lunge * (slowTimer > 0 ? 1f - slowAmount : 1f);
-                if (EquipmentCombat.Has(EquipmentCatalog.Item.WarmHands) && (pos - player.Position).sqrMagnitude < 8f * 8f)
+                if (EquipmentCombat.Has(EquipmentId.LoudTie) && (pos - player.Position).sqrMagnitude < 8f * 8f)
                     speed *= 1.15f;
                 if (Fight != null) speed *= Fight.Pace;
                 else if (campaignAttack != null)
@@ -2344,7 +2344,7 @@ namespace BrateNo
             if (archer != null || IsPuppet || Anchored) return;
             if (IsNetProxy) { CoopEnemies.ForwardEffect(this, CoopEnemies.Effect.Hurl, duration, impactDamage, velocity); return; }
             hurlVelocity = new Vector3(velocity.x, 0f, velocity.z);
-            hurlTimer = duration * (1f + 0.25f * EquipmentCombat.Stacks(EquipmentCatalog.Item.LongThrow));
+            hurlTimer = duration * (1f + 0.25f * EquipmentCombat.Stacks(EquipmentId.FurnitureSliders));
             hurlDamage = impactDamage;
             hurlStats = stats;
             hurlSpin = spin;
@@ -2364,9 +2364,9 @@ namespace BrateNo
                 // A wall stops the throw dead.
                 hurlTimer = 0f;
                 hurlVelocity = Vector3.zero;
-                if (EquipmentCombat.Has(EquipmentCatalog.Item.WallSlam))
-                    EquipmentCombat.Inventory.Deal(EquipmentCatalog.Item.WallSlam, this,
-                        24 * EquipmentCombat.Stacks(EquipmentCatalog.Item.WallSlam)
+                if (EquipmentCombat.Has(EquipmentId.WallInspectionHammer))
+                    EquipmentCombat.Inventory.Deal(EquipmentId.WallInspectionHammer, this,
+                        24 * EquipmentCombat.Stacks(EquipmentId.WallInspectionHammer)
                            * (hurlStats != null ? hurlStats.Get(StatType.Damage) : 1f),
                         Vector3.zero);
                 return;

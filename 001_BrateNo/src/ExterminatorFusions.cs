@@ -678,7 +678,7 @@ namespace BrateNo
                 // on the spot at once.
                 System.Action<Vector3> bite = at =>
                 {
-                    AreaHits.Damage(Stats, at, area, Blades.CurrentDamage, AreaHits.DefaultDirectCooldown,
+                    AreaHits.Damage(Stats, at, area, Blades.CurrentDamage, 5f,
                         null, false, EquipmentDamage.Other, null, Element.Steel, CarrierType.None);
                     if (kit != null) kit.BiteLooks(at, area);
                 };

@@ -220,7 +220,7 @@ namespace BrateNo
                         weaponRef.ReelHit(e, dir.normalized, crowd);
                         Fx.Burst(FxKind.Debris, e.Position, NightFishermanKit.Water, 4, 3f, 0.06f, 0.4f, 0.1f);
                         HitLooks(e, dir.normalized);
-                        if (!e.IsAlive && (EquipmentCombat.Inventory?.Trigger(EquipmentDamage.ChumKillExplosionChance, 2f) ?? false))
+                        if (!e.IsAlive && (EquipmentCombat.Inventory?.Trigger(EquipmentId.ChumTin, 2f) ?? false))
                             ChumTin.Drop(e.FeetPosition);
                     }, false);
                     ReelLooks(dt, at, dir.normalized);

@@ -175,9 +175,9 @@ namespace BrateNo
             // rebuilt with the new key on the next scan.
             if (tips == null || tipsKeys != KeyBindings.Version)   // rebuild when the key bindings change
             {
-                FirstTip hero = tips != null ? tips[0] : null;
+                FirstTip heroTip = tips != null ? tips[0] : null;
                 tips = BuildTips();
-                tips[0] = hero;
+                tips[0] = heroTip;
                 heroTipFor = null;
                 tipsKeys = KeyBindings.Version;
             }

@@ -9,6 +9,8 @@ namespace BrateNo
 
         public const int DiceTier = 3;
         public const int DefaultBlaze = 3;
+        /// <summary>The top tier (Tier maps levels 8 and up to 5).</summary>
+        public const int MaxLevel = 5;
 
         public static readonly Color CafeteriaGold = new Color(1f, 0.86f, 0.55f);
 

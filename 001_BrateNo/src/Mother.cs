@@ -86,11 +86,11 @@ namespace BrateNo
                 var rest = shoulders[t];
                 for (int s = 0; s < TendrilSegs; s++)
                 {
-                    int bone = b.Bone($"Tendril{t}{s}", parent, rest);
+                    int seg = b.Bone($"Tendril{t}{s}", parent, rest);
                     // All tendril segments are created one after another, so segment s of tendril
                     // t is tendril0 + t * TendrilSegs + s.
-                    if (tendril0 < 0) tendril0 = bone;
-                    parent = bone;
+                    if (tendril0 < 0) tendril0 = seg;
+                    parent = seg;
                     rest = new Vector3(0, -4, 0);
                 }
             }

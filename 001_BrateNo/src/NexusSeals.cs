@@ -64,6 +64,10 @@ namespace BrateNo
         protected OpenStageDirector Director { get; private set; }
         protected OpenStageDirector.Seal Seal { get; private set; }
         protected static EnemySpawner Spawner => EnemySpawner.Instance;
+        // The seal's own objective slots and zone: the director and the map read the same arrays.
+        protected Enemy[] required => Seal.required;
+        protected bool[] done => Seal.done;
+        protected int zone => Seal.zone;
 
         public abstract string Title { get; }
         public abstract string Step { get; }

@@ -87,12 +87,12 @@ namespace BrateNo
             // Example: base 8, flat +2, percent 0.5 gives (8 + 2) * 1.5 = 15. Percent bonuses add
             // together rather than compounding.
             float value = (baseValues[i] + flat[i]) * (1f + percent[i]);
-            // Goad: each stack takes a fifth off the stat. It's a multiplier over the whole value,
+            // Glass Lunch Tray: each stack takes a fifth off max HP. It's a multiplier over the whole value,
             // so the flat part is untouched and nothing leaks.
-            if (i == (int)StatType.MoveSpeed && EquipmentCombat.Has(EquipmentEffects.GoadStacker))
-                value *= Mathf.Pow(0.8f, EquipmentCombat.Stacks(EquipmentEffects.GoadStacker));
-            // Wither-root: while it's on, you make no health.
-            if (s == StatType.HealthRegen && EquipmentCombat.Has(EquipmentEffects.NoRegen))
+            if (i == (int)StatType.MaxHealth && EquipmentCombat.Has(EquipmentId.GlassLunchTray))
+                value *= Mathf.Pow(0.8f, EquipmentCombat.Stacks(EquipmentId.GlassLunchTray));
+            // Rusty Spikes: while it's on, you make no health.
+            if (s == StatType.HealthRegen && EquipmentCombat.Has(EquipmentId.RustySpikes))
                 value = 0f;
             return value;
         }

@@ -493,16 +493,16 @@ namespace BrateNo
             }
         }
 
-        /// <summary>Takes an enemy as a trophy. At the cap the oldest trophy is returned first; with FRAUD equipped its
+        /// <summary>Takes an enemy as a trophy. At the cap the oldest trophy is returned first; with the Repossession Receipt equipped its
         /// bonus lingers for a few seconds.</summary>
         public void Repossess(Enemy e)
         {
             // At the cap the oldest trophy makes room. Receipt runs up to its first yield before
-            // Return, so with FRAUD its copied bonus is added before the original is removed, and
+            // Return, so with the Receipt its copied bonus is added before the original is removed, and
             // the stat never dips between the two.
             if (trophies.Count >= MaxTrophies)
             {
-                if (EquipmentCombat.Has(EquipmentCatalog.FRAUD))
+                if (EquipmentCombat.Has(EquipmentId.RepossessionReceipt))
                 {
                     StartCoroutine(Receipt(trophies[0]));
                 }
@@ -534,10 +534,10 @@ namespace BrateNo
             // an independent copy of the returned trophy's bonus
             var bonus = new Trophy { Kind = old.Kind, Power = old.Power };
             Apply(bonus, 1f);
-            // The copied bonus lasts three seconds per FRAUD stack, with a floor of one stack: 2
+            // The copied bonus lasts three seconds per Receipt stack, with a floor of one stack: 2
             // stacks give 6 seconds. The copy is its own Trophy, so removing it later cannot touch
             // a live trophy.
-            yield return new WaitForSeconds(3f * Mathf.Max(1, EquipmentCombat.Stacks(EquipmentCatalog.FRAUD)));
+            yield return new WaitForSeconds(3f * Mathf.Max(1, EquipmentCombat.Stacks(EquipmentId.RepossessionReceipt)));
             Apply(bonus, -1f);
         }
 

@@ -145,9 +145,9 @@ namespace BrateNo
             timer = Rearm(timer, phaseLength = 0.45f, Time.deltaTime);
             var origin = Owner.position;
             float radius = GoRadius, dmg = GoDamage;
-            // Long Light magnetises the XP already on the ground before the sweep lands.
-            float grab = radius * (0.5f + 0.5f * EquipmentCombat.Stacks(EquipmentKind.LongLight));
-            if (EquipmentCombat.Has(EquipmentKind.LongLight))
+            // Whistle Lanyard magnetises the XP already on the ground before the sweep lands.
+            float grab = radius * (0.5f + 0.5f * EquipmentCombat.Stacks(EquipmentId.WhistleLanyard));
+            if (EquipmentCombat.Has(EquipmentId.WhistleLanyard))
                 foreach (var gem in XpGem.Active)
                     if ((gem.transform.position - origin).sqrMagnitude <= grab * grab) gem.Magnetize();
             bool riot = Riot;

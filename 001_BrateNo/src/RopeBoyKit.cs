@@ -613,9 +613,9 @@ namespace BrateNo
                     float side = Vector3.Dot(e.Position - transform.position, lateral) >= 0f ? 1f : -1f;
                     EquipmentCombat.Deal(e, dmg, crit, lateral * side * 9f, EquipmentDamage.Other, this);
                     // Mastery fills the snare cap in one hit. Otherwise an already snared enemy
-                    // takes 1 plus the Cannonball stacks, a fresh one takes 1, and Awakened adds 1
+                    // takes 1 plus the Bent Carabiner stacks, a fresh one takes 1, and Awakened adds 1
                     // to either.
-                    ApplySnare(e, AbilityMastered ? MaxSnare : (e.SnareStacks > 0 ? 1 + EquipmentCombat.Stacks(EquipmentId.Cannonball) : 1) + (AbilityAwakened ? 1 : 0), pendulum);
+                    ApplySnare(e, AbilityMastered ? MaxSnare : (e.SnareStacks > 0 ? 1 + EquipmentCombat.Stacks(EquipmentId.BentCarabiner) : 1) + (AbilityAwakened ? 1 : 0), pendulum);
                     Sfx.Play(SfxId.Thwack, 0.5f, 1f, 0.06f);
                     if (Mode == RopeMode.Wrecking && wasSnared)
                         Fling(e, forward + lateral * side * 0.4f, 1f, 0.8f, "WRECKED!");

@@ -279,8 +279,8 @@ namespace BrateNo
         void OnOverheal(float excess)
         {
             if (stacks[(int)StatType.MaxHealth] < 3) return;
-            // Ox overheal does nothing while the Icicle Cloak is owned.
-            if (EquipmentCombat.Has(EquipmentId.IcicleCloak)) return;
+            // Ox overheal does nothing while Medical Tape is owned: it turns excess healing into a shield itself.
+            if (EquipmentCombat.Has(EquipmentId.MedicalTape)) return;
             EquipmentCombat.Inventory?.AddShield(excess);
         }
 
