@@ -10,8 +10,8 @@ namespace BrateNo
     public static partial class CharacterModels
     {
         // The kit's shared ink and paper, the same voxel black and white the gear files use.
-        static readonly Color Black = DrunkUncGear.Black;
-        static readonly Color White = DrunkUncGear.White;
+        static readonly Color Black = DrunkUncGear.Art.Black;
+        static readonly Color White = DrunkUncGear.Art.White;
 
         public static CharacterRig BuildBeekeeper(Transform m)
         {

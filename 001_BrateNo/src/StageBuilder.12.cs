@@ -32,7 +32,7 @@ namespace BrateNo {
         private static readonly float[] turnSin = Turns(false);
         private static readonly float[] WestRoomSlots = { 108f, 158f, 184f, 210f };
         private static readonly Vector2 BroodAt = new Vector2(-26f, 200f);
-        private static readonly (float, float, float, float)[] VaultSuites = {
+        private static readonly (float x0, float z0, float x1, float z1)[] VaultSuites = {
             (-100f, 96f, -60f, 126f), (-100f, 142f, -60f, 172f), (-100f, 176f, -60f, 206f), (-90f, 210f, -71f, 226f),
         };
         private static readonly Vector2 TombStairSouth = new Vector2(-66f, 100f);

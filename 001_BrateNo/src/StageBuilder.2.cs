@@ -222,7 +222,7 @@ namespace BrateNo
             // here.
             if (za < 128) return;
             float scx = side > 0 ? 40 : -44;
-            W.StairsZ(scx, scx + 4, za + 2f, 0, 10, 1f);
+            W.StairsZ(scx, scx + 4, za + 2f, 0, 10, 1f, Block.CastleStone, 0);
             // Box around the stair. Torches inside it that fall below the slope line 2.2 + 0.5 *
             // (z - za - 2) would sit in the steps. At za + 12 that limit is 7.2.
             Bounds prone = new Bounds(new Vector3(scx + 2, 5, za + 12), new Vector3(5, 10, 21));

@@ -114,7 +114,7 @@ namespace BrateNo
                 WorksFar = LandFar = WorksNear = LandNear = null;
                 // This runs after both success and failure, so nothing here may be read once
                 // BuildBeyond returns.
-                Rootage = Outland = TreesFar = TreesNear = null;
+                Rootage = Outland = null; TreesFar = TreesNear = null;
                 BeyondNear = null;
                 BeyondRng = null; lowest = null; mapOpen = null;
                 outH = null; HermitPath = null; SouthRoad = null;

@@ -52,7 +52,7 @@ public static class VoxelArt
     // ── Mottling ──
 
     /// <summary>Replaces voxels where noise exceeds threshold with another flesh tone.</summary>
-    public static void Mottle(VoxelGrid g, Color c, float cell, float threshold, int seed)
+    public static void Mottle(this VoxelGrid g, Color c, float cell, float threshold, int seed)
     {
         // Hits are collected first so that recolouring never happens while Voxels() is still being
         // enumerated.
@@ -67,7 +67,7 @@ public static class VoxelArt
     // ── Tinting ──
     // Recolours the existing voxels inside an ellipsoid.
 
-    public static void TintEllipsoid(VoxelGrid g, float cx, float cy, float cz, float rx, float ry, float rz, Color c)
+    public static void TintEllipsoid(this VoxelGrid g, float cx, float cy, float cz, float rx, float ry, float rz, Color c)
     {
         // The loop covers the ellipsoid's bounding box; radii must be non-zero or the normalised
         // distances divide by zero.
@@ -86,7 +86,7 @@ public static class VoxelArt
     // extended straight down, so the result collides like any other block.
 
     /// <summary>Hangs columns of blocks beneath ceilings and under overhangs.</summary>
-    public static void Drips(VoxelGrid g, int x0, int x1, int z0, int z1, int yTop, int yBottom,
+    public static void Drips(this VoxelGrid g, int x0, int x1, int z0, int z1, int yTop, int yBottom,
                              int minLen, int maxLen, Color a, Color b, int seed, float chance = 1f)
     {
         for (int x = Mathf.Min(x0, x1); x <= Mathf.Max(x0, x1); x++)
@@ -115,7 +115,7 @@ public static class VoxelArt
     /// voxels. Works on hollowed boxes, where exposure means a neighbour is
     /// missing, not an edge to test.
     /// </summary>
-    public static void Tufts(VoxelGrid g, Vector3 dir, int maxLen, float chance,
+    public static void Tufts(this VoxelGrid g, Vector3 dir, int maxLen, float chance,
                              Color a, Color b, int seed)
     {
         // Exposure is judged on the grid before any strand is added, so new strands never expose
@@ -176,7 +176,7 @@ public static class VoxelArt
     /// degrees in the plane of <paramref name="u"/> and <paramref name="v"/>, as a
     /// run of line segments. The axes are used as given, not normalised.
     /// </summary>
-    public static void Arc(VoxelGrid g, Vector3 centre, Vector3 u, Vector3 v,
+    public static void Arc(this VoxelGrid g, Vector3 centre, Vector3 u, Vector3 v,
                            float ru, float rv, float a0, float a1, float radius, Color c)
     {
         // About one segment per 6 degrees with at least four; a full 360 gives 60 segments.
