@@ -936,6 +936,16 @@ namespace BrateNo
                 to, StatusTuning.ShockColor, 0.22f, 0.09f);
         }
 
+        /// <summary>A shock finisher's arc to the target, from that side's coil ball while the
+        /// coils are worn, else from that gun's muzzle.</summary>
+        public void TeslaArc(bool right, Vector3 to)
+        {
+            var ball = teslaBalls[right ? 1 : 0];
+            var muzzle = right ? rig.MuzzleR : rig.MuzzleL;
+            if (ball != null && On(Id.Tesla)) ZapArc.Play(ball.position, to, StatusTuning.ShockColor, 0.16f, 0.06f);
+            else if (muzzle != null) ZapArc.Play(muzzle.position, to, StatusTuning.ShockColor, 0.16f, 0.06f);
+        }
+
         /// <summary>Plates flash pale blue when they stop a hit.</summary>
         public void FlashPlates()
         {

@@ -292,6 +292,49 @@ namespace BrateNo {
                 (byte)Mathf.Lerp(o.b, c.b * 255, a), 255);
         }
 
+        /// The props the voxels don't hold, seen from above: a dead tree as a soft shadow thrown
+        /// south-east, away from the light, under a splay of bare branches round a dark trunk; a
+        /// headstone as a small slab with its shadow. Nothing is drawn where there is no floor.
+        static void Marks(LevelMap map, float[] h, Color32[] px) {
+            int w = map.Width, d = map.Depth;
+            foreach (var m in map.Marks) {
+                int x = Mathf.FloorToInt((m.X - map.Area.xMin) / LevelMap.Cell), z = Mathf.FloorToInt((m.Z - map.Area.yMin) / LevelMap.Cell);
+                if (x < 0 || z < 0 || x >= w || z >= d || float.IsNaN(h[z * w + x])) continue;
+                if (m.Kind == LevelMap.MarkKind.Tree) {
+                    // A tree of scale 1 spreads its branches about 2.5 m, five cells.
+                    int r = Mathf.Clamp(Mathf.RoundToInt(5f * m.Size), 3, 12);
+                    for (int dz = -r; dz <= r; dz++) for (int dx = -r; dx <= r; dx++) {
+                            int sx = x + dx + 2, sz = z + dz - 2;
+                            if (sx < 0 || sz < 0 || sx >= w || sz >= d || dx * dx + dz * dz > r * r) continue;
+                            // Softer toward the rim, and broken up so it reads as twigs, not a blob.
+                            float k = 1f - .22f * (1f - (dx * dx + dz * dz) / (float)(r * r));
+                            if (Hash(sx, sz, 11) < .6f) Darken(px, sz * w + sx, k);
+                        }
+                    // Five to seven bare branches from the trunk, each a line of dabs thinning out.
+                    int n = 5 + (int)(Hash(x, z, 12) * 3f);
+                    float turn = Hash(x, z, 13) * Mathf.PI * 2f;
+                    for (int b = 0; b < n; b++) {
+                        float a = turn + b * Mathf.PI * 2f / n + (Hash(x + b, z, 14) - .5f) * .6f;
+                        float len = r * (.65f + .35f * Hash(x, z + b, 15));
+                        for (float t = 1f; t <= len; t += .5f) {
+                            // A little crook partway out, so no branch is ruler-straight.
+                            float bend = a + (t > len * .5f ? (Hash(x, z, 16 + b) - .5f) * .8f : 0f);
+                            Dab(px, w, d, x + Mathf.RoundToInt(Mathf.Cos(bend) * t), z + Mathf.RoundToInt(Mathf.Sin(bend) * t),
+                                Bark, Mathf.Lerp(.85f, .35f, t / len));
+                        }
+                    }
+                    for (int dz = 0; dz <= 1; dz++) for (int dx = 0; dx <= 1; dx++) Dab(px, w, d, x + dx, z - dz, Bark, 1f);
+                } else {
+                    // The stone stands about a metre wide and a hand thick: two cells by one,
+                    // with a cell of shadow on its south-east.
+                    for (int dx = 0; dx <= 2; dx++) if (x + dx < w && z > 0) Darken(px, (z - 1) * w + x + dx, .8f);
+                    Dab(px, w, d, x, z, Grave, 1f);
+                    Dab(px, w, d, x + 1, z, Grave, 1f);
+                    Dab(px, w, d, x + 1, z - 1, Ink, .25f);
+                }
+            }
+        }
+
         public static float Hash(int x, int z, int seed) {
             // This is an integer hash of the cell and seed; overflow wraps and is intended. The
             // low 24 bits are mapped into [0,1), so it never returns 1.

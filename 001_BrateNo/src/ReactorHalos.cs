@@ -38,6 +38,9 @@ namespace BrateNo
         /// <summary>Tops the rings up when a shot goes off, so the spend reads at the muzzle.</summary>
         public void Flare(float k) => flare = Mathf.Max(flare, k);
 
+        /// <summary>Kicks one gun's rings when that gun fires; LateUpdate lets it fall off.</summary>
+        public void Shot(bool right) => shot[right ? 1 : 0] = 1f;
+
         bool built;
 
         void Build()

@@ -506,6 +506,39 @@ namespace BrateNo
             return b.Bake("Slack Loop", loop);
         }
 
+        Piece BuildJumperCables()
+        {
+            var b = new Builder(this);
+            var spark = b.Glow(Spark);
+
+            // Two leads slung round the neck and down the chest, red on the left and black on
+            // the right, each ending in a copper-jawed clamp at the belly.
+            var A = b.Model(rig.Chest, "Jumper Cables");
+            for (int sx = -1; sx <= 1; sx += 2)
+            {
+                var lead = sx < 0 ? Red : Black;
+                // Over the shoulder like the lariat, arched at the top.
+                for (int k = -3; k <= 4; k++) A.Set(sx * 4, Mathf.Abs(k) <= 1 ? 11 : 10, k, lead);
+                // Down the front, following the chest one voxel out; it steps in a column below
+                // the pecs.
+                for (int y = 9; y >= -4; y--)
+                {
+                    int x = sx * (y > 2 ? 4 : 3);
+                    int zf = ChestFront(x, y);
+                    if (zf > -99) A.Set(x, y, zf + 1, lead);
+                }
+                // The clamp: an insulated grip in the lead's colour, copper jaws under it.
+                A.Box(sx * 2, -7, 4, sx * 4, -5, 5, lead);
+                A.Box(sx * 2, -9, 4, sx * 4, -8, 4, Copper);
+                A.Box(sx * 2, -9, 5, sx * 4, -8, 5, VoxelDraw.Shade(Copper, -2));
+                A.Set(sx * 3, -10, 4, spark);
+            }
+            // The arcs jump between these two points and out to the foe (ClampArc).
+            clamps[0] = b.Pivot(rig.Chest, "Clamp L", new Vector3(-0.12f, -0.4f, 0.18f));
+            clamps[1] = b.Pivot(rig.Chest, "Clamp R", new Vector3(0.12f, -0.4f, 0.18f));
+            return b.Bake("Jumper Cables", clamps[1]);
+        }
+
         Piece BuildChainBelt()
         {
             var b = new Builder(this);

@@ -364,6 +364,30 @@ namespace BrateNo
 
         // --- Atlas handling.
 
+        // One piece in its pose: its atlas cell, moved by the offset, scaled and turned about its
+        // pivot, with the white flash copy laid over it.
+        private void DrawPiece(Vector2 origin, int i)
+        {
+            var piece = Layout[i];
+            var p = poses[i];
+            if (p.Alpha <= 0f) return;
+            Vector2 pivot = origin + piece.Pivot + p.Offset;
+            // The scale is taken about the pivot by scaling the rectangle's distance from it; the
+            // turn then goes round the same point, through the saved matrix as in DrawImpact.
+            Vector2 min = origin + piece.Dst.position + p.Offset;
+            Rect dst = new Rect(pivot.x + (min.x - pivot.x) * p.Scale.x, pivot.y + (min.y - pivot.y) * p.Scale.y,
+                                piece.Dst.width * p.Scale.x, piece.Dst.height * p.Scale.y);
+            // Atlas cells are counted from the image's top-left; texture coordinates run from the
+            // bottom.
+            Rect uv = new Rect(piece.Cell.x / (float)AtlasWidth, 1f - (piece.Cell.y + piece.Cell.height) / (float)AtlasHeight,
+                               piece.Cell.width / (float)AtlasWidth, piece.Cell.height / (float)AtlasHeight);
+            var old = GUI.matrix;
+            if (p.Turn != 0f) GUIUtility.RotateAroundPivot(p.Turn, old.MultiplyPoint3x4(pivot));
+            Blit(atlas, dst, p.Alpha, uv);
+            if (p.Flash > 0.01f) Blit(white, dst, p.Alpha * Mathf.Clamp01(p.Flash), uv);
+            GUI.matrix = old;
+        }
+
         private static void Blit(Texture2D tex, Rect r, float alpha, Rect uv = default(Rect))
         {
             var col = GUI.color;

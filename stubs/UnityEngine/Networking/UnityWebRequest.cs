@@ -78,26 +78,22 @@ namespace UnityEngine.Networking
 
         public void SetRequestHeader(string name, string value) => headers.Add((name, value));
 
+        // Never completes inside this call: even a request that fails at once ends on another thread, so the game's
+        // completed handler runs on the main thread in a later frame, as in Unity.
         public UnityWebRequestAsyncOperation SendWebRequest()
         {
             var op = new UnityWebRequestAsyncOperation { webRequest = this };
             Uri target;
-            if (!Uri.TryCreate(url, UriKind.Absolute, out target))
-            {
-                End(op, Result.ConnectionError, 0, "Cannot resolve destination host");
-                return op;
-            }
-            if (target.Host.EndsWith(".example", StringComparison.OrdinalIgnoreCase))
+            string failure = null;
+            if (!Uri.TryCreate(url, UriKind.Absolute, out target)) failure = "Cannot resolve destination host";
+            else if (target.Host.EndsWith(".example", StringComparison.OrdinalIgnoreCase))
             {
                 string redirect = Environment.GetEnvironmentVariable(HostsSetting);
-                if (string.IsNullOrEmpty(redirect))
-                {
-                    End(op, Result.ConnectionError, 0, "Cannot resolve destination host");
-                    return op;
-                }
-                target = new Uri(redirect.TrimEnd('/') + target.PathAndQuery);
+                if (string.IsNullOrEmpty(redirect) || !Uri.TryCreate(redirect.TrimEnd('/') + target.PathAndQuery, UriKind.Absolute, out target))
+                    failure = "Cannot resolve destination host";
             }
-            _ = Run(op, target);
+            if (failure != null) _ = Task.Run(() => End(op, Result.ConnectionError, 0, failure));
+            else _ = Task.Run(() => Run(op, target));
             return op;
         }
 

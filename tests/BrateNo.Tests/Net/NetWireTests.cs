@@ -30,7 +30,7 @@ namespace BrateNo.Tests.Net
             Assert.True(shortRead.Failed);
         }
 
-        [Fact]
+        [LoopbackOnlyFact]
         public void UdpHostAndClientOnLoopbackExchangeFragmentedReliableAndUnreliable_ThenHostSeesDisconnect()
         {
             using var host = UdpTransport.Host(40100, 4);
