@@ -863,6 +863,425 @@ namespace BrateNo
                                 Quaternion.FromToRotation(cur, fired), a.w * gate) * shoulder.rotation;
         }
 
+        // ---- Aim an arm ----
+        // Point one arm along a world direction for `hold` seconds: it turns there at `snap`,
+        // wobbles by `jitter` degrees, and bends its elbow to `elbow` (NaN leaves the elbow to the
+        // pose). Kits call it every frame while aiming; the arm eases back once they stop.
+        public void AimArm(bool right, Vector3 worldDir, float hold, float snap, float jitter, float elbow = float.NaN)
+        {
+            if (worldDir.sqrMagnitude < 1e-6f) return;
+            ArmAim a = aims[right ? 1 : 0];
+            // An arm that is not aiming yet adopts its hand as it stands on its first frame.
+            if (a.w < 0.003f) a.fresh = true;
+            a.timer = hold;
+            a.target = worldDir.normalized;
+            a.snap = Mathf.Max(0.1f, snap);
+            a.jitter = jitter;
+            a.elbow = elbow;
+        }
+
+        // Let go of an arm's aim at once; it eases back to the pose.
+        public void StopAim(bool right) { aims[right ? 1 : 0].timer = 0f; }
+
+        // === The frame ========================================================
+        // One pose a frame: sense how the body moves, advance the gait and the springs, then pose
+        // the body, hips, legs, chest, arms and head in that order; last come the layers that work
+        // in world space on the posed bones (aim, the hanging hand) and the show.
+        void Step(float dt, float t, bool dead)
+        {
+            if (rig == null || rig.Pelvis == null || dt <= 0f) return;
+
+            // ---- Sense: measured movement, for bodies without a controller too.
+            Vector3 pos = root.position;
+            float yaw = root.eulerAngles.y;
+            if (!primed) { lastPos = pos; lastYaw = yaw; primed = true; }
+            Vector3 step = (pos - lastPos) / dt;
+            // A jump of more than 40 m/s is a teleport, not a movement.
+            if (step.sqrMagnitude < 1600f) measuredVel = ProcAnim.Damp(measuredVel, step, 14f, dt);
+            lastPos = pos;
+            turnRate = ProcAnim.Damp(turnRate, Mathf.DeltaAngle(lastYaw, yaw) / dt, 10f, dt);
+            lastYaw = yaw;
+
+            Vector3 vel = controller != null ? controller.Velocity : measuredVel;
+            bool grounded = controller != null ? controller.IsGrounded : previewGrounded;
+            bool sliding = controller != null ? controller.IsSliding : previewSliding;
+            if (forcedSlide > 0f) { forcedSlide -= dt; sliding = true; }
+            ShowSense(ref vel, ref grounded, ref sliding);
+            if (dead) { grounded = true; sliding = false; }
+
+            Vector3 flat = new Vector3(vel.x, 0f, vel.z);
+            float speed = flat.magnitude;
+            float forward = Vector3.Dot(flat, root.forward);
+            // Forward acceleration, smoothed: speeding up tips the body into the run, braking
+            // rocks it back.
+            accel = ProcAnim.Damp(accel, Mathf.Clamp((forward - lastForward) / dt, -40f, 40f), 6f, dt);
+            lastForward = forward;
+
+            // ---- Air: take-off, a second jump in the air (a flip) and the landing.
+            bool air = !grounded;
+            prevVy = lastVy;
+            lastVy = vel.y;
+            if (air)
+            {
+                if (!wasAir && vel.y > 2f && jet != null) jet.Fire();
+                // A sharp rise once well in the air is a second jump: the body flips.
+                else if (wasAir && airTime > 0.1f && vel.y - prevVy > 6f) { StartFlip(0.45f); if (jet != null) jet.Fire(); }
+                airTime += dt;
+            }
+            else
+            {
+                if (wasAir) Landed(-prevVy);
+                airTime = 0f;
+            }
+            wasAir = air;
+
+            // ---- Weights.
+            float runSpeed = controller != null ? Mathf.Max(1f, controller.RunSpeed) : 8f;
+            float run = Mathf.Clamp01(speed / runSpeed);
+            if (dead) deathTime += dt; else deathTime = 0f;
+            // The collapse is quick; getting back up (a revive) is slower.
+            deadW = ProcAnim.Damp(deadW, dead ? 1f : 0f, dead ? 7f : 3f, dt);
+            // A short hop (a stair, a bump) is not worth tucking the legs for.
+            airW = ProcAnim.Damp(airW, air && airTime > 0.08f ? 1f : 0f, air ? 8f : 16f, dt);
+            slideW = ProcAnim.Damp(slideW, sliding && !air ? 1f : 0f, 12f, dt);
+            gaitW = ProcAnim.Damp(gaitW, !air && !sliding && !dead ? ProcAnim.SmoothRange(0.25f, 1.5f, speed) : 0f, 10f, dt);
+            rise = ProcAnim.Damp(rise, 0f, 6f, dt);
+            ShowLegs();
+            braceNow = ProcAnim.Damp(braceNow, dead ? 0f : Mathf.Clamp01(brace), 8f, dt);
+            StepHang(dt, t, vel, Quaternion.Euler(0f, bodyYawNow, 0f), dead);
+
+            // ---- Gait: the cycle advances by distance, one cycle every two strides.
+            float L = Mathf.Max(0.05f, rig.Thigh + rig.Shin);
+            float stride = L * Mathf.Lerp(0.8f, 1.6f, run);
+            float prevPhase = phase;
+            phase += speed / (2f * stride) * dt;
+            if (phase > 1000f) { phase -= 1000f; prevPhase -= 1000f; }
+            // Dust at the footfalls of a hard run, only on a controlled body.
+            dustTimer -= dt;
+            if (controller != null && gaitW > 0.5f && run > 0.85f && dustTimer <= 0f &&
+                (ProcAnim.Planted(prevPhase, phase) || ProcAnim.Planted(prevPhase + 0.5f, phase + 0.5f)))
+            {
+                dustTimer = 0.2f;
+                Fx.Burst(FxKind.Puff, root.position + Vector3.down * 0.95f, Dust, 1, 0.8f, 0.2f, 0.35f, 0.05f);
+            }
+
+            // ---- Timed layers.
+            if (leanTime > 0f) leanTime -= dt;
+            lean = ProcAnim.Damp(lean, leanTime > 0f && !dead ? leanAngle : 0f, 8f, dt);
+            if (twistTime > 0f) twistTime -= dt;
+            twistNow = ProcAnim.Damp(twistNow, twistTime > 0f && !dead ? twistAngle : 0f, 10f, dt);
+            float tumble = 0f;
+            if (tumbleTime > 0f)
+            {
+                tumbleTime = Mathf.Max(0f, tumbleTime - dt);
+                tumble = ProcAnim.Smooth01(1f - tumbleTime / tumbleDuration);
+            }
+            spinYawNow = spinHopNow = 0f;
+            if (spinTime > 0f)
+            {
+                spinTime = Mathf.Max(0f, spinTime - dt);
+                float s = 1f - spinTime / spinDuration;
+                spinYawNow = spinDeg * ProcAnim.Smooth01(s);
+                spinHopNow = spinHop * ProcAnim.Bump(s);
+            }
+            float poseW = 0f, poseK = 0f;
+            if (pose != BodyPose.None)
+            {
+                poseTime += dt;
+                poseK = Mathf.Clamp01(poseTime / poseDuration);
+                // In over the first 0.12 s, out over the last 0.2 s.
+                poseW = Mathf.Min(Mathf.Clamp01(poseTime / 0.12f), Mathf.Clamp01((poseDuration - poseTime) / 0.2f));
+                if (poseTime >= poseDuration || dead) { pose = BodyPose.None; poseW = 0f; }
+            }
+            UpdateMoves(dt, dead);
+
+            // ---- Springs.
+            land.Step(0f, 2.6f, 0.45f, dt);
+            squash.Step(0f, 3.2f, 0.35f, dt);
+            flinch.Step(0f, 3f, 0.4f, dt);
+            flinchRoll.Step(0f, 3f, 0.4f, dt);
+            recoil.Step(0f, 4f, 0.45f, dt);
+            // Banking into turns, more at speed.
+            bank.Step(dead ? 0f : Mathf.Clamp(-turnRate * 0.025f * (0.3f + run), -14f, 14f), 2f, 0.7f, dt);
+            if (holdL > 0f) holdL -= dt; else actionTargetL = 0f;
+            if (holdR > 0f) holdR -= dt; else actionTargetR = 0f;
+            actionL.Step(actionTargetL, 4.5f, 0.6f, dt);
+            actionR.Step(actionTargetR, 4.5f, 0.6f, dt);
+
+            // ---- The whole body: facing, lean, bank, flinch, tumble, spin, death.
+            Quaternion bodyQ = Quaternion.Euler(0f, bodyYawNow, 0f);
+            float sway = swayAmount * Mathf.Sin(t * 1.3f + swayPhase) * (1f - deadW);
+            // Running tips the body forward, accelerating more so; the slide leans back.
+            float pitch = (6f * run + Mathf.Clamp(accel * 0.6f, -8f, 10f)) * gaitW + lean + moveLean
+                          - 10f * slideW + flinch.Value + 10f * braceNow + recoil.Value * 0.3f;
+            float roll = bank.Value + sway + flinchRoll.Value;
+            Quaternion tilt = Quaternion.Euler(pitch * (1f - deadW), 0f, roll * (1f - deadW));
+            Quaternion tumbleQ = Quaternion.identity;
+            if (tumbleTime > 0f)
+                tumbleQ = tumbleSideways ? CartwheelSpin(tumble, ProcAnim.Smooth01(tumble * 4f), bodyQ)
+                                         : Quaternion.Euler(360f * tumble, 0f, 0f);
+            // Dead: the body topples back onto the ground, with a last twitch.
+            float twitch = deathTime < 1.2f ? Mathf.Sin(deathTime * 30f) * 3f * (1.2f - deathTime) : 0f;
+            Quaternion fall = Quaternion.Euler(-84f * deadW + twitch * deadW, 0f, 0f);
+            Quaternion swing = HangSwing(out Vector3 hangOffset);
+            Quaternion spinQ = Quaternion.Euler(0f, spinYawNow, 0f);
+            transform.localRotation = swing * spinQ * bodyQ * tilt * fall * tumbleQ;
+
+            // The body turns about its middle for a tumble, so it is lifted by what the turn
+            // swings its feet down.
+            Vector3 offset = hangOffset + Vector3.up * (spinHopNow + rise);
+            if (tumbleTime > 0f) offset += Vector3.up * (tumbleGrounded ? 0.15f : 0.3f) * ProcAnim.Bump(tumble);
+            // Lying down, the body's middle is about a torso's depth above the ground.
+            offset += Vector3.down * (0.75f * deadW);
+            offset += Vector3.down * (Mathf.Clamp01(sink) * 2.1f);
+            transform.localPosition = offset;
+            // Squash and stretch, keeping the volume.
+            float sq = Mathf.Clamp(squash.Value, -0.35f, 0.35f);
+            transform.localScale = new Vector3(1f - sq * 0.5f, 1f + sq, 1f - sq * 0.5f);
+
+            // ---- Hips: down for landings, braces, crouches, slides and motions; a bob at a run.
+            float bob = -Mathf.Abs(Mathf.Sin(phase * 2f * Mathf.PI)) * 0.04f * L * gaitW * (0.5f + run);
+            float drop = land.Value + bob - moveDrop - 0.18f * L * braceNow - 0.32f * L * slideW
+                         - 0.12f * L * airW + (PoseDrop(pose, poseK) * L * poseW);
+            // On uneven ground the hips come down far enough for the lower foot to reach.
+            drop += Mathf.Min(0f, Mathf.Min(footOffsetL, footOffsetR));
+            rig.Pelvis.localPosition = pelvisRest + Vector3.up * drop;
+            rig.Pelvis.localRotation = Quaternion.Euler(0f, -Mathf.Sin(phase * 2f * Mathf.PI) * 6f * gaitW, 0f);
+
+            // ---- Legs.
+            PoseLegs(dt, t, L, run, bodyQ, tumble);
+
+            // ---- Chest: the motion's and the facing's share of the turn, the twist, the
+            // counter-swing of a run and any judder.
+            if (rig.Chest != null)
+            {
+                float jud = judder > 0f ? judder : 0f;
+                Vector3 shake = jud > 0f ? new Vector3(Mathf.PerlinNoise(t * 25f, 1.3f) - 0.5f, Mathf.PerlinNoise(4.1f, t * 25f) - 0.5f, 0f) * (2f * jud) : Vector3.zero;
+                chestAimYaw = moveChestYaw + twistNow + PoseTwist(pose, poseK, t) * poseW;
+                float counter = Mathf.Sin(phase * 2f * Mathf.PI) * 8f * gaitW;
+                rig.Chest.localRotation = Quaternion.Euler(shake.x + recoil.Value * 0.5f + 8f * braceNow + PoseLean(pose, poseK) * poseW,
+                                                           (chestAimYaw + counter + shake.y) * (1f - deadW), 0f);
+            }
+
+            // ---- Arms.
+            PoseArm(true, t, run, poseW, poseK);
+            PoseArm(false, t, run, poseW, poseK);
+
+            // ---- Head: the motion's aim first, else the nearest foe now and then, else ahead.
+            PoseHead(dt, t);
+
+            // ---- World-space layers on the posed bones.
+            float gate = (1f - deadW) * (tumbleTime > 0f ? 0.3f : 1f);
+            if (rig.ShoulderR != null) ApplyAim(aims[1], true, rig.ShoulderR, recoil.Value, gate * (hangRight ? 1f - hangW : 1f), dt);
+            if (rig.ShoulderL != null) ApplyAim(aims[0], false, rig.ShoulderL, recoil.Value, gate * (hangRight ? 1f : 1f - hangW), dt);
+            PointHangArm();
+            ApplyShow(t);
+        }
+
+        // How far each pose sinks the hips, in leg lengths (negative is down).
+        static float PoseDrop(BodyPose p, float k)
+        {
+            switch (p)
+            {
+                case BodyPose.Slam: return -0.3f * ProcAnim.Smooth01((k - 0.35f) * 4f);
+                case BodyPose.Plant: return -0.22f;
+                case BodyPose.Chug: return 0.02f;
+                case BodyPose.Reel: return -0.12f;
+                case BodyPose.Light: return -0.15f;
+                case BodyPose.Swing: return -0.08f;
+                default: return 0f;
+            }
+        }
+
+        // How far each pose bows the chest forward, in degrees.
+        static float PoseLean(BodyPose p, float k)
+        {
+            switch (p)
+            {
+                case BodyPose.Slam: return Mathf.Lerp(-12f, 30f, ProcAnim.Smooth01((k - 0.3f) * 4f));
+                case BodyPose.Flex: return -6f;
+                case BodyPose.Chug: return -14f;
+                case BodyPose.Reel: return -10f + 6f * Mathf.Sin(k * 18f);
+                case BodyPose.Light: return 14f;
+                case BodyPose.Plant: return 12f;
+                default: return 0f;
+            }
+        }
+
+        // How far each pose turns the chest, in degrees.
+        static float PoseTwist(BodyPose p, float k, float t)
+        {
+            switch (p)
+            {
+                case BodyPose.Swing: return Mathf.Lerp(-50f, 60f, ProcAnim.Smooth01((k - 0.2f) * 2.5f));
+                case BodyPose.Twirl: return 10f * Mathf.Sin(t * 9f);
+                default: return 0f;
+            }
+        }
+
+        // The arms a pose holds: shoulder pitch, out and elbow, per side. False leaves the arm alone.
+        static bool PoseArmKey(BodyPose p, float k, float t, bool right, out float sp, out float outward, out float el)
+        {
+            sp = outward = el = 0f;
+            switch (p)
+            {
+                case BodyPose.Flex:      // both biceps up
+                    sp = -85f; outward = 80f; el = -115f; return true;
+                case BodyPose.Slam:      // overhead, then down hard
+                    sp = Mathf.Lerp(-170f, -20f, ProcAnim.Smooth01((k - 0.35f) * 4f)); outward = 12f; el = -15f; return true;
+                case BodyPose.Plant:     // braced, hands low in front
+                    sp = -40f; outward = 25f; el = -30f; return true;
+                case BodyPose.Twirl:     // the lead arm circling overhead
+                    if (!right) { sp = -30f; outward = 30f; el = -60f; return true; }
+                    sp = -150f + 12f * Mathf.Sin(t * 14f); outward = 25f + 15f * Mathf.Cos(t * 14f); el = -25f; return true;
+                case BodyPose.Swing:     // both hands on the handle, swept across
+                    sp = -75f; outward = right ? 10f : -10f; el = -35f; return true;
+                case BodyPose.Chug:      // the right hand to the mouth
+                    if (!right) return false;
+                    sp = Mathf.Lerp(-60f, -140f, ProcAnim.Smooth01(k * 3f)); outward = -20f; el = -130f; return true;
+                case BodyPose.Reel:      // hauling hand over hand
+                    sp = -55f + 25f * Mathf.Sin(t * 12f + (right ? 0f : Mathf.PI)); outward = 10f; el = -70f; return true;
+                case BodyPose.Light:     // the right hand reaching low and forward
+                    if (!right) return false;
+                    sp = -55f; outward = 5f; el = -30f; return true;
+            }
+            return false;
+        }
+
+        void PoseLegs(float dt, float t, float L, float run, Quaternion bodyQ, float tumble)
+        {
+            float thigh = rig.Thigh, shin = rig.Shin;
+            if (thigh <= 0f || shin <= 0f) return;
+            // The ground is a capsule's half height (1) below the body's middle, and the ankle
+            // rests AnkleHeight above it.
+            float ankleY = rig.AnkleHeight - 1f;
+            // Planted feet stay on the ground in the body's space; in the air, lying dead or
+            // tumbling they go with the body.
+            // A sinking body takes its feet down with it.
+            float planted = (1f - airW) * (1f - deadW) * (tumbleTime > 0f ? 0f : 1f) * (1f - Mathf.Clamp01(sink));
+            Quaternion ground = root.rotation * bodyQ;
+            for (int i = 0; i < 2; i++)
+            {
+                bool left = i == 0;
+                Transform hip = left ? rig.HipL : rig.HipR, knee = left ? rig.KneeL : rig.KneeR, foot = left ? rig.FootL : rig.FootR;
+                if (hip == null || knee == null) continue;
+                float side = left ? -1f : 1f;
+                float x = side * rig.HipWidth * (1f + 0.5f * braceNow + 0.2f * slideW);
+                // Walking: the foot path over the cycle, the legs half a cycle apart.
+                float u = phase + (left ? 0f : 0.5f);
+                // The stance sweeps the foot back as far as the body goes over it, within the leg's reach.
+                float stride = L * Mathf.Lerp(0.8f, 1.6f, run);
+                Vector3 path = ProcAnim.FootPath(u, 0.6f, Mathf.Min(0.45f * L, 0.6f * stride), L * Mathf.Lerp(0.15f, 0.3f, run), out float toes, L * 0.1f * run);
+                Vector3 stand = new Vector3(x, ankleY, 0f);
+                Vector3 walk = stand + path;
+                Vector3 target = Vector3.Lerp(stand, walk, gaitW);
+                float toe = toes * gaitW;
+                // Sliding: the lead foot out front, the other tucked.
+                target = Vector3.Lerp(target, new Vector3(x, ankleY + (left ? 0.05f * L : 0f), left ? -0.15f * L : 0.45f * L), slideW);
+                // In the air the feet tuck up under the body; hanging they dangle.
+                Vector3 tuck = new Vector3(x, ankleY + L * (0.3f + 0.1f * (left ? 1f : 0f)), L * (left ? 0.05f : 0.15f));
+                target = Vector3.Lerp(target, tuck, airW * (1f - hangW));
+                if (hangW > 0.001f) { target = Vector3.Lerp(target, HangFoot(left, x, ankleY, L, t), hangW); toe = Mathf.Lerp(toe, HangToes(left, t), hangW); }
+                // Dead: legs straight out along the ground (the body lies back, so "down" the legs).
+                target = Vector3.Lerp(target, new Vector3(x * 1.4f, ankleY + 0.02f, 0f), deadW);
+                // Tucked into a ball through a tumble.
+                if (tumbleTime > 0f) target = Vector3.Lerp(target, new Vector3(x, ankleY + L * 0.55f, L * 0.25f), ProcAnim.Bump(tumble));
+
+                Vector3 bodySpace = ground * target + root.position;
+                // A planted foot of a controlled body stands on what is under it: a step, a
+                // slope or a rock lifts or drops it (within a third of the leg), and tips it
+                // to the slope.
+                float offset = 0f;
+                if (controller != null && planted > 0.01f &&
+                    Physics.Raycast(new Vector3(bodySpace.x, root.position.y - 0.4f, bodySpace.z), Vector3.down, out RaycastHit hit, 1.2f))
+                {
+                    offset = Mathf.Clamp(hit.point.y - (root.position.y - 1f), -0.33f * L, 0.33f * L);
+                    if (!left) slopeTilt = ProcAnim.Damp(slopeTilt, Mathf.Clamp(Mathf.Asin(Mathf.Clamp(Vector3.Dot(hit.normal, ground * Vector3.forward), -1f, 1f)) * Mathf.Rad2Deg, -30f, 30f), 10f, dt);
+                }
+                else if (!left) slopeTilt = ProcAnim.Damp(slopeTilt, 0f, 10f, dt);
+                if (left) footOffsetL = ProcAnim.Damp(footOffsetL, offset, 20f, dt);
+                else footOffsetR = ProcAnim.Damp(footOffsetR, offset, 20f, dt);
+                bodySpace += Vector3.up * ((left ? footOffsetL : footOffsetR) * planted);
+                toe += slopeTilt * planted;
+                Vector3 withBody = transform.parent != null ? transform.TransformPoint(target) : bodySpace;
+                Vector3 world = Vector3.Lerp(withBody, bodySpace, planted);
+                Quaternion footRot = Quaternion.Slerp(transform.rotation, ground, planted) * Quaternion.Euler(toe, 0f, 0f);
+                ProcAnim.SolveLimb(hip, knee, foot, world, 0f, 1f, thigh, shin, foot != null ? footRot : (Quaternion?)null);
+            }
+        }
+
+        void PoseArm(bool right, float t, float run, float poseW, float poseK)
+        {
+            Transform shoulder = right ? rig.ShoulderR : rig.ShoulderL, elbow = right ? rig.ElbowR : rig.ElbowL;
+            if (shoulder == null) return;
+            bool left = !right;
+            int side = right ? 1 : -1;
+            // The swing runs against the legs: the right arm forward with the left foot.
+            float swingK = Mathf.Sin((phase + (right ? 0f : 0.5f)) * 2f * Mathf.PI) * gaitW;
+            float sp = (right ? armRestR : armRestL) - armAngle * (1f + 0.3f * run) * swingK;
+            float el = -15f - 45f * run * gaitW;
+            float roll = side * (8f + 4f * Mathf.Sin(t * 1.7f + (right ? 0f : 1.3f)));
+            float armYaw = 0f;
+            // The slide throws the arms back and out; the air raises them for balance.
+            sp = Mathf.Lerp(sp, 35f, slideW); roll = Mathf.Lerp(roll, side * 35f, slideW);
+            sp = Mathf.Lerp(sp, -40f, airW * 0.6f); roll = Mathf.Lerp(roll, side * 40f, airW);
+            // A brace holds the arms in to the guns.
+            el = Mathf.Lerp(el, -25f, braceNow);
+            // Dead: the arms flung out on the ground.
+            sp = Mathf.Lerp(sp, -10f, deadW); roll = Mathf.Lerp(roll, side * 70f, deadW); el = Mathf.Lerp(el, -20f, deadW);
+            if (poseW > 0.001f && PoseArmKey(pose, poseK, t, right, out float psp, out float pout, out float pel))
+            {
+                sp = Mathf.Lerp(sp, psp, poseW); roll = Mathf.Lerp(roll, side * pout, poseW); el = Mathf.Lerp(el, pel, poseW);
+            }
+            float act = right ? actionR.Value : actionL.Value;
+            MoveArm(left, ref sp, ref el, ref roll, ref armYaw);
+            HangArm(left, side, act, t, ref sp, ref el, ref roll);
+            sp += act;
+            ArmAim a = aims[right ? 1 : 0];
+            if (!float.IsNaN(a.elbow)) el = Mathf.Lerp(el, a.elbow, a.w);
+            shoulder.localRotation = Quaternion.Euler(sp, armYaw, roll);
+            if (elbow != null) elbow.localRotation = Quaternion.Euler(el, 0f, 0f);
+        }
+
+        void PoseHead(float dt, float t)
+        {
+            if (rig.Neck == null) return;
+            float yaw = 0f, pitch = 0f;
+            if (!MoveLook(out yaw, out pitch))
+            {
+                // Every so often the head picks the nearest foe in reach to keep an eye on.
+                lookTimer -= dt;
+                if (lookTimer <= 0f)
+                {
+                    lookTimer = 0.4f + Random.value * 0.5f;
+                    hasLook = false;
+                    if (controller != null)
+                    {
+                        EnemyRegistry.GetNearest(root.position, 12f, 1, nearby);
+                        if (nearby.Count > 0 && nearby[0] != null) { lookPoint = nearby[0].Position; hasLook = true; }
+                        nearby.Clear();
+                    }
+                }
+                if (hasLook && rig.Chest != null)
+                {
+                    Vector3 local = rig.Chest.InverseTransformDirection(lookPoint - rig.Neck.position);
+                    yaw = Mathf.Clamp(Mathf.Atan2(local.x, local.z) * Mathf.Rad2Deg, -60f, 60f);
+                    pitch = Mathf.Clamp(-Mathf.Atan2(local.y, new Vector2(local.x, local.z).magnitude) * Mathf.Rad2Deg, -20f, 25f);
+                    // A foe behind the shoulder is not worth craning round for.
+                    if (local.z < 0f) yaw = pitch = 0f;
+                }
+                else
+                {
+                    // Idle: a slow look about.
+                    yaw = ProcAnim.Wobble(t * 0.4f, swayPhase) * 12f;
+                    pitch = ProcAnim.Wobble(t * 0.3f, swayPhase + 4f) * 4f;
+                }
+            }
+            headYaw.Step(yaw * (1f - deadW), 2.2f, 0.8f, dt);
+            headPitch.Step(pitch * (1f - deadW) - 20f * deadW, 2.2f, 0.8f, dt);
+            rig.Neck.localRotation = Quaternion.Euler(headPitch.Value, headYaw.Value, 0f);
+        }
+
         class ArmAim
         {
             public float timer, w, jitter, seed;

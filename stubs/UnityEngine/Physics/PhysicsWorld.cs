@@ -33,6 +33,7 @@ namespace UnityEngine
         const double CellSize = 8.0;
         const int MaxCellsPerCollider = 36;
         const int StillFramesToSleep = 2;
+        static int s_QueriesSinceSweep;
 
         internal static void Register(Collider c)
         {
@@ -152,6 +153,15 @@ namespace UnityEngine
                 if (c.m_ChangeCount != c.m_SeenChangeCount || !c.m_ShapeValid) Wake(c);
             }
             if (!newFrame) return;
+            s_QueriesSinceSweep = 0;
+            SweepAwake();
+        }
+
+        // Awake ones that kept still since the last sweep for long enough sleep. Besides once a frame, this runs every
+        // few queries while many are awake, so a burst of queries in one frame (a navigation build right after a
+        // stage is made) doesn't look at every new collider each time.
+        static void SweepAwake()
+        {
             for (int i = s_Awake.Count - 1; i >= 0; i--)
             {
                 if (i >= s_Awake.Count) continue;
@@ -171,6 +181,7 @@ namespace UnityEngine
         static List<Collider> Candidates(Aabb box)
         {
             Sync(false);
+            if (s_Awake.Count > 64 && ++s_QueriesSinceSweep >= 16) { s_QueriesSinceSweep = 0; SweepAwake(); }
             List<Collider> into = s_Candidates;
             into.Clear();
             into.AddRange(s_Awake);
