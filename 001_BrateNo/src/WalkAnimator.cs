@@ -1055,8 +1055,7 @@ namespace BrateNo
             // counter-swing of a run and any judder.
             if (rig.Chest != null)
             {
-                float jud = judder > 0f ? judder : 0f;
-                Vector3 shake = jud > 0f ? new Vector3(Mathf.PerlinNoise(t * 25f, 1.3f) - 0.5f, Mathf.PerlinNoise(4.1f, t * 25f) - 0.5f, 0f) * (2f * jud) : Vector3.zero;
+                Vector3 shake = judder > 0f ? new Vector3(Mathf.PerlinNoise(t * 25f, 1.3f) - 0.5f, Mathf.PerlinNoise(4.1f, t * 25f) - 0.5f, 0f) * (2f * judder) : Vector3.zero;
                 chestAimYaw = moveChestYaw + twistNow + PoseTwist(pose, poseK, t) * poseW;
                 float counter = Mathf.Sin(phase * 2f * Mathf.PI) * 8f * gaitW;
                 rig.Chest.localRotation = Quaternion.Euler(shake.x + recoil.Value * 0.5f + 8f * braceNow + PoseLean(pose, poseK) * poseW,
@@ -1182,7 +1181,7 @@ namespace BrateNo
                 Vector3 tuck = new Vector3(x, ankleY + L * (0.3f + 0.1f * (left ? 1f : 0f)), L * (left ? 0.05f : 0.15f));
                 target = Vector3.Lerp(target, tuck, airW * (1f - hangW));
                 if (hangW > 0.001f) { target = Vector3.Lerp(target, HangFoot(left, x, ankleY, L, t), hangW); toe = Mathf.Lerp(toe, HangToes(left, t), hangW); }
-                // Dead: legs straight out along the ground (the body lies back, so "down" the legs).
+                // Dead: the legs lie straight and a little apart, going down with the body.
                 target = Vector3.Lerp(target, new Vector3(x * 1.4f, ankleY + 0.02f, 0f), deadW);
                 // Tucked into a ball through a tumble.
                 if (tumbleTime > 0f) target = Vector3.Lerp(target, new Vector3(x, ankleY + L * 0.55f, L * 0.25f), ProcAnim.Bump(tumble));

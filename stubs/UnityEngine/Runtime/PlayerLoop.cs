@@ -449,6 +449,8 @@ namespace UnityEngine
                     Finish(co, resumeWaitersNow: true);
                     return;
                 }
+                // The step itself stopped the routine (its object was disabled or destroyed, or it was stopped).
+                if (co.done) return;
                 if (!moved)
                 {
                     co.stack.Pop();

@@ -8,7 +8,7 @@ namespace BrateNo.Tests.Jobs
     /// <summary>Starts the player (stubs/UnityPlayer, built beside the tests) as a process, with a HOME of its own.</summary>
     static class Player
     {
-        public static (int exit, string log, string home) Run(string args, int timeoutSeconds, string home = null)
+        public static (int exit, string log, string home) Run(string args, int timeoutSeconds, string home = null, string input = null)
         {
             home ??= Directory.CreateTempSubdirectory("brateno-job-").FullName;
             var start = new ProcessStartInfo("dotnet", Path.Combine(AppContext.BaseDirectory, "UnityPlayer.dll") + " " + args)
@@ -25,6 +25,8 @@ namespace BrateNo.Tests.Jobs
             p.Start();
             p.BeginOutputReadLine();
             p.BeginErrorReadLine();
+            // Device commands for the interactive start (no -batchmode), piped in and closed as a shell would.
+            if (input != null) { p.StandardInput.Write(input); p.StandardInput.Close(); }
             if (!p.WaitForExit(timeoutSeconds * 1000))
             {
                 p.Kill(true);
