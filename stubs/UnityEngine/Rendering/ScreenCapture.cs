@@ -1,5 +1,6 @@
 // Stand-in for Unity's ScreenCapture, written from the game's callers. Nothing is rendered, so the screen is blank:
-// a screenshot is an opaque black image of the screen's size.
+// a screenshot is an opaque black image of the screen's size. Under -nographics there is no graphics device and no file is written.
+using System;
 using System.IO;
 
 namespace UnityEngine
@@ -10,6 +11,7 @@ namespace UnityEngine
 
         public static void CaptureScreenshot(string filename, int superSize)
         {
+            if (Array.IndexOf(Environment.GetCommandLineArgs(), "-nographics") >= 0) return;
             var tex = CaptureScreenshotAsTexture(superSize);
             try { File.WriteAllBytes(filename, tex.EncodeToPNG()); }
             finally { Object.DestroyImmediate(tex); }

@@ -36,5 +36,65 @@ namespace BrateNo.Tests.Jobs
             p.WaitForExit();
             lock (log) return (p.ExitCode, log.ToString(), home);
         }
+
+        /// <summary>Starts the player with its standard input left open, for device commands sent while it runs.</summary>
+        public static Running Start(string args, string home = null, string env = null, string envValue = null)
+        {
+            home ??= Directory.CreateTempSubdirectory("brateno-job-").FullName;
+            var start = new ProcessStartInfo("dotnet", Path.Combine(AppContext.BaseDirectory, "UnityPlayer.dll") + " " + args)
+            {
+                RedirectStandardOutput = true, RedirectStandardError = true, RedirectStandardInput = true,
+                WorkingDirectory = home, UseShellExecute = false
+            };
+            start.Environment["HOME"] = home;
+            start.Environment.Remove("XDG_CONFIG_HOME");
+            if (env != null) start.Environment[env] = envValue;
+            var running = new Running(new Process { StartInfo = start }, home);
+            running.process.OutputDataReceived += (_, e) => running.Append(e.Data);
+            running.process.ErrorDataReceived += (_, e) => running.Append(e.Data);
+            running.process.Start();
+            running.process.BeginOutputReadLine();
+            running.process.BeginErrorReadLine();
+            return running;
+        }
+
+        /// <summary>A started player: its log so far, lines for its standard input, its exit.</summary>
+        public sealed class Running : IDisposable
+        {
+            internal readonly Process process;
+            readonly StringBuilder log = new();
+            public readonly string Home;
+
+            internal Running(Process process, string home) { this.process = process; Home = home; }
+
+            internal void Append(string line) { if (line != null) lock (log) log.AppendLine(line); }
+
+            public string Log { get { lock (log) return log.ToString(); } }
+
+            public void Send(string lines)
+            {
+                process.StandardInput.Write(lines);
+                process.StandardInput.Flush();
+            }
+
+            /// <summary>Waits for the exit (killed after the timeout: -1).</summary>
+            public int Exit(int timeoutSeconds)
+            {
+                if (!process.WaitForExit(timeoutSeconds * 1000))
+                {
+                    process.Kill(true);
+                    process.WaitForExit();
+                    return -1;
+                }
+                process.WaitForExit();
+                return process.ExitCode;
+            }
+
+            public void Dispose()
+            {
+                if (!process.HasExited) { process.Kill(true); process.WaitForExit(); }
+                process.Dispose();
+            }
+        }
     }
 }
