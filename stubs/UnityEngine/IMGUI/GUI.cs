@@ -118,6 +118,9 @@ namespace UnityEngine
         static int controlCounter;
         static string nextControlName;
         static readonly Dictionary<int, string> controlNames = new Dictionary<int, string>();
+        static Event tabEvent, layoutEvent;
+        static readonly List<int> layoutFields = new List<int>();
+        static int tabFrom;
 
         static int NextControlID()
         {
@@ -247,6 +250,10 @@ namespace UnityEngine
             bool focused = GUIUtility.keyboardControl == id;
             switch (e.type)
             {
+                case EventType.Layout:
+                    if (!ReferenceEquals(layoutEvent, e)) { layoutEvent = e; layoutFields.Clear(); }
+                    layoutFields.Add(id);
+                    break;
                 case EventType.MouseDown:
                     if (enabled && Hit(position, e))
                     {
@@ -259,6 +266,20 @@ namespace UnityEngine
                     if (GUIUtility.hotControl == id) { GUIUtility.hotControl = 0; e.Use(); }
                     break;
                 case EventType.KeyDown:
+                    if (e.keyCode == KeyCode.Tab && enabled)
+                    {
+                        // Tab moves keyboard focus to the next text field of this pass, or to the first one when no
+                        // text field has it.
+                        if (!ReferenceEquals(tabEvent, e)) { tabEvent = e; tabFrom = 0; }
+                        if (focused) { tabFrom = id; break; }
+                        if (tabFrom != 0 || !layoutFields.Contains(GUIUtility.keyboardControl))
+                        {
+                            GUIUtility.keyboardControl = id;
+                            tabFrom = 0;
+                            e.Use();
+                        }
+                        break;
+                    }
                     if (!focused || !enabled) break;
                     if (e.keyCode == KeyCode.Backspace)
                     {

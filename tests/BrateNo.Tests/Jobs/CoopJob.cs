@@ -9,14 +9,15 @@ namespace BrateNo.Tests.Jobs
 {
     /// <summary>
     /// Co-op through the menus, two interactive players on this machine (in the loopback-only namespace): A hosts
-    /// (LAN ONLY, or ONLINE), B joins with the code A's room shows (127.0.0.1, or the invite code), both pick heroes,
+    /// (LAN ONLY with a password, or ONLINE), B joins with the code A's room shows (127.0.0.1, or the invite code; on
+    /// the LAN a missing and a wrong password are refused with the game's words first), both pick heroes,
     /// B readies, A starts the run; both reach the run with the other player listed on their HUD; B quits and A is
     /// told B left.
     /// </summary>
     public class CoopJob
     {
         [LoopbackOnlyFact]
-        public void LanHostAndJoinByCodeBothReachTheRun() => HostJoinAndRun(online: false);
+        public void LanHostWithAPasswordAndJoinByCodeBothReachTheRun() => HostJoinAndRun(online: false);
 
         /// <summary>The same online, on the Unity Gaming Services stand-in (its sessions in a folder of this test's own).</summary>
         [LoopbackOnlyFact]
@@ -30,14 +31,22 @@ namespace BrateNo.Tests.Jobs
             try
             {
                 Until(a, "label \"CO-OP \\(BETA\\)\"", 120);
-                a.Send("click CO-OP (BETA)\nclick HOST A GAME\n" + (online ? "click ONLINE\n" : "click LAN ONLY\n") + "click CREATE GAME\n");
-                Until(a, online ? "label \"Online · Public · 1/4 players\"" : "label \"LAN · Public · 1/4 players\"", 60);
+                a.Send("click CO-OP (BETA)\nclick HOST A GAME\n" + (online ? "click ONLINE\n" : "click LAN ONLY\nclick No password\ntype secret\n") + "click CREATE GAME\n");
+                Until(a, online ? "label \"Online · Public · 1/4 players\"" : "label \"LAN · Public · Password · 1/4 players\"", 60);
                 // The code the host's room shows: the invite code online, the address on a LAN.
                 string code = Regex.Match(a.Log, "label \"(?:INVITE CODE|ADDRESS)\" @[^\\n]*\\n(?:button[^\\n]*\\n)?label \"([^\"]+)\" @").Groups[1].Value;
                 Assert.Matches(online ? "^[A-Z0-9]+$" : "^127\\.0\\.0\\.1$", code);
 
                 Until(b, "label \"CO-OP \\(BETA\\)\"", 120);
                 b.Send("click CO-OP (BETA)\nclick JOIN WITH A CODE\nclick ABC123\ntype " + code + "\nclick JOIN\n");
+                if (!online)
+                {
+                    // No password, then a wrong one, then the right one, in the game's password prompt.
+                    Until(b, "label \"This game needs a password.\"", 60);
+                    b.Send("key Tab\ntype wrong\nclick JOIN\n");
+                    Until(b, "label \"Wrong password.\"", 60);
+                    b.Send("key Tab\n" + string.Concat(Enumerable.Repeat("key Backspace\n", 5)) + "type secret\nclick JOIN\n");
+                }
                 Until(b, "label \"Bob \\(you\\)\"", 60);
                 b.Send("click DRUNK UNC\nclick READY\n");
                 Until(b, "label \"Waiting for the host to start\"", 30);
