@@ -719,8 +719,12 @@ namespace BrateNo
 
         // ------------------------------------------------------------ the ranges
 
-        /// <summary>The south wall: the land ends here, and the old road with it.</summary>
-        const float SouthWallZ = -256;
+        /// <summary>
+        /// The south wall: the land ends here, and the old road with it. It is the map's front
+        /// edge, as the land's west and east ends are its sides, so nothing lies open between the
+        /// land and the bounds the director keeps.
+        /// </summary>
+        const float SouthWallZ = -261;
 
         /// <summary>
         /// Metres from (x, z) out to the nearest edge of the map; 0 inside it.

@@ -107,6 +107,13 @@ namespace BrateNo.Tests.Game
             Assert.True(dir.IsAccessible(start));
             Assert.NotEqual(dir.bossZone, dir.ZoneIndexAt(start));
             Assert.True(Physics.Raycast(dir.merchant + Vector3.up * 2f, Vector3.down, 10f), "no ground under the merchant");
+
+            // The land runs to the map's front edge, as it does to its sides: no open strip lies
+            // between the south wall and the bounds the director keeps, for a player to fall through.
+            var open = new List<float>();
+            for (float x = dir.area.xMin + 1f; x < dir.area.xMax - 1f; x += 2f)
+                if (!Physics.Raycast(new Vector3(x, 30f, dir.area.yMin + 0.5f), Vector3.down, 40f, ~4, QueryTriggerInteraction.Ignore)) open.Add(x);
+            Assert.Empty(open);
         }
 
         [Fact]
