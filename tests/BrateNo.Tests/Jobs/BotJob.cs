@@ -1,4 +1,6 @@
 using System.IO;
+using System.Linq;
+using System.Text.Json;
 using Xunit;
 
 namespace BrateNo.Tests.Jobs
@@ -6,17 +8,37 @@ namespace BrateNo.Tests.Jobs
     public class BotJob
     {
         // The bot's soak mode for one hero: a whole run driven through the game's own systems, with its report.
-        // (Its flow mode still ends FAIL on two findings that the closing note of issue 25 explains.)
         [Fact]
         public void BotSoakRunForOneHeroPasses()
         {
-            string home = Directory.CreateTempSubdirectory("brateno-job-").FullName;
-            string outDir = Path.Combine(home, "botout");
-            var (exit, log, _) = Player.Run("-batchmode -nographics -bot -botmode soak -botchars 1 -botruns 1 -botminutes 1 -botseed 7 -botout " + outDir, 600, home);
+            var (exit, log, report) = Bot("-botmode soak -botchars 1 -botruns 1 -botminutes 1 -botseed 7", 600);
             Assert.Contains("[Bot] DONE: PASS", log);
             Assert.Equal(0, exit);
-            string report = Directory.GetDirectories(outDir)[0];
             Assert.Equal(2, File.ReadAllLines(Path.Combine(report, "runs.csv")).Length);
+        }
+
+        // The bot's flow mode for one hero, menu to the next stage. Its only failed checks are the two level-up
+        // screens the game itself opens there (the closing note of issue 25 says why); any other finding fails this.
+        [Fact]
+        public void BotFlowForOneHeroRunsItsChecks()
+        {
+            var (exit, log, report) = Bot("-botmode flow -botchars 1 -botflowstages 1", 900);
+            Assert.Contains("[Bot] DONE: FAIL, 2 error(s)", log);
+            Assert.Equal(1, exit);
+            Assert.Contains("checks, 2 failed (1 character(s), 1 stage(s) each).", File.ReadAllText(Path.Combine(report, "report.md")));
+            using var findings = JsonDocument.Parse(File.ReadAllText(Path.Combine(report, "findings.json")));
+            var messages = findings.RootElement.EnumerateArray().Select(f => f.GetProperty("message").GetString()).ToArray();
+            Assert.StartsWith("The game was not in the Playing state after applying", messages[0]);
+            Assert.Equal("The game isn't Playing after entering the next stage.", messages[1]);
+        }
+
+        // A headless bot session in a HOME of its own; returns its report folder.
+        static (int exit, string log, string report) Bot(string args, int timeoutSeconds)
+        {
+            string home = Directory.CreateTempSubdirectory("brateno-job-").FullName;
+            string outDir = Path.Combine(home, "botout");
+            var (exit, log, _) = Player.Run("-batchmode -nographics -bot " + args + " -botout " + outDir, timeoutSeconds, home);
+            return (exit, log, Directory.GetDirectories(outDir)[0]);
         }
     }
 }
