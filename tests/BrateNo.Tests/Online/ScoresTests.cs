@@ -7,7 +7,7 @@ using Xunit;
 
 namespace BrateNo.Tests.Online
 {
-    /// <summary>Tests that run the Unity stand-in's player loop; they run one at a time, after the parallel ones.</summary>
+    /// <summary>Tests that run the Unity stand-in's player loop (the bot job's in a child process); they run one at a time, after the parallel ones.</summary>
     [CollectionDefinition(Name, DisableParallelization = true)]
     public class PlayerLoopCollection
     {
