@@ -91,6 +91,20 @@ namespace BrateNo.Tests.Game
                 Assert.False(seal.broken);
             }
             Assert.Equal(3, dir.SealsRemaining);
+            // The catacombs' seal is worked at its bone anchors: each stands on a floor inside the
+            // event's arena, a walk from where the seal is woken, so it can be worked without lapsing.
+            foreach (var sever in dir.seals.Select(s => s.evt).OfType<SeverEvent>())
+            {
+                int[] fromSeal = stage.Navigation.NewField();
+                Assert.True(stage.Navigation.Fill(sever.wakePoint + Vector3.up, fromSeal));
+                foreach (SeverEvent.Anchor anchor in sever.anchors)
+                {
+                    Vector3 at = anchor.point + Vector3.up;
+                    Assert.True(stage.Navigation.FieldDistance(fromSeal, at) >= 0, "the anchor " + anchor.name + " can't be walked to from the seal");
+                    Assert.True(sever.InArena(at, dir.ZoneIndexAt(at)), "the anchor " + anchor.name + " at " + anchor.point + " stands outside its arena");
+                    Assert.True(Physics.Raycast(at, Vector3.down, 2f, ~4, QueryTriggerInteraction.Ignore), "no floor under the anchor " + anchor.name);
+                }
+            }
             Assert.Equal(3, dir.seals.Select(s => s.zone).Distinct().Count());
 
             // The boss waits in its own area, behind the last gate, with the portal home.
