@@ -170,7 +170,7 @@ namespace VelraLia.Net {
         using (var probe = new System.Net.Sockets.Socket(System.Net.Sockets.AddressFamily.InterNetwork,
           System.Net.Sockets.SocketType.Dgram, System.Net.Sockets.ProtocolType.Udp)) {
           // A UDP connect sends nothing; it only makes the socket pick the outgoing interface.
-          probe.Connect("8.8.8.8", 65530);
+          probe.Connect(System.Environment.GetEnvironmentVariable("VELRALIA_LAN_PROBE") ?? "8.8.8.8", 65530);
           if (probe.LocalEndPoint is System.Net.IPEndPoint ep) localAddress = ep.Address.ToString();
         }
       } catch (System.Exception) { /* offline: the loopback answer stands */ }

@@ -28,6 +28,8 @@ namespace BrateNo.Tests.Jobs
             };
             start.Environment["HOME"] = home;
             start.Environment.Remove("XDG_CONFIG_HOME");
+            // The co-op page and LAN hosting probe the outward interface: point that probe at this machine.
+            start.Environment["VELRALIA_LAN_PROBE"] = "127.0.0.1";
             if (env != null) start.Environment[env] = envValue;
             var running = new Running(new Process { StartInfo = start }, home);
             running.process.OutputDataReceived += (_, e) => running.Append(e.Data);
