@@ -213,6 +213,7 @@ namespace BrateNo
             float nearest = PlayerTargets.NearestDistance(Center);
             if (ReferenceEquals(body, null) && nearest < RaiseRange) Raise();
             if (Enemy != null && !roused && nearest < Radius) Rouse();
+            if (Roused) fighter.Tick(player, Mathf.Sqrt(Flat(Enemy.Position, p)));
         }
 
         /// <summary>The demi-boss and its guards, asleep around the fire.</summary>

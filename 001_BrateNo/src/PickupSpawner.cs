@@ -80,7 +80,7 @@ namespace BrateNo
         public void BonusDrop(Vector3 feet, bool elite)
         {
             float roll = Random.value;
-            float heart = elite ? EliteHeartChance : HeartChance;
+            float heart = (elite ? EliteHeartChance : HeartChance) / Curses.HeartShare;
             if (roll < heart) { Pickup.Spawn(PickupKind.Health, feet); return; }
             roll -= heart;
             if (roll < MagnetChance) { Pickup.Spawn(PickupKind.Magnet, feet); return; }

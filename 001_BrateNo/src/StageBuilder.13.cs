@@ -84,6 +84,10 @@ namespace BrateNo
             Open.finalBarrier = Barrier(new Vector3(DemonGateX, CryptY + 3f, DemonGateZ - 1.5f), new Vector3(8f, 6f, 1f));
             Open.playerStart = Up(new Vector3(StartCamp.x, 1.1f, StartCamp.y));
             Open.merchant = Up(new Vector3(StartCamp.x - 4f, 0f, StartCamp.y + 4f));
+            Open.torchCount = ChargeTorch.PerMap;
+            // The torches keep their rings off every shortcut door's footprint.
+            List<ShortcutDoor> doors = Open.doors;
+            Open.torchSiteOk = p => doors.TrueForAll(d => d.footprint.SqrDistance(p) > ChargeTorch.Radius * ChargeTorch.Radius);
             FinishRooms();
 
             // The wall sections the dragon breaks are cut out of the world before it is baked.

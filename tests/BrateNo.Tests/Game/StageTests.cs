@@ -164,6 +164,36 @@ namespace BrateNo.Tests.Game
         }
 
         [Fact]
+        public void StageOne_ScattersItsChargeTorchesClearOfTheShortcuts_AndALitOneCountsForTheContract()
+        {
+            var dir = stage.Director;
+            var pool = new List<Vector3>();
+            stage.Navigation.ConnectedFloors(dir.playerStart, pool);
+            EnemyTests.ResetStatics(typeof(ChargeTorch));
+            var contracts = new GameObject("Contracts").AddComponent<RunContracts>();
+            try
+            {
+                Assert.Equal(ChargeTorch.PerMap, ChargeTorch.Scatter(dir, stage.Navigation, pool, new List<Vector3>(), new System.Random(7)));
+                Assert.Equal(ChargeTorch.PerMap, ChargeTorch.All.Count);
+                foreach (ShortcutDoor door in ((OpenStageDirector)dir).doors)
+                    Assert.All(ChargeTorch.All, t => Assert.True(door.footprint.SqrDistance(t.transform.position) > ChargeTorch.Radius * ChargeTorch.Radius));
+
+                ChargeTorch.All[0].FastForwardLight();
+                Assert.Equal(1, ChargeTorch.LitCount);
+                var flags = System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.Instance;
+                object torches = typeof(RunContracts).GetMethod("Make", flags).Invoke(null, new object[] { ContractKind.Torches });
+                Assert.Equal(1L, typeof(RunContracts).GetMethod("Measure", flags).Invoke(contracts, new[] { torches, null, null }));
+            }
+            finally
+            {
+                UnityEngine.Object.DestroyImmediate(contracts.gameObject);
+                foreach (ChargeTorch torch in ChargeTorch.All.ToList()) UnityEngine.Object.DestroyImmediate(torch.gameObject);
+                UnityEngine.Object.DestroyImmediate(dir.GetComponent<TorchHud>());
+                EnemyTests.ResetStatics(typeof(ChargeTorch));
+            }
+        }
+
+        [Fact]
         public void Scatter_PlacesCampsOnlyOnFreePoolPoints_AwayFromReservedOnesAndEachOther()
         {
             var dir = stage.Director;
