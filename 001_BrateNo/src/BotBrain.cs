@@ -161,6 +161,7 @@ namespace BrateNo
 
         void AceGoal(Player player, GameManager gm, Vector3 pos, float hp)
         {
+            bool held = aceHolding;
             aceHolding = false;
             aceAtStation = false;
             // With the boss down in survive mode, hold the ground against the endless
@@ -176,7 +177,7 @@ namespace BrateNo
             if (errand != null)
             {
                 // Re-judged every tick; an errand that takes too long is banned for a while.
-                if (!ErrandValid(errand, hp) || time - errandSince > ErrandTimeout)
+                if (!ErrandValid(errand, hp, held) || time - errandSince > ErrandTimeout)
                 {
                     // Only a timeout bans the errand for 90 s. An errand that became invalid is
                     // just dropped and may be picked again later.
@@ -233,11 +234,11 @@ namespace BrateNo
                     : $"buy a chest for ${(econ != null ? econ.ChestPrice : 0)} ({distance:0} m)";
         }
 
-        bool ErrandValid(UnityEngine.Object e, float hp)
+        bool ErrandValid(UnityEngine.Object e, float hp, bool held)
         {
             if (e == null) return false;
             if (e is ChargeTorch lantern)
-                return !lantern.Lit && hp > (aceHolding ? G.torchHoldHp : G.torchGoHp);
+                return !lantern.Lit && hp > (held ? G.torchHoldHp : G.torchGoHp);
             var station = e as EquipmentStation;
             var econ = RunEconomy.Instance;
             if (station == null || econ == null || station.Exhausted

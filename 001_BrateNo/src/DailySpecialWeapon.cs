@@ -499,7 +499,7 @@ namespace BrateNo
                 // release.
                 if (release > 0.01f && bowl != null)
                     glob.HoldIn(bowl, release, i);
-                Spray(pot, target0, showOff, spray, release, bowl);
+                Spray(pot, target0, showOff * MainShare, spray, release, bowl);
             }
             // The flourish is only scheduled when a roll came up. Its flags are then read by Flare
             // when it plays.

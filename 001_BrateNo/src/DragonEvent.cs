@@ -513,8 +513,8 @@ namespace BrateNo
 
             if (landingVisit) { if (route >= waypoints.Count) BeginLanding(); return; }
 
-            // Negative dot means the player lies ahead.
-            bool facing = Vector2.Dot(new Vector2(heading.x, heading.z), toHead) < 0f;
+            // Positive dot means the player lies ahead.
+            bool facing = Vector2.Dot(new Vector2(heading.x, heading.z), toHead) > 0f;
             if (!swooped && route >= waypoints.Count &&
                 (toHead.magnitude < 40f || (facing && toHead.magnitude < 75f)))
             {
@@ -845,8 +845,8 @@ namespace BrateNo
             Vector3 off = pos - orbitCenter; off.y = 0f;
             Vector3 right = Vector3.Cross(Vector3.up, off);
             // Circles in whichever direction it is already turning, so the orbit starts without
-            // reversing.
-            orbitDir = Vector3.Dot(right, heading) >= 0f ? 1f : -1f;
+            // reversing: right points toward a smaller angle, and a positive orbitDir a larger.
+            orbitDir = Vector3.Dot(right, heading) >= 0f ? -1f : 1f;
             if (!swooped && Roar < 0.01f) StartRoar(4.6f);
             Enter(State.Orbit);
         }

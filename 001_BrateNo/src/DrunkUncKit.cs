@@ -331,11 +331,10 @@ namespace BrateNo
             {
                 // Closing the window means only the first dodge in a roll loads the dice.
                 diceUntil = 0f;
-                // A Wildcard dodge both loads the dice and can still empower the next bottle
-                // below.
                 LoadedDice = 3;
                 DamagePopups.Spawn(transform.position + Vector3.up * 2.7f, "LOADED DICE!", Gold, 1.3f);
                 Sfx.Play(SfxId.Ding, 0.6f, 1.2f, 0.06f);
+                return;
             }
             if (Empowered) return;
             Empowered = true;

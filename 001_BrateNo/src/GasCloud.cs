@@ -262,6 +262,9 @@ namespace BrateNo
 				}
 
 			AreaHits.Return(nearby);
+			var p = Player.Instance;
+			if (HurtsPlayer && p != null && (p.Position - where).sqrMagnitude < SelfRange * SelfRange)
+				p.Health.TakeDamage(p.Health.Max * SelfShare, null);
 			Exploded?.Invoke(where, radius, fuseElement);
 
 			var c = fuseElement == Element.Fire ? StatusTuning.BurnColor : StatusTuning.ShockColor;

@@ -1192,7 +1192,7 @@ namespace BrateNo
 
                 // "Moving" means covering more than 35% of what half a second at half its speed
                 // would cover. At speed 6 that is 0.5 m per look.
-                bool moving = step.magnitude > body.Speed * 0.5f * 0.35f;
+                bool moving = step.magnitude > body.Speed * 0.5f * 0.5f * 0.35f;
                 bool camped = watches.TryGetValue(target, out var w) && w.still >= 5f;
                 // A hunter walking freely is left alone, unless its target is camping (still 5 s
                 // or more) or it is a pursuer more than 30 m off. Those burrow even while walking.

@@ -69,9 +69,12 @@ namespace BrateNo
         }
 
         /// <summary>
-        /// The body is empty, so calls to it have no effect.
+        /// Hurts the player by a share of their max health, as the game's other self-damage does.
         /// </summary>
-        protected void HurtPlayer(float shareOfMax) { }
+        protected void HurtPlayer(float shareOfMax)
+        {
+            if (Player != null) Player.Health.TakeDamage(Player.Health.Max * shareOfMax, null);
+        }
 
         protected bool PlayerNear(Vector3 p, float range)
         {

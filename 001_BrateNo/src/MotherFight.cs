@@ -340,11 +340,11 @@ namespace BrateNo
             if ((choirClock -= dt) <= 0f)
             {
                 choirClock = 20f;
-                int count = ChoirCap - Alive(choir);
                 // The first wave brings 2 Wailers and later waves 1, never past 3 alive. Once
                 // every Wailer has died and been pruned, the list is empty and the next wave
                 // brings 2 again.
-                for (int i = 0; i < Mathf.Min(count, choir.Count == 0 ? 2 : 1); i++) SpawnChoir();
+                int count = Mathf.Min(ChoirCap - Alive(choir), choir.Count == 0 ? 2 : 1);
+                for (int i = 0; i < count; i++) SpawnChoir();
             }
         }
 

@@ -911,6 +911,7 @@ namespace BrateNo
             // skipped.
             if (links == 0) return; // puddles standing alone circuit nothing
 
+            bool shocked = false;
             for (int i = 0; i < linked; i++)
             {
                 if (!live[i]) continue;
@@ -919,7 +920,10 @@ namespace BrateNo
                 AreaHits.Damage(Stats, pool[i].transform.position, pool[i].Radius,
                     Keeper ? hit * (1f + 0.2f * Mathf.Min(this.links[i], 5)) : hit,
                     0f, null, true, EquipmentDamage.Other, this, Element.None, CarrierType.None);
+                shocked |= CircuitHurtsPlayer && pool[i].Covers(LookFeet);
             }
+            // A player standing in a live pool is hurt once a tick, however many pools cover them.
+            if (shocked) Health.TakeDamage(Health.Max * CircuitSelfShare, null);
 
             Sfx.Play(SfxId.Zap, 0.25f, Random.Range(0.9f, 1.2f), 0.06f);
         }

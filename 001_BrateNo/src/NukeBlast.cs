@@ -46,10 +46,8 @@ namespace BrateNo
         public static int Detonate(Vector3 ground)
         {
             int kills = 0;
-            // Bosses are left out of the query, so they are only hit if the registry returns them
-            // some other way; the IsBoss branch below still guards puppets and any boss that slips
-            // in.
-            EnemyRegistry.Query(ground + Vector3.up, Radius, caught, includeBosses: false);
+            // Bosses and puppets are queried too; the IsBoss branch below takes only a slice from them.
+            EnemyRegistry.Query(ground + Vector3.up, Radius, caught);
             // Raised before any damage so that death handlers run during the sweep can tell a nuke
             // kill apart; the finally block lowers it and empties the shared list even if a
             // handler throws.

@@ -728,7 +728,7 @@ public class Silhouette : MonoBehaviour
         if (dt <= 0f) return;
         life -= dt;
         // A destroyed weapon ends the flight, since Touch needs its damage and stats.
-        if (life <= 0f || weapon == null) { Vanish(); return; }
+        if (life <= 0f || weapon == null) { if (!BurnAway()) Vanish(); return; }
 
         scale = Mathf.MoveTowards(scale, 1f, dt * 5f);
         // Depth follows scale on top of it, so the photo fattens from a flat card (0.2 deep) to
@@ -745,8 +745,8 @@ public class Silhouette : MonoBehaviour
             Fx.Burst(FxKind.Puff, next + Vector3.up * 0.5f, new Color(0.8f, 0.88f, 1f, 0.4f), 1, 0.3f, 0.5f, 0.3f, 0.3f);
 
         AreaHits.ForEach(next + Vector3.up * 0.5f, radius + 0.4f, onTouch, false);
-        // Once pierce is used up the photo disappears that same frame.
-        if (pierce <= 0) Vanish();
+        // Once pierce is used up the photo burns away or disappears that same frame.
+        if (pierce <= 0 && !BurnAway()) Vanish();
     }
 
     void Vanish()

@@ -308,7 +308,8 @@ namespace BrateNo
             e.Stun(ElectrocuteStun);
             e.TakeDamage(power * ElectrocuteShare);
             var near = AreaHits.Rent();
-            EnemyRegistry.Query(at, ElectrocuteRange * ElectrocuteRangeScale, near, true);
+            float range = ElectrocuteRange * ElectrocuteRangeScale;
+            EnemyRegistry.Query(at, range, near, true);
             int done = 0;
             foreach (var c in near)
             {
@@ -319,6 +320,10 @@ namespace BrateNo
                 c.TakeDamage(power * ElectrocuteArcShare);
             }
             AreaHits.Return(near);
+            // A wet player within reach is in the circuit too.
+            var p = Player.Instance;
+            if (p != null && (p.Position - at).sqrMagnitude < range * range && StatusSources.PlayerIsWet())
+                p.Health.TakeDamage(p.Health.Max * ElectrocuteSelfShare, null);
             Fx.Burst(FxKind.Spark, at, StatusTuning.ShockColor, 10, 6f, 0.12f, 0.3f, 0.3f);
             Sfx.Play(SfxId.Zap, 0.35f, 1.3f, 0.06f);
         }

@@ -402,14 +402,15 @@ namespace BrateNo
         private void UpdateStandard(Enemy target)
         {
             if (!Servo(target.Position, AimSnap, AimJitter, AimTolerance, 0f)) return;
+            // A burst is loaded on its first round, so the first pull, like the first after a
+            // mode change or an overheat, fires a full burst.
+            if (burstLeft <= 0) burstLeft = BurstSize + ExtraShots;
             Shoot(MuzzlePosition(rightGun), target);
             if (kit != null) kit.AddHeat(HeatPerShot);
-            // burstLeft can start at zero, so the very first pull fires one round and then reloads
-            // a full burst with the long pause. The shoulders swap only between bursts.
+            // The shoulders swap only between bursts.
             if (--burstLeft <= 0)
             {
                 rightGun = !rightGun;
-                burstLeft = BurstSize + ExtraShots;
                 // The gap between bursts is 0.24 / FireRate. Within a burst the gap is 0.075 /
                 // FireRate, squeezed so extra shots fit in the same burst time.
                 shotTimer = Rearm(shotTimer, 0.24f / FireRate, frameStep);

@@ -53,9 +53,9 @@ namespace BrateNo
             // The level map's answer wins whenever it names a level other than the ground, or the
             // point is at or above -4 m.
             if (onLevel != 0 || at.y >= -4f) return onLevel;
-            // A point below -15 m falls back to the crypts, as does any point below -4 m when
-            // there is no deep; only between -15 and -4 m with a deep is it level 2.
-            return level == null || !level.HasDeep || at.y < -15f ? 1 : 2;
+            // A point below -15 m falls back to the deep where there is one; any other point
+            // below -4 m to the crypts.
+            return level == null || !level.HasDeep || at.y >= -15f ? 1 : 2;
         }
 
         public enum Group

@@ -1,0 +1,143 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using BrateNo;
+using BrateNo.Tests.Online;
+using UnityEngine;
+using Xunit;
+
+namespace BrateNo.Tests.Game
+{
+    /// <summary>
+    /// What the player is told, kept by the game (issue 36, items 4-8): the map's region names on their
+    /// floor, the Mother's first choir wave, Twin Rifles' first burst and a Wildcard dodge's loaded dice.
+    /// The dragon's swoop and orbit need a whole flight and are not tested here.
+    /// </summary>
+    [Collection(PlayerLoopCollection.Name)]
+    public class MapBossAndHeroRulesTests : IDisposable
+    {
+        readonly GameObject managers = new GameObject("Managers");
+        GameObject player;
+
+        public MapBossAndHeroRulesTests()
+        {
+            EnemyRegistry.Clear();
+            World.Root = new GameObject("World (test)").transform;
+        }
+
+        public void Dispose()
+        {
+            EnemyRegistry.Clear();
+            if (player != null) UnityEngine.Object.DestroyImmediate(player);
+            UnityEngine.Object.DestroyImmediate(managers);
+            UnityEngine.Object.DestroyImmediate(World.Root.gameObject);
+            World.Root = null;
+        }
+
+        static object Call(object on, string method, params object[] args)
+            => on.GetType().GetMethod(method, BindingFlags.Instance | BindingFlags.NonPublic).Invoke(on, args);
+
+        /// <summary>A player with stats, health and a controller, and the given components on it.</summary>
+        GameObject Player(params Type[] more)
+        {
+            player = new GameObject("Player", new[] { typeof(CharacterController), typeof(PlayerStats), typeof(PlayerHealth),
+                typeof(PlayerController), typeof(Player) }.Concat(more).ToArray());
+            return player;
+        }
+
+        // --- the map -------------------------------------------------------------------------------------------
+
+        [Fact]
+        public void ARegionNameBelowTheGround_IsShownOnTheFloorTheLevelMapPutsItsDepthOn()
+        {
+            // A 1 m square map with ground, crypts and a deep, loaded as the game loads a saved one.
+            string file = Path.GetTempFileName();
+            try
+            {
+                using (var w = new BinaryWriter(File.Create(file)))
+                {
+                    w.Write(0x4E504C42);                                  // "BLPN": a map with a deep
+                    w.Write(0f); w.Write(0f); w.Write(1f); w.Write(1f);
+                    w.Write(new byte[3 * 4]);                             // surface, crypt and deep blocks
+                    foreach (short top in new short[] { 3, 3, 3, 3, -10, -10, -10, -10, -40, -40, -40, -40 }) w.Write(top);
+                    w.Write(0);                                           // no marks
+                }
+                LevelMap level = LevelMap.Load(file);
+                Assert.True(level.HasDeep);
+                var map = new WorldMap();
+                Call(map, "Reset", level);
+
+                // Over the map's ground the level map answers; off it (no ground above) the label falls back
+                // to the depth alone, and must name the same floor.
+                foreach (float y in new[] { -2f, -10f, -20f })
+                    Assert.Equal(level.LevelOf(new Vector3(0.5f, y, 0.5f)), (int)Call(map, "LabelLevel", new Vector3(50f, y, 50f)));
+                Assert.Equal(LevelMap.Crypts, (int)Call(map, "LabelLevel", new Vector3(50f, -10f, 50f)));
+                Assert.Equal(LevelMap.Deep, (int)Call(map, "LabelLevel", new Vector3(50f, -20f, 50f)));
+                map.Dispose();
+            }
+            finally { File.Delete(file); }
+        }
+
+        // --- the Mother ----------------------------------------------------------------------------------------
+
+        [Fact]
+        public void TheMothersFirstChoirWave_BringsTwoWailers_ThenOneAWave_NeverPastThree()
+        {
+            managers.AddComponent<EnemySpawner>();
+            var mother = new MotherFight();
+            int Wailers() => EnemyRegistry.All.Count(e => e.IsAlive && e.Definition.name == "Choir Wailer");
+
+            Call(mother, "UpdateBrood", 0.1f);
+            Assert.Equal(2, Wailers());
+            Call(mother, "UpdateBrood", 20f);
+            Assert.Equal(3, Wailers());
+            Call(mother, "UpdateBrood", 20f);
+            Assert.Equal(3, Wailers());
+        }
+
+        // --- Twin Rifles ---------------------------------------------------------------------------------------
+
+        [Fact]
+        public void TwinRiflesFirstPull_FiresAFullBurstBeforeItsPause()
+        {
+            var hands = new GameObject("Weapons");
+            hands.transform.SetParent(Player().transform, false);
+            var rifles = hands.AddComponent<TwinRiflesWeapon>();
+            var def = new EnemyDefinition { name = "Test Smiler", model = EnemyModel.Smiler, health = 1e6f, damage = 1f, speed = 1f, xp = 1f };
+            var pool = new ComponentPool<Enemy>(() => Enemy.Create(def));
+            Enemy target = pool.Get();
+            target.Spawn(def, new Vector3(8f, 0f, 0f), 1f, 1f, false, false, pool.Release);
+
+            int shots = 0, ended = 0;
+            var burstShots = new System.Collections.Generic.List<int>();
+            rifles.Fired += _ => shots++;
+            rifles.BurstEnded += _ => { ended++; burstShots.Add(shots); };
+            for (int i = 0; i < 40 && ended < 2; i++) Call(rifles, "UpdateStandard", target);
+
+            Assert.Equal(new[] { rifles.BurstSize, 2 * rifles.BurstSize }, burstShots);
+        }
+
+        // --- the Drunk Uncle ----------------------------------------------------------------------------------
+
+        [Fact]
+        public void AWildcardRollsDodge_LoadsTheDiceWithoutEmpowering_AndTheMeterSaysSo()
+        {
+            var unc = Player(typeof(DrunkUncKit)).GetComponent<DrunkUncKit>();
+            unc.ApplyForm("drunkunc.b");
+            Call(unc, "SwitchMode", Call(unc, "WantedMode"));      // what Update does on a rework change
+            Assert.Equal(UncMode.WildCard, unc.Mode);
+
+            Assert.True((bool)Call(unc, "TryActivate"));
+            player.GetComponent<PlayerHealth>().TakeDamage(5f);
+
+            Assert.Equal(3, unc.LoadedDice);
+            Assert.False(unc.Empowered);
+            Assert.Equal("LOADED DICE: 3", unc.MeterText);
+            // A second dodge in the same roll empowers the next bottle instead.
+            player.GetComponent<PlayerHealth>().TakeDamage(5f);
+            Assert.True(unc.Empowered);
+            Assert.Equal(3, unc.LoadedDice);
+        }
+    }
+}
