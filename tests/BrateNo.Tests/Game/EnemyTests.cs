@@ -40,7 +40,7 @@ namespace BrateNo.Tests.Game
                 .Invoke(null, null);
         }
 
-        static Enemy Spawn(EnemyDefinition def, Vector3 ground, bool boss = false, bool puppet = false)
+        internal static Enemy Spawn(EnemyDefinition def, Vector3 ground, bool boss = false, bool puppet = false)
         {
             var pool = new ComponentPool<Enemy>(() => Enemy.Create(def));
             Enemy e = pool.Get();

@@ -105,9 +105,7 @@ namespace BrateNo.Tests.Game
             hands.transform.SetParent(Player().transform, false);
             var rifles = hands.AddComponent<TwinRiflesWeapon>();
             var def = new EnemyDefinition { name = "Test Smiler", model = EnemyModel.Smiler, health = 1e6f, damage = 1f, speed = 1f, xp = 1f };
-            var pool = new ComponentPool<Enemy>(() => Enemy.Create(def));
-            Enemy target = pool.Get();
-            target.Spawn(def, new Vector3(8f, 0f, 0f), 1f, 1f, false, false, pool.Release);
+            Enemy target = EnemyTests.Spawn(def, new Vector3(8f, 0f, 0f));
 
             int shots = 0, ended = 0;
             var burstShots = new System.Collections.Generic.List<int>();

@@ -47,14 +47,7 @@ namespace BrateNo.Tests.Game
         static object Call(object on, string method) =>
             on.GetType().GetMethod(method, BindingFlags.Instance | BindingFlags.NonPublic).Invoke(on, null);
 
-        static Enemy Spawn(Vector3 ground, bool boss = false)
-        {
-            var def = new EnemyDefinition { name = "Test Smiler", model = EnemyModel.Smiler, health = 200f, damage = 1f, speed = 1f, xp = 1f };
-            var pool = new ComponentPool<Enemy>(() => Enemy.Create(def));
-            Enemy e = pool.Get();
-            e.Spawn(def, ground, 1f, 1f, false, boss, pool.Release);
-            return e;
-        }
+        static readonly EnemyDefinition Smiler = new EnemyDefinition { name = "Test Smiler", model = EnemyModel.Smiler, health = 200f, damage = 1f, speed = 1f, xp = 1f };
 
         // ---- 1. Interaction.HurtPlayer ----
 
@@ -105,7 +98,7 @@ namespace BrateNo.Tests.Game
         [Fact]
         public void AnElectrocute_FindsAWetPlayerInItsRange()
         {
-            Enemy e = Spawn(Feet + Vector3.right * 2f);
+            Enemy e = EnemyTests.Spawn(Smiler, Feet + Vector3.right * 2f);
             StatusZone.Spawn(StatusZone.Kind.Steam, Feet, 2f, 5f);
             StatusReactions.RunJump(e, ReactionId.Electrocute, 10f);
             Assert.Equal(100f * StatusReactions.ElectrocuteSelfShare, Lost, 3);
@@ -117,8 +110,8 @@ namespace BrateNo.Tests.Game
         public void ANuke_WipesTheHorde_AndTakesATenthOffABoss()
         {
             Vector3 ground = new Vector3(-300f, 0f, -300f);
-            Enemy boss = Spawn(ground + Vector3.right * 5f, boss: true);
-            Enemy grunt = Spawn(ground + Vector3.left * 5f);
+            Enemy boss = EnemyTests.Spawn(Smiler, ground + Vector3.right * 5f, boss: true);
+            Enemy grunt = EnemyTests.Spawn(Smiler, ground + Vector3.left * 5f);
             Assert.Equal(1, NukeBlast.Detonate(ground));
             Assert.False(grunt.IsAlive);
             Assert.True(boss.IsAlive);

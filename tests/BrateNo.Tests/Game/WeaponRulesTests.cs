@@ -13,11 +13,11 @@ namespace BrateNo.Tests.Game
     /// Photographer's fire photos. A hero's weapon sits under a PlayerStats, as the game equips it.
     /// </summary>
     [Collection(PlayerLoopCollection.Name)]
-    public class BotAndWeaponRulesTests : IDisposable
+    public class WeaponRulesTests : IDisposable
     {
         readonly GameObject hero;
 
-        public BotAndWeaponRulesTests()
+        public WeaponRulesTests()
         {
             EnemyRegistry.Clear();
             World.Root = new GameObject("World (test)").transform;
@@ -40,14 +40,9 @@ namespace BrateNo.Tests.Game
             return go.AddComponent<T>();
         }
 
-        static Enemy Spawn(Vector3 ground)
-        {
-            var def = new EnemyDefinition { name = "Test Smiler", model = EnemyModel.Smiler, health = 1000f, damage = 1f, speed = 1f, xp = 1f };
-            var pool = new ComponentPool<Enemy>(() => Enemy.Create(def));
-            Enemy e = pool.Get();
-            e.Spawn(def, ground, 1f, 1f, false, false, pool.Release);
-            return e;
-        }
+        static readonly EnemyDefinition Smiler = new EnemyDefinition { name = "Test Smiler", model = EnemyModel.Smiler, health = 1000f, damage = 1f, speed = 1f, xp = 1f };
+
+        static Enemy Spawn(Vector3 ground) => EnemyTests.Spawn(Smiler, ground);
 
         static object Call(object on, string method, params object[] args)
             => on.GetType().GetMethod(method, BindingFlags.Instance | BindingFlags.NonPublic).Invoke(on, args);
