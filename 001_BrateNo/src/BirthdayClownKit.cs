@@ -43,7 +43,7 @@ namespace BrateNo
 		public event System.Action<ClownBalloon, Vector3, float, bool> PoppedAt;
 		/// <summary>Does a popping mine hurt its carrier? Reset with the fusion mods.</summary>
 		public bool MinesHurtPlayer;
-		/// <summary>A popping mine's share of its own damage applied to its carrier.</summary>
+		/// <summary>Share of its carrier's max health a popping mine takes when its blast reaches them.</summary>
 		public const float MineSelfShare = 0.025f;
 		/// <summary>Chance a popping balloon turns out to be a party animal.</summary>
 		public const float AnimalChance = 0.3f;
@@ -163,6 +163,8 @@ namespace BrateNo
 			using (Attunement.Begin(mine ? CarrierType.Mine : CarrierType.Signature))
 				AreaHits.Damage(Stats, at, radius, PopDamage * strength * (mine ? MineDamageScale * b.TapeScale : 1f),
 					7f, null, false, EquipmentDamage.Other, this, Element.None, CarrierType.None);
+			if (mine && MinesHurtPlayer && (Player.Position - at).sqrMagnitude < radius * radius)
+				Health.TakeDamage(Health.Max * MineSelfShare, null);
 			for (int i = 0; i < 3; i++)
 				Fx.Burst(FxKind.Debris, at, BalloonColors[Random.Range(0, BalloonColors.Length)], 5, 5f, 0.07f, 0.8f, 0.1f);
 			Fx.Burst(FxKind.Spark, at, b.Color, 8, 5f, 0.15f, 0.25f, 0.1f);

@@ -429,34 +429,28 @@ namespace BrateNo
             // The gun is flipped before the shot, so rotary fire alternates shoulders on every
             // round.
             rightGun = !rightGun;
+            // In rotary mode a burst only counts toward BurstEnded and the finisher element.
+            // It is three times the usual size and adds no pause.
+            if (burstLeft <= 0) burstLeft = (BurstSize + ExtraShots) * 3;
             Shoot(MuzzlePosition(rightGun), target);
             if (kit != null) kit.AddHeat(HeatPerShot * 0.36f);
             // The gap runs from 0.16 seconds when the barrels are still down to 0.042 seconds at
             // full spin, before rate scaling. At Spin 0.5 the gap is about 0.101 seconds.
             shotTimer = Rearm(shotTimer, Mathf.Lerp(0.16f, 0.042f, Spin) * CycleSqueeze(BurstSize) / (FireRate * (1f + 0.15f * BurstRank)), frameStep);
-            if (--burstLeft <= 0)
-            {
-                // In rotary mode a burst only counts toward BurstEnded and the finisher element.
-                // It is three times the usual size and adds no pause.
-                burstLeft = (BurstSize + ExtraShots) * 3;
-                BurstEnded?.Invoke(this);
-            }
+            if (--burstLeft <= 0) BurstEnded?.Invoke(this);
         }
 
         /// <summary>Grenade alternates shells, both lobbed up over the table.</summary>
         private void UpdateGrenade(Enemy target)
         {
             if (!Servo(target.Position, AimSnap, AimJitter, AimTolerance * 1.4f, 0.5f)) return;
+            if (burstLeft <= 0) burstLeft = 2 + ExtraShots;
             Shoot(MuzzlePosition(rightGun), target);
             if (kit != null) kit.AddHeat(HeatPerShot * 4f);
             var walk = kit != null ? kit.ModelAnimator : null;
             if (walk != null) { walk.Throw(rightGun, -30f, 0.05f); walk.Recoil(5f); }
             shotTimer = Rearm(shotTimer, 0.62f * CycleSqueeze(2) / (FireRate * (1f + 0.15f * BurstRank)), frameStep);
-            if (--burstLeft <= 0)
-            {
-                burstLeft = 2 + ExtraShots;
-                BurstEnded?.Invoke(this);
-            }
+            if (--burstLeft <= 0) BurstEnded?.Invoke(this);
             // The shoulder flip happens after the shot, so each grenade comes from the other gun
             // than the one before it.
             rightGun = !rightGun;

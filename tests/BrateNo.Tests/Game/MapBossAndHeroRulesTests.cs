@@ -11,7 +11,8 @@ namespace BrateNo.Tests.Game
 {
     /// <summary>
     /// What the player is told, kept by the game (issue 36, items 4-8): the map's region names on their
-    /// floor, the Mother's first choir wave, Twin Rifles' first burst and a Wildcard dodge's loaded dice.
+    /// floor, the Mother's first choir wave, Twin Rifles' first burst in each firing mode (issue 39) and a Wildcard
+    /// dodge's loaded dice.
     /// The dragon's swoop and orbit need a whole flight and are not tested here.
     /// </summary>
     [Collection(PlayerLoopCollection.Name)]
@@ -98,12 +99,17 @@ namespace BrateNo.Tests.Game
 
         // --- Twin Rifles ---------------------------------------------------------------------------------------
 
-        [Fact]
-        public void TwinRiflesFirstPull_FiresAFullBurstBeforeItsPause()
+        [Theory]
+        [InlineData(RifleMode.Standard)]
+        [InlineData(RifleMode.Rotary)]
+        [InlineData(RifleMode.Grenade)]
+        public void TwinRiflesFirstPull_FiresAFullBurstBeforeItEnds(RifleMode mode)
         {
             var hands = new GameObject("Weapons");
             hands.transform.SetParent(Player().transform, false);
             var rifles = hands.AddComponent<TwinRiflesWeapon>();
+            typeof(TwinRiflesWeapon).GetField("mode", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(rifles, mode);
+            int size = mode == RifleMode.Rotary ? 3 * rifles.BurstSize : mode == RifleMode.Grenade ? 2 : rifles.BurstSize;
             var def = new EnemyDefinition { name = "Test Smiler", model = EnemyModel.Smiler, health = 1e6f, damage = 1f, speed = 1f, xp = 1f };
             Enemy target = EnemyTests.Spawn(def, new Vector3(8f, 0f, 0f));
 
@@ -111,9 +117,9 @@ namespace BrateNo.Tests.Game
             var burstShots = new System.Collections.Generic.List<int>();
             rifles.Fired += _ => shots++;
             rifles.BurstEnded += _ => { ended++; burstShots.Add(shots); };
-            for (int i = 0; i < 40 && ended < 2; i++) Call(rifles, "UpdateStandard", target);
+            for (int i = 0; i < 40 && ended < 2; i++) Call(rifles, "Update" + mode, target);
 
-            Assert.Equal(new[] { rifles.BurstSize, 2 * rifles.BurstSize }, burstShots);
+            Assert.Equal(new[] { size, 2 * size }, burstShots);
         }
 
         // --- the Drunk Uncle ----------------------------------------------------------------------------------

@@ -9,7 +9,7 @@ using Xunit;
 namespace BrateNo.Tests.Game
 {
     /// <summary>
-    /// The self-damage the cards and tips tell the player of, and the nuke's slice off a boss (issue 36, items 1-3),
+    /// The self-damage the cards and tips tell the player of, and the nuke's slice off a boss (issue 36, items 1-3; the clown's mines, issue 39),
     /// on a bare player of 100 max health and no armor.
     /// </summary>
     [Collection(PlayerLoopCollection.Name)]
@@ -102,6 +102,17 @@ namespace BrateNo.Tests.Game
             StatusZone.Spawn(StatusZone.Kind.Steam, Feet, 2f, 5f);
             StatusReactions.RunJump(e, ReactionId.Electrocute, 10f);
             Assert.Equal(100f * StatusReactions.ElectrocuteSelfShare, Lost, 3);
+        }
+
+        [Fact]
+        public void AClownsMine_BurnsThePlayerInItsBlast_WhenACellSaysSo()
+        {
+            // Hydrogen Hindenburg at stage 2: a mine popping at the player's side takes the card's 2.5%.
+            var kit = player.gameObject.AddComponent<BirthdayClownKit>();
+            kit.MinesHurtPlayer = true;
+            kit.DropMine(Feet + Vector3.right * 0.5f);
+            kit.Mines.Single().Pop(1f);
+            Assert.Equal(100f * BirthdayClownKit.MineSelfShare, Lost, 3);
         }
 
         // ---- 3. NukeBlast.Detonate ----
