@@ -46,13 +46,7 @@ namespace BrateNo.Tests.Jobs
             var views = Views();
             Assert.Equal(33, views.Count);
             string outDir = Directory.CreateTempSubdirectory("brateno-tour-").FullName;
-            // Nobody is there to pick a card: a level-up (a run contract can pay a pack while the tour stands still)
-            // would hold the game, and the tour's waits, for good. The player's own settings take the rarest quietly.
-            string home = Directory.CreateTempSubdirectory("brateno-job-").FullName;
-            string data = Path.Combine(home, ".config", "unity3d", "DefaultCompany", "BrateNo");
-            Directory.CreateDirectory(data);
-            File.WriteAllText(Path.Combine(data, "prefs.txt"), "i\tbonk.autoPickRarest\t1\ni\tbonk.quietAutoPick\t1\n");
-            var (exit, log, _) = Player.Run("-batchmode -nographics -leveltour -tourout " + outDir, 600, home);
+            var (exit, log, _) = Player.Run("-batchmode -nographics -leveltour -tourout " + outDir, 600);
             Assert.True(exit == 0, "exit " + exit + "\n" + log);
             Assert.DoesNotMatch(@"(?m)^\w*Exception: ", log);
 
