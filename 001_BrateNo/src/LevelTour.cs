@@ -95,7 +95,8 @@ namespace BrateNo {
 			var player = Player.Instance;
 			// The player stands among live enemies at every stop and must not die mid-tour.
 			player.Health.Invulnerable = true;
-			// Nor wait on a card nobody picks: a level-up or a contract's pack takes the rarest quietly (this run only).
+			// Nor wait on a card nobody picks: a level-up or a contract's pack takes the rarest
+			// quietly (this run only).
 			GameSettings.AutoPickRarest = GameSettings.QuietAutoPick = true;
 			var cam = Camera.main != null ? Camera.main.GetComponent<ThirdPersonCamera>() : null;
 			var spawner = UnityEngine.Object.FindAnyObjectByType<EnemySpawner>();
