@@ -13,6 +13,17 @@ namespace UnityEngine
         internal Vector3 m_LocalScale = new Vector3(1f, 1f, 1f);
         internal Transform m_Parent;
         internal readonly List<Transform> m_Children = new List<Transform>();
+        // Transforms written or moved to another parent since physics last looked (PhysicsWorld rechecks only the
+        // sleeping colliders under these); m_Moved keeps each on the list once.
+        internal static readonly List<Transform> s_Moved = new List<Transform>();
+        internal bool m_Moved;
+
+        void Moved()
+        {
+            if (m_Moved) return;
+            m_Moved = true;
+            s_Moved.Add(this);
+        }
 
         protected Transform() { }
 
@@ -21,25 +32,25 @@ namespace UnityEngine
         public Vector3 localPosition
         {
             get { return m_LocalPosition; }
-            set { m_LocalPosition = value; }
+            set { m_LocalPosition = value; Moved(); }
         }
 
         public Quaternion localRotation
         {
             get { return m_LocalRotation; }
-            set { m_LocalRotation = Quaternion.Normalize(value); }
+            set { m_LocalRotation = Quaternion.Normalize(value); Moved(); }
         }
 
         public Vector3 localScale
         {
             get { return m_LocalScale; }
-            set { m_LocalScale = value; }
+            set { m_LocalScale = value; Moved(); }
         }
 
         public Vector3 localEulerAngles
         {
             get { return m_LocalRotation.eulerAngles; }
-            set { m_LocalRotation = Quaternion.Normalize(Quaternion.Euler(value)); }
+            set { m_LocalRotation = Quaternion.Normalize(Quaternion.Euler(value)); Moved(); }
         }
 
         // ---- world ------------------------------------------------------------------------------------------
@@ -47,7 +58,7 @@ namespace UnityEngine
         public Vector3 position
         {
             get { return m_Parent == null ? m_LocalPosition : m_Parent.TransformPoint(m_LocalPosition); }
-            set { m_LocalPosition = m_Parent == null ? value : m_Parent.InverseTransformPoint(value); }
+            set { m_LocalPosition = m_Parent == null ? value : m_Parent.InverseTransformPoint(value); Moved(); }
         }
 
         public Quaternion rotation
@@ -58,7 +69,7 @@ namespace UnityEngine
                 for (Transform t = m_Parent; t != null; t = t.m_Parent) r = t.m_LocalRotation * r;
                 return r;
             }
-            set { m_LocalRotation = Quaternion.Normalize(m_Parent == null ? value : Quaternion.Inverse(m_Parent.rotation) * value); }
+            set { m_LocalRotation = Quaternion.Normalize(m_Parent == null ? value : Quaternion.Inverse(m_Parent.rotation) * value); Moved(); }
         }
 
         public Vector3 eulerAngles
@@ -170,7 +181,7 @@ namespace UnityEngine
         public void Rotate(Vector3 eulers, Space relativeTo)
         {
             Quaternion q = Quaternion.Euler(eulers.x, eulers.y, eulers.z);
-            if (relativeTo == Space.Self) m_LocalRotation = Quaternion.Normalize(m_LocalRotation * q);
+            if (relativeTo == Space.Self) { m_LocalRotation = Quaternion.Normalize(m_LocalRotation * q); Moved(); }
             else rotation = q * rotation;
         }
 
@@ -191,7 +202,7 @@ namespace UnityEngine
 
         public void Rotate(Vector3 axis, float angle, Space relativeTo)
         {
-            if (relativeTo == Space.Self) m_LocalRotation = Quaternion.Normalize(m_LocalRotation * Quaternion.AngleAxis(angle, axis));
+            if (relativeTo == Space.Self) { m_LocalRotation = Quaternion.Normalize(m_LocalRotation * Quaternion.AngleAxis(angle, axis)); Moved(); }
             else rotation = Quaternion.AngleAxis(angle, axis) * rotation;
         }
 
@@ -254,6 +265,7 @@ namespace UnityEngine
             if (m_Parent != null) m_Parent.m_Children.Remove(this);
             m_Parent = parent;
             if (parent != null) parent.m_Children.Add(this);
+            Moved();
             if (worldPositionStays)
             {
                 position = worldPosition;

@@ -90,6 +90,9 @@ namespace UnityEngine
             return m_ShapeValid;
         }
 
+        // The shape's settings or its source changed since it was built (its transforms aside).
+        internal bool ShapeChanged => m_BuiltShapeVersion != m_ShapeVersion || SourceChanged();
+
         bool ChainChanged(Transform tr)
         {
             int i = 0;

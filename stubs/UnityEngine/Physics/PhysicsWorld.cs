@@ -5,8 +5,8 @@
 // is tested before its shape.
 // Broadphase: a collider whose pose and shape stayed the same over two frames goes to sleep in a grid of cells over
 // x and z (or, when large, in a list always looked at); awake ones are looked at by every query. Once a frame (and on
-// Physics.SyncTransforms) the sleepers are checked and any that changed wake up, and a sleeper a query meets that
-// changed wakes at once. So a sleeper moved during a frame may be seen where it was until the next frame, as Unity,
+// Physics.SyncTransforms) the sleepers under a transform written since then, or whose shape changed, are checked and
+// any that changed wake up, and a sleeper a query meets that changed wakes at once. So a sleeper moved during a frame may be seen where it was until the next frame, as Unity,
 // which syncs transforms to physics once a step, also does; everything else is exact.
 using System;
 using System.Collections.Generic;
@@ -138,23 +138,44 @@ namespace UnityEngine
             AddTo(s_Awake, c, ref c.m_ListIndex);
         }
 
-        // Once a frame: sleepers that changed wake, awake ones that kept still for long enough sleep.
+        // Once a frame: sleepers that changed wake (those under a transform written since the last look, and any
+        // whose shape settings or mesh changed), awake ones that kept still for long enough sleep.
         static void Sync(bool force)
         {
             int frame = Time.frameCount;
             if (!force && frame == s_SyncedFrame) return;
             bool newFrame = frame != s_SyncedFrame;
             s_SyncedFrame = frame;
+            List<Transform> moved = Transform.s_Moved;
+            for (int i = 0; i < moved.Count; i++)
+            {
+                moved[i].m_Moved = false;
+                RecheckUnder(moved[i]);
+            }
+            moved.Clear();
             for (int i = s_Sleepers.Count - 1; i >= 0; i--)
             {
                 if (i >= s_Sleepers.Count) continue;
                 Collider c = s_Sleepers[i];
-                c.Refresh();
-                if (c.m_ChangeCount != c.m_SeenChangeCount || !c.m_ShapeValid) Wake(c);
+                if (c.ShapeChanged) Recheck(c);
             }
             if (!newFrame) return;
             s_QueriesSinceSweep = 0;
             SweepAwake();
+        }
+
+        static void Recheck(Collider c)
+        {
+            c.Refresh();
+            if (c.m_ChangeCount != c.m_SeenChangeCount || !c.m_ShapeValid) Wake(c);
+        }
+
+        static void RecheckUnder(Transform t)
+        {
+            List<Component> components = t.m_GameObject.m_Components;
+            for (int i = 0; i < components.Count; i++)
+                if (components[i] is Collider c && c.m_Sleep != 0) Recheck(c);
+            for (int i = 0; i < t.m_Children.Count; i++) RecheckUnder(t.m_Children[i]);
         }
 
         // Awake ones that kept still since the last sweep for long enough sleep. Besides once a frame, this runs every
