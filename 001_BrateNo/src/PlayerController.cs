@@ -314,7 +314,9 @@ namespace BrateNo
             if ((flags & CollisionFlags.Above) != 0 && vertical > 0f) vertical = 0f;
             if ((flags & CollisionFlags.Sides) != 0)
             {
-                Vector3 actual = cc.velocity;
+                // The drift is an outside push, not the player's own speed, so it is left out of what
+                // is read back.
+                Vector3 actual = cc.velocity - ExternalDrift;
                 horizontal = new Vector3(actual.x, 0f, actual.z);
                 if (IsDashing) dashVelocity = horizontal;
             }

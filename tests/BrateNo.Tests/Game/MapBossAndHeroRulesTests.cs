@@ -11,8 +11,8 @@ namespace BrateNo.Tests.Game
 {
     /// <summary>
     /// What the player is told, kept by the game (issue 36, items 4-8): the map's region names on their
-    /// floor, the Mother's first choir wave, Twin Rifles' first burst in each firing mode (issue 39) and a Wildcard
-    /// dodge's loaded dice.
+    /// floor, the Mother's first choir wave, Twin Rifles' first burst in each firing mode (issue 39), a Wildcard
+    /// dodge's loaded dice and a gust pressing the player to a wall (issue 45).
     /// The dragon's swoop and orbit need a whole flight and are not tested here.
     /// </summary>
     [Collection(PlayerLoopCollection.Name)]
@@ -142,6 +142,39 @@ namespace BrateNo.Tests.Game
             player.GetComponent<PlayerHealth>().TakeDamage(5f);
             Assert.True(unc.Empowered);
             Assert.Equal(3, unc.LoadedDice);
+        }
+
+        // --- the player's movement (issue 45) --------------------------------------------------------------
+
+        [Fact]
+        public void AGustPressingThePlayerToAWall_DoesNotBuildUpItsOwnSpeed()
+        {
+            var floor = new GameObject("Floor", typeof(BoxCollider));
+            floor.transform.position = new Vector3(0f, -0.5f, 0f);
+            floor.transform.localScale = new Vector3(40f, 1f, 40f);
+            var wall = new GameObject("Wall", typeof(BoxCollider));
+            wall.transform.position = new Vector3(1f, 2f, 0f);
+            wall.transform.localScale = new Vector3(1f, 4f, 40f);
+            try
+            {
+                Player().transform.position = new Vector3(-0.1f, 1.1f, 0f);
+                var ctrl = player.GetComponent<PlayerController>();
+                var drift = new Vector3(3f, 0f, 2f);                    // into the wall, at a slant
+                ctrl.ExternalDrift = drift;
+                // The stand-in's loop steps time at the start of each frame; the test steps it the same way.
+                MethodInfo advance = typeof(Time).GetMethod("Advance", BindingFlags.Static | BindingFlags.NonPublic);
+                for (int i = 0; i < 40; i++)
+                {
+                    advance.Invoke(null, new object[] { 1f / 60f });
+                    Call(ctrl, "Update");
+                    Assert.True(ctrl.Speed < 2f * drift.magnitude, $"frame {i}: own speed {ctrl.Speed}");
+                }
+            }
+            finally
+            {
+                UnityEngine.Object.DestroyImmediate(floor);
+                UnityEngine.Object.DestroyImmediate(wall);
+            }
         }
     }
 }

@@ -72,7 +72,7 @@ namespace BrateNo.Tests.Jobs
                 // Standing on ground at the view's height (the body's centre rides about a unit above its feet), or on
                 // what the run scattered there at random (a chest, a torch's plinth, a camp) or shoved up by a roused
                 // camp's demi-boss; the hero's rope may pull it toward the four enemies placed 8 to 14 ahead once the
-                // view has settled.
+                // view has settled, and a view in a gust zone (Hangman's Crown) is drifted by the wind.
                 float dy = F("y") - v.y, dx = F("x") - v.x, dz = F("z") - v.z;
                 Assert.True(dy > -0.5f && dy < 4f, lines[i]);
                 Assert.True(Math.Sqrt(dx * dx + dz * dz) < 15.0, lines[i]);
