@@ -6,8 +6,9 @@
 // Broadphase: a collider whose pose and shape stayed the same over two frames goes to sleep in a grid of cells over
 // x and z (or, when large, in a list always looked at); awake ones are looked at by every query. Once a frame (and on
 // Physics.SyncTransforms) the sleepers under a transform written since then, or whose shape changed, are checked and
-// any that changed wake up, and a sleeper a query meets that changed wakes at once. So a sleeper moved during a frame may be seen where it was until the next frame, as Unity,
-// which syncs transforms to physics once a step, also does; everything else is exact.
+// any that changed wake up, and a sleeper a query meets that changed wakes at once. So a sleeper moved during a
+// frame may be seen where it was until the next frame, as Unity, which syncs transforms to physics once a step, also
+// does; everything else is exact.
 using System;
 using System.Collections.Generic;
 

@@ -161,11 +161,9 @@ namespace BrateNo.Tests.Game
                 var ctrl = player.GetComponent<PlayerController>();
                 var drift = new Vector3(3f, 0f, 2f);                    // into the wall, at a slant
                 ctrl.ExternalDrift = drift;
-                // The stand-in's loop steps time at the start of each frame; the test steps it the same way.
-                MethodInfo advance = typeof(Time).GetMethod("Advance", BindingFlags.Static | BindingFlags.NonPublic);
                 for (int i = 0; i < 40; i++)
                 {
-                    advance.Invoke(null, new object[] { 1f / 60f });
+                    WeaponRulesTests.Frame(1f / 60f);
                     Call(ctrl, "Update");
                     Assert.True(ctrl.Speed < 2f * drift.magnitude, $"frame {i}: own speed {ctrl.Speed}");
                 }

@@ -48,7 +48,7 @@ namespace BrateNo.Tests.Game
             => on.GetType().GetMethod(method, BindingFlags.Instance | BindingFlags.NonPublic).Invoke(on, args);
 
         // The stand-in's loop steps time at the start of each frame; a test steps it the same way.
-        static void Frame(float dt)
+        internal static void Frame(float dt)
             => typeof(Time).GetMethod("Advance", BindingFlags.Static | BindingFlags.NonPublic).Invoke(null, new object[] { dt });
 
         [Fact]
