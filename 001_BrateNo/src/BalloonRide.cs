@@ -180,7 +180,7 @@ namespace BrateNo
             var tint = BirthdayClownKit.BalloonColors[Random.Range(0, BirthdayClownKit.BalloonColors.Length)];
             // A visible balloon is taken from the bunch, and the jumbo copies its position and
             // colour so it looks like that balloon growing.
-            if (bunch.childCount > 0)
+            if (bunch != who && bunch.childCount > 0)
             {
                 ride.hidden = bunch.GetChild(Random.Range(0, bunch.childCount));
                 var prefab = ride.hidden.Find("Balloon");
