@@ -104,7 +104,11 @@ public sealed class CardArt : MonoBehaviour
         }
         // The baker removes itself when idle or broken. OnDestroy then disposes the rig, and the
         // next Request creates a new baker.
-        if (queue.Count == 0 || broken) Destroy(gameObject);
+        if (queue.Count == 0 || broken)
+        {
+            if (baker == this) baker = null;
+            Destroy(gameObject);
+        }
     }
 
     private void OnDestroy()
