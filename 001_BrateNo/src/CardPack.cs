@@ -838,7 +838,7 @@ namespace BrateNo
 
         public bool IsShown(int i)
         {
-            return i >= 0 && i < Count && Now >= ShownAt(i);
+            return i >= 0 && i < Count && (!Opening || Now >= ShownAt(i));
         }
     }
 }
