@@ -266,12 +266,12 @@ namespace BrateNo
                             neck.Set(x, y, z, (x == 0 || z == 0) && y >= 20 ? capS : cap);
                     }
             neck.Set(0, 23, 0, capS);
-            // The brim runs from z -6 to -9, the side where the taupe sideburns and the cap front
-            // are, and the corners erased next round it off.
-            neck.Box(-3, 18, -6, 3, 18, -9, cap);
-            neck.Erase(-3, 18, -9);
-            neck.Erase(3, 18, -9);
-            neck.Box(-3, 17, -6, 3, 17, -8, capS);
+            // The brim runs from z -5, against the dome's edge at -4, to -8, the side where the taupe
+            // sideburns and the cap front are, and the corners erased next round it off.
+            neck.Box(-3, 18, -5, 3, 18, -8, cap);
+            neck.Erase(-3, 18, -8);
+            neck.Erase(3, 18, -8);
+            neck.Box(-3, 17, -5, 3, 17, -7, capS);
             VoxelDraw.PaintFront(neck, -1, 19, 1, 20, taupe);
             VoxelDraw.PaintFront(neck, -2, 18, 2, 18, VoxelDraw.Hex(0x222226));
             // The last argument is true on both of these calls, which is the difference from the
