@@ -943,7 +943,7 @@ namespace BrateNo
                 // Checking length against Remaining stops a corrupt size from reading past this
                 // datagram. Everything after the bad header is thrown away, because later
                 // boundaries can't be trusted.
-                if (r.Failed || length > r.Remaining) { Debug.LogWarning("[Co-op] Dropped a malformed packet"); return; }
+                if (r.Failed || length < 0 || length > r.Remaining) { Debug.LogWarning("[Co-op] Dropped a malformed packet"); return; }
                 int at = r.Position;
                 // One that touches anything this player's stage builds waits for it (see
                 // RunReady): its bytes are kept as they were and the reader goes on.
