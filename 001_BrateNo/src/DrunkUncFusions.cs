@@ -374,9 +374,10 @@ namespace BrateNo
             // A shatter spends the marks left by crit bottle hits.
             protected override void OnShatter(Vector3 p, float radius, float damage, bool crit)
             {
+                bool ready = Time.time >= strikeReady;
                 if (Zap != null)
                     foreach (var r in crits)
-                        if (r.Valid && Time.time >= strikeReady)
+                        if (r.Valid && ready)
                         {
                             strikeReady = Time.time + StrikeEvery;
                             GearOf(Host)?.NeonArc(r.Enemy.Position);

@@ -87,5 +87,27 @@ namespace BrateNo.Tests.Game
             for (int i = 0; i < 12 && through.Flying; i++) { Frame(0.05f); Call(through, "Update"); }
             Assert.True(through.transform.Find("Burn") != null, "a fire photo out of pierce did not burn away");
         }
+
+        [Fact]
+        public void ANeonSignShatter_StrikesEveryEnemyItsCritBottlesMarked()
+        {
+            var bottle = Equip<BottleWeapon>();
+            var host = hero.AddComponent<FusionHost>();
+            typeof(FusionHost).GetProperty("Zap").SetValue(host, Equip<LightningWeapon>());
+            typeof(FusionHost).GetProperty("Signature").SetValue(host, bottle);
+            Interaction neon = FusionCatalog.Create("drunkunc").Single(i => i.Name == "Neon Sign");
+            typeof(Interaction).GetMethod("Bind", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(neon, new object[] { host });
+            typeof(Interaction).GetProperty("Stage").SetValue(neon, 1);
+            try
+            {
+                Enemy a = Spawn(new Vector3(20f, 0f, 0f)), b = Spawn(new Vector3(-20f, 0f, 0f));
+                neon.OnWeaponHit(bottle, a, 1f, true);
+                neon.OnWeaponHit(bottle, b, 1f, true);
+                Call(neon, "OnShatter", Vector3.zero, 1f, 1f, false);
+                Assert.True(a.Health < a.MaxHealth, "the first mark was not struck");
+                Assert.True(b.Health < b.MaxHealth, "the second mark was not struck");
+            }
+            finally { neon.OnUnbind(); }
+        }
     }
 }
