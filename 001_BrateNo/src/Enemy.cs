@@ -955,7 +955,7 @@ namespace BrateNo
             LastHitDamage = amount;
             Health -= amount;
             Hit?.Invoke(this, amount);
-            if (archer == null) knockback += knock * (IsBoss ? 0.05f : IsElite ? 0.4f : 1f);
+            if (archer == null && !Anchored) knockback += knock * (IsBoss ? 0.05f : IsElite ? 0.4f : 1f);
             flashTimer = 0.08f;
             rend.sharedMaterial = Prims.Mat(Color.white);
             Vector3 origin = knock.sqrMagnitude > 0.01f ? knock : -transform.forward;
@@ -2405,6 +2405,7 @@ namespace BrateNo
 
         void Die(Vector3 push)
         {
+            if (IsBatDiving) { BatFlock.DiveDone(); batMode = BatMode.Wheel; }
             IsAlive = false;
             bool teammate = DiedToTeammate;
             if (!teammate && GameManager.Instance != null) GameManager.Instance.AddKill();
@@ -2516,6 +2517,7 @@ namespace BrateNo
 
         void Release()
         {
+            if (IsBatDiving) { BatFlock.DiveDone(); batMode = BatMode.Wheel; }
             EndFight();
             IsAlive = false;
             dying = false;

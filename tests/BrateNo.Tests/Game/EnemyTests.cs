@@ -136,6 +136,20 @@ namespace BrateNo.Tests.Game
             Assert.Contains(far, EnemyRegistry.All);
         }
 
+        [Fact]
+        public void ARemoteHitOnAnAnchoredEnemy_LeavesItUnpushed()
+        {
+            var def = new EnemyDefinition { name = "Test Smiler", model = EnemyModel.Smiler, health = 200f, damage = 1f, speed = 1f, xp = 1f };
+            Enemy e = Spawn(def, new Vector3(60f, 0f, 60f));
+            e.Anchored = true;
+            float before = e.Health;
+            typeof(Enemy).GetMethod("ApplyNetDamage", BindingFlags.Instance | BindingFlags.NonPublic)
+                .Invoke(e, new object[] { 5f, false, new Vector3(8f, 0f, 0f), 0 });
+            Assert.Equal(before - 5f, e.Health);
+            var knockback = (Vector3)typeof(Enemy).GetField("knockback", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(e);
+            Assert.Equal(Vector3.zero, knockback);
+        }
+
         /// <summary>The callers' ids, with what each caller does with its item.</summary>
         static readonly (string name, int id, string effect)[] CallersIds =
         {
