@@ -69,6 +69,8 @@ namespace BrateNo
 		}
 
 		float radius;
+		// Radius the cloud was spawned with; merges are capped against it
+		float baseRadius;
 		float life;
 		float power;
 		float infestation;
@@ -115,9 +117,9 @@ namespace BrateNo
 					if (d < reach * reach)
 					{
 						// Grows by 35% of the newcomer's radius, capped at twice the larger of the
-						// two: a cloud of 4 absorbing one of 4 goes to 5.4, and repeated merges
-						// stop at 8.
-						c.radius = Mathf.Min(c.radius + radius * 0.35f, Mathf.Max(c.radius, radius) * 2f);
+						// newcomer and the cloud's spawn radius: a cloud of 4 absorbing one of 4 goes
+						// to 5.4, and repeated merges stop at 8.
+						c.radius = Mathf.Max(c.radius, Mathf.Min(c.radius + radius * 0.35f, Mathf.Max(c.baseRadius, radius) * 2f));
 						// A merge refreshes the old cloud's timer rather than stacking lifetimes.
 						c.life = Life;
 						c.power = Mathf.Max(c.power, power);
@@ -135,6 +137,7 @@ namespace BrateNo
 			var c2 = pool.Get();
 			c2.transform.position = at + Vector3.up * 0.6f;
 			c2.radius = radius;
+			c2.baseRadius = radius;
 			c2.life = Life;
 			c2.power = power;
 			c2.infestation = Mathf.Clamp01(infestation);
@@ -219,7 +222,7 @@ namespace BrateNo
 			}
 
 			life -= dt;
-			if (life <= 0f)
+			if (life <= 0f && fuse < 0f)
 			{
 				End();
 				return;

@@ -144,6 +144,40 @@ namespace BrateNo.Tests.Game
             Assert.Equal(3, unc.LoadedDice);
         }
 
+        // --- gas clouds ----------------------------------------------------------------------------------------
+
+        [Fact]
+        public void RepeatedGasMerges_StopAtTwiceTheSpawnRadius_AndACloudLitAsItFadesStillBursts()
+        {
+            EnemyTests.ResetStatics(typeof(GasCloud));
+            var sigils = managers.AddComponent<SigilEffects>();
+            ((int[])typeof(SigilEffects).GetField("stacks", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(sigils))[(int)StatType.Area] = 6;
+            int bursts = 0;
+            Action<Vector3, float, Element> burst = (_, _, _) => bursts++;
+            GasCloud.Exploded += burst;
+            try
+            {
+                for (int i = 0; i < 6; i++) GasCloud.Spawn(Vector3.zero, 4f, 10f, 0f);
+                GasCloud cloud = Assert.Single(GasCloud.Active);
+                Assert.Equal(8f, cloud.Radius, 3);
+
+                // A backdraft reaches it with less life left than the chain's delay.
+                typeof(GasCloud).GetField("life", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(cloud, 0.05f);
+                cloud.Light(Element.Fire, GasCloud.ChainDelay);
+                for (int i = 0; i < 20 && GasCloud.Active.Contains(cloud); i++)
+                {
+                    WeaponRulesTests.Frame(1f / 60f);
+                    Call(cloud, "Update");
+                }
+                Assert.Equal(1, bursts);
+            }
+            finally
+            {
+                GasCloud.Exploded -= burst;
+                EnemyTests.ResetStatics(typeof(GasCloud));
+            }
+        }
+
         // --- the player's movement (issue 45) --------------------------------------------------------------
 
         [Fact]
