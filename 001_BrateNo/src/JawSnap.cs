@@ -87,7 +87,7 @@ namespace BrateNo
                     new Vector3(0.07f, 0.07f, 0.18f));
                 tip.localRotation = Quaternion.Euler(0f, 35f * side, 0f);
                 jaws.Add(tip.GetComponent<Renderer>());
-                if (side < 0) shot.jawR = drum; else shot.jawL = drum;
+                if (side < 0) shot.jawL = drum; else shot.jawR = drum;
             }
             shot.shells = shells.ToArray();
             shot.jaws = jaws.ToArray();
