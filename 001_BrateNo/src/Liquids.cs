@@ -77,6 +77,7 @@ namespace BrateNo
                 // The coarse grid records heights in metres; x * V converts a cell index to metres
                 // before dividing by 4.
                 Mark(c.x, c.z, c.top * V - 0.15f);   // the surface sits a little below the run's top
+                Mark(c.x, c.z, c.bottom * V - 0.35f);   // and the run reaches down to its bed
             }
             foreach (var c in hotCells)
             {
