@@ -331,6 +331,7 @@ namespace BrateNo
             knocked = true;
             hurled = true;
             attack = -1f;
+            striking = false;
             // Marks the emerge as finished, so PlaceVisual stops pulling the model underground and
             // Update stops advancing spawn during the flight.
             if (species != null) spawn = species.SpawnDuration; // no emerge micro-anim mid-flight
