@@ -102,6 +102,8 @@ namespace BrateNo
 			if (score == null || cache.ContainsKey(score.name) || broken.Contains(score.name)) { return; }
 			lock (gate)
 			{
+				// A score being rendered right now is pending but no longer queued; it is left alone.
+				if (pending.Contains(score.name) && !jobs.Exists(j => j.name == score.name)) { return; }
 				// Re-adding moves a repeated request to the end, where the worker takes it next.
 				jobs.Remove(score);		// the newest request is rendered first
 				jobs.Add(score);

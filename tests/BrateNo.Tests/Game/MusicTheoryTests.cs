@@ -1,5 +1,7 @@
 using System;
 using System.Collections.Generic;
+using System.Reflection;
+using System.Threading;
 using BrateNo;
 using Xunit;
 
@@ -80,6 +82,25 @@ namespace BrateNo.Tests.Game
             Assert.Equal(880f, MusicTheory.Hz(81), 3);
             Assert.Equal(220f, MusicTheory.Hz(57), 3);
             Assert.Equal(261.626f, MusicTheory.Hz(60), 2);
+        }
+
+        static object Field(string name) =>
+            typeof(Music).GetField(name, BindingFlags.Static | BindingFlags.NonPublic).GetValue(null);
+
+        [Fact]
+        public void ASongAskedForAgainWhileItRenders_IsNotQueuedForASecondRender()
+        {
+            MethodInfo request = typeof(Music).GetMethod("Request", BindingFlags.Static | BindingFlags.NonPublic);
+            var jobs = (List<Score>)Field("jobs");
+            object gate = Field("gate");
+            EnemyTests.ResetStatics(typeof(Music));
+            Score score = MusicLibrary.Get("VELRALIA");
+            request.Invoke(null, new object[] { score });
+            // The render thread takes it off the queue; Update asks again on the next frame.
+            Assert.True(SpinWait.SpinUntil(() => { lock (gate) return jobs.Count == 0; }, 5000));
+            request.Invoke(null, new object[] { score });
+            lock (gate) Assert.Empty(jobs);
+            EnemyTests.ResetStatics(typeof(Music));
         }
     }
 }
