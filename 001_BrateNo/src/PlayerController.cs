@@ -200,7 +200,7 @@ namespace BrateNo
                     lastBounceTime = -10f;
                     jumped = true;
                     if (IsSliding) SetSliding(false);
-                    if (IsDashing) EndDash();
+                    if (IsDashing) { float jumpVertical = vertical; EndDash(); vertical = jumpVertical; }
                 }
             }
 

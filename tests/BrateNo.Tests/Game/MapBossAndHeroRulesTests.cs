@@ -208,5 +208,28 @@ namespace BrateNo.Tests.Game
                 UnityEngine.Object.DestroyImmediate(wall);
             }
         }
+
+        [Fact]
+        public void AJumpDuringAGrappleThatIgnoresGravity_KeepsItsLift()
+        {
+            var floor = new GameObject("Floor", typeof(BoxCollider));
+            floor.transform.position = new Vector3(0f, -0.5f, 0f);
+            floor.transform.localScale = new Vector3(40f, 1f, 40f);
+            try
+            {
+                Player().transform.position = new Vector3(0f, 1.1f, 0f);
+                var ctrl = player.GetComponent<PlayerController>();
+                for (int i = 0; i < 10; i++) { WeaponRulesTests.Frame(1f / 60f); Call(ctrl, "Update"); }
+                Assert.True(ctrl.IsGrounded);
+
+                ctrl.Dash(new Vector3(20f, 2f, 0f), 0.5f, 1.5f, true, 0.7f);   // as the rope's grapple
+                WeaponRulesTests.Frame(1f / 60f);
+                typeof(PlayerController).GetField("lastJumpPressTime", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(ctrl, Time.time);
+                Call(ctrl, "Update");
+                Assert.False(ctrl.IsDashing);
+                Assert.True(ctrl.Velocity.y > 5f, $"vertical {ctrl.Velocity.y}");
+            }
+            finally { UnityEngine.Object.DestroyImmediate(floor); }
+        }
     }
 }
