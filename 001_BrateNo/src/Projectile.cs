@@ -141,7 +141,8 @@ namespace BrateNo
                 // Moves the shot to the contact point so effects and the callback see where it
                 // hit.
                 transform.position = from + delta * lineAlong[i];
-                var finalDamage = stats.RollDamage(damage, out var isCrit);
+                var isCrit = false;
+                var finalDamage = stats != null ? stats.RollDamage(damage, out isCrit) : damage;
                 using (ElementContext.Set(element, carrier))
                     enemy.TakeDamage(finalDamage, isCrit, velocity.normalized * knockback,
                         equipmentAttack.Multiplier > 0f ? EquipmentDamage.Signature : EquipmentDamage.Other,
