@@ -414,7 +414,7 @@ namespace BrateNo
             // units, so it scales with the trunk and covers 0.9 of its width.
             trunk.AddComponent<BoxCollider>().size = new Vector3(0.9f, 2f, 0.9f);
             // branches from the trunk tip, recursively forking upward
-            Vector3 tip = Quaternion.Euler(lean, 0f, 0f) * Vector3.up * height * 0.95f;
+            Vector3 tip = Vector3.up * height * 0.5f + Quaternion.Euler(lean, 0f, 0f) * Vector3.up * height * 0.45f;
             // A depth of 2 gives 3 or 4 main limbs, each with 2 forks, for at most 12 branch
             // pieces.
             Branches(root, tip, Quaternion.Euler(lean, 0f, 0f), height * 0.45f, 0.22f, bark, 2);
