@@ -404,6 +404,7 @@ namespace BrateNo {
             for (int i = 0; i < Tubes; i++) z.Paint(i, i < tier ? 1 : 0, PestLooks.UV(tier));
             z.glow.color = PestLooks.UV(tier);
             z.glow.intensity = 0.4f + 0.25f * tier;
+            z.enabled = false;   // static preview: no per-frame update
         }
         Vector3 TubeWorld(int i) => tubes[i] != null ? tubes[i].transform.position : transform.position;
 
