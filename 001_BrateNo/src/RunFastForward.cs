@@ -681,7 +681,7 @@ namespace BrateNo
                 if (director == null) return;
                 if (director is OpenStageDirector o)
                 {
-                    // Broken seals are counted as total minus remaining. The loop returns early
+                    // Broken seals are counted as total minus remaining. The loop stops early
                     // once no unbroken seal is left.
                     while (o.seals.Count - o.SealsRemaining < count)
                     {
@@ -693,7 +693,7 @@ namespace BrateNo
                             float d = (s.point - sealCursor).sqrMagnitude;
                             if (d < bestDist) { bestDist = d; best = s; }
                         }
-                        if (best == null) return;
+                        if (best == null) break;
                         o.Break(best);
                         sealCursor = best.point;
                         result.Seals++;
