@@ -131,9 +131,10 @@ namespace BrateNo
             else
             {
                 // The disc scales in over the first 0.15 s and out over the last 0.4 s. Its scale
-                // also carries any spread growth relative to baseRadius.
+                // also carries any spread or merge growth relative to the disc's initial radius.
                 float shown = Mathf.Clamp01(life / .4f) * Mathf.Clamp01(age / .15f);
-                transform.localScale = new Vector3(shown * radius / baseRadius, 1f, shown * radius / baseRadius);
+                float discRadius = disc.localScale.x * .5f;
+                transform.localScale = new Vector3(shown * radius / discRadius, 1f, shown * radius / discRadius);
                 float rw = disc.localScale.x * .5f * transform.localScale.x;
                 // The ground is surveyed again only when the visible disc outgrows the area last
                 // surveyed, with 25% margin so growth does not trigger a survey every frame.
