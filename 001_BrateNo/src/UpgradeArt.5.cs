@@ -450,7 +450,7 @@ public static partial class UpgradeArt
         p.Solid(new Color(0.18f, 0.12f, 0.28f), q => EmblemPainter.Smooth(EmblemPainter.Circle(q, 0f, -0.05f, 0.48f), EmblemPainter.Poly(q, spikes), 0.08f));
 
         // The mouth is a grin with every tooth in it.
-        p.Solid(Color.white, q => Mathf.Max(EmblemPainter.Ellipse(q, 0f, -0.22f, 0.32f, 0.13f, 0f), -(q.y + 0.22f)));
+        p.Solid(Color.white, q => Mathf.Max(EmblemPainter.Ellipse(q, 0f, -0.22f, 0.32f, 0.13f, 0f), q.y + 0.22f));
         // Inside a slightly smaller ellipse, this inks the mouth's upper half. In the lower half
         // it inks only thin lines every 0.1 in x, each 0.024 wide, which split the white into
         // teeth.
