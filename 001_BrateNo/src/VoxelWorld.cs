@@ -289,7 +289,7 @@ namespace BrateNo
                 if (sgn < 0f)
                 {
                     // descending: each step top sits one voxel below the previous, the first one voxel below y0
-                    top = y0 - i * V - V * 0.5f;
+                    top = y0 - (i + 1) * V;
                 }
                 float za = z0 + i * tread, zb = za + tread;
                 Box(x0, baseY, za, x1, top, zb, b);
