@@ -90,7 +90,7 @@ namespace VelraLia.Net {
       int count = (int)VarU();
       if (count == 0) return "";
       // A count over maxBytes fails before any string bytes are taken.
-      if (count > maxBytes || !Has(count)) { Failed = true; return ""; }
+      if (count < 0 || count > maxBytes || !Has(count)) { Failed = true; return ""; }
       var s = System.Text.Encoding.UTF8.GetString(data, Position, count);
       Position += count;
       return s;
@@ -99,7 +99,7 @@ namespace VelraLia.Net {
     public byte[] Blob(int maxBytes = 1048576) {
       int count = (int)VarU();
       // A count of 0 returns an empty array without failing.
-      if (count > maxBytes || !Has(count)) { Failed = true; return System.Array.Empty<byte>(); }
+      if (count < 0 || count > maxBytes || !Has(count)) { Failed = true; return System.Array.Empty<byte>(); }
       var copy = new byte[count];
       System.Buffer.BlockCopy(data, Position, copy, 0, count);
       Position += count;
