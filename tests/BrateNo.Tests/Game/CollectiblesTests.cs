@@ -7,7 +7,7 @@ using Xunit;
 
 namespace BrateNo.Tests.Game
 {
-    /// <summary>The collector-card binder (issue 19) across restarts: a restart is the game's own ResetStatics hook.</summary>
+    /// <summary>The collector-card binder across restarts: a restart is the game's own ResetStatics hook.</summary>
     [Collection(PlayerLoopCollection.Name)]
     public class CollectiblesTests
     {

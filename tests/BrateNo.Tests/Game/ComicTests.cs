@@ -4,7 +4,7 @@ using Xunit;
 
 namespace BrateNo.Tests.Game
 {
-    /// <summary>The comic of a run (issue 20): which panels its pages keep, and what a scene's words say.</summary>
+    /// <summary>The comic of a run: which panels its pages keep, and what a scene's words say.</summary>
     public class ComicTests
     {
         static ComicPanel Panel(int seq, float score, float runTime = 400f) => new ComicPanel { Seq = seq, Score = score, RunTime = runTime };

@@ -10,7 +10,7 @@ namespace BrateNo.Tests.Game
 {
     /// <summary>
     /// Enemies spawned as the game's spawner does (a ComponentPool of Enemy.Create, then Spawn): the XP a kill
-    /// drops through PickupSpawner (issue 18) and EnemyRegistry.Query's options (issue 23).
+    /// drops through PickupSpawner and EnemyRegistry.Query's options.
     /// </summary>
     [Collection(PlayerLoopCollection.Name)]
     public class EnemyTests : IDisposable

@@ -9,8 +9,8 @@ using Xunit;
 namespace BrateNo.Tests.Game
 {
     /// <summary>
-    /// The Curse of Famine's cost on the hearts kills drop, and a roused demi-boss camp's fighter (issue 34,
-    /// items 2 and 3). The charge torches a built stage scatters are checked in StageTests.
+    /// The Curse of Famine's cost on the hearts kills drop, and a roused demi-boss camp's fighter. The charge
+    /// torches a built stage scatters are checked in StageTests.
     /// </summary>
     [Collection(PlayerLoopCollection.Name)]
     public class FamineAndCampTests : System.IDisposable

@@ -8,7 +8,7 @@ using Xunit;
 
 namespace BrateNo.Tests.Game
 {
-    /// <summary>Members existing classes were missing (issue 22): the in-run map's fog, and the starting heroes' models.</summary>
+    /// <summary>The in-run map's fog, and the starting heroes' models.</summary>
     [Collection(PlayerLoopCollection.Name)]
     public class MapAndHeroTests
     {

@@ -10,9 +10,9 @@ using Xunit;
 namespace BrateNo.Tests.Game
 {
     /// <summary>
-    /// What the player is told, kept by the game (issue 36, items 4-8): the map's region names on their
-    /// floor, the Mother's first choir wave, Twin Rifles' first burst in each firing mode (issue 39), a Wildcard
-    /// dodge's loaded dice and a gust pressing the player to a wall (issue 45).
+    /// What the player is told, kept by the game: the map's region names on their
+    /// floor, the Mother's first choir wave, Twin Rifles' first burst in each firing mode, a Wildcard
+    /// dodge's loaded dice and a gust pressing the player to a wall.
     /// The dragon's swoop and orbit need a whole flight and are not tested here.
     /// </summary>
     [Collection(PlayerLoopCollection.Name)]
@@ -178,7 +178,7 @@ namespace BrateNo.Tests.Game
             }
         }
 
-        // --- the player's movement (issue 45) --------------------------------------------------------------
+        // --- the player's movement -----------------------------------------------------------------------
 
         [Fact]
         public void AGustPressingThePlayerToAWall_DoesNotBuildUpItsOwnSpeed()

@@ -7,7 +7,7 @@ using Xunit;
 
 namespace BrateNo.Tests.Game
 {
-    /// <summary>MusicTheory (issue 21) read against the chord symbols the game's own songs use.</summary>
+    /// <summary>MusicTheory read against the chord symbols the game's own songs use.</summary>
     public class MusicTheoryTests
     {
         // The church modes and the three minor colours, semitones up from the tonic, as music theory has them.

@@ -9,8 +9,8 @@ using Xunit;
 namespace BrateNo.Tests.Game
 {
     /// <summary>
-    /// The self-damage the cards and tips tell the player of, and the nuke's slice off a boss (issue 36, items 1-3;
-    /// the clown's mines, issue 39), on a bare player of 100 max health and no armor.
+    /// The self-damage the cards and tips tell the player of, the clown's mines among it, and the nuke's slice off
+    /// a boss, on a bare player of 100 max health and no armor.
     /// </summary>
     [Collection(PlayerLoopCollection.Name)]
     public class SelfDamageTests : IDisposable

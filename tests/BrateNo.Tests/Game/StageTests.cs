@@ -45,7 +45,7 @@ namespace BrateNo.Tests.Game
         }
     }
 
-    /// <summary>StageBuilder.Build (issue 16), the lands beyond (issue 17) and the demi-boss camps it takes (issue 19).</summary>
+    /// <summary>StageBuilder.Build, the lands beyond and the demi-boss camps it takes.</summary>
     [Collection(PlayerLoopCollection.Name)]
     public class StageTests : IClassFixture<StageOne>
     {

@@ -9,7 +9,7 @@ using Xunit;
 namespace BrateNo.Tests.Game
 {
     /// <summary>
-    /// Weapons doing what their texts say (issue 36, items 11-12): the Lunch Lady's spray drops and the
+    /// Weapons doing what their texts say: the Lunch Lady's spray drops and the
     /// Photographer's fire photos. A hero's weapon sits under a PlayerStats, as the game equips it.
     /// </summary>
     [Collection(PlayerLoopCollection.Name)]
