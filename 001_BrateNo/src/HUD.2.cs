@@ -315,7 +315,7 @@ namespace BrateNo {
             Vector2 mouse = Event.current.mousePosition;
             endTip = null;
 
-            // The ledger sheet (#279): a centred card, not a border drawn at the window's edge
+            // The ledger sheet: a centred card, not a border drawn at the window's edge
             float sheetJar = EndIn(now, 0, 0.5f);
             Rect all = new Rect(0, 0, w, h);
             UIKit.Fill(all, new Color(0.02f, 0.015f, 0.03f, 0.8f * sheetJar));
@@ -330,14 +330,14 @@ namespace BrateNo {
             // Height is reserved for at most two rows of items however many there are.
             int cellRows = Mathf.Min(2, (s.Items.Count + wide - 1) / wide);
             float bandH = 40 + (cellRows == 0 ? EndPad : cellRows * EndCell + (cellRows - 1) * 8);
-            // the cards plane (#156) shows the run's pulls, at most five drawn
+            // the cards plane shows the run's pulls, at most five drawn
             int pullCount = Mathf.Min(s.Pulls.Count, 5);
             // Cards step 84px with a 12px gap after each, minus the last gap. 60px is added for an
             // overflow marker past five cards, and the row is at least 230 wide. For example, 3
             // cards give 240 but use 240.
             float cardRowW = pullCount > 0 ? Mathf.Max(pullCount * 84 - 12 + (s.Pulls.Count > 5 ? 60 : 0), 230) : 0;     // sized to the drawn cards
             float unlockBandW = s.Unlocks.Count > 0 ? bandW - (pullCount > 0 ? cardRowW + 40 : 0) : 0;          // shares the row's width with the cards
-            float chipHeight = s.Unlocks.Count > 0 ? LayoutChips(s, unlockBandW) : 0;                  // the deck's chips all on one plane (#571)
+            float chipHeight = s.Unlocks.Count > 0 ? LayoutChips(s, unlockBandW) : 0;                  // the deck's chips all on one plane
             bool cardPlane = s.Unlocks.Count > 0 || pullCount > 0;
             float cardH = cardPlane ? 40 + Mathf.Max(chipHeight, pullCount > 0 ? EndCardH : 0) : 0;            // the plane stands the chips' height, or the cards when nothing was unlocked
             float contentH = 254 + bandH + (cardPlane ? PageMargin + cardH : 0);
@@ -347,7 +347,7 @@ namespace BrateNo {
             // The whole block's height is computed before drawing so it can be centred vertically.
             // It is never placed above 16px.
             float blockH = 194 + closeH + contentH + actionsH + (remoteWait ? 40 : 0);
-            float startY = Mathf.Max(16, Mathf.Round((h - blockH) * 0.5f));             // the one y the heading, bars and buttons all share (#518)
+            float startY = Mathf.Max(16, Mathf.Round((h - blockH) * 0.5f));             // the one y the heading, bars and buttons all share
 
             string banner = died ? "YOU DIED" : StageDirector.Current == null ? "BOSS DEFEATED!" : "CAMPAIGN COMPLETE!";
             if (died) {
@@ -378,7 +378,7 @@ namespace BrateNo {
             CollectorCards.Diamond(new Vector2(cx - kx - 18, headingBottom + 19), 11, HudKit.A(accent, kickIn));
             CollectorCards.Diamond(new Vector2(cx + kx + 18, headingBottom + 19), 11, HudKit.A(accent, kickIn));
             startY = headingBottom + 64;
-            // the near-win lines (#258), counted off after the heading
+            // the near-win lines, counted off after the heading
             if (s.Close.Count > 0) {
                 float closeIn = EndIn(now, 1.9f, 0.4f);
                 GUIStyle closeStyle = HudKit.Body(20, TextAnchor.MiddleCenter, false);
@@ -392,12 +392,12 @@ namespace BrateNo {
             float planeRise = Mathf.Clamp01((now - 0.35f) / 0.35f);
             float planeIn = EndIn(now, 0.35f, 0.2f);
             if (planeIn > 0) {
-                Rect content = new Rect(Mathf.Round((w - contentW) * 0.5f), startY + (calm ? 0 : 40 * (1 - EaseOutCubic(planeRise))), contentW, contentH);  // the card's content frame (#279)
+                Rect content = new Rect(Mathf.Round((w - contentW) * 0.5f), startY + (calm ? 0 : 40 * (1 - EaseOutCubic(planeRise))), contentW, contentH);  // the card's content frame
                 Rect paper = HudKit.Panel(content, HudKit.Slab, 3, planeIn);
                 UIKit.Fill(new Rect(paper.x, paper.y, paper.width, 5), HudKit.A(accent, planeIn));
                 ComicTheme.GrainIn(paper, new Color(1, 1, 1f, 0.035f * planeIn));
                 float bandX = paper.x + EndPad;
-                // the hero stack and the stats tiles hang off the SAME top line (#279)
+                // the hero stack and the stats tiles hang off the SAME top line
                 float bandY = paper.y + EndPad;
                 float statsW = EndStatsWidth(bandW);
                 DrawEndHero(s, player, baseMatrix, new Rect(bandX, bandY, bandW - statsW - PageMargin, EndPortrait),
@@ -413,7 +413,7 @@ namespace BrateNo {
                     if (s.Unlocks.Count > 0) {
                         DrawEndUnlocks(s, baseMatrix, new Vector2(bandX, planeY), now, calm, mouse);
                     }
-                    if (pullCount > 0) {                                                           // the run's pulls (#571)
+                    if (pullCount > 0) {                                                           // the run's pulls
                         DrawEndCards(s, baseMatrix, new Rect(paper.xMax - EndPad - cardRowW, planeY, cardRowW, cardH),
                             pullCount, now, calm, mouse);
                     }
@@ -444,7 +444,7 @@ namespace BrateNo {
                     gm.ContinueEndless();
                     return;
                 }
-                if (comicPage) {                                                              // the comic pages of the run (#258)
+                if (comicPage) {                                                              // the comic pages of the run
                     if (UIKit.Button(new Rect(left + (buttons - 1) * (buttonW + 20), actionsY + slide, buttonW, 60), ComicMoments.PageCount > 1 ? "Comic Book" : "Comic Page", accent)) {
                         OpenComicPage(s.Key);
                         return;
@@ -452,7 +452,7 @@ namespace BrateNo {
                 }
                 // The dimming fill is drawn after the buttons so it covers them until they have
                 // fully arrived.
-                if (buttonIn < 1) {                                // dims on the way in (#292)
+                if (buttonIn < 1) {                                // dims on the way in
                     UIKit.Fill(new Rect(left, actionsY + slide, buttons * buttonW + (buttons - 1) * 20, 60), calm ? new Color(0, 0, 0, 0.8f * (1 - buttonIn)) : new Color(0, 0, 0, 0.6f * (1 - buttonIn)));
                 }
                 if (remoteWait) {
@@ -467,7 +467,7 @@ namespace BrateNo {
             }
         }
 
-        // The hero's stack (#272): portrait, name, build and difficulty, then the full-size weapon ranks
+        // The hero's stack: portrait, name, build and difficulty, then the full-size weapon ranks
         private void DrawEndHero(EndSheet s, Player player, Matrix4x4 baseMatrix, Rect r,
             float t, bool calm, Vector2 mouse) {
             CharacterDefinition a = s.Hero;
@@ -493,11 +493,11 @@ namespace BrateNo {
                 ty += 34;
             }
             GUIStyle tag = HudKit.Display(18);
-            Rect diffTag = new Rect(tx, ty + 2, HudKit.Width(s.Difficulty, tag) + 26, 28);  // on a dark well so the text stays legible (#529)
+            Rect diffTag = new Rect(tx, ty + 2, HudKit.Width(s.Difficulty, tag) + 26, 28);  // on a dark well so the text stays legible
             Rect diff = HudKit.Panel(diffTag, HudKit.Well, 2.5f, nameIn);
             UIKit.Fill(new Rect(diff.x, diff.y, 3, diff.height), HudKit.A(s.DifficultyColor, nameIn));
             ComicTheme.Label(new Rect(diff.x + 3, diff.y - 1, diff.width - 3, diff.height), s.Difficulty, tag, HudKit.A(s.DifficultyColor, nameIn));
-            // the run's badges, abreast after the difficulty tag (#512)
+            // the run's badges, abreast after the difficulty tag
             float runX = diffTag.xMax + 8;
             foreach (RunHooks.Badge runBadge in s.Badges) {
                 var runTag = new Rect(runX, diffTag.y, HudKit.Width(runBadge.Text, tag) + 26, diffTag.height);

@@ -272,7 +272,7 @@ namespace BrateNo
 
             Vector3 from = StarPosition;
             Color hot = JunkLooks.Hex(zapTier, Random.value);
-            float thickness = 0.025f + 0.008f * zapTier;            // fatter arcs aloft (#150)
+            float thickness = 0.025f + 0.008f * zapTier;            // fatter arcs aloft
 
             using (AttackFx.Scope scope = AttackFx.Begin())
             {
@@ -359,7 +359,7 @@ namespace BrateNo
             Vector3 tip = StarPosition;
             StinkFx.Lines(tip + Vector3.up * 0.12f,
                 0.32f + 0.07f * stinkTier, 1 + stinkTier / 2, 0.035f,
-                JunkLooks.Stink(stinkTier), 3.1f);                 // the green flying toward you (#150)
+                JunkLooks.Stink(stinkTier), 3.1f);                 // the green flying toward you
             StinkFx.Flies(tip, 0.22f + 0.04f * stinkTier, 2 + stinkTier, 7.7f);
 
             if (stinkTier >= 4 && Rig != null && Rig.Head != null)
@@ -558,7 +558,7 @@ namespace BrateNo
         {
             Vector3 pos = transform.position + Vector3.down * 0.9f;
 
-            // Decoy First (#103): two bags, one either side of where you stand.
+            // Decoy First: two bags, one either side of where you stand.
             int defense   = Rank("decoy");          // Defense -> more trashy stuff, tankier, longer pull
             int startLevel = Player.Experience.Level - 1;
             // Bags are placed sideways to the aim, 1.3 units out on each side, when awakened.
@@ -573,9 +573,9 @@ namespace BrateNo
 
             Fx.Burst(FxKind.Puff, transform.position, MagicGreen, 14, 3f, 0.5f, 0.5f, 0.1f);
             // The blink happens after the bags spawn, so they stay where the player stood.
-            Controller.Blink(Controller.AimDirection * TeleportDistance);   // Diversion (#111)
+            Controller.Blink(Controller.AimDirection * TeleportDistance);   // Diversion
 
-            // Advanced trick - Backup Plan (#109): call out a Junkbot.
+            // Advanced trick - Backup Plan: call out a Junkbot.
             if (AbilityMastered) Summon(transform.position + Vector3.down * 0.9f, 0.6f);
 
             Fx.Burst(FxKind.Puff, transform.position, MagicGreen, 14, 3f, 0.5f, 0.5f, 0.1f);
