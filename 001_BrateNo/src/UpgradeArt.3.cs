@@ -252,11 +252,11 @@ namespace BrateNo
 					break;
 				case "zap":
 					// Two rats roped to the weight, a bolt running along each rope.
-					var region = new abw();
+					var region = new RopeZapPlaces();
 					Color bolt = new Color(0.45f, 0.75f, 1f);
 					region.r1 = Em.V(0.3f, 0.36f);
 					region.r2 = Em.V(1.02f, -0.38f);
-					s.Layer(1).Flat(new Color(bolt.r, bolt.g, bolt.b, 0.35f), region.gba, 0.3f);
+					s.Layer(1).Flat(new Color(bolt.r, bolt.g, bolt.b, 0.35f), region.RatCharge, 0.3f);
 					Rat(s.Layer(1).At(region.r1, 0.55f, 6, false), true);
 					Rat(s.Layer(1).At(region.r2, 0.55f, -6, false), true);
 					{
@@ -270,7 +270,7 @@ namespace BrateNo
 						Bolt(bolts, region.w + Em.V(0.15f, 0.3f), region.r1 + Em.V(-0.15f, 0.06f), bolt, 1, 0.035f);
 						Bolt(bolts, region.r1 + Em.V(0.1f, -0.1f), region.r2 + Em.V(-0.2f, 0.08f), bolt, 2, 0.035f);
 					}
-					s.Layer(1).Flat(new Color(bolt.r, bolt.g, bolt.b, 0.45f), region.gbb, 0.35f);
+					s.Layer(1).Flat(new Color(bolt.r, bolt.g, bolt.b, 0.45f), region.RopeGlow, 0.35f);
 					Weight(s.Layer(1).At(region.w, 0.62f, -12, false));
 					ZapSign(s.Layer(1).At(-1.15f, 0.48f, 0.34f, -10, false), bolt);
 					break;
