@@ -222,7 +222,7 @@ namespace BrateNo
         /// </summary>
         private void Shake(float amount)
         {
-            if (Time.time - lastShake < 0.25f) return;
+            if (Time.time - lastShake < ShakeGap) return;
             lastShake = Time.time;
             ThirdPersonCamera.Shake(amount);
         }
@@ -232,7 +232,7 @@ namespace BrateNo
         /// </summary>
         private bool Heavy()
         {
-            if (Time.time - lastHeavy < 0.07f) return false;
+            if (Time.time - lastHeavy < HeavyGap) return false;
             lastHeavy = Time.time;
             return true;
         }
@@ -335,7 +335,7 @@ namespace BrateNo
         public void PumpTank()
         {
             if (Time.time < nextPump) { PilotFlare(0.6f); return; }
-            nextPump = Time.time + 0.6f;
+            nextPump = Time.time + PumpGap;
             if (Anim == null) { PilotFlare(0.7f); return; }
             Anim.Play(ArmMoves.TankPump, false, sprayDir, 1f);
             flareA = Time.time + 0.12f;
@@ -448,7 +448,7 @@ namespace BrateNo
         {
             // At most one medic-cross flash per 0.4 s. The cross is created on first use.
             if (Time.time < nextCross) return;
-            nextCross = Time.time + 0.4f;
+            nextCross = Time.time + CrossGap;
             if (cross == null) cross = MedicCross.Make(LooksRoot);
             cross.Flash();
         }
@@ -503,7 +503,7 @@ namespace BrateNo
         {
             // Limited to one command gesture per 1.2 s.
             if (Anim == null || Time.time < nextSic) return;
-            nextSic = Time.time + 1.2f;
+            nextSic = Time.time + SicGap;
             Anim.Play(ArmMoves.SicEm, true, at - transform.position, 1f);
         }
 
@@ -539,7 +539,7 @@ namespace BrateNo
             using (AttackFx.Begin())
             {
                 if (FireLevel > 0 && fireTier >= 2)
-                    Fx.Burst(FxKind.Spark, c + Random.insideUnitSphere * r * PumpGap, FireRopeLooks.For(FireLevel).Crack,
+                    Fx.Burst(FxKind.Spark, c + Random.insideUnitSphere * r * 0.6f, FireRopeLooks.For(FireLevel).Crack,
                              1, 0.8f, 0.05f, 0.5f, 0.05f);
                 // One visible arc at a time: each is a LineRenderer burst.
                 if (ZapLevel > 0 && zapTier >= 2 && Random.value < 0.5f)
@@ -568,8 +568,8 @@ namespace BrateNo
         /// The meter shows the chain, capped at 10, only while the last burst was within 1.6 s. It
         /// reaches 1 at chain 10, which also sets MeterAlert.
         /// </summary>
-        public override float MeterValue => Time.time - lastBurst < 1.6f ? Mathf.Min(chain, 10) / 10f : 0f;
-        public override string MeterText => Time.time - lastBurst < 1.6f && chain > 1
+        public override float MeterValue => Time.time - lastBurst < ChainWindow ? Mathf.Min(chain, 10) / 10f : 0f;
+        public override string MeterText => Time.time - lastBurst < ChainWindow && chain > 1
             ? $"CHAIN ×{chain}" : bugs.Count > 0 ? $"{bugs.Count} bugs in orbit" : "Spray to prime";
         public override bool MeterAlert => MeterValue >= 1f;
         public override UnityEngine.Color MeterColor => Rank("pilot") > 0 ? Flame : Toxic;
@@ -666,7 +666,7 @@ namespace BrateNo
 
             // Chain window is 1.6 s, matching the meter. The popups fire only on exactly 5, 10 and
             // 20, so each word shows once per chain.
-            chain = Time.time - lastBurst < 1.6f ? chain + 1 : 1;
+            chain = Time.time - lastBurst < ChainWindow ? chain + 1 : 1;
             lastBurst = Time.time;
             if (chain >= 5f && (EquipmentCombat.Inventory?.Trigger(43, 8f) ?? false))
                 EquipmentCombat.Inventory.AddShield(Health.Max * 0.15f * EquipmentCombat.Stacks(43));
