@@ -1574,13 +1574,13 @@ namespace BrateNo
             ClearGoal();
             release = releaseAction;
 
-            grow = def.scale * (elite ? 1.5f : 1f);
+            grow = def.scale * (elite ? EliteScale : 1f);
             visual.localScale = Vector3.one * grow;
             visual.localRotation = Quaternion.identity;
             HalfHeight = species.HalfHeight * grow;
             Radius = species.Radius * grow;
 
-            MaxHealth = def.health * healthMult * (elite ? 6f : 1f);
+            MaxHealth = def.health * healthMult * (elite ? EliteHealth : 1f);
             Health = MaxHealth;
 
             if ((boss || def.model == EnemyModel.HollowSaint) && StageDirector.Current != null)
@@ -1591,9 +1591,9 @@ namespace BrateNo
                 Anatomy.ResetParts(this);
             }
             else Anatomy = null;
-            Damage = def.damage * damageMult * (elite ? 1.5f : 1f);
+            Damage = def.damage * damageMult * (elite ? EliteDamage : 1f);
             Speed = def.speed * speedMult * UnityEngine.Random.Range(0.9f, 1.1f);
-            XpValue = def.xp * xpMult * (elite ? 8f : 1f);
+            XpValue = def.xp * xpMult * (elite ? EliteXp : 1f);
 
             baseMaterial = elite ? species.Rig.Elite : species.Rig.Normal;
             rend.sharedMaterial = baseMaterial;
