@@ -331,7 +331,7 @@ namespace BrateNo
             {
                 // Closing the window means only the first dodge in a roll loads the dice.
                 diceUntil = 0f;
-                LoadedDice = 3;
+                LoadedDice = LoadedDiceCount;
                 DamagePopups.Spawn(transform.position + Vector3.up * 2.7f, "LOADED DICE!", Gold, 1.3f);
                 Sfx.Play(SfxId.Ding, 0.6f, 1.2f, 0.06f);
                 return;

@@ -600,7 +600,7 @@ namespace BrateNo
             }
 
             // The pack never grows past five live hounds (PackCap).
-            count = UnityEngine.Mathf.Min(count, 5 - Alive(pack));
+            count = UnityEngine.Mathf.Min(count, PackCap - Alive(pack));
             if (count <= 0)
             {
                 return;

@@ -62,12 +62,12 @@ namespace BrateNo
         public float MaxCostume => (32f + 2.5f * (Player.Experience.Level - 1)) * (1f + 0.4f * Rank("stuffing"));
 
         /// <summary>How much of each hit still gets through, from full to paper thin.</summary>
-        public float Guard => Mathf.Lerp(0.25f, 1f, Costume / Mathf.Max(1f, MaxCostume));
+        public float Guard => Mathf.Lerp(RaggedGuard, WholeGuard, Costume / Mathf.Max(1f, MaxCostume));
 
         /// <summary>
         /// A full costume mends in 2.5 seconds at RegenScale 1; 58.8 max mends 23.52 a second.
         /// </summary>
-        private float Regen => MaxCostume / 2.5f;
+        private float Regen => MaxCostume / RegenTime;
         private float FeralDuration => 5f + 2f * Rank("hungry");
         public int Hungry => Rank("hungry");
         public int BigHead => Rank("bighead");
@@ -263,7 +263,7 @@ namespace BrateNo
                 // ZipUp runs the frame the timer crosses zero; the overshoot is dropped.
                 if (feralTimer <= 0f) ZipUp();
             }
-            else if (Time.time - lastHit > 2.5f && Costume < MaxCostume)
+            else if (Time.time - lastHit > RegenDelay && Costume < MaxCostume)
             {
                 Costume = Mathf.Min(MaxCostume, Costume + Regen * RegenScale * dt);
                 Stitch(dt);

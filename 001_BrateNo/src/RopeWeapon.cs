@@ -146,7 +146,7 @@ namespace BrateNo
             if (live) { live = false; Shocked?.Invoke(e, at); }
         }
 
-        private int MaxStrands { get { return 4 + 2 * Extra + Fast; } }
+        private int MaxStrands { get { return BaseStrands + 2 * Extra + Fast; } }
 
         public float StrandSnapLength { get { return StrandSnap * (1f + StrandShare * ReachRank); } }
         public override bool UsesProjectileSpeed => true;

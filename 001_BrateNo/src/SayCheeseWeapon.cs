@@ -116,7 +116,7 @@ namespace BrateNo
         {
             // At most four shots wait at once; when full, the oldest fires immediately rather than
             // being dropped.
-            if (held.Count >= 4)
+            if (held.Count >= MaxHeld)
             {
                 Held held = this.held[0];
                 this.held.RemoveAt(0);
