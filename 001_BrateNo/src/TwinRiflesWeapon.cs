@@ -280,7 +280,7 @@ namespace BrateNo
             bool spinning = mode == RifleMode.Rotary && (kit == null || !kit.Overheated) && Time.time - lastTargetTime < 0.35f;
             // Spin rises at 1.4 per second and falls at 0.7 per second, so a full spin-up takes
             // about 0.71 seconds and a full spin-down takes about 1.43 seconds.
-            Spin = Mathf.MoveTowards(Spin, spinning ? 1f : 0f, dt * (spinning ? 1.4f : 0.7f));
+            Spin = Mathf.MoveTowards(Spin, spinning ? 1f : 0f, dt * (spinning ? RotarySpinUp : 0.7f));
             Locking = false;
             // While overheated the weapon fires nothing, and the current burst and lock are
             // dropped so both start fresh once it cools.
@@ -433,23 +433,23 @@ namespace BrateNo
             // It is three times the usual size and adds no pause.
             if (burstLeft <= 0) burstLeft = (BurstSize + ExtraShots) * 3;
             Shoot(MuzzlePosition(rightGun), target);
-            if (kit != null) kit.AddHeat(HeatPerShot * 0.36f);
+            if (kit != null) kit.AddHeat(HeatPerShot * RotaryHeat);
             // The gap runs from 0.16 seconds when the barrels are still down to 0.042 seconds at
             // full spin, before rate scaling. At Spin 0.5 the gap is about 0.101 seconds.
-            shotTimer = Rearm(shotTimer, Mathf.Lerp(0.16f, 0.042f, Spin) * CycleSqueeze(BurstSize) / (FireRate * (1f + 0.15f * BurstRank)), frameStep);
+            shotTimer = Rearm(shotTimer, Mathf.Lerp(RotarySlowGap, RotaryFastGap, Spin) * CycleSqueeze(BurstSize) / (FireRate * (1f + 0.15f * BurstRank)), frameStep);
             if (--burstLeft <= 0) BurstEnded?.Invoke(this);
         }
 
         /// <summary>Grenade alternates shells, both lobbed up over the table.</summary>
         private void UpdateGrenade(Enemy target)
         {
-            if (!Servo(target.Position, AimSnap, AimJitter, AimTolerance * 1.4f, 0.5f)) return;
-            if (burstLeft <= 0) burstLeft = 2 + ExtraShots;
+            if (!Servo(target.Position, AimSnap, AimJitter, AimTolerance * 1.4f, ShellLift)) return;
+            if (burstLeft <= 0) burstLeft = ShellsPerBurst + ExtraShots;
             Shoot(MuzzlePosition(rightGun), target);
-            if (kit != null) kit.AddHeat(HeatPerShot * 4f);
+            if (kit != null) kit.AddHeat(HeatPerShot * ShellHeat);
             var walk = kit != null ? kit.ModelAnimator : null;
             if (walk != null) { walk.Throw(rightGun, -30f, 0.05f); walk.Recoil(5f); }
-            shotTimer = Rearm(shotTimer, 0.62f * CycleSqueeze(2) / (FireRate * (1f + 0.15f * BurstRank)), frameStep);
+            shotTimer = Rearm(shotTimer, ShellGap * CycleSqueeze(ShellsPerBurst) / (FireRate * (1f + 0.15f * BurstRank)), frameStep);
             if (--burstLeft <= 0) BurstEnded?.Invoke(this);
             // The shoulder flip happens after the shot, so each grenade comes from the other gun
             // than the one before it.
@@ -483,7 +483,7 @@ namespace BrateNo
                 lockTime += settled ? dt : dt * 0.35f;
                 // Once the lock reaches 0.16 seconds the burst is loaded and the first pair of
                 // rounds fires in the same call.
-                if (lockTime < 0.16f) return;
+                if (lockTime < MarkLock) return;
                 lockTime = 0f;
                 burstLeft = MarksmanBurst + ExtraShots;
                 Sfx.Play(SfxId.Ding, 0.2f, 1.8f, 0.06f);
@@ -495,12 +495,12 @@ namespace BrateNo
             if (walk != null) { walk.Throw(true, -6f, 0.1f); walk.Throw(false, -6f, 0.1f); walk.Recoil(1.5f); }
             if (--burstLeft <= 0)
             {
-                shotTimer = Rearm(shotTimer, 0.6f / FireRate, frameStep);
+                shotTimer = Rearm(shotTimer, MarkPause / FireRate, frameStep);
                 BurstEnded?.Invoke(this);
             }
             else
             {
-                shotTimer = Rearm(shotTimer, 0.065f * InBurstSqueeze(MarksmanBurst) / FireRate, frameStep);
+                shotTimer = Rearm(shotTimer, MarkGap * InBurstSqueeze(MarksmanBurst) / FireRate, frameStep);
             }
         }
 
@@ -611,10 +611,10 @@ namespace BrateNo
             var element = burstLeft <= 1 ? BurstFinisher : Element.None;
             // The pitch spread is 0.4 times the yaw spread of 3.5 degrees, so tracers scatter
             // mostly sideways.
-            var dir = Quaternion.Euler(Random.Range(-0.4f, 0.4f) * 3.5f, Random.Range(-3.5f, 3.5f), 0f) * toTarget.normalized;
+            var dir = Quaternion.Euler(Random.Range(-0.4f, 0.4f) * RotarySpread, Random.Range(-RotarySpread, RotarySpread), 0f) * toTarget.normalized;
             var p = pool.Get();
             p.transform.localScale = new Vector3(0.09f, 0.09f, 0.7f + 0.08f * tier);
-            p.Launch(muzzle, dir, boltSpeed * 1.15f * Stats.Get(StatType.ProjectileSpeed), Damage * 0.38f, Pierce + 1, life, 0.6f, Stats, pool.Release, element);
+            p.Launch(muzzle, dir, boltSpeed * 1.15f * Stats.Get(StatType.ProjectileSpeed), Damage * RotaryDamage, Pierce + 1, life, 0.6f, Stats, pool.Release, element);
             if (ExplosiveRank > 0) p.HitCallback = explodeRotary;
             Dress(p);
             ShotLooks(muzzle, rightGun);
@@ -641,7 +641,7 @@ namespace BrateNo
             // drop time.
             float fuse = drop / Mathf.Max(0.5f, Stats.Get(StatType.ProjectileSpeed));
             // Shells fired at heat 0.7 or above split into bomblets when they land.
-            bool clustered = kit != null && kit.HeatAtLeast(0.7f);
+            bool clustered = kit != null && kit.HeatAtLeast(ClusterHeat);
             var element = burstLeft <= 1 ? BurstFinisher : Element.None;
             // Without a finisher the shell takes the element already active in the current
             // context.
@@ -675,7 +675,7 @@ namespace BrateNo
                 if (right) { LastMuzzle = muzzle; LastAim = toTarget; }
                 var p = pool.Get();
                 p.transform.localScale = new Vector3(0.17f, 0.17f, 1.3f + 0.1f * tier);
-                p.Launch(muzzle, toTarget.normalized, boltSpeed * MarkSpeed * Stats.Get(StatType.ProjectileSpeed), Damage * 1f, Pierce, life, 2.5f, Stats, pool.Release, element);
+                p.Launch(muzzle, toTarget.normalized, boltSpeed * MarkSpeed * Stats.Get(StatType.ProjectileSpeed), Damage * MarkDamage, Pierce, life, 2.5f, Stats, pool.Release, element);
                 p.HitCallback = explodeTip;
                 Dress(p);
                 ShotLooks(muzzle, right);
@@ -703,7 +703,7 @@ namespace BrateNo
             var p = s.transform.position;
             // The radius shrinks with the shell's scale. A scale 0.4 bomblet at base stats has a
             // radius of 2.1 × 0.73 = about 1.53.
-            float radius = 2.1f * AreaMultiplier * (1f + 0.15f * ExplosiveRank) * Mathf.Lerp(0.55f, 1f, s.Scale);
+            float radius = ShellRadius * AreaMultiplier * (1f + 0.15f * ExplosiveRank) * Mathf.Lerp(0.55f, 1f, s.Scale);
             // A shell that still has bounces and lands with no enemy within 60% of its radius hops
             // onward instead of exploding.
             if (s.Bounces > 0 && AreaHits.Nearest(p, radius * 0.6f) == null)
@@ -711,14 +711,14 @@ namespace BrateNo
                 var slide = s.Velocity;
                 slide.y = 0f;
                 // When the shell has almost no horizontal speed, it hops along the owner's facing.
-                var onward = p + (slide.sqrMagnitude > 0.01f ? slide.normalized : Owner.forward) * 2.4f;
+                var onward = p + (slide.sqrMagnitude > 0.01f ? slide.normalized : Owner.forward) * SkipDistance;
                 onward.y = World.TryGround(onward, p.y + 1f, out float g) ? g : p.y;
                 s.Hop(onward, 0.3f, 0.7f);
                 Fx.Burst(FxKind.Puff, p, new Color(0.55f, 0.5f, 0.44f, 0.8f), 3, 1.2f, 0.25f, 0.35f, 0.05f);
                 Sfx.Play(SfxId.Clang, 0.15f, 1.7f, 0.06f);
                 return;
             }
-            Detonate(p, radius, Damage * 2.4f * s.Scale * (1f + 0.25f * ExplosiveRank), s.Element);
+            Detonate(p, radius, Damage * ShellDamage * s.Scale * (1f + 0.25f * ExplosiveRank), s.Element);
             if (s.Cluster)
                 for (int i = 0; i < ClusterBomblets; i++)
                 {
