@@ -268,7 +268,7 @@ namespace BrateNo
         // as a motion's own drive does. `body` is how much of the bearing the
         // hips take, `chest` how much of the rest the chest takes, and
         // `maxTurn` caps how far the hips turn.
-        public void Face(Vector3 worldDir, float hold, float body = 0.6f, float chest = 1f, float maxTurn = 70f)
+        public void Face(Vector3 worldDir, float hold, float body = 0.6f, float chest = 1f, float maxTurn = BodyTurn)
         {
             worldDir.y = 0f;
             if (worldDir.sqrMagnitude < 0.0001f) return;
@@ -336,7 +336,7 @@ namespace BrateNo
             float faceAim = fw > 0.001f ? Bearing(faceDir) : 0f;
             // The motion's bearing is clamped to 70 degrees before its Pivot share is taken, so a
             // throw behind the body never spins the hips round.
-            float bodyAim = move != null ? Mathf.Clamp(moveAim, -70f, 70f) * move.Pivot * pace * moveW : 0f;
+            float bodyAim = move != null ? Mathf.Clamp(moveAim, -BodyTurn, BodyTurn) * move.Pivot * pace * moveW : 0f;
             if (fw > 0.001f) bodyAim += Mathf.Clamp(faceAim * faceBody * pace, -faceTurn, faceTurn) * fw;
             if (dead) bodyAim = 0f;
             // The hips turn toward a bigger aim at rate 16 and return at rate 6, so they snap into
@@ -352,14 +352,14 @@ namespace BrateNo
                 // The chest works from what is left after the hips' current turn, not their
                 // target, so it covers the gap while the hips catch up.
                 float rel = Mathf.DeltaAngle(bodyYawNow, moveAim);
-                moveChest = Mathf.Clamp(rel, -80f, ChestTurn) * moveW;
+                moveChest = Mathf.Clamp(rel, -ChestTurn, ChestTurn) * moveW;
                 // Whatever is past the chest limit of 80 degrees goes to the arms, itself capped
                 // at 70: a bearing 200 degrees off the hips gives 80 to the chest and 70 to the
                 // arms.
-                resid = Mathf.Clamp(rel - Mathf.Clamp(rel, -80f, ChestTurn), -70f, 70f) * moveW;
+                resid = Mathf.Clamp(rel - Mathf.Clamp(rel, -ChestTurn, ChestTurn), -ResidualMax, ResidualMax) * moveW;
             }
             // Facing takes its share the same way, scaled by its own chest share.
-            if (fw > 0.001f) moveChest += Mathf.Clamp(Mathf.DeltaAngle(bodyYawNow, faceAim), -80f, ChestTurn) * faceChest * fw;
+            if (fw > 0.001f) moveChest += Mathf.Clamp(Mathf.DeltaAngle(bodyYawNow, faceAim), -ChestTurn, ChestTurn) * faceChest * fw;
             // The chest smooths at rate 20, fast enough to keep up with the hips, and straightens
             // on death.
             chestAimNow = ProcAnim.Damp(chestAimNow, dead ? 0f : moveChest, 20f, dt);
