@@ -280,7 +280,7 @@ namespace BrateNo
         public float SortieRange = float.MaxValue;
         public float StingScale = 1f;
         public float QueenScale = 1f;
-        public float GlazeSeconds = 6f;
+        public float GlazeSeconds = DefaultGlaze;
         public const float DefaultGlaze = 6f;
 
         public bool RoyalJelly => Rank("royal") > 0;

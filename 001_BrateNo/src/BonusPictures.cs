@@ -60,10 +60,7 @@ namespace BrateNo
             return Render(s, w, h);
         }
 
-        /// <summary>
-        /// The default 0.7 matches the Ink constant; keep them in step if one changes.
-        /// </summary>
-        private static Art Layer(List<Art> s, float ink = 0.7f)
+        private static Art Layer(List<Art> s, float ink = Ink)
         {
             Art a = new() { InkWeight = ink };
             s.Add(a);

@@ -54,7 +54,7 @@ namespace BrateNo
             last = p; lastYaw = yaw; primed = true;
 
             // Wheel roll: ground speed plus wheelspin over the wheel radius, in deg/sec.
-            float spinSpeed = Mathf.Clamp((speed + Wheelspin) / WheelRadius * Mathf.Rad2Deg, -1500f, 1500f);
+            float spinSpeed = Mathf.Clamp((speed + Wheelspin) / WheelRadius * Mathf.Rad2Deg, -MaxSpin, MaxSpin);
             // Kept in 0..360 so the angle never grows large enough to lose float precision over
             // long runs.
             spin = Mathf.Repeat(spin + spinSpeed * dt, 360f);

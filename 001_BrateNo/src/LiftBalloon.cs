@@ -49,7 +49,7 @@ namespace BrateNo
         private float fillTime;
         private float size = 1f;
         private float fromSize;
-        private float length = 1.1f;
+        private float length = StringLength;
         private float fromLength;
         private float seed;
         private float spin;
@@ -445,8 +445,8 @@ namespace BrateNo
                 float trail = Mathf.Lerp(LiftBalloon.StringLength, 0.4f, clock / ZipTime);
                 for (int i = 0; i < StringPoints; i++)
                 {
-                    // 11 is StringPoints minus 1, so u runs from 0 to 1 along the string.
-                    float u = i / 11f;
+                    // u runs from 0 to 1 along the string.
+                    float u = i / (StringPoints - 1f);
                     line.SetPosition(i, knot + back * trail * u + side * Mathf.Sin(t * 26f - u * 7f) * 0.09f * u);
                 }
                 return;
@@ -463,7 +463,7 @@ namespace BrateNo
             float slack = 0.03f + 0.1f * leak + 0.05f * (1f - Fill);
             for (int i = 0; i < StringPoints; i++)
             {
-                float u = i / 11f;
+                float u = i / (StringPoints - 1f);
                 float belly = Mathf.Sin(u * Mathf.PI);
                 line.SetPosition(i, start + span * u
                     + across * (ProcAnim.Wobble(t * 1.7f + u * 2f, seed) * slack * belly)

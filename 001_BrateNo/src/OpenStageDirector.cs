@@ -388,16 +388,16 @@ namespace BrateNo
             if (w.enemy == null || !w.enemy.IsAlive)
             {
                 w.enemy = null;
-                // The 70 here is WardenShow and the 80 below is WardenLeash; with a despawn radius
-                // larger than the spawn radius, a dormant warden does not flicker at the edge.
-                if (sameLevel && stride < 70f * 70f) w.enemy = SpawnWarden(w, dormant: true);
+                // With a despawn radius (WardenLeash) larger than the spawn radius (WardenShow), a
+                // dormant warden does not flicker at the edge.
+                if (sameLevel && stride < WardenShow * WardenShow) w.enemy = SpawnWarden(w, dormant: true);
                 return;
             }
 
             // Dormant: gone once you're far, woken once you're close enough.
             if (w.enemy.Dormant)
             {
-                if (!sameLevel || stride > 80f * 80f) { Unshow(w); return; }
+                if (!sameLevel || stride > WardenLeash * WardenLeash) { Unshow(w); return; }
                 float wake = WardensSleep ? WardenWakeEarly : WardenWake;
                 // A wake distance of 0 while wardens sleep means only RattleWakes can rouse them.
                 if (wake <= 0f || stride > wake * wake || Mathf.Abs(p.y - w.post.y) > 6f) return;
@@ -408,8 +408,8 @@ namespace BrateNo
             // Left far behind: it goes away (the fight restarts from the top when you return).
             Vector3 since = w.enemy.Position - p;
             // An awake warden is only dropped when both its post is past the leash from the player
-            // and its body is more than 40 (WardenLostSight) away.
-            if (stride > 80f * 80f && since.x * since.x + since.z * since.z > 40f * 40f)
+            // and its body is more than WardenLostSight away.
+            if (stride > WardenLeash * WardenLeash && since.x * since.x + since.z * since.z > WardenLostSight * WardenLostSight)
             {
                 w.enemy.Despawn();
                 w.enemy = null;

@@ -37,7 +37,7 @@ namespace BrateNo
             new Row(ReactionId.Cauterize,    "CAUTERIZE!",     ReactionCond.Bleeding, ReactionCond.Burning),
             new Row(ReactionId.Carrion,      "CARRION!",       ReactionCond.Bleeding, ReactionCond.Infested),
             new Row(ReactionId.Purge,        "PURGE!",         ReactionCond.Blessed,  ReactionCond.Burning),
-            new Row(ReactionId.Judgement,    "JUDGEMENT!",     ReactionCond.Blessed,  ReactionCond.Charged, cooldown: 6f),
+            new Row(ReactionId.Judgement,    "JUDGEMENT!",     ReactionCond.Blessed,  ReactionCond.Charged, cooldown: JudgementCooldown),
             new Row(ReactionId.Baptism,      "BAPTISM",        ReactionCond.Blessed,  ReactionCond.Wet),
             new Row(ReactionId.Overload,     "OVERLOAD!",      ReactionCond.Slowed,   ReactionCond.Charged),
             new Row(ReactionId.Pressure,     "PRESSURE",       ReactionCond.Stopped,  ReactionCond.Burning,   Trigger.Label),

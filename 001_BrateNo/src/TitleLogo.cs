@@ -50,9 +50,9 @@ namespace BrateNo
 
         /// <summary>
         /// Replays add the wind-up and the re-swing (WindUp + ReSwing, 0.29 s); the first swing
-        /// lands after SwingTime. These literals must track those two constants.
+        /// lands after SwingTime.
         /// </summary>
-        private float Impact { get { return swingStart + (replay ? 0.16f + 0.13f : SwingTime); } }
+        private float Impact { get { return swingStart + (replay ? WindUp + ReSwing : SwingTime); } }
 
         private float swingStart = SwingAt;
         private bool replay;
