@@ -381,7 +381,7 @@ namespace BrateNo
         // Returns true when the bottle flies on instead of being spent.
         private bool OnLanded(BottleShot shot)
         {
-            Vector3 p = ((Component)shot).transform.position;
+            Vector3 p = shot.transform.position;
             bool empowered = shot.Empowered;
             // Empowered and loaded bottles each add a full point of crit chance on top of the
             // kit's bonus.
@@ -704,7 +704,7 @@ namespace BrateNo
         private void Catch(BottleShot shot)
         {
             if (kit != null) kit.AddBuzz(0.02f);
-            Fx.Burst(FxKind.Spark, ((Component)shot).transform.position, new Color(1f, 0.9f, 0.5f),
+            Fx.Burst(FxKind.Spark, shot.transform.position, new Color(1f, 0.9f, 0.5f),
                 4, 2f, 0.06f, 0.25f, 0.1f);
             Sfx.Play(SfxId.Click, 0.35f, 1.5f);
 

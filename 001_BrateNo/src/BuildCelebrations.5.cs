@@ -411,7 +411,7 @@ namespace BrateNo
                 p.rotation3D = new Vector3(UnityEngine.Random.Range(0f, 360f), UnityEngine.Random.Range(0f, 360f), UnityEngine.Random.Range(0f, 360f));
                 // Only debris is drawn as meshes, so only debris gets a random 3D start rotation
                 // and spin.
-                p.angularVelocity3D = (Vector3)UnityEngine.Random.insideUnitSphere * 720f;
+                p.angularVelocity3D = UnityEngine.Random.insideUnitSphere * 720f;
             }
             ps.Emit(p, 1);
         }
@@ -424,7 +424,7 @@ namespace BrateNo
                 var dir = UnityEngine.Random.onUnitSphere;
                 // spread jitters each start point inside a small sphere; up adds an upward bias
                 // before the speed scales the whole velocity.
-                Emit(kind, at + (Vector3)UnityEngine.Random.insideUnitSphere * spread,
+                Emit(kind, at + UnityEngine.Random.insideUnitSphere * spread,
                     (dir * UnityEngine.Random.Range(0.45f, 1.1f) + Vector3.up * up) * speed, color, size, life);
             }
         }

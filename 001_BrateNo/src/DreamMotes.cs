@@ -71,7 +71,7 @@ namespace BrateNo
             // A life of at least 0.2 s keeps the fade-in and fade-out curves from collapsing.
             m.Life = Mathf.Max(0.2f, life); m.Age = 0f;
             m.Roll = Random.Range(-30f, 30f); m.Spin = crescent ? Random.Range(-20f, 20f) : Random.Range(-90f, 90f);
-            ((Component)m.T).gameObject.SetActive(true);
+            m.T.gameObject.SetActive(true);
             // Scale starts at zero until LateUpdate sizes it, so a reused mote never flashes at
             // its old size.
             m.T.position = at; m.T.localScale = Vector3.zero;
@@ -87,9 +87,9 @@ namespace BrateNo
             Quaternion face = cam.transform.rotation;
             foreach (var m in motes)
             {
-                if (!((Component)m.T).gameObject.activeSelf) continue;
+                if (!m.T.gameObject.activeSelf) continue;
                 m.Age += dt;
-                if (m.Age >= m.Life) { ((Component)m.T).gameObject.SetActive(false); continue; }
+                if (m.Age >= m.Life) { m.T.gameObject.SetActive(false); continue; }
                 m.Pos += m.Vel * dt;
                 // Drag of 0.8 per second, clamped, so a long frame cannot reverse the velocity.
                 m.Vel *= 1f - Mathf.Min(1f, dt * 0.8f);           // hangs, then goes

@@ -332,7 +332,7 @@ namespace BrateNo
             public override void OnWeaponFire(Weapon w)
             {
                 // The boost is cleared on the aura's next fire, whether or not it flared.
-                if (w != (Weapon)Aura) return;
+                if (w != Aura) return;
                 if (boosted) Aura.Flare(1f);
                 boosted = false;
             }

@@ -274,7 +274,7 @@ namespace BrateNo
             Chest(new Vector3(gx + 5f, 0f, gz - 3.5f));
             // The scare component goes onto the GameObject of the root ScareRoot returns, so it is
             // positioned at the pit's centre.
-            var scare = ((Component)ScareRoot("Scare: Plague Pit", new Vector3(gx, 0f, gz))).gameObject
+            var scare = ScareRoot("Scare: Plague Pit", new Vector3(gx, 0f, gz)).gameObject
                 .AddComponent<AmbushScare>();
             scare.radius = 7f;
             scare.dirtBurst = true;
@@ -345,7 +345,7 @@ namespace BrateNo
             Message(new Vector3(xE + 1.05f, 3.8f, zMid), -90f, "LORD HAVE\nMERCY ON US", 2.2f);
             Chest(new Vector3(xE + 4f, 0f, zMid + IsleR + 1f));
 
-            var song = ((Component)ScareRoot("Choir", new Vector3(xE + 3f, 1.5f, zMid))).gameObject
+            var song = ScareRoot("Choir", new Vector3(xE + 3f, 1.5f, zMid)).gameObject
                 .AddComponent<WhisperZone>();
             song.sound = StingerId.Choir;
             song.maxDistance = 14f;
@@ -373,7 +373,7 @@ namespace BrateNo
             bell.position = new Vector3(vx, 12f - 1.6f, vz);
             VoxelProps.Place(bell, VoxelProps.Bell(),
                 bell.position + Vector3.down * 2.1f, 0f);
-            var toll = ((Component)bell).gameObject.AddComponent<BellToll>();
+            var toll = bell.gameObject.AddComponent<BellToll>();
             toll.radius = 45f;
             toll.interval = new Vector2(25f, 50f);
             toll.tollOnArrival = TownR;
@@ -453,7 +453,7 @@ namespace BrateNo
             Sign(new Vector3(x0 - 21f, 0f, z0 - 4f), 90f + R(CryptY, 10f),
                 "BURN\nTHE WITCH");
 
-            var scare = ((Component)ScareRoot("Scare: The Witch", new Vector3(x0, 2f, z0))).gameObject
+            var scare = ScareRoot("Scare: The Witch", new Vector3(x0, 2f, z0)).gameObject
                 .AddComponent<StingerScare>();
             scare.radius = 8f;
             scare.positional = true;
@@ -529,7 +529,7 @@ namespace BrateNo
             Prop(VoxelProps.Altar(), new Vector3(wx + 2.5f, 0f, zC), -90f, true);
             CandleLight(new Vector3(wx + 3.5f, 1.1f, zC + 1.5f), 4, lit: true);
             Chest(new Vector3(wx + 4f, 0f, zC - 2.5f));
-            var song = ((Component)ScareRoot("Drowned Choir", new Vector3(wx + 4f, 1.5f, zC))).gameObject
+            var song = ScareRoot("Drowned Choir", new Vector3(wx + 4f, 1.5f, zC)).gameObject
                 .AddComponent<WhisperZone>();
             song.sound = StingerId.Choir;
             song.maxDistance = 16f;
