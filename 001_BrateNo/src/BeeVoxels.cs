@@ -200,9 +200,9 @@ public static class BeeVoxels
 			{
 				for (int cz = -10; cz <= 1; cz++)
 				{
-					float x = (float)cx / 3.7f;
-					float y = ((float)cy - Sag(cz)) / 3.4f;
-					float z = ((float)cz - -4.2f) / 4.9f;
+					float x = cx / 3.7f;
+					float y = (cy - Sag(cz)) / 3.4f;
+					float z = (cz - -4.2f) / 4.9f;
 					if (!(x * x + y * y + z * z > 1f))
 					{
 						// Rings count backwards from the waist, so ring 3, ring 6 and everything
@@ -237,9 +237,9 @@ public static class BeeVoxels
 			{
 				for (int cz2 = -1; cz2 <= 6; cz2++)
 				{
-					float x2 = (float)cx2 / 3.1f;
-					float y2 = ((float)cy2 - 0.8f) / 3f;
-					float z2 = ((float)cz2 - 2.6f) / 2.6f;
+					float x2 = cx2 / 3.1f;
+					float y2 = (cy2 - 0.8f) / 3f;
+					float z2 = (cz2 - 2.6f) / 2.6f;
 					if (!(x2 * x2 + y2 * y2 + z2 * z2 > 1f))
 					{
 						float h2 = VoxelArt.Hash(cx2 + 11, cy2 + 12, cz2 + 13);
@@ -275,9 +275,9 @@ public static class BeeVoxels
 			{
 				for (int ez = 4; ez <= 8; ez++)
 				{
-					float x3 = (float)ex / 2.4f;
-					float y3 = ((float)ey - 0.4f) / 2.5f;
-					float z3 = ((float)ez - 6f) / 1.9f;
+					float x3 = ex / 2.4f;
+					float y3 = (ey - 0.4f) / 2.5f;
+					float z3 = (ez - 6f) / 1.9f;
 					if (!(x3 * x3 + y3 * y3 + z3 * z3 > 1f))
 					{
 						bool eye = Mathf.Abs(ex) >= 2 && ey >= 0 && ez >= 5;
@@ -305,7 +305,7 @@ public static class BeeVoxels
 			for (int seg = 0; seg < 3; seg++)
 			{
 				// Leg pairs start at z = 1, 2.5 and 4, each bending down and back through a knee.
-				float oz = 1f + 1.5f * (float)seg;
+				float oz = 1f + 1.5f * seg;
 				g.Line(new Vector3(side2 * 2, -2f, oz), new Vector3(side2 * 3, -4f, oz - 1f), 0f, c.Dark);
 				g.Line(new Vector3(side2 * 3, -4f, oz - 1f), new Vector3(side2 * 3, -5f, oz - 2.5f), 0f, c.Dark);
 			}
@@ -342,17 +342,17 @@ public static class BeeVoxels
 		{
 			for (int z = -7; z <= 3; z++)
 			{
-				float fx = (float)(x - 5) / 5.2f;
-				float fz = (float)(z + 0.3f + 0.3f * (float)x) / 2.4f;
+				float fx = (x - 5) / 5.2f;
+				float fz = (float)(z + 0.3f + 0.3f * x) / 2.4f;
 				float gx = (float)(x - 3.4f) / 3.6f;
-				float gz = (float)(z + 4.2f + 0.15f * (float)x) / 1.8f;
+				float gz = (float)(z + 4.2f + 0.15f * x) / 1.8f;
 				bool inner = fx * fx + fz * fz <= 1f;
 				bool outer = gx * gx + gz * gz <= 1f;
 				if (inner || outer)
 				{
 					// Veins are the leading edge and root of the large lobe, a slanted middle vein
 					// across x 2 to 7, and a centre line on the small lobe for x up to 5.
-					bool vein = (inner && (fz > 0.62f || x <= 1)) || (inner && Mathf.Abs((float)z + 0.3f + 0.3f * (float)x - 0.2f * (float)(x - 5)) < 0.5f && x >= 2 && x <= 7) || (!inner && outer && Mathf.Abs((float)z + 4.2f + 0.15f * (float)x) < 0.5f && x <= 5);
+					bool vein = (inner && (fz > 0.62f || x <= 1)) || (inner && Mathf.Abs(z + 0.3f + 0.3f * x - 0.2f * (x - 5)) < 0.5f && x >= 2 && x <= 7) || (!inner && outer && Mathf.Abs(z + 4.2f + 0.15f * x) < 0.5f && x <= 5);
 					g.Set(x, 0, z, vein ? c.Vein : c.Membrane);
 				}
 			}
@@ -421,9 +421,9 @@ public static class BeeVoxels
 			{
 				for (int z = -4; z <= 4; z++)
 				{
-					float fx = (float)x / 4.4f;
-					float fy = (float)y / 4.1f;
-					float fz = (float)z / 3.1f;
+					float fx = x / 4.4f;
+					float fy = y / 4.1f;
+					float fz = z / 3.1f;
 					if (!(fx * fx + fy * fy + fz * fz > 1f))
 					{
 						// Eyes are the side bulges. Leaving out the corner at |x| = 3, y = 3
@@ -475,9 +475,9 @@ public static class BeeVoxels
 				{
 					for (int z = -12; z <= -1; z++)
 					{
-						float fx = (float)x / (4.2f * s);
-						float fy = ((float)y - 0.5f) / (4f * s);
-						float fz = ((float)z + 6.5f) / 5f;
+						float fx = x / (4.2f * s);
+						float fy = (y - 0.5f) / (4f * s);
+						float fz = (z + 6.5f) / 5f;
 						if (!(fx * fx + fy * fy + fz * fz > 1f))
 						{
 							bool stripe = (y >= 3 && ((z == -9 || z == -10) && Mathf.Abs(x) <= 2)) || (y >= 1 && y <= 3 && Mathf.Abs(x) >= 3 && z >= -5 && z <= -3);
@@ -492,11 +492,11 @@ public static class BeeVoxels
 			{
 				for (int seg = 0; seg < 3; seg++)
 				{
-					float fwd = -3f - 3f * (float)seg;
-					Vector3 knee = new Vector3((float)side * 4.5f, -5f, fwd - 1.5f);
-					g.Line(new Vector3((float)side * 2.5f, -3f, fwd), knee, 0f, c.Leg);
-					g.Line(knee, new Vector3((float)side * 4f, -8f, fwd - 4f), 0f, c.Leg);
-					g.Set(Mathf.RoundToInt((float)side * 4f), -9, Mathf.RoundToInt(fwd - 4.5f), c.Black);
+					float fwd = -3f - 3f * seg;
+					Vector3 knee = new Vector3(side * 4.5f, -5f, fwd - 1.5f);
+					g.Line(new Vector3(side * 2.5f, -3f, fwd), knee, 0f, c.Leg);
+					g.Line(knee, new Vector3(side * 4f, -8f, fwd - 4f), 0f, c.Leg);
+					g.Set(Mathf.RoundToInt(side * 4f), -9, Mathf.RoundToInt(fwd - 4.5f), c.Black);
 				}
 			}
 			return g;
@@ -521,12 +521,12 @@ public static class BeeVoxels
 				// before the waist.
 				for (int z2 = (int)(zc - az) - 1; z2 <= (int)(w.z - 1f); z2++)
 				{
-					float fx2 = (float)x2 / cx;
-					float fy2 = ((float)y2 - Sag(z2) * 0.5f) / cy;
-					float fz2 = ((float)z2 - zc) / az;
+					float fx2 = x2 / cx;
+					float fy2 = (y2 - Sag(z2) * 0.5f) / cy;
+					float fz2 = (z2 - zc) / az;
 					if (!(fx2 * fx2 + fy2 * fy2 + fz2 * fz2 > 1f))
 					{
-						float back = w.z - 2f - (float)z2;
+						float back = w.z - 2f - z2;
 						// Stripes alternate every 3.2 voxels measured back from the waist. The
 						// 1.7·az limit reaches past the ellipsoid, so in practice it does not cut
 						// any stripe short.
@@ -537,7 +537,7 @@ public static class BeeVoxels
 						{
 							stripe = false;
 						}
-						Color col = (stripe ? ((float)y2 >= cy * 0.6f) ? c.BandLight : c.Band : ((float)y2 <= (0f - cy) * 0.6f) ? VoxelDraw.Shade(c.Black, -1) : c.Black);
+						Color col = (stripe ? (y2 >= cy * 0.6f) ? c.BandLight : c.Band : (y2 <= (0f - cy) * 0.6f) ? VoxelDraw.Shade(c.Black, -1) : c.Black);
 						g.Set(x2, y2, z2, col);
 					}
 				}
@@ -566,15 +566,15 @@ public static class BeeVoxels
 		{
 			for (int z = -8; z <= 4; z++)
 			{
-				float u = (float)x / (float)len;
-				float mid = -0.45f * (float)x - (hind ? 2.5f : 0f);
+				float u = (float)x / len;
+				float mid = -0.45f * x - (hind ? 2.5f : 0f);
 				// The half width follows a sine over the length, offset by 0.05 so the root is not
 				// zero width. The forewing has reach 2.6 and the hind wing 2.
 				float half = reach * Mathf.Sin(Mathf.PI * Mathf.Clamp(u * 0.95f + 0.05f, 0f, 1f));
-				if (!(Mathf.Abs((float)z - mid) > half))
+				if (!(Mathf.Abs(z - mid) > half))
 				{
-					bool leading = (float)z - mid > half - 1f && !hind;
-					bool stem = Mathf.Abs((float)z - mid) < 0.5f && u < 0.7f;
+					bool leading = z - mid > half - 1f && !hind;
+					bool stem = Mathf.Abs(z - mid) < 0.5f && u < 0.7f;
 					g.Set(x, 0, z, (leading || stem) ? vein : ((u > 0.75f) ? stigma : membrane));
 				}
 			}

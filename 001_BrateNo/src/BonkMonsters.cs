@@ -179,12 +179,12 @@ namespace BrateNo
                 {
                     g.Box(-1, -2, -1, 1, 0, 2, boneDark); // fist
                     for (int k = -1; k <= 1; k++)
-                        VoxelArt.Claw(g, new Vector3(k, -1.5f, 2f), new Vector3((float)k * 0.3f, -0.2f, 1f), 2.6f, 0.4f, nail);
+                        VoxelArt.Claw(g, new Vector3(k, -1.5f, 2f), new Vector3(k * 0.3f, -0.2f, 1f), 2.6f, 0.4f, nail);
                 }
                 else
                 {
                     g.Box(-1, -1, -1, 1, 0, 3, hide);
-                    for (int k = -1; k <= 1; k++) VoxelArt.Claw(g, new Vector3(k, -0.5f, 3f), new Vector3((float)k * 0.3f, -0.2f, 1f), 1.8f, 0.35f, nail);
+                    for (int k = -1; k <= 1; k++) VoxelArt.Claw(g, new Vector3(k, -0.5f, 3f), new Vector3(k * 0.3f, -0.2f, 1f), 1.8f, 0.35f, nail);
                 }
             }
         }

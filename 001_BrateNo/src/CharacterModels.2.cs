@@ -181,9 +181,9 @@ namespace BrateNo
 							// The per-voxel value from VoxelDraw.H jitters each radius so the
 							// shell edge is uneven rather than a perfect ellipsoid.
 							float hemi = VoxelDraw.H(i, j, k) * 0.9f;
-							float r = (float)i / (5.4f + hemi);
-							float vert = ((float)j - 16.4f) / (5.4f + hemi * 0.5f);
-							float dep = ((float)k + 0.4f) / (5.2f + hemi);
+							float r = i / (5.4f + hemi);
+							float vert = (j - 16.4f) / (5.4f + hemi * 0.5f);
+							float dep = (k + 0.4f) / (5.2f + hemi);
 							// Only voxels inside the jittered ellipsoid centred at (0, 16.4, -0.4)
 							// are set.
 							if (!(r * r + vert * vert + dep * dep > 1f))
@@ -312,9 +312,9 @@ namespace BrateNo
 			pelvisRaw.BoxM(3, -8, 4, 4, -6, 5, hazmatShade);
 			for (int f = -1; f <= 1; f += 2)
 			{
-				VoxelDraw.CylY(pelvisRaw, (float)f * 5.5f, 3.5f, 1.2f, -9, -6, stencil, -1f);
-				VoxelDraw.CylY(pelvisRaw, (float)f * 5.5f, 3.5f, 1.2f, -8, -8, White, -1f);
-				VoxelDraw.CylY(pelvisRaw, (float)f * 5.5f, 3.5f, 0.6f, -5, -5, VoxelDraw.Hex(3355446), -1f);
+				VoxelDraw.CylY(pelvisRaw, f * 5.5f, 3.5f, 1.2f, -9, -6, stencil, -1f);
+				VoxelDraw.CylY(pelvisRaw, f * 5.5f, 3.5f, 1.2f, -8, -8, White, -1f);
+				VoxelDraw.CylY(pelvisRaw, f * 5.5f, 3.5f, 0.6f, -5, -5, VoxelDraw.Hex(3355446), -1f);
 			}
 			VoxelGrid torsoRaw = body.Model(rig.Chest, "Coveralls", 0.07f);
 			VoxelDraw.Prism(torsoRaw, -6, -3, -4, 6, 10, 3, hazmat);
@@ -393,9 +393,9 @@ namespace BrateNo
 				{
 					for (int k = -6; k <= 6; k++)
 					{
-						float r = (float)i / 5.3f;
-						float vert = ((float)j - 18.6f) / 4.5f;
-						float dep = (float)k / 5.2f;
+						float r = i / 5.3f;
+						float vert = (j - 18.6f) / 4.5f;
+						float dep = k / 5.2f;
 						if (r * r + vert * vert + dep * dep <= 1f)
 						{
 							neckRaw.Set(i, j, k, (i == 0 || k == 0) && j > 20 ? tankLightShd : tankLight);
@@ -416,7 +416,7 @@ namespace BrateNo
 			// so they splay outward.
 			for (int side2 = -1; side2 <= 1; side2 += 2)
 			{
-				Transform ant = rig.PivotAt(rig.Neck, "Joke Antenna", new Vector3((float)side2 * 0.09f, 0.92f, 0f), new Vector3(0f, 0f, (float)side2 * -20f));
+				Transform ant = rig.PivotAt(rig.Neck, "Joke Antenna", new Vector3(side2 * 0.09f, 0.92f, 0f), new Vector3(0f, 0f, side2 * -20f));
 				VoxelGrid antRaw = body.Local(ant, "Antenna", new Vector3(0f, 0f, 0f), 0.07f);
 				antRaw.Box(0, 0, 0, 0, 4, 0, boot);
 				antRaw.Ellipsoid(0f, 5.5f, 0f, 1.1f, 1.1f, 1.1f, goggleFoam);

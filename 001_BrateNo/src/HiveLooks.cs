@@ -102,15 +102,15 @@ public static class HiveLooks
 		{
 			int t = Tier(level);
 			FireRopeLook look = FireRopeLooks.For(level);
-			RopeFire.Burst(at, level, 1.3f + 0.15f * (float)t);
-			RopeFire.Ring(at + Vector3.down * 0.3f, level, 0.9f + 0.2f * (float)t);
+			RopeFire.Burst(at, level, 1.3f + 0.15f * t);
+			RopeFire.Ring(at + Vector3.down * 0.3f, level, 0.9f + 0.2f * t);
 			Fx.Burst(FxKind.Spark, at, look.Crack, 10 + 3 * t, 5f, 0.1f, 0.4f, 0.2f);
 			Fx.Burst(FxKind.Puff, at + Vector3.up * 0.5f, look.SmokeColor, 2 + t, 0.8f, 0.4f, 0.9f, 0.2f);
-			Sfx.Play(SfxId.FireballBoom, 0.16f + 0.04f * (float)t, UnityEngine.Random.Range(1.25f, 1.5f), 0.06f);
+			Sfx.Play(SfxId.FireballBoom, 0.16f + 0.04f * t, UnityEngine.Random.Range(1.25f, 1.5f), 0.06f);
 			// Shake only starts at tier 3, giving 0.03 at tier 3 and 0.06 at tier 4.
 			if (t >= 3)
 			{
-				ThirdPersonCamera.Shake(0.03f * (float)(t - 2));
+				ThirdPersonCamera.Shake(0.03f * (t - 2));
 			}
 		}
 	}
@@ -135,7 +135,7 @@ public static class HiveLooks
 			{
 				for (int i = 1; i <= 4; i++)
 				{
-					Fx.Burst(FxKind.Puff, hive + new Vector3((float)side * 0.12f * (float)i, 0.05f * (float)i, 0f), ((i % 2 == 0) ? look.Core : look.Outer), 1, 0.6f, 0.16f - 0.02f * (float)i, 0.3f, 0.02f);
+					Fx.Burst(FxKind.Puff, hive + new Vector3(side * 0.12f * i, 0.05f * i, 0f), ((i % 2 == 0) ? look.Core : look.Outer), 1, 0.6f, 0.16f - 0.02f * i, 0.3f, 0.02f);
 				}
 			}
 		}
@@ -149,10 +149,10 @@ public static class HiveLooks
 		// impact point uses the venom colour.
 		for (int i = 1; i <= segments; i++)
 		{
-			Vector3 p = Vector3.Lerp(blade, impact, (float)i / (float)segments);
-			Fx.Burst(FxKind.Spark, p, (i == segments) ? Venom : BeekeeperKit.Honey, 1, 0.4f, 0.06f + 0.01f * (float)tier, 0.15f, 0f);
+			Vector3 p = Vector3.Lerp(blade, impact, (float)i / segments);
+			Fx.Burst(FxKind.Spark, p, (i == segments) ? Venom : BeekeeperKit.Honey, 1, 0.4f, 0.06f + 0.01f * tier, 0.15f, 0f);
 		}
-		Fx.Burst(FxKind.Debris, impact, Venom, 2 + tier, 2.5f, 0.05f + 0.01f * (float)tier, 0.5f, 0.1f);
+		Fx.Burst(FxKind.Debris, impact, Venom, 2 + tier, 2.5f, 0.05f + 0.01f * tier, 0.5f, 0.1f);
 		// The slice sound plays on about 35% of stings.
 		if (UnityEngine.Random.value < 0.35f)
 		{
@@ -168,7 +168,7 @@ public static class HiveLooks
 		int n = Mathf.Clamp(Mathf.CeilToInt(Vector3.Distance(from, hive) / 0.6f), 2, 14);
 		for (int i = 0; i <= n; i++)
 		{
-			Fx.Burst(FxKind.Spark, Vector3.Lerp(from, hive, (float)i / (float)n), color, 1, 0.3f, 0.07f, 0.25f + 0.02f * (float)i, 0.02f);
+			Fx.Burst(FxKind.Spark, Vector3.Lerp(from, hive, (float)i / n), color, 1, 0.3f, 0.07f, 0.25f + 0.02f * i, 0.02f);
 		}
 	}
 }
