@@ -55,7 +55,7 @@ namespace BrateNo
             int num = PhotoLooks.Tier(HolyLevel);
             Color color = PhotoLooks.Halo(num);
             Color c = Color.Lerp(color, Color.white, 0.35f);
-            c.a = 0.5f + 0.06f * (float)num;
+            c.a = 0.5f + 0.06f * num;
             // A half cone of 150 degrees or more is treated as an all-round flash, with rays
             // spread across the full 180 on either side.
             bool wide = halfCone >= 150f;
@@ -67,22 +67,22 @@ namespace BrateNo
             {
                 // Rays sit in evenly spaced slots with jitter inside each slot, so they spread
                 // without clumping.
-                float angle = Mathf.Lerp(0f - num3, num3, ((float)i + UnityEngine.Random.Range(0.2f, 0.8f)) / (float)num2);
+                float angle = Mathf.Lerp(0f - num3, num3, (i + UnityEngine.Random.Range(0.2f, 0.8f)) / num2);
                 Vector3 vector = PhotoLooks.ConeAt(lens, from, dir, angle, range * UnityEngine.Random.Range(0.7f, 1f), range);
-                FlashRay.Play(lens, vector, (0.24f + 0.05f * (float)num) * (wide ? 1.3f : 1f), c, 0.26f + 0.03f * (float)num, false);
+                FlashRay.Play(lens, vector, (0.24f + 0.05f * num) * (wide ? 1.3f : 1f), c, 0.26f + 0.03f * num, false);
                 Fx.Burst(FxKind.Spark, vector, Color.Lerp(color, Color.white, 0.4f), 1 + num / 2, 1.2f, 0.07f, 0.45f, 0.2f);
             }
             // Tier 4 and up drops a beam on the first caught enemy, which after a capturing flash
             // is the one with the most max health.
             if (camera && num >= 4 && caught.Count > 0 && caught[0] != null)
             {
-                KitchenBeam.Play(caught[0].FeetPosition, 0.6f + 0.1f * (float)num, 5 + num, color, 0.45f);
+                KitchenBeam.Play(caught[0].FeetPosition, 0.6f + 0.1f * num, 5 + num, color, 0.45f);
             }
             if (camera && num >= 5)
             {
                 Fx.Ring(PhotoLooks.ConeAt(lens, from, dir, 0f, range * 0.7f, range), color, range * 0.35f, 24, 0.3f);
             }
-            Sfx.Play(SfxId.Ding, (0.05f + 0.01f * (float)num) * weight, 1.6f, 0.08f);
+            Sfx.Play(SfxId.Ding, (0.05f + 0.01f * num) * weight, 1.6f, 0.08f);
         }
 
         public PhotoLook Look => new PhotoLook
@@ -242,37 +242,37 @@ namespace BrateNo
             float num2 = Mathf.Min(halfCone, 170f) * 0.6f;
             RopeFire.Burst(lens, fireLevel, 0.5f * weight);
             // At least two puff steps always run, even at low weight.
-            int num3 = Mathf.Max(2, Mathf.RoundToInt(((float)(3 + num / 2) * Mathf.Lerp(0.6f, 1f, weight))));
+            int num3 = Mathf.Max(2, Mathf.RoundToInt(((3 + num / 2) * Mathf.Lerp(0.6f, 1f, weight))));
             for (int i = 1; i <= num3; i++)
             {
-                float num4 = (float)i / (float)num3;
+                float num4 = (float)i / num3;
                 float range2 = range * num4 * 0.92f;
                 for (int j = -1; j <= 1; j++)
                 {
                     // Neighbouring puffs alternate outer and core colours in a checker pattern by
                     // ring and side.
-                    Fx.Burst(FxKind.Puff, PhotoLooks.ConeAt(lens, from, dir, (float)j * num2, range2, range), (((float)i + (float)j) % 2f == 0f) ? fireRopeLook.Outer : fireRopeLook.Core, 1, 1.1f, (0.22f + 0.06f * (float)num) * (0.7f + 0.6f * num4), 0.32f, 0.12f);
+                    Fx.Burst(FxKind.Puff, PhotoLooks.ConeAt(lens, from, dir, j * num2, range2, range), ((i + j) % 2f == 0f) ? fireRopeLook.Outer : fireRopeLook.Core, 1, 1.1f, (0.22f + 0.06f * num) * (0.7f + 0.6f * num4), 0.32f, 0.12f);
                 }
             }
             if (num >= 2)
             {
                 for (int k = -1; k <= 1; k++)
                 {
-                    RopeFire.Burst(PhotoLooks.ConeAt(lens, from, dir, (float)k * num2, range * 0.85f, range), fireLevel, 0.45f * weight);
+                    RopeFire.Burst(PhotoLooks.ConeAt(lens, from, dir, k * num2, range * 0.85f, range), fireLevel, 0.45f * weight);
                 }
             }
             if (num >= 3)
             {
                 for (int l = 1; l <= 3; l++)
                 {
-                    Fx.Burst(FxKind.Puff, PhotoLooks.ConeAt(lens, from, dir, 0f, range * 0.22f * (float)l, range), fireRopeLook.Core, 1, 0.6f, 0.18f + 0.04f * (float)num, 0.22f, 0.04f);
+                    Fx.Burst(FxKind.Puff, PhotoLooks.ConeAt(lens, from, dir, 0f, range * 0.22f * l, range), fireRopeLook.Core, 1, 0.6f, 0.18f + 0.04f * num, 0.22f, 0.04f);
                 }
             }
             if (num >= 4)
             {
-                Fx.Burst(FxKind.Puff, PhotoLooks.ConeAt(lens, from, dir, 0f, range * 0.6f, range) + Vector3.up * 0.7f, fireRopeLook.SmokeColor, 2 + num - 3, 0.6f, 0.45f + 0.05f * (float)num, 0.9f, range * 0.12f);
+                Fx.Burst(FxKind.Puff, PhotoLooks.ConeAt(lens, from, dir, 0f, range * 0.6f, range) + Vector3.up * 0.7f, fireRopeLook.SmokeColor, 2 + num - 3, 0.6f, 0.45f + 0.05f * num, 0.9f, range * 0.12f);
             }
-            Sfx.Play(SfxId.FireballLaunch, (0.1f + 0.03f * (float)num) * weight, 1.55f, 0.06f);
+            Sfx.Play(SfxId.FireballLaunch, (0.1f + 0.03f * num) * weight, 1.55f, 0.06f);
         }
 
         private void ZapCone(Vector3 lens, Vector3 from, Vector3 dir, float range, float halfCone, float weight)
@@ -280,12 +280,12 @@ namespace BrateNo
             int num = PhotoLooks.Tier(ZapLevel);
             Color color = PhotoLooks.Arc(num);
             float num2 = Mathf.Min(halfCone, 170f) * 0.85f;
-            float num3 = 0.035f + 0.012f * (float)num;
-            int num4 = Mathf.Max(1, Mathf.RoundToInt((float)(1 + num) * weight));
+            float num3 = 0.035f + 0.012f * num;
+            int num4 = Mathf.Max(1, Mathf.RoundToInt((1 + num) * weight));
             for (int i = 0; i < num4; i++)
             {
                 Vector3 p = PhotoLooks.ConeAt(lens, from, dir, UnityEngine.Random.Range(0f - num2, num2), range * UnityEngine.Random.Range(0.45f, 0.95f), range);
-                ZapArc.Play(lens, p, color, 0.1f + 0.02f * (float)num, num3);
+                ZapArc.Play(lens, p, color, 0.1f + 0.02f * num, num3);
                 if (num >= 3)
                 {
                     Vector3 vector = Vector3.Lerp(lens, p, UnityEngine.Random.Range(0.4f, 0.7f));
@@ -311,7 +311,7 @@ namespace BrateNo
                     }
                 }
             }
-            Sfx.Play(SfxId.Zap, (0.12f + 0.03f * (float)num) * weight, 1.35f, 0.06f);
+            Sfx.Play(SfxId.Zap, (0.12f + 0.03f * num) * weight, 1.35f, 0.06f);
         }
 
         private void ReelCone(Vector3 lens, Vector3 from, Vector3 dir, float range, float halfCone, float weight)
@@ -319,7 +319,7 @@ namespace BrateNo
             int num = PhotoLooks.Tier(ReelLevel);
             Color reelLight = PhotoLooks.ReelLight;
             reelLight.a = 0.45f;
-            FlashRay.Play(lens, PhotoLooks.ConeAt(lens, from, dir, 0f, range * 0.9f, range), (0.6f + 0.1f * (float)num) * weight, reelLight, 0.12f, false);
+            FlashRay.Play(lens, PhotoLooks.ConeAt(lens, from, dir, 0f, range * 0.9f, range), (0.6f + 0.1f * num) * weight, reelLight, 0.12f, false);
             if (num >= 2)
             {
                 Fx.Burst(FxKind.Spark, PhotoLooks.ConeAt(lens, from, dir, 0f, range * 0.5f, range), PhotoLooks.ReelLight, 2 + num, 0.4f, 0.04f, 0.8f, range * 0.2f);
@@ -335,7 +335,7 @@ namespace BrateNo
             get
             {
                 // Example: level 3 with shutter rank 2 gives (2 - 0.16) / 1.5, about 1.23 seconds.
-                float num = (2f - 0.08f * (float)(Level - 1)) / (1f + 0.25f * (float)Shutter);
+                float num = (2f - 0.08f * (Level - 1)) / (1f + 0.25f * Shutter);
                 return num;
             }
         }
@@ -346,7 +346,7 @@ namespace BrateNo
             {
                 // Each shutter rank trims flash damage by 10%; level 1 with shutter rank 2 gives
                 // 14 * 0.8 = 11.2.
-                float num = (14f + 4f * (float)(Level - 1)) * (1f - 0.1f * (float)Shutter);
+                float num = (14f + 4f * (Level - 1)) * (1f - 0.1f * Shutter);
                 return num;
             }
         }
@@ -355,20 +355,20 @@ namespace BrateNo
         /// Range grows with the square root of the area multiplier, so the covered area, not the
         /// radius, scales by it; doubling area gives about 1.41 times the range.
         /// </summary>
-        public float Range => range * (1f + 0.35f * (float)Wide) * Mathf.Sqrt(AreaMultiplier);
+        public float Range => range * (1f + 0.35f * Wide) * Mathf.Sqrt(AreaMultiplier);
 
         public float HalfCone
         {
             get
             {
-                float num = 35f * (1f + 0.35f * (float)Wide);
+                float num = 35f * (1f + 0.35f * Wide);
                 float num2 = num;
                 PhotographerKit photographerKit = this.kit;
                 return num2 * ((photographerKit != null) ? photographerKit.ConeScale : 1f);
             }
         }
 
-        public float GhostDamage => (18f + 4f * (float)(Level - 1)) * (1f + 0.5f * (float)Exposure);
+        public float GhostDamage => (18f + 4f * (Level - 1)) * (1f + 0.5f * Exposure);
 
         public int GhostPierce
         {
@@ -434,7 +434,7 @@ namespace BrateNo
                 {
                     // Released silhouettes fan out 9 degrees apart, centred on dir; with 3 of them
                     // the offsets are -9, 0 and +9 degrees.
-                    Vector3 arg = Quaternion.Euler(0f, ((float)i - (float)(releasing.Count - 1) * 0.5f) * 9f, 0f) * dir;
+                    Vector3 arg = Quaternion.Euler(0f, (i - (releasing.Count - 1) * 0.5f) * 9f, 0f) * dir;
                     this.Released?.Invoke(silhouette, vector, arg);
                     silhouette.Release(this, vector, arg, kit != null && kit.SilhouettesShootOnly);
                 }
@@ -489,11 +489,11 @@ namespace BrateNo
             Color color = ConeLight();
             for (int i = 1; i <= 5; i++)
             {
-                float range2 = range * (float)i / 5f;
+                float range2 = range * i / 5f;
                 for (int j = -1; j <= 1; j++)
                 {
-                    Vector3 position = from + Quaternion.Euler(0f, (float)j * halfCone * 0.7f, 0f) * dir * range2 + Vector3.down * 0.2f;
-                    Fx.Burst(FxKind.Puff, position, color, 1, 0.4f, 0.4f + 0.18f * (float)i, 0.18f, 0.2f);
+                    Vector3 position = from + Quaternion.Euler(0f, j * halfCone * 0.7f, 0f) * dir * range2 + Vector3.down * 0.2f;
+                    Fx.Burst(FxKind.Puff, position, color, 1, 0.4f, 0.4f + 0.18f * i, 0.18f, 0.2f);
                 }
             }
             DressCone(from, dir, range, halfCone, camera);
