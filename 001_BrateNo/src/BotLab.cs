@@ -47,7 +47,7 @@ namespace BrateNo {
             get { return Seconds > 0f ? TargetDamage / Seconds : 0f; }
         }
         public float Dps { get { return Seconds > 0f ? Damage / Seconds : 0f; } }
-        public float KillsPerSecond { get { return Seconds > 0f ? Kills / (float)Seconds : 0f; } }
+        public float KillsPerSecond { get { return Seconds > 0f ? Kills / Seconds : 0f; } }
         public float TakenPerSecond { get { return Seconds > 0f ? Taken / Seconds : 0f; } }
         /// <summary>
         /// Capped at 1, so overkill still reads as a full share: 1500 damage on a 1000 HP target

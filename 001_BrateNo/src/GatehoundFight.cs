@@ -534,7 +534,7 @@ namespace BrateNo
 
             for (int i = 0; i <= 5; i++)
             {
-                Vector3 at = Vector3.Lerp(s.from, s.to, (float)i / 5f) + Vector3.up * 0.6f;
+                Vector3 at = Vector3.Lerp(s.from, s.to, i / 5f) + Vector3.up * 0.6f;
                 Fx.Burst(FxKind.Spark, at, Fire, 10, 4f, 0.3f, 0.6f, 0.8f);
                 Fx.Burst(FxKind.Puff, at + Vector3.up * 0.4f, Smoke, 3, 1.5f, 0.9f, 1f, 0.6f);
             }

@@ -115,11 +115,11 @@ namespace BrateNo
                         for (int fy = E - 1; fy >= 0; fy--)
                         {
                             var b = c[(fx * E + fy) * E + fz];
-                            bool openedWay = openBlock[(byte)beside];
+                            bool openedWay = openBlock[beside];
                             beside = b;
                             // A ground block counts only when what is directly above it is open;
                             // ground under ground or under an unclassified block is not a top.
-                            if (!openedWay || !floorBlock[(byte)b]) continue;
+                            if (!openedWay || !floorBlock[b]) continue;
                             short top = (short)(by + fy);
                             if (top > SurfaceTop[i]) { SurfaceTop[i] = top; SurfaceBlock[i] = b; }
                             // A top can count for at most one underground level: tops from -32 to

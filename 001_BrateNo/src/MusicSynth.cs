@@ -1105,7 +1105,7 @@ namespace BrateNo
         public MusicTrack Render(Score score)
         {
             var notes = MusicComposer.Compose(score);
-            int frames = (int)Math.Round(score.Seconds * (double)Rate);
+            int frames = (int)Math.Round(score.Seconds * Rate);
             Ensure(ref bedL, frames); Ensure(ref bedR, frames); Ensure(ref bedSend, frames);
             Ensure(ref cbL, frames); Ensure(ref cbR, frames); Ensure(ref cbSend, frames);
             Array.Clear(bedL, 0, frames); Array.Clear(bedR, 0, frames); Array.Clear(bedSend, 0, frames);
@@ -1159,7 +1159,7 @@ namespace BrateNo
                 var wet = src.combat ? cbSend : bedSend;
                 // The start is folded into 0..frames, so notes near or past the end land at the
                 // start.
-                int index = MusicTheory.Mod((int)Math.Round(src.time * (double)Rate), frames);
+                int index = MusicTheory.Mod((int)Math.Round(src.time * Rate), frames);
 
                 for (int i = 0; i < seconds; i++)
                 {
@@ -1323,7 +1323,7 @@ namespace BrateNo
             // Output tone: a one-pole lowpass.
             float dampFc = MathF.Min(s.tone, 9922.5f);
             // One-pole coefficient, 1 - e^(-2π·fc/Rate), with fc capped at 0.45 of the rate.
-            float toneC = 1f - MathF.Exp(-MathF.PI * 2f * dampFc / (float)Rate);
+            float toneC = 1f - MathF.Exp(-MathF.PI * 2f * dampFc / Rate);
 
             /* The first pass runs over the last four seconds (at most) only to warm
              * the delays, so the looping track starts with its own tail ringing. */

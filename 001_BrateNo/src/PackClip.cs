@@ -104,7 +104,7 @@ namespace BrateNo
                 // Neighbour indices wrap modulo EdgeW, and the sines make whole cycles (2 and 5)
                 // over 128, so column 127 joins column 0 without a seam.
                 float n = (raw[(i + EdgeW - 1) % EdgeW] + raw[i] * 2 + raw[(i + 1) % EdgeW]) * 0.25f;
-                float w = (float)i * Mathf.PI * 2 / EdgeW;
+                float w = i * Mathf.PI * 2 / EdgeW;
                 float spike = raw[i] > 1.6f ? 3f : raw[i] < -1.75f ? -2.5f : 0;
                 // The clamp to 6..18 keeps the line inside the 24-pixel texture height, leaving
                 // room for the one-pixel fade.

@@ -697,7 +697,7 @@ namespace BrateNo
             if (u.Target > 0L)
             {
                 // A target of 0 or less counts as complete.
-                return Mathf.Clamp01((float)Value(u) / (float)u.Target);
+                return Mathf.Clamp01((float)Value(u) / u.Target);
             }
             return 1f;
         }

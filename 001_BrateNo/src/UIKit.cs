@@ -443,7 +443,7 @@ namespace BrateNo
             bool inside = live && r.Contains(Event.current.mousePosition);
             // The ease key mixes text, y and width. Two buttons that agree on all three share one
             // hover animation.
-            float k = Ease(text.GetHashCode() ^ (int)Mathf.RoundToInt(r.y) * 397 ^ (int)Mathf.RoundToInt(r.width) * 7919, inside, 9f);
+            float k = Ease(text.GetHashCode() ^ Mathf.RoundToInt(r.y) * 397 ^ Mathf.RoundToInt(r.width) * 7919, inside, 9f);
             if (Event.current.type == EventType.Repaint)
             {
                 DrawButton(r, text, live ? accent : Color.Lerp(accent, Disabled, 0.75f), highlighted, key, k, live);

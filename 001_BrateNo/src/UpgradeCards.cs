@@ -894,7 +894,7 @@ namespace BrateNo
                         float phase = Mathf.Repeat(t * 0.6f + i * 0.143f, 1f);
                         // The coins fade in near the top and out near the bottom of their fall.
                         // The modulo keeps their x inside the art.
-                        Coin(new Vector2(a.x + 30f + (float)i * 47f % (a.width - 60f), a.y + phase * a.height), 20f, Mathf.Abs(Mathf.Cos(t * 4f + i)), Mathf.Clamp01((1f - phase) * 5f) * Mathf.Clamp01(phase * 6f));
+                        Coin(new Vector2(a.x + 30f + i * 47f % (a.width - 60f), a.y + phase * a.height), 20f, Mathf.Abs(Mathf.Cos(t * 4f + i)), Mathf.Clamp01((1f - phase) * 5f) * Mathf.Clamp01(phase * 6f));
                     }
                     Coin(c, 44f, Mathf.Abs(Mathf.Cos(t * 2f)), 1f);
                     break;

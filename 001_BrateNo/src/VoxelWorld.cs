@@ -718,7 +718,7 @@ namespace BrateNo
                             int open = dim == 0 ? P * P : dim == 1 ? P : 1;
                             if (pad[i + open * sign] != 0) continue;
                             int before = res.liquid.verts.Count;
-                            EmitQuad(res.liquid, dim, (dim + 1) % 3, (dim + 2) % 3, sign, emit[dim], emit[(dim + 1) % 3], emit[(dim + 2) % 3], 1, 1, (byte)b, ox, oy, oz);
+                            EmitQuad(res.liquid, dim, (dim + 1) % 3, (dim + 2) % 3, sign, emit[dim], emit[(dim + 1) % 3], emit[(dim + 2) % 3], 1, 1, b, ox, oy, oz);
                             // side faces under an open top follow the lowered surface
                             if (topOpen && dim != 1)
                                 for (int v = before; v < res.liquid.verts.Count; v++)
