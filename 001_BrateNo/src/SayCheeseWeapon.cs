@@ -52,37 +52,37 @@ namespace BrateNo
 
         private void HolyCone(Vector3 lens, Vector3 from, Vector3 dir, float range, float halfCone, float weight, bool camera)
         {
-            int num = PhotoLooks.Tier(HolyLevel);
-            Color color = PhotoLooks.Halo(num);
+            int tier = PhotoLooks.Tier(HolyLevel);
+            Color color = PhotoLooks.Halo(tier);
             Color c = Color.Lerp(color, Color.white, 0.35f);
-            c.a = 0.5f + 0.06f * num;
+            c.a = 0.5f + 0.06f * tier;
             // A half cone of 150 degrees or more is treated as an all-round flash, with rays
             // spread across the full 180 on either side.
             bool wide = halfCone >= 150f;
             // Ray count scales with tier and is halved for non-camera flashes by weight, but never
             // drops below one.
-            int num2 = Mathf.Max(1, Mathf.RoundToInt(((wide ? (6 + 2 * num) : (2 + num)))* weight));
-            float num3 = wide ? 180f : (Mathf.Min(halfCone, 170f) * 0.85f);
-            for (int i = 0; i < num2; i++)
+            int rays = Mathf.Max(1, Mathf.RoundToInt(((wide ? (6 + 2 * tier) : (2 + tier)))* weight));
+            float spread = wide ? 180f : (Mathf.Min(halfCone, 170f) * 0.85f);
+            for (int i = 0; i < rays; i++)
             {
                 // Rays sit in evenly spaced slots with jitter inside each slot, so they spread
                 // without clumping.
-                float angle = Mathf.Lerp(0f - num3, num3, (i + UnityEngine.Random.Range(0.2f, 0.8f)) / num2);
-                Vector3 vector = PhotoLooks.ConeAt(lens, from, dir, angle, range * UnityEngine.Random.Range(0.7f, 1f), range);
-                FlashRay.Play(lens, vector, (0.24f + 0.05f * num) * (wide ? 1.3f : 1f), c, 0.26f + 0.03f * num, false);
-                Fx.Burst(FxKind.Spark, vector, Color.Lerp(color, Color.white, 0.4f), 1 + num / 2, 1.2f, 0.07f, 0.45f, 0.2f);
+                float angle = Mathf.Lerp(0f - spread, spread, (i + UnityEngine.Random.Range(0.2f, 0.8f)) / rays);
+                Vector3 end = PhotoLooks.ConeAt(lens, from, dir, angle, range * UnityEngine.Random.Range(0.7f, 1f), range);
+                FlashRay.Play(lens, end, (0.24f + 0.05f * tier) * (wide ? 1.3f : 1f), c, 0.26f + 0.03f * tier, false);
+                Fx.Burst(FxKind.Spark, end, Color.Lerp(color, Color.white, 0.4f), 1 + tier / 2, 1.2f, 0.07f, 0.45f, 0.2f);
             }
             // Tier 4 and up drops a beam on the first caught enemy, which after a capturing flash
             // is the one with the most max health.
-            if (camera && num >= 4 && caught.Count > 0 && caught[0] != null)
+            if (camera && tier >= 4 && caught.Count > 0 && caught[0] != null)
             {
-                KitchenBeam.Play(caught[0].FeetPosition, 0.6f + 0.1f * num, 5 + num, color, 0.45f);
+                KitchenBeam.Play(caught[0].FeetPosition, 0.6f + 0.1f * tier, 5 + tier, color, 0.45f);
             }
-            if (camera && num >= 5)
+            if (camera && tier >= 5)
             {
                 Fx.Ring(PhotoLooks.ConeAt(lens, from, dir, 0f, range * 0.7f, range), color, range * 0.35f, 24, 0.3f);
             }
-            Sfx.Play(SfxId.Ding, (0.05f + 0.01f * num) * weight, 1.6f, 0.08f);
+            Sfx.Play(SfxId.Ding, (0.05f + 0.01f * tier) * weight, 1.6f, 0.08f);
         }
 
         public PhotoLook Look => new PhotoLook
@@ -156,16 +156,16 @@ namespace BrateNo
 
         private void Shoot(Held h)
         {
-            Vector3 vector = h.Dir;
+            Vector3 aim = h.Dir;
             if (h.Target.Valid)
             {
-                Vector3 vector2 = Flat(h.Target.Enemy.Position - Owner.position);
+                Vector3 toTarget = Flat(h.Target.Enemy.Position - Owner.position);
                 // The shot re-aims at the target's current position only if it moved less than 40
                 // degrees off the original line, so a target that ran behind the owner does not
                 // swing the shot around.
-                if (vector2.sqrMagnitude > 0.01f && Vector3.Angle(vector2, vector) <= 40f)
+                if (toTarget.sqrMagnitude > 0.01f && Vector3.Angle(toTarget, aim) <= 40f)
                 {
-                    vector = vector2;
+                    aim = toTarget;
                 }
             }
             // The shot may fire long after the attack was queued, so the combat context captured
@@ -176,7 +176,7 @@ namespace BrateNo
             {
                 using AttackFx.Scope scope = AttackFx.Begin();
                 using ElementContext.Saved saved = ElementScope();
-                Snap(vector, h.Move);
+                Snap(aim, h.Move);
             }
             finally
             {
@@ -237,92 +237,92 @@ namespace BrateNo
         private void FireCone(Vector3 lens, Vector3 from, Vector3 dir, float range, float halfCone, float weight)
         {
             int fireLevel = FireLevel;
-            int num = PhotoLooks.Tier(fireLevel);
+            int tier = PhotoLooks.Tier(fireLevel);
             FireRopeLook fireRopeLook = FireRopeLooks.For(fireLevel);
-            float num2 = Mathf.Min(halfCone, 170f) * 0.6f;
+            float step = Mathf.Min(halfCone, 170f) * 0.6f;
             RopeFire.Burst(lens, fireLevel, 0.5f * weight);
             // At least two puff steps always run, even at low weight.
-            int num3 = Mathf.Max(2, Mathf.RoundToInt(((3 + num / 2) * Mathf.Lerp(0.6f, 1f, weight))));
-            for (int i = 1; i <= num3; i++)
+            int rings = Mathf.Max(2, Mathf.RoundToInt(((3 + tier / 2) * Mathf.Lerp(0.6f, 1f, weight))));
+            for (int i = 1; i <= rings; i++)
             {
-                float num4 = (float)i / num3;
-                float range2 = range * num4 * 0.92f;
+                float t = (float)i / rings;
+                float range2 = range * t * 0.92f;
                 for (int j = -1; j <= 1; j++)
                 {
                     // Neighbouring puffs alternate outer and core colours in a checker pattern by
                     // ring and side.
-                    Fx.Burst(FxKind.Puff, PhotoLooks.ConeAt(lens, from, dir, j * num2, range2, range), ((i + j) % 2f == 0f) ? fireRopeLook.Outer : fireRopeLook.Core, 1, 1.1f, (0.22f + 0.06f * num) * (0.7f + 0.6f * num4), 0.32f, 0.12f);
+                    Fx.Burst(FxKind.Puff, PhotoLooks.ConeAt(lens, from, dir, j * step, range2, range), ((i + j) % 2f == 0f) ? fireRopeLook.Outer : fireRopeLook.Core, 1, 1.1f, (0.22f + 0.06f * tier) * (0.7f + 0.6f * t), 0.32f, 0.12f);
                 }
             }
-            if (num >= 2)
+            if (tier >= 2)
             {
                 for (int k = -1; k <= 1; k++)
                 {
-                    RopeFire.Burst(PhotoLooks.ConeAt(lens, from, dir, k * num2, range * 0.85f, range), fireLevel, 0.45f * weight);
+                    RopeFire.Burst(PhotoLooks.ConeAt(lens, from, dir, k * step, range * 0.85f, range), fireLevel, 0.45f * weight);
                 }
             }
-            if (num >= 3)
+            if (tier >= 3)
             {
                 for (int l = 1; l <= 3; l++)
                 {
-                    Fx.Burst(FxKind.Puff, PhotoLooks.ConeAt(lens, from, dir, 0f, range * 0.22f * l, range), fireRopeLook.Core, 1, 0.6f, 0.18f + 0.04f * num, 0.22f, 0.04f);
+                    Fx.Burst(FxKind.Puff, PhotoLooks.ConeAt(lens, from, dir, 0f, range * 0.22f * l, range), fireRopeLook.Core, 1, 0.6f, 0.18f + 0.04f * tier, 0.22f, 0.04f);
                 }
             }
-            if (num >= 4)
+            if (tier >= 4)
             {
-                Fx.Burst(FxKind.Puff, PhotoLooks.ConeAt(lens, from, dir, 0f, range * 0.6f, range) + Vector3.up * 0.7f, fireRopeLook.SmokeColor, 2 + num - 3, 0.6f, 0.45f + 0.05f * num, 0.9f, range * 0.12f);
+                Fx.Burst(FxKind.Puff, PhotoLooks.ConeAt(lens, from, dir, 0f, range * 0.6f, range) + Vector3.up * 0.7f, fireRopeLook.SmokeColor, 2 + tier - 3, 0.6f, 0.45f + 0.05f * tier, 0.9f, range * 0.12f);
             }
-            Sfx.Play(SfxId.FireballLaunch, (0.1f + 0.03f * num) * weight, 1.55f, 0.06f);
+            Sfx.Play(SfxId.FireballLaunch, (0.1f + 0.03f * tier) * weight, 1.55f, 0.06f);
         }
 
         private void ZapCone(Vector3 lens, Vector3 from, Vector3 dir, float range, float halfCone, float weight)
         {
-            int num = PhotoLooks.Tier(ZapLevel);
-            Color color = PhotoLooks.Arc(num);
-            float num2 = Mathf.Min(halfCone, 170f) * 0.85f;
-            float num3 = 0.035f + 0.012f * num;
-            int num4 = Mathf.Max(1, Mathf.RoundToInt((1 + num) * weight));
-            for (int i = 0; i < num4; i++)
+            int tier = PhotoLooks.Tier(ZapLevel);
+            Color color = PhotoLooks.Arc(tier);
+            float spread = Mathf.Min(halfCone, 170f) * 0.85f;
+            float width = 0.035f + 0.012f * tier;
+            int arcs = Mathf.Max(1, Mathf.RoundToInt((1 + tier) * weight));
+            for (int i = 0; i < arcs; i++)
             {
-                Vector3 p = PhotoLooks.ConeAt(lens, from, dir, UnityEngine.Random.Range(0f - num2, num2), range * UnityEngine.Random.Range(0.45f, 0.95f), range);
-                ZapArc.Play(lens, p, color, 0.1f + 0.02f * num, num3);
-                if (num >= 3)
+                Vector3 p = PhotoLooks.ConeAt(lens, from, dir, UnityEngine.Random.Range(0f - spread, spread), range * UnityEngine.Random.Range(0.45f, 0.95f), range);
+                ZapArc.Play(lens, p, color, 0.1f + 0.02f * tier, width);
+                if (tier >= 3)
                 {
-                    Vector3 vector = Vector3.Lerp(lens, p, UnityEngine.Random.Range(0.4f, 0.7f));
-                    ZapArc.Play(vector, vector + UnityEngine.Random.onUnitSphere * range * 0.15f, color, 0.08f, num3 * 0.6f);
+                    Vector3 mid = Vector3.Lerp(lens, p, UnityEngine.Random.Range(0.4f, 0.7f));
+                    ZapArc.Play(mid, mid + UnityEngine.Random.onUnitSphere * range * 0.15f, color, 0.08f, width * 0.6f);
                 }
-                Fx.Burst(FxKind.Spark, p, color, 2 + num / 2, 3f, 0.06f, 0.2f, 0.1f);
+                Fx.Burst(FxKind.Spark, p, color, 2 + tier / 2, 3f, 0.06f, 0.2f, 0.1f);
             }
-            if (num >= 3)
+            if (tier >= 3)
             {
-                int num5 = 0;
-                foreach (Enemy item in caught)
+                int linked = 0;
+                foreach (Enemy enemy in caught)
                 {
                     // Tier 3 and up links arcs to at most as many living caught enemies as the
                     // tier number.
-                    if (num5 >= num)
+                    if (linked >= tier)
                     {
                         break;
                     }
-                    if (!(item == null) && item.IsAlive)
+                    if (!(enemy == null) && enemy.IsAlive)
                     {
-                        ZapArc.Play(lens, item.Position, color, 0.12f, num3);
-                        num5++;
+                        ZapArc.Play(lens, enemy.Position, color, 0.12f, width);
+                        linked++;
                     }
                 }
             }
-            Sfx.Play(SfxId.Zap, (0.12f + 0.03f * num) * weight, 1.35f, 0.06f);
+            Sfx.Play(SfxId.Zap, (0.12f + 0.03f * tier) * weight, 1.35f, 0.06f);
         }
 
         private void ReelCone(Vector3 lens, Vector3 from, Vector3 dir, float range, float halfCone, float weight)
         {
-            int num = PhotoLooks.Tier(ReelLevel);
+            int tier = PhotoLooks.Tier(ReelLevel);
             Color reelLight = PhotoLooks.ReelLight;
             reelLight.a = 0.45f;
-            FlashRay.Play(lens, PhotoLooks.ConeAt(lens, from, dir, 0f, range * 0.9f, range), (0.6f + 0.1f * num) * weight, reelLight, 0.12f, false);
-            if (num >= 2)
+            FlashRay.Play(lens, PhotoLooks.ConeAt(lens, from, dir, 0f, range * 0.9f, range), (0.6f + 0.1f * tier) * weight, reelLight, 0.12f, false);
+            if (tier >= 2)
             {
-                Fx.Burst(FxKind.Spark, PhotoLooks.ConeAt(lens, from, dir, 0f, range * 0.5f, range), PhotoLooks.ReelLight, 2 + num, 0.4f, 0.04f, 0.8f, range * 0.2f);
+                Fx.Burst(FxKind.Spark, PhotoLooks.ConeAt(lens, from, dir, 0f, range * 0.5f, range), PhotoLooks.ReelLight, 2 + tier, 0.4f, 0.04f, 0.8f, range * 0.2f);
             }
         }
 
@@ -335,8 +335,7 @@ namespace BrateNo
             get
             {
                 // Example: level 3 with shutter rank 2 gives (2 - 0.16) / 1.5, about 1.23 seconds.
-                float num = (2f - 0.08f * (Level - 1)) / (1f + 0.25f * Shutter);
-                return num;
+                return (2f - 0.08f * (Level - 1)) / (1f + 0.25f * Shutter);
             }
         }
 
@@ -346,8 +345,7 @@ namespace BrateNo
             {
                 // Each shutter rank trims flash damage by 10%; level 1 with shutter rank 2 gives
                 // 14 * 0.8 = 11.2.
-                float num = (14f + 4f * (Level - 1)) * (1f - 0.1f * Shutter);
-                return num;
+                return (14f + 4f * (Level - 1)) * (1f - 0.1f * Shutter);
             }
         }
 
@@ -361,10 +359,8 @@ namespace BrateNo
         {
             get
             {
-                float num = 35f * (1f + 0.35f * Wide);
-                float num2 = num;
-                PhotographerKit photographerKit = this.kit;
-                return num2 * ((photographerKit != null) ? photographerKit.ConeScale : 1f);
+                float cone = 35f * (1f + 0.35f * Wide);
+                return cone * ((kit != null) ? kit.ConeScale : 1f);
             }
         }
 
@@ -374,13 +370,10 @@ namespace BrateNo
         {
             get
             {
-                int exposure = this.Exposure;
-                PhotographerKit photographerKit = this.kit;
                 // Pierce starts at 2; exposure rank, extra projectiles and any kit bonus each add
                 // to it.
-                int num = exposure + ExtraProjectiles + ((photographerKit != null) ? photographerKit.GhostPierceBonus : 0);
-                int num2 = 2;
-                return num2 + num;
+                int bonus = Exposure + ExtraProjectiles + ((kit != null) ? kit.GhostPierceBonus : 0);
+                return 2 + bonus;
             }
         }
 
@@ -400,18 +393,18 @@ namespace BrateNo
             {
                 return false;
             }
-            Vector3 vector = Flat(enemy.Position - Owner.position);
+            Vector3 aim = Flat(enemy.Position - Owner.position);
             ArmMove move = PickMove();
             // A positive return is the wind-up delay before the shot lands; at or below 0.01
             // seconds the snap happens at once.
-            float num = ((kit != null && kit.ModelAnimator != null) ? kit.ModelAnimator.PlayAttack(move, true, vector, VolleyInterval) : 0f);
-            if (num > 0.01f)
+            float windUp = ((kit != null && kit.ModelAnimator != null) ? kit.ModelAnimator.PlayAttack(move, true, aim, VolleyInterval) : 0f);
+            if (windUp > 0.01f)
             {
-                Hold(enemy, vector, num, move);
+                Hold(enemy, aim, windUp, move);
             }
             else
             {
-                Snap(vector, move);
+                Snap(aim, move);
             }
             return true;
         }
@@ -419,7 +412,7 @@ namespace BrateNo
         private void Snap(Vector3 dir, ArmMove move)
         {
             CharacterRig characterRig = (kit != null) ? kit.ModelRig : null;
-            Vector3 vector = ((characterRig != null) ? characterRig.PointPosition("Lens") : Owner.position);
+            Vector3 lens = ((characterRig != null) ? characterRig.PointPosition("Lens") : Owner.position);
             // releasing is reused between snaps to avoid allocation, so it is cleared before
             // Develop fills it.
             releasing.Clear();
@@ -434,9 +427,9 @@ namespace BrateNo
                 {
                     // Released silhouettes fan out 9 degrees apart, centred on dir; with 3 of them
                     // the offsets are -9, 0 and +9 degrees.
-                    Vector3 arg = Quaternion.Euler(0f, (i - (releasing.Count - 1) * 0.5f) * 9f, 0f) * dir;
-                    this.Released?.Invoke(silhouette, vector, arg);
-                    silhouette.Release(this, vector, arg, kit != null && kit.SilhouettesShootOnly);
+                    Vector3 heading = Quaternion.Euler(0f, (i - (releasing.Count - 1) * 0.5f) * 9f, 0f) * dir;
+                    this.Released?.Invoke(silhouette, lens, heading);
+                    silhouette.Release(this, lens, heading, kit != null && kit.SilhouettesShootOnly);
                 }
             }
             Flash(Owner.position, dir, Range, HalfCone, FlashDamage, capture: true, camera: true);
@@ -444,7 +437,7 @@ namespace BrateNo
             {
                 kit.Pop(1f);
             }
-            SnapLooks(vector, dir, move);
+            SnapLooks(lens, dir, move);
         }
 
         public void Flash(Vector3 from, Vector3 dir, float range, float halfCone, float damage, bool capture, bool camera = false)
@@ -455,11 +448,11 @@ namespace BrateNo
             caught.Clear();
             AreaHits.ForEach(from, range, delegate (Enemy e)
             {
-                Vector3 vector = e.Position - from;
-                vector.y = 0f;
+                Vector3 offset = e.Position - from;
+                offset.y = 0f;
                 // Enemies within one unit (squared length at most 1) are always caught whatever
                 // their angle, so a foe standing on the owner is not missed by the cone test.
-                if (!(vector.sqrMagnitude > 1f) || !(Vector3.Angle(dir, vector) > halfCone))
+                if (!(offset.sqrMagnitude > 1f) || !(Vector3.Angle(dir, offset) > halfCone))
                 {
                     caught.Add(e);
                 }
@@ -469,9 +462,9 @@ namespace BrateNo
                 // Strongest foes by MaxHealth are offered for capture first; the loop stops at the
                 // first refusal, so weaker foes after it are not tried.
                 caught.Sort((Enemy a, Enemy b) => b.MaxHealth.CompareTo(a.MaxHealth));
-                foreach (Enemy item in caught)
+                foreach (Enemy enemy in caught)
                 {
-                    if (!kit.Capture(item))
+                    if (!kit.Capture(enemy))
                     {
                         break;
                     }
@@ -479,11 +472,11 @@ namespace BrateNo
             }
             // Captured enemies are still in caught, so they take damage too unless capture left
             // them not alive.
-            foreach (Enemy item2 in caught)
+            foreach (Enemy enemy in caught)
             {
-                if (item2.IsAlive)
+                if (enemy.IsAlive)
                 {
-                    DealDamage(item2, damage, dir * 2f);
+                    DealDamage(enemy, damage, dir * 2f);
                 }
             }
             Color color = ConeLight();
