@@ -763,14 +763,14 @@ namespace BrateNo
         {
             if (!IsAlive) return;
             NetFlags = flags;
-            Dormant = (flags & 16) != 0;
+            Dormant = (flags & CoopEnemies.FlagDormant) != 0;
             if (hostTime > netHealthTime)
             {
                 netHealthTime = hostTime;
                 FollowHostHealth(Mathf.Max(0.5f, healthFraction * MaxHealth), hostTime);
             }
             if (netSampleCount > 0 && hostTime <= netSamples[netSampleCount - 1].Time) return;
-            bool cut = netSampleCount > 0 && (flags & 8) == 0
+            bool cut = netSampleCount > 0 && (flags & CoopEnemies.FlagHurled) == 0
                      && CoopSnapshots.IsJump(netSamples[netSampleCount - 1].Position, position,
                                              hostTime - netSamples[netSampleCount - 1].Time);
             if (netSampleCount == netSamples.Length)
@@ -876,7 +876,7 @@ namespace BrateNo
                 if (!Emerging) species.OnSpawned(this);
             }
 
-            bool climb = (NetFlags & 4) != 0;
+            bool climb = (NetFlags & CoopEnemies.FlagClimbing) != 0;
             proxyClimb = Mathf.MoveTowards(proxyClimb, climb ? 1f : 0f, 5f * dt);
             if (climb || !Definition.flying) groundY = pos.y - HalfHeight;
 
@@ -888,7 +888,7 @@ namespace BrateNo
                 : Vector3.Lerp(velocity, (pos - lastPos) / dt, 1f - Mathf.Exp(-12f * dt));
             lastPos = pos;
 
-            if ((NetFlags & 1) != 0 && attackTime < 0f && !Emerging)
+            if ((NetFlags & CoopEnemies.FlagAttacking) != 0 && attackTime < 0f && !Emerging)
             {
                 attackTime = 0f;
                 species.OnAttack(this);
@@ -912,11 +912,11 @@ namespace BrateNo
                 ToTarget = toTarget, Distance = toTarget.magnitude, Target = target,
                 GroundY = groundY, Attack = attackTime,
                 Spawn = Mathf.Clamp01(spawnTime / species.SpawnDuration), Death = -1f,
-                Hurled = (NetFlags & 8) != 0, Climb = proxyClimb, ClimbPhase = climbPhase,
+                Hurled = (NetFlags & CoopEnemies.FlagHurled) != 0, Climb = proxyClimb, ClimbPhase = climbPhase,
             };
 
             PlaceVisual();
-            if (!(stunTimer > 0f || (NetFlags & 2) != 0)) AnimateBody(dt, ref input);
+            if (!(stunTimer > 0f || (NetFlags & CoopEnemies.FlagStunned) != 0)) AnimateBody(dt, ref input);
             if (flashTimer > 0f)
             {
                 flashTimer -= dt;
@@ -940,11 +940,11 @@ namespace BrateNo
         {
             byte flags = 0;
             if (attackTime >= 0f || (campaignAttack != null && campaignAttack.Preparing)
-                || (archer != null && archer.Attack >= 0f)) flags |= 1;
-            if (stunTimer > 0f) flags |= 2;
-            if (climbing) flags |= 4;
-            if (hurlTimer > 0f) flags |= 8;
-            if (Dormant) flags |= 16;
+                || (archer != null && archer.Attack >= 0f)) flags |= CoopEnemies.FlagAttacking;
+            if (stunTimer > 0f) flags |= CoopEnemies.FlagStunned;
+            if (climbing) flags |= CoopEnemies.FlagClimbing;
+            if (hurlTimer > 0f) flags |= CoopEnemies.FlagHurled;
+            if (Dormant) flags |= CoopEnemies.FlagDormant;
             return flags;
         }
 
