@@ -22,13 +22,13 @@ namespace BrateNo
 
             Vector3 position = t.Position;
             float num = BatFlock.Feet(t);
-            // A remote target counts as airborne only once its owner has state and flag bit 1 is
-            // clear; bit 32 marks its air jump.
+            // A remote target counts as airborne only once its owner has state and its Grounded flag
+            // is clear; AirJumped marks its air jump.
             bool flag = t.IsLocal ?
                 Player.Instance != null && !Player.Instance.Controller.IsGrounded :
-                t.Owner.HasState && (t.Owner.State.Flags & 1) == 0;
+                t.Owner.HasState && (t.Owner.State.Flags & CoopPlayerState.Grounded) == 0;
             skyRead.Airborne = flag;
-            skyRead.AirJumped = flag && (t.IsLocal ? Player.Instance.Controller.AirJumped : (t.Owner.State.Flags & 32) != 0);
+            skyRead.AirJumped = flag && (t.IsLocal ? Player.Instance.Controller.AirJumped : (t.Owner.State.Flags & CoopPlayerState.AirJumped) != 0);
             RaycastHit hit;
             // The ray starts 0.1 above the feet so a body standing flush still hits its own floor.
             // It reaches 80 down and skips layer 2 and triggers; on a miss the ground is taken as

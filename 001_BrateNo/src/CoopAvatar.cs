@@ -181,8 +181,8 @@ namespace BrateNo
             transform.SetPositionAndRotation(pos, Quaternion.Euler(0f, yaw, 0f));
             if (anim != null)
             {
-                anim.previewGrounded = (cur.Flags & 1) != 0;
-                anim.previewSliding = (cur.Flags & 2) != 0;
+                anim.previewGrounded = (cur.Flags & CoopPlayerState.Grounded) != 0;
+                anim.previewSliding = (cur.Flags & CoopPlayerState.Sliding) != 0;
                 anim.forceDead = cur.IsDowned;
             }
         }

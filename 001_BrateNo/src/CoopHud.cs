@@ -337,9 +337,8 @@ namespace BrateNo
             }
 
             CoopPlayerState st = p.State;
-            // Bit 64 of Flags is read here as "being revived". A reviving marker holds still
-            // instead of pulsing.
-            bool reviving = (st.Flags & 64) != 0;
+            // A reviving marker holds still instead of pulsing.
+            bool reviving = (st.Flags & CoopPlayerState.Reviving) != 0;
             float t = Time.unscaledTime;
             // A gentle pulse, held still while a revive is under way.
             float pop = reviving ? 1f : 1f + 0.08f * Mathf.Sin(t * 6f);

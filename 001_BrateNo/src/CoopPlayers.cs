@@ -156,8 +156,8 @@ namespace BrateNo
                 foreach (CoopPlayer p in s.Players)
                 {
                     // Only healthy teammates count as revivers: those with state, not downed, and
-                    // without flag 128 set.
-                    if (p.Local || !p.HasState || p.State.IsDowned || (p.State.Flags & 128) != 0) continue;
+                    // not in a menu.
+                    if (p.Local || !p.HasState || p.State.IsDowned || (p.State.Flags & CoopPlayerState.InMenu) != 0) continue;
                     if (p.Avatar == null) continue;
                     if (CoopRevive.Over(p.Avatar.transform.position, me.Position)) standing++;
                 }
@@ -247,9 +247,8 @@ namespace BrateNo
             {
                 if (p.Local || p.Avatar == null || !p.HasState || p.State.IsDowned) continue;
                 if (!p.Avatar.gameObject.activeInHierarchy) continue;
-                // Only teammates with flag 1 set are respawn anchors; the avatar reads that flag
-                // as grounded.
-                if ((p.State.Flags & 1) == 0) continue;
+                // Only grounded teammates are respawn anchors.
+                if ((p.State.Flags & CoopPlayerState.Grounded) == 0) continue;
                 float d = (p.Avatar.transform.position - me.Position).sqrMagnitude;
                 // Shielded teammates are chosen only when no unshielded one qualifies.
                 if (p.State.IsShielded) d += 1e8f;

@@ -123,7 +123,7 @@ namespace BrateNo
                 if (!p.Avatar.gameObject.activeInHierarchy) continue;
                 // Flag 64 marks a teammate being revived. Their progress comes from their own
                 // reported state.
-                bodies.Add(new Body { Id = p.Id, At = p.Avatar.transform.position, Warded = (p.State.Flags & 64) != 0, Progress = p.State.Revive, Color = p.Color });
+                bodies.Add(new Body { Id = p.Id, At = p.Avatar.transform.position, Warded = (p.State.Flags & CoopPlayerState.Reviving) != 0, Progress = p.State.Revive, Color = p.Color });
             }
             // Only the host keeps enemies back from bodies, so enemies move under one authority.
             if (s.IsHost) foreach (Body b in bodies) if (b.Warded) wards.Add(b.At);
