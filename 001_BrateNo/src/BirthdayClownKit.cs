@@ -403,11 +403,11 @@ namespace BrateNo
 		/// is under the carrier within reach.</summary>
 		private float FeetAboveGround()
 		{
-			// The mask leaves out layer 2, which is Unity's built-in Ignore Raycast layer.
+			// The mask leaves out Unity's built-in Ignore Raycast layer.
 			// Triggers are ignored too. Anything more than 12 units below counts as nothing
 			// underneath.
 			if (Physics.Raycast(transform.position, Vector3.down, out RaycastHit hit, 12f,
-				~(1 << 2), QueryTriggerInteraction.Ignore))
+				Physics.DefaultRaycastLayers, QueryTriggerInteraction.Ignore))
 				return Mathf.Max(0f, Controller.FeetY - hit.point.y);
 			return float.PositiveInfinity;
 		}

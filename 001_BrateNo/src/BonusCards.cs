@@ -75,9 +75,9 @@ namespace BrateNo
                         // Land the chest on the ground ahead; without a hit it drops just below the player.
                         Vector3 at = owner.Position + Vector3.down * 0.9f;
                         // The ray starts 2.5 ahead and 2 up and reaches 8 down, so ground up to 6
-                        // below the player still counts; mask ~4 leaves out layer 2 and triggers
-                        // are ignored.
-                        if (Physics.Raycast(owner.Position + ahead * 2.5f + Vector3.up * 2f, Vector3.down, out RaycastHit hit, 8f, ~4, QueryTriggerInteraction.Ignore))
+                        // below the player still counts; the Ignore Raycast layer and triggers are
+                        // left out.
+                        if (Physics.Raycast(owner.Position + ahead * 2.5f + Vector3.up * 2f, Vector3.down, out RaycastHit hit, 8f, Physics.DefaultRaycastLayers, QueryTriggerInteraction.Ignore))
                         {
                             at = hit.point;
                         }

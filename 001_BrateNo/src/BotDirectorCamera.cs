@@ -213,12 +213,12 @@ namespace BrateNo
             if (dist < 0.1f) return true;
 
             // Layer 2 is Unity's Ignore Raycast layer; hits past the 32-entry buffer are not seen.
-            int count = Physics.SphereCastNonAlloc(look, 0.2f, to / dist, hits, dist, ~(1 << 2), QueryTriggerInteraction.Ignore);
+            int count = Physics.SphereCastNonAlloc(look, 0.2f, to / dist, hits, dist, Physics.DefaultRaycastLayers, QueryTriggerInteraction.Ignore);
             for (int i = 0; i < count; i++)
                 if (Solid(hits[i].collider)) return false;
 
             // The lens gets a wider sphere than the sight line, so it keeps a margin off walls.
-            count = Physics.OverlapSphereNonAlloc(lens, 0.35f, overlaps, ~(1 << 2), QueryTriggerInteraction.Ignore);
+            count = Physics.OverlapSphereNonAlloc(lens, 0.35f, overlaps, Physics.DefaultRaycastLayers, QueryTriggerInteraction.Ignore);
             for (int i = 0; i < count; i++)
                 if (Solid(overlaps[i])) return false;
 

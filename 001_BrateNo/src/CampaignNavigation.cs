@@ -17,7 +17,7 @@ namespace BrateNo
         private const float SampleBottom = -40f;
 
         // Everything but the Ignore Raycast layer.
-        private const int GroundMask = ~(1 << 2);
+        private const int GroundMask = Physics.DefaultRaycastLayers;
 
         public static CampaignNavigation Current { get; private set; }
 

@@ -396,7 +396,7 @@ namespace BrateNo
                     if (!ok) return false;
                 }
             // nothing overhead anywhere along the pillar
-            return !Physics.CheckCapsule(p + Vector3.up * 0.9f, p + Vector3.up * ChargeTorch.Height, 0.9f, ~(1 << 2), QueryTriggerInteraction.Ignore);
+            return !Physics.CheckCapsule(p + Vector3.up * 0.9f, p + Vector3.up * ChargeTorch.Height, 0.9f, Physics.DefaultRaycastLayers, QueryTriggerInteraction.Ignore);
         }
 
         /// <summary>

@@ -265,8 +265,8 @@ namespace BrateNo
                 dest = near + behind;
                 // Layer 2 (Ignore Raycast, where avatars sit) is excluded, so the teammate's own
                 // avatar blocks neither test.
-                if (Physics.Linecast(near, dest, ~(1 << 2), QueryTriggerInteraction.Ignore) ||
-                    !Physics.Raycast(dest, Vector3.down, 3f, ~(1 << 2), QueryTriggerInteraction.Ignore))
+                if (Physics.Linecast(near, dest, Physics.DefaultRaycastLayers, QueryTriggerInteraction.Ignore) ||
+                    !Physics.Raycast(dest, Vector3.down, 3f, Physics.DefaultRaycastLayers, QueryTriggerInteraction.Ignore))
                     dest = near;
             }
             // Lifted 0.3 above the chosen spot and turned to face the teammate's heading.

@@ -746,7 +746,7 @@ namespace BrateNo
             // between the two at chest height.
             return Physics.Linecast(feet + Vector3.up * 1.2f,
                     new Vector3(p.x, player.Controller.FeetY + 1.2f, p.z),
-                    out hit, ~4, QueryTriggerInteraction.Ignore)
+                    out hit, Physics.DefaultRaycastLayers, QueryTriggerInteraction.Ignore)
                 && hit.collider.GetComponentInParent<Player>() == null;
         }
 
@@ -802,7 +802,7 @@ namespace BrateNo
                 // Casts down from the ceiling over each sample point, far enough to pass the lower
                 // of the two ends by a unit, so the highest surface under the arc is found.
                 if (!Physics.Raycast(new Vector3(b.x, ceiling, b.z), Vector3.down, out hit, ceiling - Mathf.Min(feet.y, land.y) + 1f,
-                        ~4, QueryTriggerInteraction.Ignore))
+                        Physics.DefaultRaycastLayers, QueryTriggerInteraction.Ignore))
                     continue;
                 // The player's own body is not an obstacle to leap over, since it is the target.
                 if (hit.collider.GetComponentInParent<Player>() != null)
@@ -830,7 +830,7 @@ namespace BrateNo
         {
             float headY = feet.y + e.HalfHeight * 2f + 0.3f;
             return Physics.Raycast(new Vector3(feet.x, headY, feet.z), Vector3.up, Mathf.Max(1f, top - headY),
-                ~4, QueryTriggerInteraction.Ignore);
+                Physics.DefaultRaycastLayers, QueryTriggerInteraction.Ignore);
         }
 
         /// <summary>Where it landed: a ring out, and every player in it hurt, with the shove and the strong

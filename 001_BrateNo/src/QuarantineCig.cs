@@ -192,10 +192,10 @@ namespace BrateNo {
                 // If no usable ground is hit, the post stands one unit below the aura centre.
                 float target = centre.y - 1f;
                 // The ray starts 1.2 above the post and is 3 long, so it reaches 1.8 below it. It
-                // skips layer 2 and trigger colliders. A hit is accepted only if it lies between
-                // 2.2 below and 0.3 above the centre, so roofs and pits are ignored.
+                // skips the Ignore Raycast layer and trigger colliders. A hit is accepted only if it
+                // lies between 2.2 below and 0.3 above the centre, so roofs and pits are ignored.
                 if (Physics.Raycast(at + Vector3.up * 1.2f, Vector3.down, out var hit, 3f,
-                        ~(1 << 2), QueryTriggerInteraction.Ignore)
+                        Physics.DefaultRaycastLayers, QueryTriggerInteraction.Ignore)
                     && hit.point.y > centre.y - 2.2f && hit.point.y < centre.y + 0.3f) target = hit.point.y;
                 // This is frame-rate-independent smoothing. At 60 fps each frame closes about 18%
                 // of the gap to the target height.

@@ -252,7 +252,7 @@ namespace BrateNo
                 ? dir.NavigationArea
                 : Rect.MinMaxRect(-World.HalfSize, World.MinZ, World.HalfSize, World.MaxZ);
             // Bit 2 is Unity's Ignore Raycast layer.
-            const int layers = ~(1 << 2);   // everything but Ignore Raycast
+            const int layers = Physics.DefaultRaycastLayers;   // everything but Ignore Raycast
             for (int i = 0; i < 4000; i++)
             {
                 var c = new Vector3(Mathf.Lerp(area.xMin + 4f, area.xMax - 4f, (float)random.NextDouble()), 0f,

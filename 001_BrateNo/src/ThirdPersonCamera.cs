@@ -181,7 +181,7 @@ namespace BrateNo {
 			// (all layers but Ignore Raycast).
 			float desired = baseDist;
 			// Bit 2 is Ignore Raycast; triggers are skipped so volumes never pull the camera in.
-			if (Physics.SphereCast(pivot, collisionRadius, dir, out RaycastHit hit, desired, ~(1 << 2), QueryTriggerInteraction.Ignore)) {
+			if (Physics.SphereCast(pivot, collisionRadius, dir, out RaycastHit hit, desired, Physics.DefaultRaycastLayers, QueryTriggerInteraction.Ignore)) {
 				// A hit nearer than minDistance still leaves the camera at minDistance, which may
 				// sit inside the obstacle.
 				desired = Mathf.Max(minDistance, hit.distance);

@@ -384,10 +384,9 @@ namespace BrateNo
         {
             Vector3 c = aura.Center;
             float groundY;
-            // A layer mask of -5 includes every layer except layer 2, the built-in Ignore Raycast
-            // layer.
+            // The layer mask includes every layer except the built-in Ignore Raycast layer.
             if (Physics.Raycast(c, Vector3.down, out RaycastHit fogHit, 5f,
-                                -5, QueryTriggerInteraction.Ignore))
+                                Physics.DefaultRaycastLayers, QueryTriggerInteraction.Ignore))
                 groundY = fogHit.point.y;
             else
                 groundY = c.y - 1f;

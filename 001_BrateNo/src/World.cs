@@ -30,9 +30,9 @@ namespace BrateNo
         public static float GroundY(Vector3 p, float castHeight = 50f, float maxDistance = 100f)
         {
             // Casts from castHeight above the point so ground slightly above it is still found;
-            // layer mask ~4 skips only layer 2, and triggers are ignored.
+            // the Ignore Raycast layer and triggers are skipped.
             if (Physics.Raycast(new Vector3(p.x, p.y + castHeight, p.z), Vector3.down,
-                out var hit, maxDistance, ~4, QueryTriggerInteraction.Ignore))
+                out var hit, maxDistance, Physics.DefaultRaycastLayers, QueryTriggerInteraction.Ignore))
                 return hit.point.y;
             return 0f;
         }
@@ -43,7 +43,7 @@ namespace BrateNo
             // Searches only from 3 above the reference height down to 9 below it, so floors far
             // above or below that height are not hit.
             if (Physics.Raycast(new Vector3(p.x, referenceY + 3f, p.z), Vector3.down,
-                out var hit, 12f, ~4, QueryTriggerInteraction.Ignore))
+                out var hit, 12f, Physics.DefaultRaycastLayers, QueryTriggerInteraction.Ignore))
             { groundY = hit.point.y; return true; }
             groundY = 0f; return false;
         }
@@ -52,7 +52,7 @@ namespace BrateNo
         /// Left unchanged when nothing is found within the drop distance.</summary>
         public static Vector3 Standing(Vector3 p, float maxDrop = 60f)
         {
-            if (Physics.Raycast(p, Vector3.down, out var hit, maxDrop, ~4,
+            if (Physics.Raycast(p, Vector3.down, out var hit, maxDrop, Physics.DefaultRaycastLayers,
                 QueryTriggerInteraction.Ignore))
                 p.y = Mathf.Min(p.y, hit.point.y + 1f);
             return p;
