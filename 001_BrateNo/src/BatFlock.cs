@@ -21,28 +21,28 @@ namespace BrateNo
                 return skyRead;
 
             Vector3 position = t.Position;
-            float num = BatFlock.Feet(t);
+            float feet = BatFlock.Feet(t);
             // A remote target counts as airborne only once its owner has state and its Grounded flag
             // is clear; AirJumped marks its air jump.
-            bool flag = t.IsLocal ?
+            bool airborne = t.IsLocal ?
                 Player.Instance != null && !Player.Instance.Controller.IsGrounded :
                 t.Owner.HasState && (t.Owner.State.Flags & CoopPlayerState.Grounded) == 0;
-            skyRead.Airborne = flag;
-            skyRead.AirJumped = flag && (t.IsLocal ? Player.Instance.Controller.AirJumped : (t.Owner.State.Flags & CoopPlayerState.AirJumped) != 0);
+            skyRead.Airborne = airborne;
+            skyRead.AirJumped = airborne && (t.IsLocal ? Player.Instance.Controller.AirJumped : (t.Owner.State.Flags & CoopPlayerState.AirJumped) != 0);
             RaycastHit hit;
             // The ray starts 0.1 above the feet so a body standing flush still hits its own floor.
             // It reaches 80 down and skips the Ignore Raycast layer and triggers; on a miss the
             // ground is taken as the feet, giving zero height.
-            skyRead.Ground = Physics.Raycast(new Vector3(position.x, num + 0.1f, position.z), Vector3.down, out hit, 80f, Physics.DefaultRaycastLayers, QueryTriggerInteraction.Ignore)
+            skyRead.Ground = Physics.Raycast(new Vector3(position.x, feet + 0.1f, position.z), Vector3.down, out hit, 80f, Physics.DefaultRaycastLayers, QueryTriggerInteraction.Ignore)
                 ? hit.point.y
-                : num;
-            skyRead.Height = num - skyRead.Ground;
+                : feet;
+            skyRead.Height = feet - skyRead.Ground;
             // Anything solid within 12 above the head counts as shelter, so a low roof ends the
             // hunt.
             skyRead.Sheltered = Physics.Raycast(position + Vector3.up * 1.2f, Vector3.up, 12f, Physics.DefaultRaycastLayers, QueryTriggerInteraction.Ignore);
             // Up needs height above DiveAbove (2.6), a little below the HighAbove (2.8) that
             // raises pressure, so bats can keep diving briefly as you sink.
-            skyRead.Up = flag && skyRead.Height > BatFlock.DiveAbove && !skyRead.Sheltered;
+            skyRead.Up = airborne && skyRead.Height > BatFlock.DiveAbove && !skyRead.Sheltered;
             skyRead.Frame = Time.frameCount;
             BatFlock.skies[t] = skyRead;
             return skyRead;

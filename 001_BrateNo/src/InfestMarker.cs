@@ -120,9 +120,9 @@ namespace BrateNo
         // quarantine; it spins slowly, and pulses once the fill is ready to detonate.
         private void Mark(ExterminatorKit kit, Enemy e, float fill)
         {
-            bool flag = PestLooks.Tier(kit.HazmatLevel) >= 2 && kit.Quarantine != null
+            bool quarantined = PestLooks.Tier(kit.HazmatLevel) >= 2 && kit.Quarantine != null
                         && kit.Quarantine.Covers(e.Position);
-            if (!flag)
+            if (!quarantined)
             {
                 if (decal != null && decal.gameObject.activeSelf) decal.gameObject.SetActive(false);
                 return;
