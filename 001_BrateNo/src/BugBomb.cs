@@ -82,7 +82,7 @@ namespace BrateNo
             Fx.Burst(FxKind.Puff, transform.position + Vector3.up * 0.4f,
                 new Color(0.7f, 0.85f, 0.4f, 0.55f), 6,
                 radius * 0.7f, 0.8f, 1.1f, 0.3f);
-            using (ElementContext.Saved statuS = Attunement.Begin(CarrierType.Mine))
+            using (ElementContext.Saved saved = Attunement.Begin(CarrierType.Mine))
                 AreaHits.Damage(kit.PlayerStats, transform.position, radius,
                     kit.BugDamage * 0.5f * kit.AbilityPower, 0f,
                     e => kit.Infest(e, 0.15f), false, EquipmentDamage.Other, this);
@@ -94,7 +94,7 @@ namespace BrateNo
             // The count only decides whether the louder spray sound plays, so an empty area
             // hatches silently.
             int hatched = 0;
-            using (ElementContext.Saved statuS = Attunement.Begin(CarrierType.Mine))
+            using (ElementContext.Saved saved = Attunement.Begin(CarrierType.Mine))
                 AreaHits.ForEach(transform.position, r, e =>
                 {
                     kit.Infest(e, 1f);

@@ -91,7 +91,7 @@ namespace BrateNo
 
       nimbus.Light = SignalLooks.HolyLight(Light, tier);
 
-      using var _q = AttackFx.Begin();
+      using var fx = AttackFx.Begin();
 
       // Slow twinkle around the whole sign, more of it as the tier and the
       // hold grow.
@@ -239,7 +239,7 @@ namespace BrateNo
           var at = AreaHits.Nearest(transform.position, w.StopRadius);
           Anim.Play(ArmMoves.SignCock, true,
             at != null ? at.Position - transform.position : transform.forward);
-          using var _q = AttackFx.Begin();
+          using var fx = AttackFx.Begin();
           WindUp();
         }
       }
@@ -374,7 +374,7 @@ namespace BrateNo
         return;
 
       int tier = SignalLooks.Tier(level);
-      using var _q = AttackFx.Begin();
+      using var fx = AttackFx.Begin();
 
       // Steam builds like the twinkle debt, at (2 + 2·tier)·(0.3 + 1.5·k) puffs per second, capped
       // at 4 pending. For example, tier 1 at k = 1 gives 7.2 a second.
@@ -615,7 +615,7 @@ namespace BrateNo
         // The crackle gap shrinks from 0.45 s at tier 1 to 0.1 s at tier 5, divided further by up
         // to 3.5 as the hold builds, with ±40% jitter.
         crackleTimer = Mathf.Lerp(0.45f, 0.1f, (tier - 1) / 4f) / (1f + 2.5f * k) * UnityEngine.Random.Range(0.6f, 1.4f);
-        using var _q = AttackFx.Begin();
+        using var fx = AttackFx.Begin();
         SignCrackle(tier, k);
       }
 
@@ -625,7 +625,7 @@ namespace BrateNo
       {
         // The stripe gap runs from 0.5 s at tier 2 to 0.18 s at tier 5, with ±30% jitter.
         stripeTimer = Mathf.Lerp(0.5f, 0.18f, (tier - 2) / 3f) * UnityEngine.Random.Range(0.7f, 1.3f);
-        using var _q = AttackFx.Begin();
+        using var fx = AttackFx.Begin();
         StripeCrackle(tier);
       }
     }
@@ -769,7 +769,7 @@ namespace BrateNo
 
       blades.GetBladePositions(bladeSpots);
       Color glow = SignalLooks.BrakeGlow(tier, StopBuild);
-      using var _q = AttackFx.Begin();
+      using var fx = AttackFx.Begin();
       foreach (var pos in bladeSpots)
       {
         Fx.Burst(FxKind.Spark, pos, glow, 1, 0.15f, 0.16f + 0.03f * tier, 0.14f, 0.05f);
@@ -1026,7 +1026,7 @@ namespace BrateNo
       if (beatPending && now >= beatAt)
       {
         beatPending = false;
-        using var _q = AttackFx.Begin();
+        using var fx = AttackFx.Begin();
         GoBeat();
       }
       UpdateFireLooks(dt);

@@ -94,7 +94,7 @@ namespace BrateNo
                 {
                     Enemy e = target.Enemy;
                     float d = kit.PlayerStats.RollDamage(kit.BugDamage * kit.BugDamageScale, out bool crit);
-                    using (ElementContext.Saved statuS = Attunement.Begin(CarrierType.Summon))
+                    using (ElementContext.Saved saved = Attunement.Begin(CarrierType.Summon))
                         EquipmentCombat.Deal(e, d, crit, Vector3.zero, EquipmentDamage.Summon, this);
                     kit.Infest(e, 0.25f);
                     Fx.Burst(FxKind.Spark, goal, ExterminatorKit.Toxic, 3, 2f, 0.1f, 0.2f, 0.1f);
