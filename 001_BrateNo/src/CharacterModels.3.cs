@@ -20,10 +20,10 @@ namespace BrateNo
             Color dirt2  = VoxelDraw.Shade(dirt, -3);
             Color vest   = VoxelDraw.Hex(0xC9C6B8); // 13223608
             Color vestM  = VoxelDraw.Shade(vest, -3);
-            Color greaty = VoxelDraw.Hex(0x2E2A26); // 3025446 hat
-            Color greaM  = VoxelDraw.Hex(0x5A4630); // 5916208 hat band
-            Color greatc = VoxelDraw.Hex(0x7A5634); // 8017460
-            Color greatS = VoxelDraw.Shade(greatc, -3);
+            Color hatTone = VoxelDraw.Hex(0x2E2A26); // 3025446 hat
+            Color hatBand = VoxelDraw.Hex(0x5A4630); // 5916208 hat band
+            Color haft   = VoxelDraw.Hex(0x7A5634); // 8017460
+            Color haftS  = VoxelDraw.Shade(haft, -3);
             Color spade  = VoxelDraw.Hex(0x8C9098); // 9212056 spade blade
             Color spadeS = VoxelDraw.Hex(0x7A4A2A); // 8014378
             Color wisp   = body.Glow(GraveDiggerKit.Wisp);
@@ -91,12 +91,12 @@ namespace BrateNo
                 // ---------------------------------- the spade
                 Transform spadeRoot = ModelKit.Pivot(hand, "Shovel", Vector3.zero, new Vector3(-37f, 0f, -8f));
                 VoxelGrid sp = body.Local(spadeRoot, "Shovel", Vector3.zero, 0.07f);
-                sp.Box(0, -2, 0, 0, 30, 0, greatc);
+                sp.Box(0, -2, 0, 0, 30, 0, haft);
                 // Darker bands go every four voxels along the haft, eight of them from y = 0 to y
                 // = 28.
-                for (int y = 0; y <= 28; y += 4) sp.Set(0, y, 0, greatS);
-                sp.Box(-2, -4, 0, 2, -4, 0, greatc);                        // grip bar
-                sp.Box(-2, -3, 0, -2, -2, 0, greatc); sp.Box(2, -3, 0, 2, -2, 0, greatc);
+                for (int y = 0; y <= 28; y += 4) sp.Set(0, y, 0, haftS);
+                sp.Box(-2, -4, 0, 2, -4, 0, haft);                        // grip bar
+                sp.Box(-2, -3, 0, -2, -2, 0, haft); sp.Box(2, -3, 0, 2, -2, 0, haft);
 
                 Transform bladeRoot = ModelKit.Pivot(spadeRoot, "Blade", new Vector3(0f, 1.25f, 0f), Vector3.zero);
                 VoxelGrid bl = body.Local(bladeRoot, "Blade", Vector3.zero, 0.07f);
@@ -223,10 +223,10 @@ namespace BrateNo
                     // Only brim voxels (40 < d ≤ 60) can drop to y = -1. About two of every five
                     // of them do, which gives the brim a ragged, uneven edge.
                     int notchGate = d > 40f && (x + z * 2 + 40) % 5 < 2 ? -1 : 0;
-                    hat.Set(x, notchGate, z, d > 40f ? VoxelDraw.Shade(greaty, -2) : greaty);
+                    hat.Set(x, notchGate, z, d > 40f ? VoxelDraw.Shade(hatTone, -2) : hatTone);
                 }
             for (int y = 1; y <= 4; y++)
-                VoxelDraw.CylY(hat, 0f, 0f, y == 4 ? 3.4f : 4f, y, y, y == 1 ? greaM : greaty, -1f);
+                VoxelDraw.CylY(hat, 0f, 0f, y == 4 ? 3.4f : 4f, y, y, y == 1 ? hatBand : hatTone, -1f);
             // Clearing the centre voxels of the top layer leaves a dent in the crown.
             hat.Erase(0, 4, 0); hat.Erase(0, 4, 1); hat.Erase(0, 4, -1);
             hat.Line(new Vector3(3f, 1f, 2f), new Vector3(5f, 7f, 1f), 0f, VoxelDraw.Hex(0x141418), -1f);

@@ -179,7 +179,7 @@ namespace BrateNo
             float near = ProcAnim.SmoothRange(10f, 3f, i.Distance);
             // Attack, Death and Spawn use a negative value to mean inactive, so each weight is
             // zero outside its phase.
-            float strikeu = i.Attack >= 0f ? ProcAnim.Bump(i.Attack) : 0f;
+            float strike = i.Attack >= 0f ? ProcAnim.Bump(i.Attack) : 0f;
             // Death weight reaches full strength after 0.5 of the death value, while the collapse
             // twitch fades linearly to zero at 1.
             float deathAmt = i.Death >= 0f ? ProcAnim.Smooth01(i.Death / 0.5f) : 0f;
@@ -190,7 +190,7 @@ namespace BrateNo
             Offset(b, root, new Vector3(
                 Mathf.Sin(ph * 0.8f) * 0.05f,
                 (Mathf.Sin(ph * 1.4f) * 0.14f + Mathf.Sin(ph * 0.6f) * 0.06f) * (1f - deathAmt) - deathAmt * 0.5f, 0f));
-            float vel = Mathf.Clamp(sp * 3f, 0f, 20f) + strikeu * 18f + b.HitPitch.Value * 0.6f;
+            float vel = Mathf.Clamp(sp * 3f, 0f, 20f) + strike * 18f + b.HitPitch.Value * 0.6f;
             // While dying the body pitch is pulled toward 70 degrees whatever the speed or strike.
             vel = Mathf.Lerp(vel, 70f, deathAmt);
             Rot(b, root,
@@ -201,14 +201,14 @@ namespace BrateNo
                      0f, b.HitRoll.Value * 0.5f + Mathf.Sin(ph * 47f) * 5f * deathCollapse);
             // The mouths gape at whichever is largest: proximity plus strike, the death collapse,
             // or the remaining spawn.
-            float gape = Mathf.Max(near * 0.6f + strikeu, Mathf.Max(deathCollapse, spawnAmt));
+            float gape = Mathf.Max(near * 0.6f + strike, Mathf.Max(deathCollapse, spawnAmt));
 
             // --- heads: each seeks the target, then gapes ---
             for (int i0 = 0; i0 < 3; i0++)
             {
                 // Each head shakes at its own frequency, 29, 33 and 37, so the three never move in
                 // step.
-                float itch = Mathf.Sin(ph * (29f + i0 * 4f)) * (near * 2f + strikeu * 6f + deathCollapse * 9f);
+                float itch = Mathf.Sin(ph * (29f + i0 * 4f)) * (near * 2f + strike * 6f + deathCollapse * 9f);
                 Vector2 look = MonsterSpecies.LookAngles(b[head[i0]], i.Target);
                 RotBind(b, head[i0],
                     Mathf.Clamp(look.y, -30f, 30f) * 0.5f * (1f - deathAmt) - vel * 0.5f + itch * 0.4f,
@@ -239,7 +239,7 @@ namespace BrateNo
             {
                 int shoulder = i1 < 0 ? armL : armR;
                 float lim = Mathf.Sin(ph * 1.5f + i1) * 10f;
-                float litU = Mathf.Max(strikeu, near * 0.4f);
+                float litU = Mathf.Max(strike, near * 0.4f);
                 // A full strike or close target swings the arms to -90 degrees; spawning adds up
                 // to 60 more.
                 Rot(b, shoulder, Mathf.Lerp(-vel + 12f + lim, -90f, litU) + spawnAmt * -60f, 0f,

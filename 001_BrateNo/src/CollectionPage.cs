@@ -109,13 +109,13 @@ namespace BrateNo
 
             // Category tabs, each labelled with how many of its cards are owned.
             float appear = Appear(onPage, 0.05f, 0.35f);
-            float tappr = (1f - appear) * 30f;
+            float slide = (1f - appear) * 30f;
             float tabW = Mathf.Min(200f, (gridW - 40f) / Tabs.Length);
             for (int t = 0; t < Tabs.Length; t++)
             {
                 int count = 0, unique = 0;
                 foreach (var c in Collectibles.All) if (InTab(c, t)) { unique++; if (Collectibles.BestOwned(c) >= 0) count++; }
-                if (UIKit.Button(new Rect(left + t * (tabW + 10f), top + tappr, tabW, 46f),
+                if (UIKit.Button(new Rect(left + t * (tabW + 10f), top + slide, tabW, 46f),
                     $"{Tabs[t]}  {count}/{unique}", Gold, t == tab)) tab = t;
             }
 
@@ -124,7 +124,7 @@ namespace BrateNo
             // the grid shows.
             foreach (var c in Collectibles.All) if (InTab(c, tab)) shown.Add(c);
 
-            var grid = new Rect(left, top + 62f + tappr, gridW, bottom - top - 62f);
+            var grid = new Rect(left, top + 62f + slide, gridW, bottom - top - 62f);
             // The catalogue sits on its own sheet under the tabs; cells shrink until they all fit.
             HudKit.Sheet(new Rect(grid.x - 8f, grid.y - 8f, grid.width + 16f, grid.height + 16f), Gold, appear);
             float cellW = 150f;
@@ -179,7 +179,7 @@ namespace BrateNo
             }
 
             // Focus panel: the selected card and its details.
-            var side = new Rect(left + gridW + gap, top + tappr, focusW, bottom - top);
+            var side = new Rect(left + gridW + gap, top + slide, focusW, bottom - top);
             HudKit.Sheet(side, Gold, appear);
             DrawCloseUp(side, now, appear);
 

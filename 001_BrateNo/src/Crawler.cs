@@ -170,15 +170,15 @@ namespace BrateNo
 
             // The strike bump plays over the first 0.7 of the attack; the reach only extends from
             // 0.35 and is complete by 0.65.
-            float strikeu = i.Attack >= 0f ? ProcAnim.Bump(Mathf.Clamp01(i.Attack / 0.7f)) : 0f;
+            float strike = i.Attack >= 0f ? ProcAnim.Bump(Mathf.Clamp01(i.Attack / 0.7f)) : 0f;
             float bloom = i.Attack >= 0f ? Mathf.Clamp01((i.Attack - 0.35f) / 0.3f) : 0f;
             float spawnAmt = 1f - i.Spawn;
 
             // locomotion: light bob and sway with the gait, rear up on a strike
             Offset(b, body, new Vector3(
                 Mathf.Sin(ph6) * 0.02f * moveAmt,
-                Mathf.Abs(Mathf.Sin(ph6)) * 0.025f * moveAmt + strikeu * 0.12f - 0.02f * moveAmt, 0f));
-            float trunkPitch = 4f * moveAmt - strikeu * 32f + b.HitPitch.Value * 0.5f + spawnAmt * -40f;
+                Mathf.Abs(Mathf.Sin(ph6)) * 0.025f * moveAmt + strike * 0.12f - 0.02f * moveAmt, 0f));
+            float trunkPitch = 4f * moveAmt - strike * 32f + b.HitPitch.Value * 0.5f + spawnAmt * -40f;
             Rot(b, body,
                 trunkPitch,
                 Mathf.Sin(ph6) * 7f * moveAmt,
@@ -196,7 +196,7 @@ namespace BrateNo
             // jaw: chatters faster and wider as the target closes, gapes on a strike
             float big = ProcAnim.SmoothRange(9f, 2f, i.Distance);
             Rot(b, jaw,
-                6f + Mathf.Abs(Mathf.Sin(ph * (8f + big * 22f))) * (6f + big * 18f) + strikeu * 25f,
+                6f + Mathf.Abs(Mathf.Sin(ph * (8f + big * 22f))) * (6f + big * 18f) + strike * 25f,
                 0f, 0f);
 
             // legs: gait, then the front pair reaches forward to strike
@@ -204,7 +204,7 @@ namespace BrateNo
             MonsterSpecies.StepLegs(b, legs, 0.5f, freq, 0.2f, moveAmt, 0.45f, 0f);
             // Front limbs are posed by hand only while striking or spawning; otherwise the gait
             // result stands.
-            if (strikeu > 0.01f || spawnAmt > 0.01f)
+            if (strike > 0.01f || spawnAmt > 0.01f)
             {
                 for (int s = 0; s < 2; s++)
                 {
@@ -216,7 +216,7 @@ namespace BrateNo
                     if (spawnAmt > 0.01f)
                         want = Vector3.Lerp(want,
                             new Vector3(f * 0.4f, 0.9f + Mathf.Sin(ph * 14f + f) * 0.25f, 0.6f), spawnAmt);
-                    float w = Mathf.Max(strikeu, spawnAmt);
+                    float w = Mathf.Max(strike, spawnAmt);
                     // Blending starts from the resting foot position so a small weight only nudges
                     // the limb off its rest pose.
                     Vector3 neutral = Rig.LocalPositions[0] + L.Neutral + Vector3.up * L.Sole;

@@ -122,13 +122,13 @@ namespace BrateNo
             // Tier is taken from at least rank 1, so a flash that plays with no level still has a
             // look.
             int tier = KitchenLooks.Tier(Mathf.Max(1, HolyLevel));
-            Vector3 aproOn = LadlePosition();
+            Vector3 ladleAt = LadlePosition();
             Color halo = KitchenLooks.Halo(tier);
-            Fx.Burst(FxKind.Spark, aproOn, Color.Lerp(halo, Color.white, 0.3f),
+            Fx.Burst(FxKind.Spark, ladleAt, Color.Lerp(halo, Color.white, 0.3f),
                 8 + 3 * tier, 3f + 0.5f * tier, 0.09f + 0.015f * tier, 0.3f, 0.08f);
-            Fx.Burst(FxKind.Puff, aproOn, halo, 2 + tier / 2, 0.8f,
+            Fx.Burst(FxKind.Puff, ladleAt, halo, 2 + tier / 2, 0.8f,
                 0.3f + 0.06f * tier, 0.22f, 0.04f);
-            if (tier >= 3) Fx.Ring(aproOn, halo, 0.35f + 0.1f * tier, 12 + 2 * tier, 0.12f);
+            if (tier >= 3) Fx.Ring(ladleAt, halo, 0.35f + 0.1f * tier, 12 + 2 * tier, 0.12f);
             if (kit != null) kit.FlareHalo(0.6f + 0.1f * tier);
             Sfx.Play(SfxId.Ding, 0.07f + 0.01f * tier, pitch: 1.75f, pitchJitter: 0.08f);
         }
@@ -363,8 +363,8 @@ namespace BrateNo
             {
                 // The arc end is pushed out to 0.6–1.1 of the splash radius, in a random flat
                 // direction.
-                Vector2 littl = UnityEngine.Random.insideUnitCircle.normalized * r * UnityEngine.Random.Range(0.6f, 1.1f);
-                ZapArc.Play(p + Vector3.up * 0.15f, p + new Vector3(littl.x, 0.1f, littl.y),
+                Vector2 reach = UnityEngine.Random.insideUnitCircle.normalized * r * UnityEngine.Random.Range(0.6f, 1.1f);
+                ZapArc.Play(p + Vector3.up * 0.15f, p + new Vector3(reach.x, 0.1f, reach.y),
                     hum, 0.12f, 0.04f + 0.01f * band);
             }
             Fx.Burst(FxKind.Spark, p + Vector3.up * 0.2f, hum, 4 + 2 * band, 4f, 0.07f, 0.25f, r * 0.3f);

@@ -824,11 +824,11 @@ namespace BrateNo
         Piece BuildHotRodSaint()
         {
             var b = new Builder(this);
-            var halow = b.Glow(Hex(0xFFE27A));
+            var haloGlow = b.Glow(Hex(0xFFE27A));
             halo = b.Pivot(rig.Neck, "Halo", new Vector3(0f, 1.3f, 0f), Vector3.zero);
             haloRest = halo.localPosition;
             var viz = b.Local(halo, "Halo");
-            viz.Ring(Vector3.zero, 1, 8f, 0.8f, halow, 1f);
+            viz.Ring(Vector3.zero, 1, 8f, 0.8f, haloGlow, 1f);
             for (int k = 0; k < 4; k++)                    // quadrant studs
             {
                 float a = k * 90f * Mathf.Deg2Rad;
@@ -1335,7 +1335,7 @@ namespace BrateNo
         {
             tier = Mathf.Clamp(tier, 1, 5);
             // Tier 5 swaps the carapace, fuel stripes and studs to brass, blood red and bone.
-            bool tite = tier >= 5;        // the reward: brass
+            bool topTier = tier >= 5;        // the reward: brass
             bool roman = tier == 4;       // tier 4: blue trim
 
             // These colours are marked as glow in the grid's palette before any voxel uses them,
@@ -1343,14 +1343,14 @@ namespace BrateNo
             foreach (var glow in new[] { VentGlow, HeatGlow, CoilBlue, EmberGold, EyeGlow })
                 g.Palette.MarkGlow(glow);
             // Below tier 5 the left cannon is orange and the right one is armour green.
-            var armour = tite ? Brass : sx < 0 ? Orange : Armor;
+            var armour = topTier ? Brass : sx < 0 ? Orange : Armor;
             g.Prism(-4, -3, -5, 4, 3, 3, armour);             // carapace...
-            g.Box(-3, 3, -5, 3, 3, 3, tite ? BrassDark : sx < 0 ? Shade(Orange, -2) : ArmorDark); // ...and its ridge
+            g.Box(-3, 3, -5, 3, 3, 3, topTier ? BrassDark : sx < 0 ? Shade(Orange, -2) : ArmorDark); // ...and its ridge
             for (int y = -2; y <= 2; y++)                  // fuel row on the outer face
                 for (int z = -4; z <= 2; z++)
-                    g.Set(sx * 4, y, z, (z - y & 2) == 0 ? (tite ? Blood : Sticker) : Darker);
+                    g.Set(sx * 4, y, z, (z - y & 2) == 0 ? (topTier ? Blood : Sticker) : Darker);
             for (int z = -4; z <= 2; z += 2)
-                g.Set(0, 4, z, tite ? Bone : Steel);
+                g.Set(0, 4, z, topTier ? Bone : Steel);
             g.Line(new Vector3(0, -3, -10), new Vector3(0, -3, -5), 0.6f, Darker);   // underside strut
             switch (tier)
             {
@@ -1455,7 +1455,7 @@ namespace BrateNo
             // Rear hem: fuel red, blue on tier 4, with banding.
             var hem = roman ? PlateBlue : FuelRed;
             var hemDark = roman ? PlateBlueDark : FuelRedDark;
-            var band = roman ? CoilBlue : tite ? Brass : Sticker;
+            var band = roman ? CoilBlue : topTier ? Brass : Sticker;
             // Tiers 1 and 2 carry a single hem tank. Tier 2's is wider (3 against 2.2) and has a
             // second band.
             if (tier <= 2)
@@ -1476,13 +1476,13 @@ namespace BrateNo
                     g.CylZ(side * 2.5f, 0f, 2.2f, -11, -6, hem);
                     g.CylZ(side * 2.5f, 0f, 2.2f, -8, -8, band);
                     g.CylZ(side * 2.5f, 0f, 2.2f, -11, -11, hemDark);
-                    g.Set(side * 2, 3, -7, tite ? Bone : Steel);
+                    g.Set(side * 2, 3, -7, topTier ? Bone : Steel);
                 }
                 g.Box(-2, -2, -12, 2, 2, -12, Darker);       // back plate between them
             }
             // Eye lamp on the back face.
             var eye = new[] { "..X..", ".XX..", ".XYX.", "XYYYX", ".XXX." };
-            var clamp = roman ? CoilBlue : tite ? EmberGold : Flame2;
+            var clamp = roman ? CoilBlue : topTier ? EmberGold : Flame2;
             var eyec = roman ? Frost : Flame3;
             for (int r = 0; r < eye.Length; r++)
                 for (int c = 0; c < 5; c++)

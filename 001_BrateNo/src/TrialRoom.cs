@@ -69,12 +69,12 @@ namespace BrateNo
         {
             get
             {
-                float slayn = Slain;
+                float progress = Slain;
                 if (alive != null)
                     for (int i = 0; i < alive.Length; i++)
                         if (!slain[i] && alive[i] != null && alive[i].IsAlive)
-                            slayn += 0.5f * (1f - Mathf.Clamp01(alive[i].Health / Mathf.Max(1f, alive[i].MaxHealth))) / Mathf.Max(1, Count);
-                return Mathf.Clamp01(slayn / Mathf.Max(1, Count));
+                            progress += 0.5f * (1f - Mathf.Clamp01(alive[i].Health / Mathf.Max(1f, alive[i].MaxHealth))) / Mathf.Max(1, Count);
+                return Mathf.Clamp01(progress / Mathf.Max(1, Count));
             }
         }
 
