@@ -1,4 +1,3 @@
-using VelraLia;
 using UnityEngine;
 
 namespace BrateNo
