@@ -365,8 +365,7 @@ namespace BrateNo
                 eased[key] = v;
             }
             // Smoothstep of the linear value, e.g. v = 0.25 gives 0.15625 and v = 0.5 gives 0.5.
-            float e = v * v * (3 - 2 * v);
-            return e;
+            return v * v * (3 - 2 * v);
         }
 
 

@@ -54,8 +54,7 @@ namespace UnityEngine
         public int MoveKey(int index, Keyframe key)
         {
             m_Keys.RemoveAt(index);
-            int at = AddKey(key);
-            return at;
+            return AddKey(key);
         }
 
         public void RemoveKey(int index) => m_Keys.RemoveAt(index);
