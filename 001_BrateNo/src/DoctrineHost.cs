@@ -133,17 +133,17 @@ namespace BrateNo
         /// <summary>
         /// Push grows linearly with radius: a radius of 3 gives a push of 9.
         /// </summary>
-        static float BurstPushOf(float radius) => 9f*radius/3f;
+        static float BurstPushOf(float radius) => Doctrines.BurstPush*radius/3f;
         void TickAbility(float dt)
         {
             runTime+=dt;
             Vector3 foot=Player.Position, at=foot+Vector3.down*0.9f;
-            // The distance is measured flat on the ground, so a trail piece drops about every 1.4
-            // units travelled.
-            if(Form.Trail!=null){ Vector3 step=foot-lastDrop; step.y=0f; if(step.sqrMagnitude>=1.4f*1.4f){ lastDrop=foot; Form.Trail(this,at); } }
+            // The distance is measured flat on the ground, so a trail piece drops about every
+            // TrailSpacing units travelled.
+            if(Form.Trail!=null){ Vector3 step=foot-lastDrop; step.y=0f; if(step.sqrMagnitude>=Doctrines.TrailSpacing*Doctrines.TrailSpacing){ lastDrop=foot; Form.Trail(this,at); } }
             // The run ends once the dash is over, after at least 0.1s, or at 0.9s at the latest.
             // End then gets the ability's start point and the current foot position.
-            if(runTime> .1f&&!Player.Controller.IsDashing||runTime>=.9f){ running=false; Form.End?.Invoke(this,start,foot); }
+            if(runTime> .1f&&!Player.Controller.IsDashing||runTime>=Doctrines.EndWait){ running=false; Form.End?.Invoke(this,start,foot); }
         }
 
         // ---------------------------------------------------------------
