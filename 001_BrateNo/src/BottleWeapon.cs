@@ -660,7 +660,7 @@ namespace BrateNo
             // The outward leg takes its share of the 0.45 s return by distance: 3 m out of 6 m
             // total flies 0.225 s.
             shot.Relaunch(aim,
-                0.45f * outward / Mathf.Max(0.1f, outward + inward),
+                ReturnFlight * outward / Mathf.Max(0.1f, outward + inward),
                 0.7f + 0.05f * outward);
             return true;
         }
@@ -674,16 +674,16 @@ namespace BrateNo
             // instead.
             if (patch != null && patch.isActiveAndEnabled)
             {
-                patch.TopUp(1.5f);
+                patch.TopUp(PatchTopUp);
                 LastPatch = patch;
-                Shatter(patch.transform.position, patch.Radius, Damage * 0.5f, false, critBonus, 0f,
+                Shatter(patch.transform.position, patch.Radius, Damage * PatchShare, false, critBonus, 0f,
                     shot, 0.5f);
                 Fx.Burst(FxKind.Spark, patch.transform.position + Vector3.up * 0.2f, new Color(1f, 0.9f, 0.6f),
                     6, 3f, 0.08f, 0.3f, patch.Radius * 0.5f);
             }
             else
             {
-                Shatter(p, 1.2f * AreaMultiplier, Damage * 0.35f, false, critBonus, 0.75f, shot, 0.5f);
+                Shatter(p, LooseRadius * AreaMultiplier, Damage * LooseShare, false, critBonus, 0.75f, shot, 0.5f);
             }
             shot.Via = null;
 
@@ -696,14 +696,14 @@ namespace BrateNo
             shot.Follow = hand;
             shot.Relaunch(hand.position, back, 0.8f);
             var anim = kit != null ? kit.ModelAnimator : null;
-            if (anim != null) anim.Throw(true, -150f, back + 0.12f);
+            if (anim != null) anim.Throw(true, -150f, back + CatchHold);
             return true;
         }
 
         // The bottle is caught: a little buzz, and the popup at most every four seconds.
         private void Catch(BottleShot shot)
         {
-            if (kit != null) kit.AddBuzz(0.02f);
+            if (kit != null) kit.AddBuzz(CatchBuzz);
             Fx.Burst(FxKind.Spark, shot.transform.position, new Color(1f, 0.9f, 0.5f),
                 4, 2f, 0.06f, 0.25f, 0.1f);
             Sfx.Play(SfxId.Click, 0.35f, 1.5f);

@@ -291,7 +291,7 @@ namespace BrateNo
                     // The vertical part is forced up so the flourish arcs never dive into the
                     // ground.
                     dir.y = Mathf.Abs(dir.y);
-                    ZapArc.Play(pot, pot + dir * (FlareShare + 0.15f * band), hum, 0.14f, 0.04f + 0.01f * band);
+                    ZapArc.Play(pot, pot + dir * (0.6f + 0.15f * band), hum, 0.14f, 0.04f + 0.01f * band);
                 }
                 // One arc from the pot to the rig's tray point; rigs without
                 // a model do nothing.
@@ -467,7 +467,7 @@ namespace BrateNo
             // Spray drops per serving shrink as globs are added. One glob throws 4 drops, three
             // globs throw 2 each, and five or more throw 1, so there is always at least one drop
             // beside every serving.
-            int spray = Mathf.Clamp(5 - count, 1, 4);
+            int spray = Mathf.Clamp(5 - count, 1, SprayDrops);
             for (int i = 0; i < count; i++)
             {
                 // When there are more globs than targets, the indices wrap, and later globs pick
