@@ -12,8 +12,7 @@ namespace BrateNo
         // --- Copper Ox (MaxHealth) ---------------------------------------
         public const int FirstBreak = 3;
         /// <summary>
-        /// The tier thresholds. The code below uses the literals 3 and 6 directly, so changing
-        /// these values also needs those literals changed.
+        /// The tier thresholds.
         /// </summary>
         public const int SecondBreak = 6;
         public const float OxShieldPulseRadius = 4f;
@@ -126,44 +125,44 @@ namespace BrateNo
         // --- Readers -----------------------------------------------------
 
         /// <summary>Hare at 6: trails thicken at full Momentum.</summary>
-        public static bool TrailBoost { get { return At(StatType.MoveSpeed, 6) && Instance.momentum >= 0.199f; } }
+        public static bool TrailBoost { get { return At(StatType.MoveSpeed, SecondBreak) && Instance.momentum >= 0.199f; } }
 
         /// <summary>Gale. Extra summon and carrier cap.</summary>
-        public static int CarrierCapBonus { get { return (At(StatType.ProjectileCount, 3) ? 1 : 0) + Capstones.SwarmCapBonus; } }
+        public static int CarrierCapBonus { get { return (At(StatType.ProjectileCount, FirstBreak) ? 1 : 0) + Capstones.SwarmCapBonus; } }
 
         /// <summary>Gale at 6. One more pierce, bounce or hit.</summary>
-        public static int CarrierHitBonus { get { return At(StatType.ProjectileCount, 6) ? 1 : 0; } }
+        public static int CarrierHitBonus { get { return At(StatType.ProjectileCount, SecondBreak) ? 1 : 0; } }
 
         /// <summary>Glass Cloak. Projectile range multiplier.</summary>
-        public static float ProjectileRange { get { return At(StatType.ProjectileSpeed, 3) ? GaleRange : 1f; } }
+        public static float ProjectileRange { get { return At(StatType.ProjectileSpeed, FirstBreak) ? GaleRange : 1f; } }
 
         /// <summary>Glass Cloak at 6. Homing projectiles.</summary>
-        public static bool ProjectilesHome { get { return At(StatType.ProjectileSpeed, 6); } }
+        public static bool ProjectilesHome { get { return At(StatType.ProjectileSpeed, SecondBreak); } }
 
         /// <summary>Venom Howl. Status clouds spread as they linger.</summary>
-        public static bool CloudsSpread { get { return At(StatType.Area, 3); } }
+        public static bool CloudsSpread { get { return At(StatType.Area, FirstBreak); } }
 
         /// <summary>Venom Howl at 6. Clouds of one kind merge.</summary>
-        public static bool CloudsMerge { get { return At(StatType.Area, 6); } }
+        public static bool CloudsMerge { get { return At(StatType.Area, SecondBreak); } }
 
         /// <summary>Falcon's Eye. Faster pickup pull.</summary>
-        public static float PickupPull { get { return At(StatType.PickupRange, 3) ? HungerPull : 1f; } }
+        public static float PickupPull { get { return At(StatType.PickupRange, FirstBreak) ? HungerPull : 1f; } }
 
         /// <summary>Raven's Gift. Statuses hang on longer.</summary>
-        public static float StatusDuration { get { return At(StatType.Luck, 3) ? RavenDuration : 1f; } }
+        public static float StatusDuration { get { return At(StatType.Luck, FirstBreak) ? RavenDuration : 1f; } }
 
         /// <summary>Raven's Gift at 6. Reactions sometimes go off twice.</summary>
-        public static bool ReactionTwice { get { return At(StatType.Luck, 6) && Random.value < RavenTwice; } }
+        public static bool ReactionTwice { get { return At(StatType.Luck, SecondBreak) && Random.value < RavenTwice; } }
 
         /// <summary>Crits set reactions off through their cooldown.</summary>
-        public static bool CritsIgnoreCooldown { get { return At(StatType.CritChance, 6); } }
+        public static bool CritsIgnoreCooldown { get { return At(StatType.CritChance, SecondBreak); } }
 
         /// <summary>Gilt Wing. Attack speed also speeds the player's ability,
         /// at half rate from 3 stacks and at full rate from 6.</summary>
         public static float AbilitySpeed(PlayerStats s)
         {
-            if (s == null || !At(StatType.AttackSpeed, 3)) return 1f;
-            float k = At(StatType.AttackSpeed, 6) ? 1f : FrenzyAbilityHalf;
+            if (s == null || !At(StatType.AttackSpeed, FirstBreak)) return 1f;
+            float k = At(StatType.AttackSpeed, SecondBreak) ? 1f : FrenzyAbilityHalf;
             // Scales attack speed's bonus over 1 by k, floored at 0.1. For example, attack speed
             // 1.4 at half rate gives 1.2; at full rate it gives 1.4.
             return Mathf.Max(0.1f, 1f + (s.Get(StatType.AttackSpeed) - 1f) * k);
@@ -177,7 +176,7 @@ namespace BrateNo
             var me = Instance;
             if (me == null) return 1;
             int hits = 1;
-            if (me.stacks[(int)StatType.Damage] >= 3)
+            if (me.stacks[(int)StatType.Damage] >= FirstBreak)
             {
                 // The counter only advances while Crimson Maw is active. Every 5th hit deals +50%,
                 // and at 6 stacks it applies its status twice.
@@ -185,12 +184,12 @@ namespace BrateNo
                 {
                     me.wrathHits = 0;
                     amount *= 1f + WrathBonus;
-                    if (me.stacks[(int)StatType.Damage] >= 6) hits = 2;
+                    if (me.stacks[(int)StatType.Damage] >= SecondBreak) hits = 2;
                 }
             }
             // A crit with 3 Crit Chance stacks also forces two applications, whatever Wrath
             // decided.
-            if (crit && me.stacks[(int)StatType.CritChance] >= 3) hits = 2;
+            if (crit && me.stacks[(int)StatType.CritChance] >= FirstBreak) hits = 2;
             return hits;
         }
 
@@ -254,9 +253,9 @@ namespace BrateNo
         {
             // From 3 stacks, each kill restarts a 3 s window in which Update adds a second dose of
             // regen, doubling it.
-            if (stacks[(int)StatType.HealthRegen] >= 3) leechUntil = Time.time + LeechKillWindow;
+            if (stacks[(int)StatType.HealthRegen] >= FirstBreak) leechUntil = Time.time + LeechKillWindow;
             // From 6 stacks a kill heals 1% of max HP, at most once every 0.5 s.
-            if (stacks[(int)StatType.HealthRegen] >= 6 && Time.time >= leechReady)
+            if (stacks[(int)StatType.HealthRegen] >= SecondBreak && Time.time >= leechReady)
             {
                 leechReady = Time.time + LeechKillHealCooldown;
                 player.Health.Heal(player.Health.Max * LeechKillHeal, false, true);
@@ -267,18 +266,18 @@ namespace BrateNo
         {
             // The backlash is 1.5 × the armor PlayerHealth.UsefulArmor returns × the Damage stat.
             // For example, 4 useful armor at Damage 1 deals 6.
-            if (attacker == null || !attacker.IsAlive || stacks[(int)StatType.Armor] < 3) return;
+            if (attacker == null || !attacker.IsAlive || stacks[(int)StatType.Armor] < FirstBreak) return;
             float armor = PlayerHealth.UsefulArmor(stats.Get(StatType.Armor));
             if (armor <= 0f) return;
             using (ElementContext.Quiet())
                 attacker.TakeDamage(armor * IronRetaliationPerArmor * stats.Get(StatType.Damage),
                     false, Vector3.zero, EquipmentDamage.Equipment);
-            if (stacks[(int)StatType.Armor] >= 6 && attacker.IsAlive) attacker.Slow(IronSlow, IronSlowSeconds);
+            if (stacks[(int)StatType.Armor] >= SecondBreak && attacker.IsAlive) attacker.Slow(IronSlow, IronSlowSeconds);
         }
 
         void OnOverheal(float excess)
         {
-            if (stacks[(int)StatType.MaxHealth] < 3) return;
+            if (stacks[(int)StatType.MaxHealth] < FirstBreak) return;
             // Ox overheal does nothing while Medical Tape is owned: it turns excess healing into a shield itself.
             if (EquipmentCombat.Has(EquipmentId.MedicalTape)) return;
             EquipmentCombat.Inventory?.AddShield(excess);
@@ -286,7 +285,7 @@ namespace BrateNo
 
         void OnLevel(int level)
         {
-            if (stacks[(int)StatType.XpGain] >= 3) player.Health.Heal(player.Health.Max * MemoryHeal, true, true);
+            if (stacks[(int)StatType.XpGain] >= FirstBreak) player.Health.Heal(player.Health.Max * MemoryHeal, true, true);
         }
 
         void Update()
@@ -303,7 +302,7 @@ namespace BrateNo
                 if (regen > 0f) player.Health.Regenerate(regen * dt);
             }
 
-            if (stacks[(int)StatType.MoveSpeed] >= 3)
+            if (stacks[(int)StatType.MoveSpeed] >= FirstBreak)
             {
                 Vector3 v = player.Controller.Velocity;
                 bool running = new Vector2(v.x, v.z).magnitude >= HareMinSpeed;
@@ -319,7 +318,7 @@ namespace BrateNo
             bool shielded = inv != null && inv.Shield > 0f;
             // Fires once, on the frame the shield drops from above 0 to none, and only at 6 Max
             // Health stacks.
-            if (hadShield && !shielded && stacks[(int)StatType.MaxHealth] >= 6)
+            if (hadShield && !shielded && stacks[(int)StatType.MaxHealth] >= SecondBreak)
                 Shove(OxShieldPulseRadius, OxShieldPulsePush, 0f, new Color(0.7f, 0.85f, 1f));
             hadShield = shielded;
 
@@ -329,7 +328,7 @@ namespace BrateNo
             {
                 // A landing counts only after at least 0.35 s in the air, which stops small hops
                 // from triggering the shockwave.
-                if (!wasGrounded && airTime >= BatMinAir && stacks[(int)StatType.ExtraJumps] >= 3)
+                if (!wasGrounded && airTime >= BatMinAir && stacks[(int)StatType.ExtraJumps] >= FirstBreak)
                     Shove(BatRadius, BatPush, BatDamage * stats.Get(StatType.Damage), new Color(0.6f, 0.5f, 0.8f));
                 airTime = 0f;
             }
