@@ -1287,7 +1287,7 @@ namespace BrateNo
         {
             // Any tier outside 1..5 is clamped. Muzzle and throat depths then follow MouthOf and
             // ThroatOf for that tier.
-            cannonTier = Mathf.Clamp(tier, 1, 5);
+            cannonTier = Mathf.Clamp(tier, 1, CannonTiers);
             for (int s = 0; s < 2; s++)
             {
                 for (int t = 1; t <= 5; t++)

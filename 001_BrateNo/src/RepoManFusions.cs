@@ -522,7 +522,7 @@ namespace BrateNo
                 }
                 Fx.Ring(pos + Vector3.up * 0.1f, StatusTuning.HolyColor, 3f, 28, 0.4f);
                 // Damage is the level power times 1.6 over a 3-unit radius, with a push of 12.
-                AreaHits.Damage(Stats, pos, 3f, LevelPower(25f, 10f) * ColumnShare, ColumnPush, null, false, EquipmentDamage.Other, null, Element.Holy);
+                AreaHits.Damage(Stats, pos, ColumnRadius, LevelPower(25f, 10f) * ColumnShare, ColumnPush, null, false, EquipmentDamage.Other, null, Element.Holy);
             }
 
             public override void OnTick(float dt)
