@@ -55,13 +55,13 @@ public static class CoopMenus
     /// never see the shield run out there.
     /// </summary>
     public static float ShieldLeft(GameState s)
-        => Timed(s) ? Mathf.Max(0f, 15f - (Time.unscaledTime - shieldFrom)) : float.PositiveInfinity;
+        => Timed(s) ? Mathf.Max(0f, Coop.MenuShieldSeconds - (Time.unscaledTime - shieldFrom)) : float.PositiveInfinity;
 
     /// Seconds left to pick an upgrade card; time spent frozen by a team pause does not count.
     public static float CardsLeft(GameManager gm)
         => gm.State != GameState.LevelUp || gm.Pack.Opening || gm.RevealIndex >= 0 || gm.Choices.Count == 0
             ? float.PositiveInfinity
-            : 20f - (Time.unscaledTime - CardKey(gm) - (CardKey(gm) == cardKey ? cardHeld : 0f));
+            : Coop.CardSeconds - (Time.unscaledTime - CardKey(gm) - (CardKey(gm) == cardKey ? cardHeld : 0f));
 
     public static void OnStateChanged(GameState was, GameState now)
     {
@@ -69,7 +69,7 @@ public static class CoopMenus
         bool leaving = Timed(was), entering = Timed(now);
         // Re-entering a timed menu within 5 seconds of leaving it resumes the elapsed shield time,
         // so hopping out and back in does not restart the 15 seconds.
-        if (entering && !leaving) shieldFrom = t - (t - leftAt < 5f ? carried : 0f);
+        if (entering && !leaving) shieldFrom = t - (t - leftAt < Coop.MenuRejoinSeconds ? carried : 0f);
         // Stores how much shield time was used so a quick re-entry can continue from it.
         if (leaving && !entering) { carried = t - shieldFrom; leftAt = t; }
         // Only the jump from play into any menu counts as entering, so moving between menus keeps
@@ -84,9 +84,9 @@ public static class CoopMenus
         CoopSession s = Coop.Session;
         // Grace needs at least 0.75 seconds in the menu and no grace in the last 6 seconds, so
         // quick menu taps cannot chain invulnerability; a downed player gets none.
-        if (p == null || s == null || s.LocalDowned || t - enteredAt < 0.75f || t < nextGrace) return;
-        nextGrace = t + 6f;
-        p.Health.GrantInvulnerability(1.5f);
-        CoopRevive.Shove(p.Position, 4f, 18f, Coop.SlotColor(s.LocalId));
+        if (p == null || s == null || s.LocalDowned || t - enteredAt < Coop.MenuGraceAfter || t < nextGrace) return;
+        nextGrace = t + Coop.MenuGraceCooldown;
+        p.Health.GrantInvulnerability(Coop.MenuGrace);
+        CoopRevive.Shove(p.Position, Coop.MenuShoveRadius, Coop.MenuShove, Coop.SlotColor(s.LocalId));
     }
 }

@@ -168,19 +168,19 @@ namespace BrateNo
                 {
                     // One reviver fills the bar in 4 seconds. Each extra reviver adds half a rate:
                     // with two it takes 4 / 1.5 ≈ 2.67 seconds, with three 2 seconds.
-                    ReviveProgress = Mathf.Min(1f, ReviveProgress + dt / 4f * (1f + 0.5f * (standing - 1)));
+                    ReviveProgress = Mathf.Min(1f, ReviveProgress + dt / Coop.ReviveSeconds * (1f + 0.5f * (standing - 1)));
                 }
                 else
                 {
                     // With no one standing over us, progress drains at 10% a second, so a full bar
                     // lasts 10 seconds.
-                    ReviveProgress = Mathf.Max(0f, ReviveProgress - dt * 0.1f);
+                    ReviveProgress = Mathf.Max(0f, ReviveProgress - dt * Coop.ReviveDrain);
                 }
 
                 if (ReviveProgress >= 1f)
                 {
-                    Revive(0.4f);
-                    me.Health.GrantInvulnerability(3f);
+                    Revive(Coop.ReviveHealth);
+                    me.Health.GrantInvulnerability(Coop.ReviveGrace);
                     CoopRevive.GetUp(me);
                 }
                 else if (RespawnIn <= 0f)
@@ -227,7 +227,7 @@ namespace BrateNo
                 downs = 0;
             }
             // The wait grows with each knockdown in the same run: 30 seconds, then 45, then 60.
-            respawnAt = Time.unscaledTime + 30f + 15f * downs;
+            respawnAt = Time.unscaledTime + Coop.RespawnSeconds + Coop.RespawnPerDown * downs;
             downs++;
             Sfx.Play(SfxId.Shriek, 0.5f, 0.7f, 0f);
             if (Player.Instance != null) CoopRevive.Knockdown(Player.Instance);
@@ -271,7 +271,7 @@ namespace BrateNo
             }
             // Lifted 0.3 above the chosen spot and turned to face the teammate's heading.
             me.Controller.Teleport(dest + Vector3.up * 0.3f, best.Avatar.transform.eulerAngles.y);
-            Revive(1f, "BACK IN THE FIGHT");
+            Revive(Coop.RespawnHealth, "BACK IN THE FIGHT");
             me.Health.GrantInvulnerability(3f);
             CoopRevive.GetUp(me);
         }

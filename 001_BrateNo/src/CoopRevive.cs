@@ -43,7 +43,7 @@ namespace BrateNo
             Vector3 d = who - body;
             // A height difference of 2.5 m or more never counts, whatever the horizontal distance.
             if (Mathf.Abs(d.y) >= 2.5f) return false;
-            return new Vector2(d.x, d.z).sqrMagnitude < 12.25f;    // 3.5m
+            return new Vector2(d.x, d.z).sqrMagnitude < Coop.ReviveRadius * Coop.ReviveRadius;
         }
 
         // ---------------------------------------------------------------- the shove
@@ -68,13 +68,13 @@ namespace BrateNo
             LevelUpRing.Spawn(c + Vector3.down * 0.75f, radius, color);
         }
 
-        public static void GetUp(Player me) => Shove(me.Position, 5f, 24f, Up);
+        public static void GetUp(Player me) => Shove(me.Position, Coop.ReviveShoveRadius, Coop.ReviveShove, Up);
 
         /// <summary>Hitting the floor pushes back everything within eight metres, with dust, a camera shake and
         /// a thud.</summary>
         public static void Knockdown(Player me)
         {
-            Shove(me.Position, 8f, 36f, Down);
+            Shove(me.Position, Coop.KnockdownRadius, Coop.KnockdownShove, Down);
             Fx.Burst(FxKind.Puff, me.Position + Vector3.down * 0.6f, new Color(0.3f, 0.26f, 0.24f), 18, 7f, 0.5f, 0.9f, 1f);
             ThirdPersonCamera.Shake(0.35f);
             Sfx.Play(SfxId.Thud, 0.8f, 0.7f, 0f);
@@ -83,7 +83,7 @@ namespace BrateNo
         /// <summary>A teammate's knockdown seen from here: just the ring effect.</summary>
         public static void KnockdownSeen(Vector3 at)
         {
-            LevelUpRing.Spawn(at + Vector3.down * 0.75f, 8f, Down);
+            LevelUpRing.Spawn(at + Vector3.down * 0.75f, Coop.KnockdownRadius, Down);
         }
 
         // ---------------------------------------------------------------- health-side queries
@@ -101,7 +101,7 @@ namespace BrateNo
                 foreach (CoopPlayer p in s.Players)
                 {
                     if (p.Local || p.Avatar == null || !p.HasState || !p.State.IsDowned) continue;
-                    if (Over(me.Position, p.Avatar.transform.position)) return 0.5f;
+                    if (Over(me.Position, p.Avatar.transform.position)) return Coop.ReviverDamage;
                 }
                 return 1f;
             }
