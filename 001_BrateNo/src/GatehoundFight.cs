@@ -194,7 +194,7 @@ namespace BrateNo
                     float a = this.TargetFlat();
                     // Breath needs at least 3 units of room, so it never fires point blank, and
                     // reaches out to the 12 m lane length plus 2.
-                    return a > 3f && a < 12f * this.Scale + 2f;
+                    return a > 3f && a < BreathLength * this.Scale + 2f;
                 }
             };
             howl = new BossMove
@@ -207,7 +207,7 @@ namespace BrateNo
                 weight = 5f,
                 begin = HowlUp,
                 landed = HowlLanded,
-                allowed = () => this.fightTime > 8f && Alive(this.pack) < 2
+                allowed = () => this.fightTime > FirstHowl && Alive(this.pack) < 2
             };
             moves.Add(bite);
             moves.Add(breath);
@@ -376,9 +376,9 @@ namespace BrateNo
             // Only one breakable part exists at a time: the head that just took over replaces the
             // last one.
             an.ClearParts();
-            // Head life is 2.5% of max health, matching InterruptShare; at 2000 max health one
+            // Head life is InterruptShare (2.5%) of max health; at 2000 max health one
             // head breaks after 50 damage.
-            headPart = an.AddPart(HeadName[head].ToLowerInvariant() + " head", HeadPoint(head), Owner.MaxHealth * 0.025f);
+            headPart = an.AddPart(HeadName[head].ToLowerInvariant() + " head", HeadPoint(head), Owner.MaxHealth * InterruptShare);
         }
 
         private void EndAct()
@@ -406,8 +406,8 @@ namespace BrateNo
             // A short rest and 1.1 s hold leave the player a free window inside the 1.6 s
             // exposure.
             rest = 0.6f;
-            // Exposes the body for 1.6 s at ×1.3 damage, the RecoilSeconds and RecoilMult values.
-            Owner.Anatomy.Expose(1.6f, 1.3f);
+            // Exposes the body for RecoilSeconds (1.6 s) at RecoilMult (×1.3) damage.
+            Owner.Anatomy.Expose(RecoilSeconds, RecoilMult);
             Callout((move == 2) ? "THE HOWL IS CHOKED OFF" : "THE " + HeadName[head] + " HEAD RECOILS", Call, 2.2f);
             Sfx.Play(SfxId.Shriek, 0.8f, 0.75f, 0.05f);
             Fx.Burst(FxKind.Spark, at, Ember, 24, 8f, 0.22f, 0.5f, 0.4f);
@@ -473,8 +473,8 @@ namespace BrateNo
             Vector3 dir = TowardTarget(out float distance);
             // The bite lands 3 to 5.5 m of scale ahead: a player too close still gets hit at 3,
             // and one out of reach is met at 5.5.
-            Vector3 strike = feet + dir * UnityEngine.Mathf.Clamp(distance, 3f * this.Scale, 5.5f * this.Scale);
-            act.Add(Circle(strike, 2.2f * this.Scale, Limb(0, head), 0f));
+            Vector3 strike = feet + dir * UnityEngine.Mathf.Clamp(distance, BiteNear * this.Scale, BiteReach * this.Scale);
+            act.Add(Circle(strike, BiteRadius * this.Scale, Limb(0, head), 0f));
             if (!raging)
             {
                 return;
@@ -493,9 +493,9 @@ namespace BrateNo
             // and kept at the first strike's height.
             Vector3 aim = strike + Vector3.Cross(Vector3.up, dir) * side * 3.5f * this.Scale - feet;
             aim.y = 0f;
-            aim = feet + Vector3.ClampMagnitude(aim, 5.5f * this.Scale) + Vector3.up * (strike.y - feet.y);
+            aim = feet + Vector3.ClampMagnitude(aim, BiteReach * this.Scale) + Vector3.up * (strike.y - feet.y);
             // Lands 0.4 s after the first, so the double bite can be dodged in turn.
-            act.Add(Circle(aim, 2.2f * this.Scale, Limb(0, second), 0.4f));
+            act.Add(Circle(aim, BiteRadius * this.Scale, Limb(0, second), 0.4f));
         }
 
         private void Breathe()
@@ -507,19 +507,19 @@ namespace BrateNo
             Vector3 start = Owner.FeetPosition + dir * (Owner.Radius * 0.8f);
             float side = head switch
             {
-                2 => 35f,
-                0 => -35f,
-                _ => (UnityEngine.Random.value < 0.5f) ? (-35f) : 35f,
+                2 => BreathSpread,
+                0 => -BreathSpread,
+                _ => (UnityEngine.Random.value < 0.5f) ? (-BreathSpread) : BreathSpread,
             };
             float stagger = raging ? 0.28f : 0.35f;
             for (int lane = 0; lane < 3; lane++)
             {
                 // Three lanes 35° apart, starting on the head's side and stepping across: the
                 // right head sweeps 35°, 0°, −35°.
-                Vector3 spoke = Quaternion.Euler(0f, side - UnityEngine.Mathf.Sign(side) * 35f * lane, 0f) * dir;
+                Vector3 spoke = Quaternion.Euler(0f, side - UnityEngine.Mathf.Sign(side) * BreathSpread * lane, 0f) * dir;
                 // Each lane fires a stagger later, so the fire sweeps across instead of striking
                 // at once; raging shortens the gap.
-                Strike column = Lane(start, start + spoke * 12f * this.Scale, 1.5f * this.Scale, false, lane * stagger);
+                Strike column = Lane(start, start + spoke * BreathLength * this.Scale, BreathHalfWidth * this.Scale, false, lane * stagger);
                 column.limb = Limb(1, head);
                 act.Add(column);
             }
@@ -545,7 +545,7 @@ namespace BrateNo
         {
             int head = TakeHead();
             StartAct(head, 2);
-            act.Add(Circle(Owner.FeetPosition, 4.5f * this.Scale, Limb(2, head), 0f));
+            act.Add(Circle(Owner.FeetPosition, HowlRadius * this.Scale, Limb(2, head), 0f));
         }
 
         private void HowlLanded(Strike s)
