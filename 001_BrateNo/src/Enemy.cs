@@ -417,8 +417,8 @@ namespace BrateNo
             flyVelocity = Vector3.zero;
             flyTimer = flyRetarget = 0f;
             flyNextAttack = Time.time + UnityEngine.Random.Range(1.2f, 2.6f);
-            flyRange = UnityEngine.Random.Range(2.6f, 6.5f);
-            flyHeight = UnityEngine.Random.Range(1.3f, 2.8f);
+            flyRange = UnityEngine.Random.Range(FlySwarm.HoverMin, FlySwarm.HoverMax);
+            flyHeight = UnityEngine.Random.Range(FlySwarm.HoverLow, FlySwarm.HoverHigh);
             flyChained = false;
             // Keep the spawn bearing, so same-frame flies fan out instead of stacking.
             Vector3 from = Player.Instance != null ? transform.position - Player.Instance.Position : Vector3.forward;
@@ -447,24 +447,24 @@ namespace BrateNo
                         flyRetarget = UnityEngine.Random.Range(0.22f, 0.75f);
                         // When the player closes in, sometimes swing wide.
                         flyAngle += UnityEngine.Random.Range(-1f, 1f) * (horizontalDistance < 12f && UnityEngine.Random.value < 0.2f ? 2.4f : 0.8f);
-                        flyRange = Mathf.Clamp(flyRange + UnityEngine.Random.Range(-1.5f, 1.5f), 2.6f, 6.5f);
-                        flyHeight = UnityEngine.Random.Range(1.3f, 2.8f);
+                        flyRange = Mathf.Clamp(flyRange + UnityEngine.Random.Range(-1.5f, 1.5f), FlySwarm.HoverMin, FlySwarm.HoverMax);
+                        flyHeight = UnityEngine.Random.Range(FlySwarm.HoverLow, FlySwarm.HoverHigh);
                     }
                     float flow = sky.Ground + flyHeight + Mathf.Max(0f, sky.Height) * 0.5f;
                     Vector3 aim = new Vector3(target.x + Mathf.Cos(flyAngle) * flyRange, flow,
                                               target.z + Mathf.Sin(flyAngle) * flyRange) - pos;
                     Vector3 want = Vector3.ClampMagnitude(aim * 3f, move * (aim.sqrMagnitude > 100f ? 1.5f : 1.2f));
-                    flyVelocity = Vector3.MoveTowards(flyVelocity, want, 34f * dt);
+                    flyVelocity = Vector3.MoveTowards(flyVelocity, want, FlySwarm.Accel * dt);
                     if (horizontalDistance > 9f) steer = flyVelocity;
                     if (!Emerging && Time.time >= flyNextAttack)
                     {
                         float chaseDistance = (target - pos).magnitude;
-                        bool closeEnough = chaseDistance < 6.5f;
-                        bool spitRange = chaseDistance > 4f && chaseDistance < 12f;
+                        bool closeEnough = chaseDistance < FlySwarm.BonkRange;
+                        bool spitRange = chaseDistance > FlySwarm.SpitMin && chaseDistance < FlySwarm.SpitRange;
                         bool wantSpit = spitRange && (!closeEnough || UnityEngine.Random.value < 0.4f);
                         if (flyChained && closeEnough) wantSpit = false; // a chained fly goes straight for the bonk
                         if (wantSpit && FlySwarm.TryClaimSpit()) BeginFlyRetch();
-                        else if (closeEnough && FlySwarm.TryClaimBonk()) BeginFlyRub(flyChained ? 0.55f : 0.8f);
+                        else if (closeEnough && FlySwarm.TryClaimBonk()) BeginFlyRub(flyChained ? FlySwarm.ChainRubTime : FlySwarm.RubTime);
                         else flyNextAttack = Time.time + UnityEngine.Random.Range(0.3f, 0.8f);
                         flyChained = false;
                     }
@@ -479,11 +479,11 @@ namespace BrateNo
                     attackTime = 0.35f * Mathf.Clamp01(flyTimer / flyRubTime);
                     if (flyTimer >= flyRubTime)
                     {
-                        float dashSpeed = 11f * Speed / Mathf.Max(0.1f, Definition.speed);
+                        float dashSpeed = FlySwarm.DashSpeed * Speed / Mathf.Max(0.1f, Definition.speed);
                         Vector3 d = BatFlock.Lead(chase, (target - pos).magnitude / dashSpeed * 0.5f)
                                   + Vector3.up * 0.25f - pos;
                         flyDash = d.sqrMagnitude > 0.01f ? d.normalized : transform.forward;
-                        flyDashLeft = d.magnitude + 2.5f; // overshoot so the contact sphere finds you
+                        flyDashLeft = d.magnitude + FlySwarm.Overshoot; // overshoot so the contact sphere finds you
                         flyDashTime = Mathf.Max(0.15f, flyDashLeft / dashSpeed);
                         flyMode = FlyMode.Bonk;
                         flyTimer = 0f;
@@ -496,7 +496,7 @@ namespace BrateNo
                 }
                 case FlyMode.Bonk:
                 {
-                    float dashSpeed = 11f * Speed / Mathf.Max(0.1f, Definition.speed) * (slowTimer > 0 ? 1f - slowAmount : 1f);
+                    float dashSpeed = FlySwarm.DashSpeed * Speed / Mathf.Max(0.1f, Definition.speed) * (slowTimer > 0 ? 1f - slowAmount : 1f);
                     flyVelocity = flyDash * dashSpeed;
                     flyDashLeft -= dashSpeed * dt;
                     flyTimer += dt;
@@ -529,11 +529,11 @@ namespace BrateNo
                     flyTimer += dt;
                     flyVelocity = Vector3.MoveTowards(flyVelocity, Vector3.zero, 12f * dt);
                     steer = flyHit ? -flyVelocity + steer * 0.1f : steer;
-                    attackTime = 0.65f + 0.35f * Mathf.Clamp01(flyTimer / 0.5f);
-                    if (flyTimer >= 0.5f)
+                    attackTime = 0.65f + 0.35f * Mathf.Clamp01(flyTimer / FlySwarm.ReboundTime);
+                    if (flyTimer >= FlySwarm.ReboundTime)
                     {
                         // A landed hit can chain into a quick second bonk.
-                        flyChained = flyHit && UnityEngine.Random.value < 0.15f;
+                        flyChained = flyHit && UnityEngine.Random.value < FlySwarm.ChainChance;
                         flyMode = FlyMode.Buzz;
                         attackTime = -1f;
                         flyNextAttack = Time.time + (flyChained
@@ -549,8 +549,8 @@ namespace BrateNo
                         // Backs off while winding up: the same visible tell as the bonk.
                         flyVelocity = Vector3.MoveTowards(flyVelocity,
                             -steer.normalized * 0.8f + Vector3.up * 0.3f, 20f * dt);
-                        attackTime = 0.5f * Mathf.Clamp01(flyTimer / 1f);
-                        if (flyTimer >= 1f)
+                        attackTime = 0.5f * Mathf.Clamp01(flyTimer / FlySwarm.RetchTime);
+                        if (flyTimer >= FlySwarm.RetchTime)
                         {
                             flySpat = true;
                             flyTimer = 0f;
@@ -559,7 +559,7 @@ namespace BrateNo
                             float flight = Mathf.Clamp((target - mouth).magnitude / 8f, 0.6f, 1.4f);
                             Vector3 mark = BatFlock.Lead(chase, flight * 0.6f);
                             mark.y = sky.Ground + 0.6f;
-                            FlyVomit.Spit(this, mouth, mark, flight, Damage * 0.6f);
+                            FlyVomit.Spit(this, mouth, mark, flight, Damage * FlySwarm.SpitDamageShare);
                             flyVelocity -= steer.normalized * 2.2f; // recoil off the spit
                             float spatNear = FlyNear(30f);
                             if (spatNear > 0f) Sfx.Play(SfxId.FlySpew, 0.55f * spatNear,
@@ -569,8 +569,8 @@ namespace BrateNo
                     else
                     {
                         flyVelocity = Vector3.MoveTowards(flyVelocity, Vector3.zero, 8f * dt);
-                        attackTime = 0.5f + 0.5f * Mathf.Clamp01(flyTimer / 0.55f);
-                        if (flyTimer >= 0.55f)
+                        attackTime = 0.5f + 0.5f * Mathf.Clamp01(flyTimer / FlySwarm.SpewRecover);
+                        if (flyTimer >= FlySwarm.SpewRecover)
                         {
                             flyMode = FlyMode.Buzz;
                             attackTime = -1f;
