@@ -1143,8 +1143,8 @@ namespace BrateNo
             }
         }
 
-        public void Ignite(float hitDamage, float seconds = 3f)
-            => IgniteDps(hitDamage * 0.2f, seconds, hitDamage);
+        public void Ignite(float hitDamage, float seconds = StatusTuning.BurnSeconds)
+            => IgniteDps(hitDamage * StatusTuning.BurnDpsShare, seconds, hitDamage);
 
         void IgniteDps(float dps, float seconds, float power)
         {
@@ -1155,37 +1155,37 @@ namespace BrateNo
             AddStatus(StatusKind.Burning, power);
         }
 
-        public void Charge(float power = 0f, float seconds = 4f)
+        public void Charge(float power = 0f, float seconds = StatusTuning.ChargedSeconds)
         {
             if (!IsAlive) return;
-            chargedTimer = Mathf.Max(chargedTimer, seconds * (IsBoss ? 0.5f : 1f) * SigilEffects.StatusDuration);
+            chargedTimer = Mathf.Max(chargedTimer, seconds * (IsBoss ? StatusTuning.BossScale : 1f) * SigilEffects.StatusDuration);
             AddStatus(StatusKind.Charged, power);
         }
 
-        public void Bless(float power = 0f, float seconds = 4f)
+        public void Bless(float power = 0f, float seconds = StatusTuning.BlessedSeconds)
         {
             if (!IsAlive) return;
-            blessedTimer = Mathf.Max(blessedTimer, seconds * (IsBoss ? 0.5f : 1f) * SigilEffects.StatusDuration);
+            blessedTimer = Mathf.Max(blessedTimer, seconds * (IsBoss ? StatusTuning.BossScale : 1f) * SigilEffects.StatusDuration);
             AddStatus(StatusKind.Blessed, power);
         }
 
         public void Cut(float hitDamage, int stacks = 1)
         {
             if (!IsAlive) return;
-            bleedStacks = Mathf.Min(5, bleedStacks + stacks);
-            bleedTimer = 4f * (IsBoss ? 0.5f : 1f) * SigilEffects.StatusDuration;
-            bleedPerMeter = Mathf.Max(bleedPerMeter, hitDamage * 0.04f);
+            bleedStacks = Mathf.Min(StatusTuning.MaxBleedStacks, bleedStacks + stacks);
+            bleedTimer = StatusTuning.BleedSeconds * (IsBoss ? StatusTuning.BossScale : 1f) * SigilEffects.StatusDuration;
+            bleedPerMeter = Mathf.Max(bleedPerMeter, hitDamage * StatusTuning.BleedPerMeterShare);
             AddStatus(StatusKind.Bleeding, hitDamage);
         }
 
-        public void AddWet(float seconds = 4f)
+        public void AddWet(float seconds = StatusTuning.WetSeconds)
         {
             if (!IsAlive) return;
             wetTimer = Mathf.Max(wetTimer, seconds * SigilEffects.StatusDuration);
             AddStatus(StatusKind.Wet, 0f);
         }
 
-        public void AddSlimed(float seconds = 4f)
+        public void AddSlimed(float seconds = StatusTuning.SlimedSeconds)
         {
             if (!IsAlive) return;
             slimedTimer = Mathf.Max(slimedTimer, seconds * SigilEffects.StatusDuration);
@@ -1228,7 +1228,7 @@ namespace BrateNo
             if (quiet) return scale;
             if (blessedTimer > 0f &&
                 (element == Element.Fire || element == Element.Shock))
-                scale *= 1f + (undead ? 0.25f : 0.2f);
+                scale *= 1f + (undead ? StatusTuning.BlessedUndeadBonus : StatusTuning.BlessedBonus);
             return scale;
         }
 
@@ -1246,7 +1246,7 @@ namespace BrateNo
         {
             ClearStatus(StatusKind.Charged);
             arcSource = this;
-            var target = AreaHits.Nearest(Position, 4f, NotArcSource);
+            var target = AreaHits.Nearest(Position, StatusTuning.ChargedArcRange, NotArcSource);
             arcSource = null;
             if (target == null) return;
             if (arcFxFrame != Time.frameCount) { arcFxFrame = Time.frameCount; arcFx = 0; }
@@ -1254,7 +1254,7 @@ namespace BrateNo
                 ZapArc.Play(Position + Vector3.up * 0.3f, target.Position + Vector3.up * 0.3f,
                             StatusTuning.ShockColor, 0.15f, 0.06f);
             using (ElementContext.Quiet())
-                target.TakeDamage(amount * 0.4f, false, Vector3.zero);
+                target.TakeDamage(amount * StatusTuning.ChargedArcShare, false, Vector3.zero);
         }
 
         void TickStatuses(float dt)
@@ -1268,8 +1268,8 @@ namespace BrateNo
             if (statusMask == 0) return;
 
             statusTick += dt;
-            if (statusTick < 0.5f) return;
-            statusTick -= 0.5f;
+            if (statusTick < StatusTuning.TickInterval) return;
+            statusTick -= StatusTuning.TickInterval;
 
             // Tick damage carries no element of its own.
             using (ElementContext.Quiet())
@@ -1282,26 +1282,26 @@ namespace BrateNo
 
         void BurnTick()
         {
-            float amount = burnDps * 0.5f * (IsBoss ? 0.5f : 1f);
+            float amount = burnDps * StatusTuning.TickInterval * (IsBoss ? StatusTuning.BossScale : 1f);
             TakeDamage(amount, false, Vector3.zero);
             if (!IsAlive) return;
             if (IsMarked) StatusReactions.Brand(this, amount);
-            if (UnityEngine.Random.value >= 0.1f) return;
-            var to = AreaHits.Nearest(Position, 1.5f, NotBurning);
+            if (UnityEngine.Random.value >= StatusTuning.BurnSpreadChance) return;
+            var to = AreaHits.Nearest(Position, StatusTuning.BurnSpreadRange, NotBurning);
             if (to != null) to.IgniteDps(burnDps, burnTimer, 0f);
         }
 
         void BleedTick()
         {
-            float speed = Mathf.Min(new Vector2(velocity.x, velocity.z).magnitude, 8f);
-            float tick = bleedPerMeter * bleedStacks * speed * 0.5f * (IsBoss ? 0.5f : 1f);
+            float speed = Mathf.Min(new Vector2(velocity.x, velocity.z).magnitude, StatusTuning.MaxBleedSpeed);
+            float tick = bleedPerMeter * bleedStacks * speed * StatusTuning.TickInterval * (IsBoss ? StatusTuning.BossScale : 1f);
             if (tick > 0.05f) TakeDamage(tick, false, Vector3.zero);
         }
 
         void EmitStatusFx()
         {
             if (Time.time - emitterWindow >= 0.5f) { emitterWindow = Time.time; emitterCount = 0; }
-            if (emitterCount >= 40 || !NearPlayer(40f)) return;
+            if (emitterCount >= StatusTuning.MaxStatusEmitters || !NearPlayer(StatusTuning.EmitterRange)) return;
             emitterCount++;
             var st = burnTimer > 0f ? StatusKind.Burning : chargedTimer > 0f ? StatusKind.Charged
                 : bleedStacks > 0 ? StatusKind.Bleeding : blessedTimer > 0f ? StatusKind.Blessed
