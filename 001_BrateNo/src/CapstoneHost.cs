@@ -301,7 +301,7 @@ namespace BrateNo
             if (IsOn(Capstone.Pyre) && e.IsBurning) Pyre(e);
             if (IsOn(Capstone.Reaper) && blades.Count < 6)
             {
-                blades.Add(new Blade { Angle = Random.value * 360f, Until = Time.time + 5f });
+                blades.Add(new Blade { Angle = Random.value * 360f, Until = Time.time + Capstones.ReaperBladeSeconds });
             }
             if (IsOn(Capstone.Bloom)) Bloom(e);
         }
@@ -315,11 +315,11 @@ namespace BrateNo
             pyreHead = (pyreHead + 1) % pyreTimes.Length;
             Vector3 p = e.Position;
             // Example: last hit 50 on a 300 max-health enemy gives max(50, 30) * 0.4 = 20.
-            float power = Mathf.Max(e.LastHitDamage, e.MaxHealth * 0.1f) * 0.4f;
+            float power = Mathf.Max(e.LastHitDamage, e.MaxHealth * 0.1f) * Capstones.PyreShare;
             Fx.Burst(FxKind.Spark, p, StatusTuning.BurnColor, 12, 6f, 0.16f, 0.40f, 0.30f);
             Fx.Ring(e.FeetPosition + Vector3.up * 0.1f, StatusTuning.BurnColor, 2.5f, 22, 0.3f);
-            AreaHits.Damage(null, p, 2.5f, power, 6f, null, false, EquipmentDamage.Other, null, Element.Fire, CarrierType.None);
-            StatusSources.IgniteSlimeGround(e.FeetPosition, 2.5f);
+            AreaHits.Damage(null, p, Capstones.PyreRadius, power, Capstones.PyrePush, null, false, EquipmentDamage.Other, null, Element.Fire, CarrierType.None);
+            StatusSources.IgniteSlimeGround(e.FeetPosition, Capstones.PyreRadius);
         }
 
         // Bloom plants a status zone beneath a killed enemy that carries the owning status.
@@ -339,7 +339,7 @@ namespace BrateNo
             if (Time.time - bloomTimes[bloomHead] < 1f) return;
             bloomTimes[bloomHead] = Time.time;
             bloomHead = (bloomHead + 1) % bloomTimes.Length;
-            StatusZone.Spawn(StatusZone.Kind.Bloom, e.FeetPosition, 2.5f, 3f, status, Power(10f, 3f), false);
+            StatusZone.Spawn(StatusZone.Kind.Bloom, e.FeetPosition, Capstones.BloomRadius, Capstones.BloomSeconds, status, Power(10f, 3f), false);
         }
 
         /// <summary>
@@ -374,11 +374,11 @@ namespace BrateNo
             if (jumping || !IsOn(Capstone.Conduit) || e == null) return;
             jumpBuffer.Clear();
             List<Enemy> near = AreaHits.Rent();
-            EnemyRegistry.Query(e.Position, 4f, near, true);
+            EnemyRegistry.Query(e.Position, Capstones.ConduitRange, near, true);
             foreach (Enemy n in near)
             {
                 // Caps the jump at two targets regardless of query order.
-                if (jumpBuffer.Count >= 2) break;
+                if (jumpBuffer.Count >= Capstones.ConduitJumps) break;
                 if (n != e && n.IsAlive) jumpBuffer.Add(n);
             }
             AreaHits.Return(near);
@@ -434,14 +434,14 @@ namespace BrateNo
             bool blessed = e.IsBlessed;
             if (zap != null)
             {
-                zap.StrikeAt(e, 0.6f);
+                zap.StrikeAt(e, Capstones.FreeStrikeScale);
             }
             else
             {
                 ZapArc.Play(e.Position + Vector3.up * 8f, e.Position, StatusTuning.ShockColor, 0.25f, 0.12f);
                 using (ElementContext.Set(Element.Shock))
                 {
-                    e.TakeDamage(Power(15f, 5f) * 0.6f, false, Vector3.zero);
+                    e.TakeDamage(Power(15f, 5f) * Capstones.FreeStrikeScale, false, Vector3.zero);
                 }
             }
             // Thundersaint: a blessed target also takes a Judgement, without chaining further.
@@ -470,9 +470,9 @@ namespace BrateNo
             // Fires at most once per 1.5 seconds.
             if (Time.time < overloadReady) return;
             Vector3 away = player.Position - at;
-            // Only within 3 units on the ground plane (3 squared is 9); height is ignored.
-            if (away.x * away.x + away.z * away.z > 9f) return;
-            overloadReady = Time.time + 1.5f;
+            // Only within OverloadRange on the ground plane; height is ignored.
+            if (away.x * away.x + away.z * away.z > Capstones.OverloadRange * Capstones.OverloadRange) return;
+            overloadReady = Time.time + Capstones.OverloadEvery;
             // A zero-direction dash, used only for its 0.3-second duration.
             player.Controller.Dash(Vector3.zero, 0.30f, 0f, false);
             Fx.Burst(FxKind.Spark, player.Position, StatusTuning.ShockColor, 10, 3f, 0.12f, 0.30f, 0.30f);
@@ -490,7 +490,7 @@ namespace BrateNo
             Vector3 pos = player.Position;
             // Speed in units per second; above 0.6 counts as moving and collapses the halo.
             float speed = (pos - lastPos).magnitude / dt;
-            if (speed > 0.6f)
+            if (speed > Capstones.StillSpeed)
             {
                 stillFor = 0f;
                 if (Capstones.sanctumUp)
@@ -503,7 +503,7 @@ namespace BrateNo
             stillFor += dt;
             if (!Capstones.sanctumUp)
             {
-                if (stillFor < 1f) return;
+                if (stillFor < Capstones.SanctumStill) return;
                 Capstones.sanctumUp = true;
                 // The halo sits at foot level, 0.9 below the player position.
                 Capstones.sanctumAt = pos + Vector3.down * 0.9f;
@@ -513,18 +513,18 @@ namespace BrateNo
             }
             sanctumTick -= dt;
             if (sanctumTick > 0f) return;
-            sanctumTick = 0.5f;
+            sanctumTick = Capstones.SanctumTick;
             Fx.Ring(Capstones.sanctumAt + Vector3.up * 0.1f, StatusTuning.HolyColor, 5f, 36, 0.5f);
             float power = Power(6f, 2f);
             List<Enemy> buf = AreaHits.Rent();
-            EnemyRegistry.Query(Capstones.sanctumAt, 5f, buf, true);
+            EnemyRegistry.Query(Capstones.sanctumAt, Capstones.SanctumRadius, buf, true);
             foreach (Enemy e in buf)
             {
                 if (e.IsAlive) e.Bless(power, 4f);
             }
             AreaHits.Return(buf);
             // Slow regen while holding position. Per half-second at 1% max health.
-            player.Health.Heal(player.Health.Max * 0.01f * 0.5f, false, true);
+            player.Health.Heal(player.Health.Max * Capstones.SanctumHealPerSecond * Capstones.SanctumTick, false, true);
         }
 
         // ---------------- Reaper ----------------
@@ -551,7 +551,7 @@ namespace BrateNo
                 if (Time.time >= blades[i].Until) blades.RemoveAt(i);
             }
             Vector3 c = player.Position;
-            float spin = 200f * dt;
+            float spin = Capstones.ReaperSpin * dt;
             for (int i = 0; i < blades.Count; i++)
             {
                 Blade b = blades[i];
@@ -560,17 +560,17 @@ namespace BrateNo
             }
             // Blades hit every 0.25 seconds but move and sparkle every frame.
             bool damage = (reaperTick -= dt) <= 0f;
-            if (damage) reaperTick = 0.25f;
+            if (damage) reaperTick = Capstones.ReaperTick;
             float power = Power(8f, 2.5f);
             for (int i = 0; i < blades.Count; i++)
             {
-                Vector3 p = c + Quaternion.Euler(0f, blades[i].Angle, 0f) * Vector3.forward * 2.2f;
+                Vector3 p = c + Quaternion.Euler(0f, blades[i].Angle, 0f) * Vector3.forward * Capstones.ReaperOrbit;
                 // Alternates sparks by frame and index so each blade sparkles every other frame.
                 if ((Time.frameCount + i) % 2 == 0)
                 {
                     Fx.Burst(FxKind.Spark, p, new Color(0.7f, 0.75f, 1f), 1, 0.5f, 0.12f, 0.20f, 0.10f);
                 }
-                if (damage) AreaHits.Damage(player.Stats, p, 0.9f, power, 2f, null, false, EquipmentDamage.Other, null, Element.Steel, CarrierType.None);
+                if (damage) AreaHits.Damage(player.Stats, p, Capstones.ReaperHitRange, power, 2f, null, false, EquipmentDamage.Other, null, Element.Steel, CarrierType.None);
             }
         }
 
@@ -585,7 +585,7 @@ namespace BrateNo
             if (kit is CrossingGuardKit || kit is RepoManKit || kit is RopeBoyKit || kit is ExterminatorKit) return;
             bankTimer -= dt;
             if (bankTimer > 0f) return;
-            bankTimer = 3f;
+            bankTimer = Capstones.BankFallbackEvery;
             Banking.ReleaseAll();
         }
 
@@ -600,12 +600,12 @@ namespace BrateNo
             if (element == Element.None) element = w.Element;
             // Echo deals 60% of the average signature hit, or of a level-scaled base before any
             // signature hit has landed.
-            float power = (sigAverage > 0f ? sigAverage : Power(14f, 4f)) * 0.6f;
+            float power = (sigAverage > 0f ? sigAverage : Power(14f, 4f)) * Capstones.EchoShare;
             Fx.Ring(at + Vector3.down * 0.85f, new Color(0.75f, 0.6f, 1f), 2.5f, 24, 0.35f);
             Fx.Burst(FxKind.Puff, at, new Color(0.6f, 0.5f, 0.9f, 0.7f), 6, 2f, 0.4f, 0.5f, 0.5f);
-            AreaHits.Damage(null, at, 2.5f, power, 4f, null, false, EquipmentDamage.Other, null, element, CarrierType.Echo);
+            AreaHits.Damage(null, at, Capstones.EchoRadius, power, 4f, null, false, EquipmentDamage.Other, null, element, CarrierType.Echo);
             // The echo delays the weapon by a share of its last cooldown.
-            w.Delay(w.LastCooldown * 0.05f);
+            w.Delay(w.LastCooldown * Capstones.EchoCooldownShare);
         }
 
         /// <summary>Where the next echo belongs for the character that fires them.</summary>
@@ -626,7 +626,7 @@ namespace BrateNo
         {
             eliteTimer -= dt;
             if (eliteTimer > 0f) return;
-            eliteTimer = 8f;
+            eliteTimer = Capstones.SwarmEliteEvery;
             // Tries a promotion every 8 seconds; the popup shows only when the kit reports one
             // succeeded.
             if (kit != null && kit.PromoteCarrier())
