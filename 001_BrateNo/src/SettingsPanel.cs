@@ -464,13 +464,13 @@ namespace BrateNo
                 }
             }
 
-            dirty |= SliderRow(ref y, "Brightness", "Brightens or darkens the picture. Turn it up if the nights are too dark to see what's coming.", ref GameSettings.Brightness, 0.5f, 2f, 1f, Percent);
+            dirty |= SliderRow(ref y, "Brightness", "Brightens or darkens the picture. Turn it up if the nights are too dark to see what's coming.", ref GameSettings.Brightness, GameSettings.MinBrightness, GameSettings.MaxBrightness, 1f, Percent);
             dirty |= LookTestRows(ref y);
             float fov = GameSettings.FieldOfView;
             // The field of view is edited through a copy and rounded to whole degrees before it is
             // stored. A drag from 70.4 stores 70. The last argument is the default tick, which
             // sits at RowH, a value outside 45–90, so it is clamped to the right end.
-            if (SliderRow(ref y, "Field of View", "How wide the camera sees during a run. Wider shows more of the horde around you.", ref fov, 45f, 90f, RowH, Degrees))
+            if (SliderRow(ref y, "Field of View", "How wide the camera sees during a run. Wider shows more of the horde around you.", ref fov, GameSettings.MinFieldOfView, GameSettings.MaxFieldOfView, RowH, Degrees))
             {
                 GameSettings.FieldOfView = Mathf.Round(fov);
                 dirty = true;
@@ -592,9 +592,9 @@ namespace BrateNo
         private static float ControlsTab(float y)
         {
             bool dirty = false;
-            dirty |= SliderRow(ref y, "Mouse Sensitivity", "How far the camera turns when you move the mouse.", ref GameSettings.MouseSensitivity, 0.2f, 3f, 1f, Times);
+            dirty |= SliderRow(ref y, "Mouse Sensitivity", "How far the camera turns when you move the mouse.", ref GameSettings.MouseSensitivity, GameSettings.MinMouseSensitivity, GameSettings.MaxMouseSensitivity, 1f, Times);
             dirty |= ToggleRow(ref y, "Invert Mouse Y", "Pushing the mouse forward tilts the camera down instead of up, like a flight stick.", ref GameSettings.InvertY);
-            dirty |= SliderRow(ref y, "Zoom Speed", "How far each notch of the mouse wheel moves the camera in or out.", ref GameSettings.ZoomSpeed, 0.25f, 3f, 1f, Times);
+            dirty |= SliderRow(ref y, "Zoom Speed", "How far each notch of the mouse wheel moves the camera in or out.", ref GameSettings.ZoomSpeed, GameSettings.MinZoomSpeed, GameSettings.MaxZoomSpeed, 1f, Times);
             if (dirty) GameSettings.Apply();
 
             y = Section(y, "YOUR KEYS", "click a key, then press the new one  ·  Backspace clears  ·  Esc cancels");
