@@ -648,13 +648,13 @@ namespace BrateNo
         {
             float flash = stage != null ? stage.Flash : 0f;
 
-            float armLeft = x - 14.69f;
+            float armLeft = x - TitleLogo.CapLeft;
             UIKit.Glow(new Rect(armLeft - 200f, y - 120f, 1248.88f, 639.99f),
                        new Color(0.6f, 0.04f, 0.03f, (0.2f + 0.3f * flash) * Appear(since, 0.2f, 1f)));
             logo.Draw(new Vector2(armLeft, y), since, flash, !quitPrompt);
 
             float tagIn = Appear(since, 1.3f, 0.6f);
-            UIKit.Shadow(new Rect(x + 2, y + 341.44f + 40, 800, 34),
+            UIKit.Shadow(new Rect(x + 2, y + TitleLogo.WordBottom + 40, 800, 34),
                          "A roguelite of questionable decisions.", tagline, Alpha(Muted, tagIn));
         }
 
