@@ -309,7 +309,7 @@ namespace BrateNo
                     // Chest and vendor are checked at different heights and ranges (0.7 m within
                     // 16 m, 2 m within 40 m), the taller vendor being visible from further away.
                     Vector3 at = station.transform.position + Vector3.up * (isChest ? 0.7f : 2f);
-                    if (TipInSight(cam, me, at, isChest ? 16f : 40f))
+                    if (TipInSight(cam, me, at, isChest ? ChestSight : VendorSight))
                     {
                         tipWaiting[(int)k] = true;
                         // The vendor card takes the colour of the tier of the wizard that was
@@ -326,7 +326,7 @@ namespace BrateNo
                     // Only discovered torches that are still unlit count; a lit one has nothing
                     // left to teach.
                     if (t == null || !t.Discovered || t.Lit) { continue; }
-                    if (!TipInSight(cam, me, t.transform.position + Vector3.up * 4f, 40f)) { continue; }
+                    if (!TipInSight(cam, me, t.transform.position + Vector3.up * 4f, TorchSight)) { continue; }
                     tipWaiting[(int)FirstTime.Torch] = true;
                     break;
                 }
@@ -348,8 +348,8 @@ namespace BrateNo
                     foreach (OpenStageDirector.Warden w in open.wardens)
                     {
                         if (!w.met || !w.Awake) { continue; }
-                        // Wardens count only within 45 m; squared distances avoid a square root.
-                        if ((w.enemy.Position - me).sqrMagnitude >= 45f * 45f) { continue; }
+                        // Wardens count only within WardenSight; squared distances avoid a square root.
+                        if ((w.enemy.Position - me).sqrMagnitude >= WardenSight * WardenSight) { continue; }
                         tipWaiting[(int)FirstTime.Warden] = true;
                         break;
                     }
@@ -366,7 +366,7 @@ namespace BrateNo
                     tipWaiting[(int)FirstTime.Map] = false;
                     MarkTipSeen(FirstTime.Map);            // found it on their own: silently done
                 }
-                else if (gm.RunTime >= 40f)
+                else if (gm.RunTime >= MapAfter)
                 {
                     tipWaiting[(int)FirstTime.Map] = true;
                 }
