@@ -5,9 +5,10 @@ namespace BrateNo
     using Em = EmblemPainter;
 
     /// <summary>
-    /// The places of the Rope Boy "zap" fusion emblem (UpgradeArt.3.cs): the two roped rats and the
-    /// weight, and the two glows drawn over them. The glows are handed to Flat as shapes and read
-    /// the places only when the art is painted, so w may be set after the first glow is added.
+    /// The places of the Rope Boy "zap" fusion emblem (UpgradeArt.RopeBoyAndDrunkUncle.cs): the two
+    /// roped rats and the weight, and the two glows drawn over them. The glows are handed to Flat as
+    /// shapes and read the places only when the art is painted, so w may be set after the first glow
+    /// is added.
     /// </summary>
     internal sealed class RopeZapPlaces
     {
