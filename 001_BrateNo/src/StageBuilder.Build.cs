@@ -673,8 +673,9 @@ namespace BrateNo
             CryptRoomAt(kinds[n], WestGalleryX, 1, EastRoomSlot, R(9f, 11f));
 
             // The Seal of Bone's anchors stand on the crypt floor where its tethers end and its
-            // stretches lie (StageBuilder.3's Sever): by the pit on the west gallery's side, among
-            // the kings' tombs in the undercroft, and in the cistern where the drain gallery enters.
+            // stretches lie (the Sever in StageBuilder.BeyondAndCatacombs): by the pit on the west
+            // gallery's side, among the kings' tombs in the undercroft, and in the cistern where the
+            // drain gallery enters.
             boneAnchors = new[]
             {
                 new Vector3(PitX - 9f, CryptY, CryptNorthZ), new Vector3(boneAnchors[1].x, CryptY, boneAnchors[1].z),
