@@ -214,7 +214,7 @@ namespace BrateNo
             {
                 // The hero card may appear 5 s into the run, every other card only after 14 s, so
                 // the player gets a moment to settle first.
-                bool early = gm.RunTime >= (hero ? 5f : 14f);
+                bool early = gm.RunTime >= (hero ? HeroTipFrom : TipsFrom);
 
                 if (early)
                 {
