@@ -222,7 +222,7 @@ public sealed class Falseborn : MonsterSpecies
         // overlap and the haunch is still coming down as the slap begins.
         float rear = atk >= 0f ? ProcAnim.Bump(Mathf.Clamp01(atk / 0.5f)) : 0f;        // haunch-up lunge
         float slam = atk >= 0f ? ProcAnim.Bump(Mathf.Clamp01((atk - 0.40f) / 0.50f)) : 0f; // floor-slap
-        // Spawn counts down to 0, so emerge starts at 1 and fades out as the creature appears.
+        // Spawn counts up from 0 to 1, so emerge starts at 1 and fades out as the creature appears.
         float emerge = 1f - i.Spawn;
         const float alertRange = 9f;
         // The range is given high to low, so alert is 0 at 9 units or more and rises to 1 at 3

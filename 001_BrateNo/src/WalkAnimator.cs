@@ -422,7 +422,7 @@ namespace BrateNo
         {
             public float Lift, Yaw, Pitch, Roll, Scale;
             public float Air, Rise;        // feet tucked, knees folded and body drifting up a little
-            public float Tremble;          // degrees of shake
+            public float Tremble;          // metres of shake
             public static Showpiece Idle => new Showpiece { Scale = 1f };
         }
 
