@@ -75,7 +75,8 @@ namespace BrateNo {
 
 		void Place(int i, Vector3 a, Vector3 b, float width, float strength) {
 			// The ray starts 5 units above the segment midpoint so ground slightly above it still
-			// hits; the Ignore Raycast layer and triggers are skipped, and no hit within 400 units blanks the blob.
+			// hits; the Ignore Raycast layer and triggers are skipped, and no hit within 400 units
+			// blanks the blob.
 			if (!Physics.Raycast((a + b) * 0.5f + Vector3.up * 5f, Vector3.down, out var hit, 400f, Physics.DefaultRaycastLayers, QueryTriggerInteraction.Ignore)) { mats[i].color = Color.clear; return; }
 			float height = Mathf.Max(0, (a.y + b.y) * 0.5f - hit.point.y);
 			// Full darkness up to 25 units high, fading linearly to none at 135; e.g. at 80 high
