@@ -47,6 +47,16 @@ namespace BrateNo.Tests.Game
             return player;
         }
 
+        /// <summary>A box collider under the test's world root, which Dispose takes away.</summary>
+        static GameObject Box(string name, Vector3 at, Vector3 size)
+        {
+            var box = new GameObject(name, typeof(BoxCollider));
+            box.transform.SetParent(World.Root, false);
+            box.transform.position = at;
+            box.transform.localScale = size;
+            return box;
+        }
+
         // --- the map -------------------------------------------------------------------------------------------
 
         [Fact]
@@ -183,53 +193,35 @@ namespace BrateNo.Tests.Game
         [Fact]
         public void AGustPressingThePlayerToAWall_DoesNotBuildUpItsOwnSpeed()
         {
-            var floor = new GameObject("Floor", typeof(BoxCollider));
-            floor.transform.position = new Vector3(0f, -0.5f, 0f);
-            floor.transform.localScale = new Vector3(40f, 1f, 40f);
-            var wall = new GameObject("Wall", typeof(BoxCollider));
-            wall.transform.position = new Vector3(1f, 2f, 0f);
-            wall.transform.localScale = new Vector3(1f, 4f, 40f);
-            try
+            Box("Floor", new Vector3(0f, -0.5f, 0f), new Vector3(40f, 1f, 40f));
+            Box("Wall", new Vector3(1f, 2f, 0f), new Vector3(1f, 4f, 40f));
+            Player().transform.position = new Vector3(-0.1f, 1.1f, 0f);
+            var ctrl = player.GetComponent<PlayerController>();
+            var drift = new Vector3(3f, 0f, 2f);                    // into the wall, at a slant
+            ctrl.ExternalDrift = drift;
+            for (int i = 0; i < 40; i++)
             {
-                Player().transform.position = new Vector3(-0.1f, 1.1f, 0f);
-                var ctrl = player.GetComponent<PlayerController>();
-                var drift = new Vector3(3f, 0f, 2f);                    // into the wall, at a slant
-                ctrl.ExternalDrift = drift;
-                for (int i = 0; i < 40; i++)
-                {
-                    WeaponRulesTests.Frame(1f / 60f);
-                    Call(ctrl, "Update");
-                    Assert.True(ctrl.Speed < 2f * drift.magnitude, $"frame {i}: own speed {ctrl.Speed}");
-                }
-            }
-            finally
-            {
-                UnityEngine.Object.DestroyImmediate(floor);
-                UnityEngine.Object.DestroyImmediate(wall);
+                WeaponRulesTests.Frame(1f / 60f);
+                Call(ctrl, "Update");
+                Assert.True(ctrl.Speed < 2f * drift.magnitude, $"frame {i}: own speed {ctrl.Speed}");
             }
         }
 
         [Fact]
         public void AJumpDuringAGrappleThatIgnoresGravity_KeepsItsLift()
         {
-            var floor = new GameObject("Floor", typeof(BoxCollider));
-            floor.transform.position = new Vector3(0f, -0.5f, 0f);
-            floor.transform.localScale = new Vector3(40f, 1f, 40f);
-            try
-            {
-                Player().transform.position = new Vector3(0f, 1.1f, 0f);
-                var ctrl = player.GetComponent<PlayerController>();
-                for (int i = 0; i < 10; i++) { WeaponRulesTests.Frame(1f / 60f); Call(ctrl, "Update"); }
-                Assert.True(ctrl.IsGrounded);
+            Box("Floor", new Vector3(0f, -0.5f, 0f), new Vector3(40f, 1f, 40f));
+            Player().transform.position = new Vector3(0f, 1.1f, 0f);
+            var ctrl = player.GetComponent<PlayerController>();
+            for (int i = 0; i < 10; i++) { WeaponRulesTests.Frame(1f / 60f); Call(ctrl, "Update"); }
+            Assert.True(ctrl.IsGrounded);
 
-                ctrl.Dash(new Vector3(20f, 2f, 0f), 0.5f, 1.5f, true, 0.7f);   // as the rope's grapple
-                WeaponRulesTests.Frame(1f / 60f);
-                typeof(PlayerController).GetField("lastJumpPressTime", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(ctrl, Time.time);
-                Call(ctrl, "Update");
-                Assert.False(ctrl.IsDashing);
-                Assert.True(ctrl.Velocity.y > 5f, $"vertical {ctrl.Velocity.y}");
-            }
-            finally { UnityEngine.Object.DestroyImmediate(floor); }
+            ctrl.Dash(new Vector3(20f, 2f, 0f), 0.5f, 1.5f, true, 0.7f);   // as the rope's grapple
+            WeaponRulesTests.Frame(1f / 60f);
+            typeof(PlayerController).GetField("lastJumpPressTime", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(ctrl, Time.time);
+            Call(ctrl, "Update");
+            Assert.False(ctrl.IsDashing);
+            Assert.True(ctrl.Velocity.y > 5f, $"vertical {ctrl.Velocity.y}");
         }
     }
 }
