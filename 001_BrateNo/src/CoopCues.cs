@@ -250,16 +250,16 @@ namespace BrateNo
 			{
 				return;
 			}
+			// Some weapons send nothing when they fire.
+			CoopCueLooks.Aim aim = CoopCueLooks.AimFor(w.GetType());
+			if (aim.NoFire)
+			{
+				return;
+			}
 			// Once a weapon has been seen to fire, its hits are no longer announced.
 			t.EverFired = true;
 			float now = Time.unscaledTime;
 			if (now < t.NextCue)
-			{
-				return;
-			}
-			// Some weapons send nothing when they fire.
-			CoopCueLooks.Aim aim = CoopCueLooks.AimFor(w.GetType());
-			if (aim.NoFire)
 			{
 				return;
 			}
