@@ -29,13 +29,13 @@ namespace BrateNo
         private static readonly List<Enemy> targets = new();
         public Func<bool> LightFuse;
         /// <summary>
-        /// Set when LightFuse fires, so at most one lit hook is out at a time; cleared by the first
-        /// OnHooked, whichever hook lands.
+        /// Set when LightFuse fires, so at most one lit hook is out at a time; cleared when the lit
+        /// hook lands or comes home.
         /// </summary>
         private bool hot;
         public Func<bool> LiveFuse;
         /// <summary>
-        /// Same one-at-a-time latch for LiveFuse, cleared by the next OnHooked.
+        /// Same one-at-a-time latch for LiveFuse, cleared when the charged hook lands or comes home.
         /// </summary>
         private bool live;
         private float yankReady;
@@ -59,7 +59,13 @@ namespace BrateNo
             hook.Dress(FireLevel, ZapLevel, HolyLevel, BladeLevel, hot, live);
         }
 
-        internal void Home(RepoHook hook) => outHooks.Remove(hook);
+        internal void Home(RepoHook hook, bool hotHook, bool liveHook)
+        {
+            outHooks.Remove(hook);
+            // A lit or charged hook that missed still frees its latch as it comes home.
+            if (hotHook) hot = false;
+            if (liveHook) live = false;
+        }
 
         // Applied as the hook latches: fire burns, shock zaps, the warrant clamps, the blade cuts.
         private void BiteLooks(Enemy e, Vector3 dir, bool hotBite, bool liveBite)
@@ -227,11 +233,8 @@ namespace BrateNo
             return true;
         }
 
-        public void OnHooked(Enemy e, Vector3 dir)
+        public void OnHooked(Enemy e, Vector3 dir, bool hotBite, bool liveBite)
         {
-            // Copied before the latches are cleared, so BiteLooks still draws this bite as hot or
-            // live.
-            bool hotBite = hot, liveBite = live;
             if (kit != null)
             {
                 kit.Mark(e);
@@ -241,12 +244,12 @@ namespace BrateNo
             DealDamage(e, Damage, dir * 2f);
             // Pushes only when the chain upgrade is owned and the enemy survived the damage.
             if (Drags && e.IsAlive) e.Push(-dir * 10f);
-            if (hot)
+            if (hotBite)
             {
                 hot = false;
                 Branded?.Invoke(e);
             }
-            if (live)
+            if (liveBite)
             {
                 // The charged hook unloads on the enemy it catches.
                 live = false;

@@ -280,8 +280,8 @@ namespace BrateNo
         private void OnDisable()
         {
             // Covers every way a hook goes inactive, including the pool release, so HooksOut stays
-            // accurate.
-            if (weapon != null) weapon.Home(this);
+            // accurate. The flags are still this flight's: ResetLooks runs only in the next Launch.
+            if (weapon != null) weapon.Home(this, hotHook, liveHook);
         }
 
         /// <summary>Built fresh by the pool factory, starting inactive.</summary>
@@ -381,7 +381,7 @@ namespace BrateNo
                     pos = lastTargetPos;
                     returning = true;
                     // The pull direction is flattened to the ground plane, hand to hook.
-                    if (target.Valid) weapon.OnHooked(target.Enemy, Flat(pos - hand.position));
+                    if (target.Valid) weapon.OnHooked(target.Enemy, Flat(pos - hand.position), hotHook, liveHook);
                 }
                 else
                 {

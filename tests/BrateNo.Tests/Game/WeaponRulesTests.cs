@@ -109,5 +109,29 @@ namespace BrateNo.Tests.Game
             }
             finally { neon.OnUnbind(); }
         }
+
+        [Fact]
+        public void AFinalNoticePlainHookLandingFirst_LeavesTheBrandToTheLitHook()
+        {
+            var chain = Equip<FinalNoticeWeapon>();
+            for (int i = 1; i < 5; i++) chain.LevelUp(); // two hooks from level 5
+            bool lit = false;
+            chain.LightFuse = () => !lit && (lit = true);
+            Enemy branded = null;
+            int brands = 0;
+            chain.Branded += e => { branded = e; brands++; };
+            // Biggest first: the lit hook goes to the far one, the plain hook lands first on the near one.
+            Enemy far = EnemyTests.Spawn(new EnemyDefinition { name = "Test Big", model = EnemyModel.Smiler, health = 5000f, damage = 1f, speed = 1f, xp = 1f }, new Vector3(12f, 0f, 0f));
+            Enemy near = Spawn(new Vector3(3f, 0f, 0f));
+
+            Assert.True((bool)Call(chain, "TryFire"));
+            RepoHook[] hooks = World.Root.GetComponentsInChildren<RepoHook>();
+            Assert.Equal(2, hooks.Length);
+            for (int i = 0; i < 20; i++) { Frame(0.05f); foreach (var h in hooks) if (h.gameObject.activeSelf) Call(h, "Update"); }
+
+            Assert.True(far.Health < far.MaxHealth && near.Health < near.MaxHealth, "both hooks did not land");
+            Assert.Equal(1, brands);
+            Assert.Same(far, branded);
+        }
     }
 }
