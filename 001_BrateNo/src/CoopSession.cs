@@ -1105,6 +1105,7 @@ namespace BrateNo
                 needsPassword = true;
             }
 
+            pendingPeers.Remove(peer);
             if (refuse != null)
             {
                 Debug.Log("[Co-op] Refused " + name + ": " + refuse);
@@ -1117,8 +1118,6 @@ namespace BrateNo
                 if (!needsPassword) dropAt[peer] = Time.unscaledTime + 1f;
                 return;
             }
-
-            pendingPeers.Remove(peer);
 
             // The lowest free id from 1 up is reused, so ids stay small enough for a byte.
             int id = 1;

@@ -45,6 +45,8 @@ namespace BrateNo.Tests.Jobs
                     Until(b, "label \"This game needs a password.\"", 60);
                     b.Send("key Tab\ntype wrong\nclick JOIN\n");
                     Until(b, "label \"Wrong password.\"", 60);
+                    // The player takes a while to type; the host keeps the refused connection open past its 20 s hello limit.
+                    Thread.Sleep(21000);
                     b.Send("key Tab\n" + string.Concat(Enumerable.Repeat("key Backspace\n", 5)) + "type secret\nclick JOIN\n");
                 }
                 Until(b, "label \"Bob \\(you\\)\"", 60);
