@@ -124,6 +124,7 @@ namespace BrateNo
       {
         // Each bead climbs from 0 to 1 in 0.4 seconds. A negative value is a wait before the next
         // climb.
+        bool starts = streamT[i] < 0f;
         streamT[i] += dt / 0.4f;
         if (streamT[i] >= 1f)
         {
@@ -134,11 +135,16 @@ namespace BrateNo
             continue;
           }
           streamT[i] = 0f;
-          Vector3 d = Quaternion.Euler(0f, UnityEngine.Random.Range(0f, 360f), 0f) * Vector3.forward;
-          streamFrom[i] = aura.Center + Vector3.down * 0.6f + d * aura.CurrentRadius;
+          starts = true;
         }
         if (streamT[i] < 0f)
           continue;
+        // A climb starts on a fresh spot of the ring, after a wait too.
+        if (starts)
+        {
+          Vector3 d = Quaternion.Euler(0f, UnityEngine.Random.Range(0f, 360f), 0f) * Vector3.forward;
+          streamFrom[i] = aura.Center + Vector3.down * 0.6f + d * aura.CurrentRadius;
+        }
 
         // Squaring eases the bead in, so it starts slowly near the ring and speeds up toward the
         // sign. The sine adds an arch that peaks at 0.6 units halfway through.

@@ -12,7 +12,8 @@ namespace BrateNo.Tests.Game
     /// <summary>
     /// What the player is told, kept by the game: the map's region names on their
     /// floor, the Mother's first choir wave, Twin Rifles' first burst in each firing mode, a Wildcard
-    /// dodge's loaded dice and a gust pressing the player to a wall.
+    /// dodge's loaded dice, a Crossing Guard's stop-signal beads climbing from the aura's ring and a gust
+    /// pressing the player to a wall.
     /// The dragon's swoop and orbit need a whole flight and are not tested here.
     /// </summary>
     [Collection(PlayerLoopCollection.Name)]
@@ -152,6 +153,37 @@ namespace BrateNo.Tests.Game
             player.GetComponent<PlayerHealth>().TakeDamage(5f);
             Assert.True(unc.Empowered);
             Assert.Equal(3, unc.LoadedDice);
+        }
+
+        // --- the Crossing Guard --------------------------------------------------------------------------------
+
+        [Fact]
+        public void AStopSignalBeadAfterAWait_ClimbsFromTheAuraRing()
+        {
+            var kit = Player(typeof(CrossingGuardKit)).GetComponent<CrossingGuardKit>();
+            player.transform.position = new Vector3(20f, 0f, 20f);     // off the world origin
+            var hands = new GameObject("Weapons");
+            hands.transform.SetParent(player.transform, false);
+            var aura = hands.AddComponent<AuraWeapon>();
+            typeof(FusionHost).GetProperty("Aura").SetValue(player.AddComponent<FusionHost>(), aura);
+            kit.Light = CrossingGuardKit.Signal.Stop;
+            kit.HolyLevel = aura.Level;                               // as the Green Light Halo's tick
+            var t = (float[])typeof(CrossingGuardKit).GetField("streamT", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(kit);
+            var from = (Vector3[])typeof(CrossingGuardKit).GetField("streamFrom", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(kit);
+
+            UnityEngine.Random.InitState(7);
+            for (int f = 0; f < 120; f++)
+            {
+                WeaponRulesTests.Frame(1f / 60f);
+                Call(kit, "Streams", 1f / 60f, 5);                    // tier 5: all six streams
+                for (int i = 0; i < t.Length; i++)
+                {
+                    if (t[i] < 0f) continue;
+                    Vector3 d = from[i] - aura.Center;
+                    Assert.True(Mathf.Abs(new Vector2(d.x, d.z).magnitude - aura.CurrentRadius) < 1e-3f && Mathf.Abs(d.y + 0.6f) < 1e-3f,
+                        $"frame {f}: stream {i} climbs from {from[i]}, not the ring around {aura.Center} at {aura.CurrentRadius}");
+                }
+            }
         }
 
         // --- gas clouds ----------------------------------------------------------------------------------------
